@@ -1,0 +1,163 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Net;
+
+namespace Jalvara.Net
+{
+    public sealed class CidrAddress
+    {
+
+        /// <summary>
+        /// Turns a prefix length into a 4-byte mask, filling 8 bits per byte. For example, 20 gives
+        /// 255.255.240.0. Zero or negative gives all zeros, and anything past 32 stops after 4
+        /// bytes.
+        /// </summary>
+        internal static byte[] ToMask(long bytes)
+        {
+            const int MaxSize = 4;
+            var result = new byte[MaxSize];
+            for (var i = 0; i < MaxSize && bytes > 0; bytes -= 8, i++)
+            {
+                var left = (byte)(8 - Math.Min(8, bytes));
+                // The shift leaves a value above 255, so the unchecked cast keeps only its low 8
+                // bits. With left = 4 this gives 240.
+                result[i] = unchecked((byte)(255 << left));
+                // A partial byte ends the prefix, so every later byte stays zero.
+                if (left != 0) { break; }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Big-endian: the first byte is the most significant. For example, 0x0A000001 gives
+        /// 10.0.0.1.
+        /// </summary>
+        internal static byte[] ToIp(long bytes)
+        {
+            const int MaxSize = 4;
+            var result = new byte[MaxSize];
+            result[0] = (byte)((bytes >> 24) & 0xFF);
+            result[1] = (byte)((bytes >> 16) & 0xFF);
+            result[2] = (byte)((bytes >> 8) & 0xFF);
+            result[3] = (byte)(bytes & 0xFF);
+            return result;
+        }
+
+        public IPAddress Address { get; }
+        public byte[] SubnetMask { get; }
+
+        private byte[]? subnet = null;
+        /// <summary>
+        /// Computed on first access and cached. It assumes both the address and the mask have 4
+        /// bytes.
+        /// </summary>
+        public byte[] Subnet
+        {
+            get
+            {
+                if (subnet is null)
+                {
+                    var bytes = Address.GetAddressBytes();
+                    var mask = new byte[4];
+
+                    for (int i = 0; i < 4; i++)
+                    {
+                        var b = bytes[i] & SubnetMask[i];
+                        mask[i] = (byte)b;
+                    }
+
+                    subnet = mask;
+                }
+
+                return subnet;
+            }
+        }
+
+        public CidrAddress(IPAddress address, byte[] subnetMask)
+        {
+            Address = address;
+            SubnetMask = subnetMask;
+        }
+
+        public static CidrAddress Parse(string text)
+        {
+            if (!TryParse(text, out var address))
+            {
+                throw new FormatException();
+            }
+
+            return address;
+        }
+
+        public static bool TryParse(string text, [NotNullWhen(true)] out CidrAddress? address)
+        {
+            Guard.NotNullOrEmpty(text, nameof(text));
+            // Whitespace-only text returns false instead of throwing.
+            if (text.IsWhitespace())
+            {
+                address = null;
+                return false;
+            }
+
+            var pieces = text.Split('/');
+            if (pieces.Length == 2)
+            {
+                if (IPAddress.TryParse(pieces[0], out var ip))
+                {
+                    byte[] mask;
+                    // A prefix that is not an integer throws FormatException here rather than
+                    // returning false.
+                    if (int.TryParse(pieces[1], out var cidr))
+                    {
+                        mask = ToMask(cidr);
+                    }
+                    else
+                    {
+                        throw new FormatException();
+                    }
+
+                    address = new CidrAddress(ip, mask);
+                    return true;
+                }
+            }
+
+            address = null;
+            return false;
+        }
+
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public override string ToString()
+        {
+            // Lets use cidr notation when possible:
+            var cidr = -1;
+            var i = 0;
+            // Counts the leading bytes that are all ones.
+            for (; i < 4 && SubnetMask[i] == 255; i++) ;
+
+            // slash 32
+            if (i == 4)
+            {
+                cidr = 32;
+            }
+            else
+            {
+                var bits = new BitArray(SubnetMask);
+                var b = i * 8;
+
+                for (; b < bits.Length && !bits.Get(b); b++) ;
+
+                if (b == 32) cidr = i * 8;
+            }
+
+            // uh oh, we can't use cidr notation
+            if (cidr < 0)
+            {
+                return string.Format("{0} {1}", Address, new IPAddress(SubnetMask));
+            }
+
+            return string.Format("{0}/{1}", Address, cidr);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using Microsoft.Extensions.ObjectPool;
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+
+namespace Jalvara
+{
+    /// <summary>
+    /// DefaultObjectPool keeps at most twice the processor count of idle lists by default. Extra
+    /// returned lists are dropped.
+    /// </summary>
+    public class ListObjectPool<T> : DefaultObjectPool<List<T>>
+    {
+        /// <summary>
+        /// Lists are cleared on return, so a rented list always starts empty but keeps its
+        /// capacity.
+        /// </summary>
+        public ListObjectPool() : base(new FactoryObjectPoolPolicy<List<T>>(() => new List<T>(), 10, x => x.Clear()))
+        {
+        }
+    }
+
+    public sealed class FactoryObjectPoolPolicy<TKey> : PooledObjectPolicy<TKey>
+    {
+        private readonly Func<TKey> factory;
+        private readonly Func<TKey, bool>? onReturn;
+
+        public FactoryObjectPoolPolicy(
+            // How do you create instances of T?
+            Func<TKey> factory,
+            // How many T instances can we store in the pool?
+            int cacheSize = 10,
+            // What do we need to do when we return a T?
+            Action<TKey>? onReturn = null)
+        {
+            this.factory = factory;
+            if (onReturn is not null)
+            {
+                this.onReturn = k => { onReturn(k); return true; };
+            }
+        }
+
+        public override TKey Create()
+        {
+            var rented = this.factory();
+            return rented;
+        }
+
+        /// <summary>
+        /// Every returned object is accepted. The onReturn action can reset an object but cannot
+        /// reject it.
+        /// </summary>
+        public override bool Return(TKey obj)
+        {
+            if (this.onReturn is not null && !this.onReturn(obj)) return false;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,118 @@
+using System;
+using System.ComponentModel;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Jalvara
+{
+    /// <summary>
+    /// Runs delegates one at a time by chaining each onto the previous task. InvokeRequired reports
+    /// the value given to the constructor.
+    /// </summary>
+    public sealed class SyncInvoke : ISynchronizeInvoke
+    {
+        bool ISynchronizeInvoke.InvokeRequired => invokeRequired;
+
+        private readonly bool invokeRequired;
+
+        public SyncInvoke(bool invokeRequired = true)
+        {
+            this.invokeRequired = invokeRequired;
+        }
+
+        private Task task = TaskEx.CompletedTask;
+
+        public void Invoke(Action action)
+        {
+            Task awaitable;
+
+            lock (task)
+            {
+                // ContinueWith runs whatever the previous status was, so a failed action does not
+                // stop the ones queued after it.
+                awaitable = task = task.ContinueWith(t => action());
+            }
+
+            // Blocks until this action finishes and rethrows its exception. Calling it from inside
+            // a queued action would wait on a continuation queued behind that action.
+            awaitable.GetAwaiter().GetResult();
+        }
+
+        private IAsyncResult BeginInvoke(Delegate method, object[] args)
+        {
+            var task = InvokeAsync(method, args, CancellationToken.None).AsTask();
+
+            return task;
+        }
+
+        IAsyncResult ISynchronizeInvoke.BeginInvoke(Delegate method, object[] args)
+        {
+            return BeginInvoke(method, args);
+        }
+
+        object ISynchronizeInvoke.EndInvoke(IAsyncResult result)
+        {
+            var task = (Task)result;
+
+            // Waits only if the task is still running. The delegate's result is never returned.
+            if (!task.IsCompleted)
+            {
+                task.GetAwaiter().GetResult();
+            }
+
+            return null;
+        }
+
+        object ISynchronizeInvoke.Invoke(Delegate method, object[] args)
+        {
+            // The delegate's return value is discarded, and null is returned.
+            Invoke(new Action(() => method.DynamicInvoke(args)));
+            return null;
+        }
+
+        public ValueTask InvokeAsync(Action action, CancellationToken cancellationToken = default)
+        {
+            return InvokeAsync(action, null, cancellationToken);
+        }
+
+        public ValueTask InvokeAsync(Delegate method, object[] args, CancellationToken cancellationToken)
+        {
+
+            Task awaitable;
+
+            lock (task)
+            {
+                // The token only cancels this continuation before it starts. Later ones still run
+                // after it is cancelled.
+                awaitable = task = task.ContinueWith(t => method.DynamicInvoke(args), cancellationToken);
+            }
+            
+            var vt = new ValueTask(awaitable);
+            return vt;
+        }
+
+        private TaskCompletionSource completeCts = null;
+
+        public void Complete()
+        {
+            lock (task)
+            {
+                Task awaitable;
+
+                // The first call queues a completion after all work submitted so far. Later calls
+                // wait on that same completion.
+                if (completeCts == null)
+                {
+                    completeCts = new TaskCompletionSource();
+                    awaitable = task.ContinueWith(t => completeCts.SetCompleted());
+                }
+                else
+                {
+                    awaitable = completeCts.Task;
+                }
+            }
+
+            completeCts.Task.GetAwaiter().GetResult();
+        }
+    }
+}

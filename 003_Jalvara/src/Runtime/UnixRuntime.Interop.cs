@@ -1,0 +1,63 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Jalvara.Runtime
+{
+    public static partial class UnixRuntime
+    {
+        internal static class Interop
+        {
+            /// <summary>
+            /// dlerror, dlsym and dladdr always bind to this name; only dlopen has a fallback.
+            /// </summary>
+            const string libname = "libdl.so.2";
+            const string libname2 = "libdl";
+
+            private static Func<string, int, nint>? s_dlOpenCallback;
+
+            [DllImport(libname, EntryPoint = "dlopen")]
+            static internal extern nint dlopen_1(string fname, int flags);
+
+            [DllImport(libname2, EntryPoint = "dlopen")]
+            static internal extern nint dlopen_2(string fname, int flags);
+
+
+            [DllImport(libname, EntryPoint = "dlerror")]
+            static internal extern string? dlerror();
+
+            [DllImport(libname, EntryPoint = "dlsym")]
+            static internal extern nint dlsym(nint ptr, string symName);
+
+            [DllImport(libname, EntryPoint = "dladdr")]
+            static internal extern void dladdr(nint address, ref DlInfo info);
+
+            /// <summary>
+            /// The library is resolved once, on first use, and the chosen entry point is cached in
+            /// s_dlOpenCallback.
+            /// </summary>
+            static internal Func<string, int, nint> dlopen
+            {
+                get 
+                {
+                    if (s_dlOpenCallback is null)
+                    {
+                        try
+                        {
+                            // Calling dlopen_1 makes the runtime bind libname; if it cannot be
+                            // loaded, DllNotFoundException selects the fallback.
+                            dlopen_1(string.Empty, 0);
+                            s_dlOpenCallback = dlopen_1;
+                        }
+                        catch (DllNotFoundException)
+                        {
+                            // The fallback binds by the unversioned name libdl.
+                            s_dlOpenCallback = dlopen_2;
+                        }
+                    }
+
+                    return s_dlOpenCallback;
+                }                
+            }
+        }
+    }
+}

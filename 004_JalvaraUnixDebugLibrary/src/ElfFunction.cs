@@ -1,0 +1,16 @@
+using ELFSharp.ELF;
+using ELFSharp.ELF.Sections;
+
+namespace Jalvara.Unix.DebugLibrary {
+    /// <summary>
+    /// Exposes the name of a 64-bit ELF symbol entry.
+    /// </summary>
+    public sealed class ElfFunction {
+        private readonly SymbolEntry<ulong> f;
+
+        internal ElfFunction(SymbolEntry<ulong> f){
+            this.f = f;
+        }
+        public string Name => f.Name;
+    }
+}
