@@ -2,6 +2,7 @@ using log4net;
 using log4net.Core;
 using log4net.Util;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.FileSystemGlobbing;
 using Jalvara.Logging;
 using Jalvara.Reflection;
 using Jalvara.Runtime.Core;
@@ -162,7 +163,7 @@ namespace Jalvara
         {
             Guard.NotNull(collection, nameof(collection));
             Guard.NotNull(toSearch, nameof(toSearch));
-            Guard.ValidArrayIndex(start, collection.Count, nameof(start));
+            Guard.ValidArrayIndex(start, collection.Count + 1, nameof(start));
             // A linear scan for toSearch as one contiguous run; no ordering is required. It
             // returns the absolute index of the first match at or after start. It returns -1 when
             // either list is empty or toSearch is longer than what remains.
@@ -349,10 +350,9 @@ namespace Jalvara
         /// langword="false"/> otherwise.</returns>
         public static bool SequenceEqual<T>(this IEnumerable<T> first, IEnumerable<T> second)
         {
-            // Elements are equal when Compare returns 0, so T must be comparable through
-            // Comparer<T>.Default.
-            Comparer<T> comparer = Comparer<T>.Default;
-            return first.SequenceEqual(second, (x, y) => comparer.Compare(x, y) == 0);
+            // Elements are compared with EqualityComparer<T>.Default.
+            EqualityComparer<T> comparer = EqualityComparer<T>.Default;
+            return first.SequenceEqual(second, (x, y) => comparer.Equals(x, y));
         }
 
         /// <summary>
@@ -518,6 +518,25 @@ namespace Jalvara
         public static IEnumerable<IFileInfo> GetAllFiles(this IFileProvider fileProvider, string glob, IEnumerable<string> exclude) => fileProvider.GetAllFiles(new[] { glob }, exclude);
 
         public static IEnumerable<IFileInfo> GetAllFiles(this IFileProvider fileProvider, string glob) => fileProvider.GetAllFiles(new[] { glob }, Enumerable.Empty<string>());
+
+        /// <summary>
+        /// The files of <see cref="GetAllFiles(IFileProvider)"/> whose path below the provider root
+        /// matches any of <paramref name="globs"/> and none of <paramref name="excludes"/>.
+        /// </summary>
+        public static IEnumerable<IFileInfo> GetAllFiles(this IFileProvider fileProvider, IEnumerable<string> globs, IEnumerable<string> excludes)
+        {
+            var matcher = new Matcher();
+            matcher.AddIncludePatterns(globs);
+            matcher.AddExcludePatterns(excludes);
+            string? rootDir = null;
+            foreach (var fi in fileProvider.GetAllFiles())
+            {
+                // The root is the folder of the first top-level entry with a physical path, as in GetAllFiles.
+                rootDir ??= Path.GetDirectoryName(fileProvider.GetDirectoryContents(string.Empty).First(x => Extensions.IsPresent(x.PhysicalPath)).PhysicalPath);
+                if (matcher.Match(rootDir, fi.PhysicalPath).HasMatches)
+                    yield return fi;
+            }
+        }
 
         /// <summary>
         /// Enumerates eave <see cref="IFileInfo"/> instances found within the current file provider.
@@ -1304,7 +1323,7 @@ namespace Jalvara
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
         public static bool IsInstanceOfType(this Type type, Type ancestorOrself, bool includeSelf)
-            => includeSelf ? type == ancestorOrself || type.IsInstanceOfType(ancestorOrself) : type.IsInstanceOfType(ancestorOrself);
+            => (includeSelf || type != ancestorOrself) && ancestorOrself.IsAssignableFrom(type);
 
         public static PropertyInfo GetInstanceProperty(this Type type, string name,
             HierarchyOrder order = HierarchyOrder.TopDown)
@@ -1412,7 +1431,7 @@ namespace Jalvara
             Type curType = type;
             List<MethodInfo> unique = new List<MethodInfo>();
             bool nonPublic = flags.HasFlag(BindingFlags.NonPublic);
-            while (curType != typeof(object) && curType != typeof(ValueType))
+            while (curType != null && curType != typeof(object) && curType != typeof(ValueType))
             {
                 var next = curType.GetProperties(BindingFlags.DeclaredOnly | flags).ToList();
                 foreach (var prop in next.ToArray())
@@ -1428,17 +1447,17 @@ namespace Jalvara
                     }
 
                     // ignore properties that have already been evaluated
-                    if (unique.Contains(method))
+                    if (unique.Contains(method.GetBaseDefinition()))
                     {
                         next.Remove(prop);
                         continue;
                     }
                     else
                     {
-                        // The base definition of an override is recorded. When the walk reaches
-                        // the type that declares that base accessor, the accessor is found in
-                        // unique and that level's property is dropped, so only the most-derived
-                        // override survives. A property redeclared with new is its own base
+                        // The base definition of an override is recorded. Every lower level
+                        // whose accessor has that base definition (a middle override or the
+                        // declaring type) is then dropped, so only the most-derived override
+                        // survives. A property redeclared with new is its own base
                         // definition, so both levels are kept.
                         var baseMethod = method.GetBaseDefinition();
                         if (baseMethod != method)
@@ -1854,7 +1873,7 @@ namespace Jalvara
                     // UTF-16 code units are two bytes each, so char i sits at byte offset i * 2.
                     // value.Length counts code units, so a surrogate pair yields two chars.
                     var offset = i * 2;
-                    char ch = Convert.ToChar(Marshal.ReadInt16(bts, offset));
+                    char ch = (char)Marshal.ReadInt16(bts, offset);
                     yield return ch;
                 }
             }

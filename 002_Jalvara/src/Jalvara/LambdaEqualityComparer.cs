@@ -17,10 +17,9 @@ namespace Jalvara
         public bool Equals(T? x, T? y) => comparer(x!, y!);
 
         /// <summary>
-        /// Without a hash function this falls back to obj.GetHashCode, with null giving 0. The
-        /// comparer must agree with that hash or HashSet lookups miss.
+        /// Without a hash function every item hashes to 0, so the comparer alone decides equality.
         /// </summary>
-        public int GetHashCode(T obj) => getHashCode?.Invoke(obj) ?? obj?.GetHashCode() ?? 0;
+        public int GetHashCode(T obj) => getHashCode?.Invoke(obj) ?? 0;
 
         public HashSet<T> CreateHashSet() => new HashSet<T>(this);
     }

@@ -79,7 +79,7 @@ namespace Jalvara
         {
             // Every call builds a separate pool. The factory and the optional onReturn callback
             // are handed to FactoryObjectPoolPolicy, with a MaximumRetained of 10.
-            return new DefaultObjectPool<T>(new FactoryObjectPoolPolicy<T> { Factory = factory, MaximumRetained = 10, ReturnAction = onReturn });
+            return new DefaultObjectPool<T>(new FactoryObjectPoolPolicy<T>(factory, 10, onReturn), 10);
         }
 
         public static TimerPool Timers { get; } = new TimerPool();

@@ -110,7 +110,7 @@ public static partial class Extensions
 
         // offsetInSegment is relative to the segment. Example: Offset 4, offsetInSegment 2, count
         // 3 copies backing elements 6, 7 and 8.
-        var len = Math.Min(segment.Count, count);
+        var len = Math.Min(segment.Count - offsetInSegment, count);
         var array = new T[len];
         Array.Copy(segment.Array, checked(segment.Offset + offsetInSegment), array, 0, len);
         return array;
@@ -253,14 +253,14 @@ public static partial class Extensions
             return false;
         }
 
-        if (other.Count == 0 || other.Count != segment.Count) return false;
+        if (other.Count == 0 || other.Count > segment.Count) return false;
 
         Debug.Assert(segment.Array is not null);
         Debug.Assert(other.Array is not null);
 
         for (int i = 0; i < other.Count; i++)
         {
-            var left = segment.Array[segment.Offset + i];
+            var left = segment.Array[segment.Offset + segment.Count - other.Count + i];
             var right = other.Array[other.Offset + i];
             if (comparer.Compare(left, right) != 0)
                 return false;

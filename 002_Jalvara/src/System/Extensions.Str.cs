@@ -66,6 +66,26 @@ partial class Extensions
     public static string TrimStart(this string str, string str1, params string[] additionalStrs)
         => TrimImpl(str, false, (sb, x) => sb.StartsWith(x), str1, additionalStrs);
 
+    /// <summary>
+    /// Ordinal comparison of the builder's last characters with <paramref name="value"/>; false
+    /// when <paramref name="value"/> is longer than the builder.
+    /// </summary>
+    public static bool EndsWith(this StringBuilder sb, string value)
+        => value.Length <= sb.Length && sb.EqualsAt(sb.Length - value.Length, value);
+
+    public static bool StartsWith(this StringBuilder sb, string value)
+        => value.Length <= sb.Length && sb.EqualsAt(0, value);
+
+    private static bool EqualsAt(this StringBuilder sb, int index, string value)
+    {
+        for (int i = 0; i < value.Length; i++)
+        {
+            if (sb[index + i] != value[i])
+                return false;
+        }
+        return true;
+    }
+
     public static bool Contains(this string str, char ch, params char[] additionalCh)
     {
         System.Collections.Generic.IEnumerable<char> e = Enumerable.Concat([ch], additionalCh);
@@ -311,6 +331,7 @@ partial class Extensions
                 // After a full match, i is one past the match. Example: segment "abcd", str "bc"
                 // ends with i = 3 and returns 1.
                 if (j == pl) return i - pl;
+                i -= j;
             }
         }
 

@@ -25,10 +25,11 @@ public static partial class Extensions
     [DebuggerStepThrough]
     public static byte[] TransformBlock(this ICryptoTransform transform, ReadOnlySpan<byte> data)
     {
-        // The output is sized to the input. The byte count TransformBlock returns is not used, so
-        // the whole input-length array is returned.
+        // The output is sized to the input, then cut to the byte count TransformBlock reports
+        // (a decryptor that holds back its last block writes fewer).
         var final = new byte[data.Length];
-        transform.TransformBlock(data.ToArray(), 0, data.Length, final, 0);
+        var written = transform.TransformBlock(data.ToArray(), 0, data.Length, final, 0);
+        Array.Resize(ref final, written);
         return final;
 
     }

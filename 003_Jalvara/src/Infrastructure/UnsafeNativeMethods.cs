@@ -160,7 +160,7 @@ namespace Jalvara.Infrastructure
             {
                 get 
                 {
-                    if (s_handle == nint.Zero)
+                    if (s_handle == IntPtr.Zero)
                     {
                         s_handle = Runtime.UnixRuntime.DlOpen(Name, RtldFlag.Lazy);
                     }
@@ -223,7 +223,7 @@ namespace Jalvara.Infrastructure
                 get 
                 {
                     // The address is resolved once and reread on each access.
-                    s_errnoHandle = s_errnoHandle == nint.Zero ? UnixRuntime.DlSym(LibC.Dll, "errno") : s_errnoHandle;
+                    s_errnoHandle = s_errnoHandle == IntPtr.Zero ? UnixRuntime.DlSym(LibC.Dll, "errno") : s_errnoHandle;
                     return Marshal.ReadInt32(s_errnoHandle);
                 }
             }
@@ -269,12 +269,12 @@ namespace Jalvara.Infrastructure
             internal static string? realpath(string fpath)
             {
                 GetMethod(Dll, Names.realpath, ref s_realpath);
-                nint namePtr = nint.Zero;
+                nint namePtr = IntPtr.Zero;
                 try
                 {
                     // A zero second argument makes realpath allocate the result buffer, which is
                     // freed in finally.
-                    namePtr = s_realpath(fpath, nint.Zero);
+                    namePtr = s_realpath(fpath, IntPtr.Zero);
                     // A zero result means realpath failed, and an exception is thrown.
                     ThrowStrError(namePtr.IsNonZero());
 

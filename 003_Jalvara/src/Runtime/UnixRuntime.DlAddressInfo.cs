@@ -28,7 +28,7 @@ namespace Jalvara.Runtime
             else
             {
                 SymbolName = null;
-                SymbolAddress = nint.Zero;
+                SymbolAddress = IntPtr.Zero;
             }
         }
     }

@@ -12,7 +12,7 @@ namespace Jalvara.Runtime
 
         internal DllHandle(nint ptr)
         {
-            if (ptr == nint.Zero)
+            if (ptr == IntPtr.Zero)
                 throw new ArgumentNullException(nameof(ptr));
             Ptr = ptr;
         }

@@ -51,7 +51,7 @@ namespace Jalvara.Runtime
             // fpath is null only when the search failed, hence the fallback to the name as given.
             nint handle = Interop.dlopen(fpath ?? fileName, (int)flags);
             // dlerror is read right after the failure so its message belongs to this dlopen call.
-            if (handle == nint.Zero)
+            if (handle == IntPtr.Zero)
                 throw new DllNotFoundException($"Error loading '{fileName}': {Interop.dlerror()}");
             return handle;
         }
@@ -93,7 +93,7 @@ namespace Jalvara.Runtime
         public static nint DlSym(DllHandle handle, string name)
         {
             nint handlePtr = Interop.dlsym(handle, name);
-            if (handlePtr == nint.Zero)
+            if (handlePtr == IntPtr.Zero)
             {
                 string message = $"Cannot find entry point '{name}' : {Interop.dlerror()}";
                 throw new EntryPointNotFoundException(message);

@@ -2,7 +2,6 @@ namespace Jalvara.Collections
 {
     using System.Collections.Concurrent;
     using Jalvara.Concurrent;
-    using Extensions;
     using System;
     using System.Collections;
     using System.Collections.Generic;

@@ -59,8 +59,14 @@ namespace System.Diagnostics.CodeAnalysis
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property, AllowMultiple = true, Inherited = false)]
     public class MemberNotNullWhenAttribute : Attribute
     {
-        public MemberNotNullWhenAttribute(bool retVal, string memberName) { }
-        public MemberNotNullWhenAttribute(bool retVal, params string[] memberName) { }
+        public MemberNotNullWhenAttribute(bool returnValue, string memberName) { }
+        public MemberNotNullWhenAttribute(bool returnValue, params string[] memberName) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter, AllowMultiple = false, Inherited = false)]
+    public class NotNullWhenAttribute : Attribute
+    {
+        public NotNullWhenAttribute(bool returnValue) { }
     }
 
     [AttributeUsage(AttributeTargets.Parameter, AllowMultiple = false)]

@@ -402,9 +402,11 @@ namespace System.Linq
         public static int Product<T>(this IEnumerable<T> items, Func<T, int> func)
         {
             int prod = 0;
+            bool first = true;
             foreach (var item in items)
             {
-                prod = prod == 0 ? 1 : prod; // set first elem as 1.
+                prod = first ? 1 : prod; // set first elem as 1.
+                first = false;
                 prod = checked(prod * func(item));
             }
             return prod;
@@ -415,9 +417,11 @@ namespace System.Linq
         public static int Product(this IEnumerable<int> items)
         {
             int prod = 0;
+            bool first = true;
             foreach (var item in items)
             {
-                prod = prod == 0 ? 1 : prod;
+                prod = first ? 1 : prod;
+                first = false;
                 prod = checked(prod * item);
             }
             return prod;
@@ -432,9 +436,11 @@ namespace System.Linq
         public static double Product<T>(this IEnumerable<T> items, Func<T, double> func)
         {
             double prod = 0;
+            bool first = true;
             foreach (var item in items)
             {
-                prod = prod == 0 ? 1 : prod;
+                prod = first ? 1 : prod;
+                first = false;
                 prod *= func(item);
             }
             return prod;
@@ -445,9 +451,11 @@ namespace System.Linq
         public static double Product(this IEnumerable<double> items)
         {
             double prod = 0;
+            bool first = true;
             foreach (var item in items)
             {
-                prod = prod == 0 ? 1 : prod;
+                prod = first ? 1 : prod;
+                first = false;
                 prod *= item;
             }
 
@@ -524,12 +532,12 @@ namespace System.Linq
         [System.Diagnostics.DebuggerStepThrough]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         public static IEnumerable<T> AsEnumerable<T>(this System.Collections.Generic.IEnumerator<T> enumerator)
-            => System.Collections.Generic.Enumerable<T>.GetEnumerable(enumerator);
+            => new Jalvara.Collections.Enumerable<T>(enumerator);
 
         [System.Diagnostics.DebuggerStepThrough]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         public static T[] ToArray<T>(this IEnumerator<T> enumerator) 
-            => System.Collections.Generic.Enumerable<T>.GetEnumerable(enumerator).ToArray();
+            => new Jalvara.Collections.Enumerable<T>(enumerator).ToArray();
 
     }
 }

@@ -11,6 +11,6 @@ namespace System.Threading
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [ DebuggerStepThrough ]
-        public static bool IsEntered(object sync) => Monitor.IsEntered(sync);
+        public static bool IsEntered(this object sync) => Monitor.IsEntered(sync);
     }
 }

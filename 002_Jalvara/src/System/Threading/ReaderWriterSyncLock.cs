@@ -35,7 +35,6 @@ namespace System.Threading
 
         public ReaderWriterSyncLock()
         {
-            this.taskScheduler = Jalvara.Threading.Tasks.ThreadTaskScheduler.Instance;
         }
         public void EnterSyncLock()
         {

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using System.Runtime.Remoting.Contexts;
 using Jalvara.IO;
 using Jalvara.Runtime;
 using Jalvara.Threading.Tasks;
@@ -156,7 +155,6 @@ namespace System.Threading
             writeEvent.Dispose();
         }
 
-        [System.Runtime.Remoting.Contexts.Synchronization]
         class LockCounter : ContextBoundObject
         {
             private int readerCount;

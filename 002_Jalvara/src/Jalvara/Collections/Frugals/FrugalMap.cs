@@ -1,3 +1,4 @@
+using System;
 namespace Jalvara.Collections.Frugals
 {
 	/// <summary>
@@ -42,7 +43,7 @@ namespace Jalvara.Collections.Frugals
 
 		public void Add(TKey key, TValue value) 
 		{
-
+			this[key] = value;
 		}
 	}
 }

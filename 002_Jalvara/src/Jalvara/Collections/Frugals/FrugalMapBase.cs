@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Jalvara.Collections.Frugals
@@ -57,7 +58,7 @@ namespace Jalvara.Collections.Frugals
 
 	internal sealed partial class ThreeObjectMap<TKey, TValue> : FrugalMapBase<TKey, TValue> where TKey : class
 	{
-		public override int Count { get; }
+		public override int Count => count;
 	}
 
 	internal sealed partial class SingleObjectMap<TKey, TValue> : FrugalMapBase<TKey, TValue> where TKey : class 
@@ -69,7 +70,7 @@ namespace Jalvara.Collections.Frugals
 		private TKey? key;
 		private TValue? value;
 
-		public override int Count { get; }
+		public override int Count => key == null ? 0 : 1;
 
 		protected internal override void RemoveEntry(TKey key) 
 		{

@@ -1,3 +1,4 @@
+using System;
 namespace Jalvara.Collections.Frugals
 {
 	public sealed partial class SingleItemList<T> : FrugalListBase<T>

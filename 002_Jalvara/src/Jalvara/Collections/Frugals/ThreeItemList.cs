@@ -1,3 +1,4 @@
+using System;
 namespace Jalvara.Collections.Frugals
 {
 	internal sealed partial class ThreeItemList<T> : FrugalListBase<T>

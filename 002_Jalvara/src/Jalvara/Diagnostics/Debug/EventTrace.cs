@@ -3,8 +3,9 @@ namespace Jalvara.Diagnostics.Debug
     using Diagnostics;
     using Diagnostics.Tracing;
     using IO;
-    using Microsoft.Diagnostics.Tracing;
+    using System.Diagnostics.Tracing;
     using Threading.Tasks;
+    using System;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;
     using System.Threading.Tasks;
@@ -220,6 +221,18 @@ namespace Jalvara.Diagnostics.Debug
             {
     if (IsEnabled()) WriteEvent(EventIds.WaitDataStop, streamId, cancelled);
             }
+
+            [Event(EventIds.Write, Level = EventLevel.Verbose, Keywords = Keywords.Stream)]
+            internal void StreamWrite(long streamId, string debugPrefix, int length)
+            {
+                if (IsEnabled()) WriteEvent(EventIds.Write, streamId, debugPrefix, length);
+            }
+
+            [Event(EventIds.Read, Level = EventLevel.Verbose, Keywords = Keywords.Stream)]
+            internal void StreamRead(long streamId, string debugPrefix, int length)
+            {
+                if (IsEnabled()) WriteEvent(EventIds.Read, streamId, debugPrefix, length);
+            }
         }
         #endregion
 
@@ -252,6 +265,30 @@ public static class Keywords
                 internal void SchedulerThreadEnd(int schedulerId, int managedThreadId)
                 {
                     WriteEvent(101, schedulerId, managedThreadId);
+                }
+
+                [Event(102, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerQueueTaskRequest(int taskId, int nbBusyWorkers, int nbTotalWorkers, int nbQueuedTasks)
+                {
+                    WriteEvent(102, taskId, nbBusyWorkers, nbTotalWorkers, nbQueuedTasks);
+                }
+
+                [Event(103, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerThreadCreated(int managedThreadId, ThreadCreationReason reason, int taskId)
+                {
+                    WriteEvent(103, managedThreadId, (int)reason, taskId);
+                }
+
+                [Event(104, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerTaskExecuteStart(int managedThreadId, int taskId, SchedulerWorkOrigin reason)
+                {
+                    WriteEvent(104, managedThreadId, taskId, (int)reason);
+                }
+
+                [Event(105, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerTaskExecuteEnd(int managedThreadId, int taskId, TaskStatus status)
+                {
+                    WriteEvent(105, managedThreadId, taskId, (int)status);
                 }
 
                 /// <summary>

@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 
-using Microsoft.Diagnostics.Tracing;
+using System.Diagnostics.Tracing;
 
 using log4net;
 using log4net.Core;
@@ -23,8 +23,8 @@ namespace Jalvara.Diagnostics.Tracing
     public class EventSourceListener : EventListener
     {
         private readonly LoggerBackend backend;
-        private readonly Predicate<Microsoft.Diagnostics.Tracing.EventSource> selector;
-        private readonly Microsoft.Diagnostics.Tracing.EventLevel level;
+        private readonly Predicate<System.Diagnostics.Tracing.EventSource> selector;
+        private readonly System.Diagnostics.Tracing.EventLevel level;
         private Predicate<EventWrittenEventArgs> Filter;
         private readonly StringBuilder sb = new StringBuilder();
 
@@ -53,7 +53,7 @@ namespace Jalvara.Diagnostics.Tracing
         {
         }
 
-        protected override void OnEventSourceCreated(Microsoft.Diagnostics.Tracing.EventSource eventSource)
+        protected override void OnEventSourceCreated(System.Diagnostics.Tracing.EventSource eventSource)
         {
             // A null selector counts as "not selected". The EventListener base constructor already
             // calls this for existing sources, which is why the fields are set before that
@@ -77,7 +77,7 @@ namespace Jalvara.Diagnostics.Tracing
             {
                 ;
             }
-            else if (level == Microsoft.Diagnostics.Tracing.EventLevel.LogAlways || eventData.Level <= level)
+            else if (level == System.Diagnostics.Tracing.EventLevel.LogAlways || eventData.Level <= level)
             {
                 ProcessEvent(eventData);
             }
@@ -118,38 +118,38 @@ namespace Jalvara.Diagnostics.Tracing
         /// <summary>
         /// Selects only the event source whose Guid equals sourceId.
         /// </summary>
-        public static EventSourceListener Create(Guid sourceId, Microsoft.Extensions.Logging.ILogger logger, Microsoft.Diagnostics.Tracing.EventLevel level = Microsoft.Diagnostics.Tracing.EventLevel.Informational, Predicate<EventWrittenEventArgs> filter = null) => Create<EventSourceListener>(x => x.Guid == sourceId, logger, level, filter);
+        public static EventSourceListener Create(Guid sourceId, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level = System.Diagnostics.Tracing.EventLevel.Informational, Predicate<EventWrittenEventArgs> filter = null) => Create<EventSourceListener>(x => x.Guid == sourceId, logger, level, filter);
 
-        public static T Create<T>(System.Predicate<Microsoft.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, Microsoft.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) where T : EventSourceListener => (T)instanciate(typeof(T), selector, logger, level, filter);
+        public static T Create<T>(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) where T : EventSourceListener => (T)instanciate(typeof(T), selector, logger, level, filter);
 
-        public static EventSourceListener Create(System.Predicate<Microsoft.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, Microsoft.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) => instanciate(typeof(EventSourceListener), selector, logger, level, filter);
+        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) => instanciate(typeof(EventSourceListener), selector, logger, level, filter);
 
-        public static EventSourceListener Create(System.Predicate<Microsoft.Diagnostics.Tracing.EventSource> selector, log4net.ILog logger, Microsoft.Diagnostics.Tracing.EventLevel level) => instanciate(typeof(EventSourceListener), selector, logger, level, null);
+        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, log4net.ILog logger, System.Diagnostics.Tracing.EventLevel level) => instanciate(typeof(EventSourceListener), selector, logger, level, null);
 
-        private static EventSourceListener instanciate(System.Type listenerType, System.Predicate<Microsoft.Diagnostics.Tracing.EventSource> selector, object logger, Microsoft.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null)
+        private static EventSourceListener instanciate(System.Type listenerType, System.Predicate<System.Diagnostics.Tracing.EventSource> selector, object logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null)
         {
             // The object is allocated without running any constructor, so selector, level and
             // backend can be set before the EventListener constructor enables sources.
             EventSourceListener obj = (EventSourceListener)FormatterServices.GetUninitializedObject(listenerType);
-            Debug.Assert(obj != null);
+            System.Diagnostics.Debug.Assert(obj != null);
 
             // Finds a parameterless constructor, public or not. If the listener type has none,
             // this throws NotImplementedException.
             ConstructorInfo constructor = listenerType.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null)
                 ?? throw new NotImplementedException();
             FieldInfo selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.selector), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            Debug.Assert(selectorField != null);
+            System.Diagnostics.Debug.Assert(selectorField != null);
             selectorField.SetValue(obj, selector);
 
             selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.level), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            Debug.Assert(selectorField != null);
+            System.Diagnostics.Debug.Assert(selectorField != null);
             selectorField.SetValue(obj, level);
 
             // Throws NotSupportedException for a null logger or for any unsupported logger type.
             LoggerBackend backend = getBackend(logger);
 
             selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.backend), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            Debug.Assert(selectorField != null);
+            System.Diagnostics.Debug.Assert(selectorField != null);
             selectorField.SetValue(obj, backend);
 
             object[] args = Array.Empty<object>();
@@ -195,12 +195,12 @@ namespace Jalvara.Diagnostics.Tracing
                 // members throws.
                 Level level = args.Level switch
                 {
-                    Microsoft.Diagnostics.Tracing.EventLevel.Informational => Level.Info,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Warning => Level.Warn,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Error => Level.Error,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Verbose => Level.Trace,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Critical => Level.Critical,
-                    Microsoft.Diagnostics.Tracing.EventLevel.LogAlways => Level.Trace,
+                    System.Diagnostics.Tracing.EventLevel.Informational => Level.Info,
+                    System.Diagnostics.Tracing.EventLevel.Warning => Level.Warn,
+                    System.Diagnostics.Tracing.EventLevel.Error => Level.Error,
+                    System.Diagnostics.Tracing.EventLevel.Verbose => Level.Trace,
+                    System.Diagnostics.Tracing.EventLevel.Critical => Level.Critical,
+                    System.Diagnostics.Tracing.EventLevel.LogAlways => Level.Trace,
                     _ => throw new System.Diagnostics.UnreachableException(),
                 };
 
@@ -223,12 +223,12 @@ namespace Jalvara.Diagnostics.Tracing
                 // in step.
                 Microsoft.Extensions.Logging.LogLevel level = args.Level switch
                 {
-                    Microsoft.Diagnostics.Tracing.EventLevel.Informational => Microsoft.Extensions.Logging.LogLevel.Information,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Verbose => Microsoft.Extensions.Logging.LogLevel.Trace,
-                    Microsoft.Diagnostics.Tracing.EventLevel.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,
-                    Microsoft.Diagnostics.Tracing.EventLevel.LogAlways => Microsoft.Extensions.Logging.LogLevel.Trace,
+                    System.Diagnostics.Tracing.EventLevel.Informational => Microsoft.Extensions.Logging.LogLevel.Information,
+                    System.Diagnostics.Tracing.EventLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
+                    System.Diagnostics.Tracing.EventLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
+                    System.Diagnostics.Tracing.EventLevel.Verbose => Microsoft.Extensions.Logging.LogLevel.Trace,
+                    System.Diagnostics.Tracing.EventLevel.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,
+                    System.Diagnostics.Tracing.EventLevel.LogAlways => Microsoft.Extensions.Logging.LogLevel.Trace,
                     _ => throw new System.Diagnostics.UnreachableException(),
                 };
 

@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 
-using Microsoft.Diagnostics.Tracing;
+using System.Diagnostics.Tracing;
 
 using System.ComponentModel;
 
@@ -20,7 +20,7 @@ namespace Jalvara.Diagnostics.Tracing
             /// Keyword values are bit flags, so a new keyword needs the next unused bit (2, 4,
             /// ...).
             /// </summary>
-            public const Microsoft.Diagnostics.Tracing.EventKeywords Stream = (Microsoft.Diagnostics.Tracing.EventKeywords)1;
+            public const System.Diagnostics.Tracing.EventKeywords Stream = (System.Diagnostics.Tracing.EventKeywords)1;
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
@@ -61,14 +61,14 @@ namespace Jalvara.Diagnostics.Tracing
         /// LogAlways and Verbose both map to Trace. Undefined values throw.
         /// </summary>
         [EditorBrowsable(EditorBrowsableState.Never)]
-        public static Microsoft.Extensions.Logging.LogLevel GetLevel(Microsoft.Diagnostics.Tracing.EventLevel str) => str switch
+        public static Microsoft.Extensions.Logging.LogLevel GetLevel(System.Diagnostics.Tracing.EventLevel str) => str switch
         {
-            Microsoft.Diagnostics.Tracing.EventLevel.LogAlways or
-            Microsoft.Diagnostics.Tracing.EventLevel.Verbose => Microsoft.Extensions.Logging.LogLevel.Trace,
-            Microsoft.Diagnostics.Tracing.EventLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
-            Microsoft.Diagnostics.Tracing.EventLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
-            Microsoft.Diagnostics.Tracing.EventLevel.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,
-            Microsoft.Diagnostics.Tracing.EventLevel.Informational => Microsoft.Extensions.Logging.LogLevel.Information,
+            System.Diagnostics.Tracing.EventLevel.LogAlways or
+            System.Diagnostics.Tracing.EventLevel.Verbose => Microsoft.Extensions.Logging.LogLevel.Trace,
+            System.Diagnostics.Tracing.EventLevel.Warning => Microsoft.Extensions.Logging.LogLevel.Warning,
+            System.Diagnostics.Tracing.EventLevel.Error => Microsoft.Extensions.Logging.LogLevel.Error,
+            System.Diagnostics.Tracing.EventLevel.Critical => Microsoft.Extensions.Logging.LogLevel.Critical,
+            System.Diagnostics.Tracing.EventLevel.Informational => Microsoft.Extensions.Logging.LogLevel.Information,
             _ => throw new System.Diagnostics.UnreachableException(),
         };
     }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 using Jalvara.Threading.Tasks;
 
-using Microsoft.Diagnostics.Tracing;
+using System.Diagnostics.Tracing;
 
 using static Jalvara.Diagnostics.Tracing.TplTracing;
 

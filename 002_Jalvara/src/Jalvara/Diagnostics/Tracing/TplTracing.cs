@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 
-using Microsoft.Diagnostics.Tracing;
+using System.Diagnostics.Tracing;
 
 using Jalvara.Threading.Tasks;
 
@@ -15,7 +15,7 @@ namespace Jalvara.Diagnostics.Tracing
         /// <summary>
         /// Each call creates a new listener. The static field keeps only the latest one.
         /// </summary>
-        public static void Enable(ILogger log, Microsoft.Diagnostics.Tracing.EventLevel level)
+        public static void Enable(ILogger log, System.Diagnostics.Tracing.EventLevel level)
         {
             // Only the event source with this Guid is enabled, at the given level.
             TplEventListener listener = EventSourceListener.Create<TplEventListener>(x => x.Guid == new Guid("DF552D0D-470F-4976-843F-53807D9C52E9"), log, level);

@@ -67,10 +67,10 @@ namespace Jalvara.Security.Cryptography.Transforms
         {
             Guard.NotNull(inputBuffer, nameof(inputBuffer));
 
-            if (inputOffset + InputBlockSize > inputBuffer.Length)
+            if (inputOffset + inputCount > inputBuffer.Length)
                 throw new ArgumentOutOfRangeException(nameof(inputOffset));
 
-            if (outputOffset + InputBlockSize > outputBuffer.Length)
+            if (outputOffset + inputCount > outputBuffer.Length)
                 throw new ArgumentOutOfRangeException(nameof(outputOffset));
 
             // inputCount must be a multiple of InputBlockSize, or NotSupportedException is thrown.

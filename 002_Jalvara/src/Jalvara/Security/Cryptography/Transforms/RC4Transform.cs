@@ -73,6 +73,8 @@ namespace Jalvara.Security.Cryptography.Transforms
         {
             var buffer = new byte[inputCount];
             TransformBlock(inputBuffer, inputOffset, inputCount, buffer, 0);
+            // CanReuseTransform is true: the next message starts again from the key.
+            cipher.Reset();
             return buffer;
         }
     }

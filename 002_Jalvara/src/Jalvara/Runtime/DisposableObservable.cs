@@ -1,0 +1,34 @@
+using System;
+using System.Threading;
+
+namespace Jalvara.Runtime
+{
+    /// <summary>
+    /// Dispose runs once: the first call sets IsDisposed and calls ReleaseResources, later calls
+    /// do nothing.
+    /// </summary>
+    public abstract class DisposableObservable : IDisposableObservable
+    {
+        private int disposed;
+
+        public bool IsDisposed => Volatile.Read(ref disposed) != 0;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref disposed, 1) != 0)
+                return;
+
+            ReleaseResources();
+        }
+
+        protected void ThrowIfDisposed()
+        {
+            if (IsDisposed)
+                throw new ObjectDisposedException(GetType().FullName);
+        }
+
+        protected virtual void ReleaseResources()
+        {
+        }
+    }
+}
