@@ -1,8 +1,16 @@
 using System;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Jalvara.Unix.DebugLibrary {
+    internal static class AppLog {
+        /// <summary>
+        /// The given factory, or a factory that logs nothing when none is given.
+        /// </summary>
+        internal static ILoggerFactory Safe(ILoggerFactory? loggerFactory) => loggerFactory ?? NullLoggerFactory.Instance;
+    }
+
     internal static partial class LoggerMessages {
         /// <summary>
         /// Trace-level messages, emitted for every attribute and entry read, so they are frequent

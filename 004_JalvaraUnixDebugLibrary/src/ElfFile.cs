@@ -113,7 +113,7 @@ namespace Jalvara.Unix.DebugLibrary {
         /// The cast assumes a section named .symtab is a symbol table.
         /// </summary>
         internal ISymbolTable? GetSymbolSection() {
-            return (ISymbolTable)elf.GetSection(".symtab");
+            return elf.TryGetSection(".symtab", out var section) ? (ISymbolTable)section : null;
         }
 
         internal IEnumerable<ELFSharp.ELF.Sections.IDynamicSection> GetDynamicSections()

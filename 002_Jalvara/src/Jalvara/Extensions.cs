@@ -72,6 +72,9 @@ namespace Jalvara
         public static Memory<T> AsMemory<T>(this Span<T> span) where T : unmanaged
             => AsMemory((ReadOnlySpan<T>)span);
 
+        /// <summary>
+        /// A span may live on the stack or in a movable array, so the memory is a copy of it.
+        /// </summary>
         public static unsafe Memory<T> AsMemory<T>(this ReadOnlySpan<T> span) where T : unmanaged
         {
             fixed (T* ptr = &span.GetPinnableReference())
@@ -291,7 +294,7 @@ namespace Jalvara
                 // start jumps past the whole separator, so separator matches never overlap.
                 start = found + separator.Length;
             }
-            if (start < list.Count)
+            if (start < list.Count && list.Count > 0)
             {
                 if (start < 0)
                 {
@@ -2291,8 +2294,9 @@ namespace Jalvara
             task.Rethrow(tcs);
             T result = default(T);
             Type kind = task.GetType();
-            // A plain Task and the WhenAll promise both skip the result read and pass default(T)
-            // to onCompleted. Any other task type has its result read through GetResult.
+            // A task that is no Task<T> (a plain Task, an async method's task) and the WhenAll
+            // promise skip the result read and pass default(T) to onCompleted. A Task<T> has its
+            // result read through GetResult.
             if (kind != typeof(Task) && !isWhenAllPromiseOfTask(kind))
                 result = (T)task.GetResult();
             onCompleted(result);

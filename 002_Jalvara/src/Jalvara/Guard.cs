@@ -453,7 +453,7 @@ namespace Jalvara
         [DebuggerStepThrough]
         public static void ValidIpPort(int port, [CallerArgumentExpression("port")] string? v = null)
         {
-            // Accepted range is 1 to 65534, and ValidPort also accepts 65535.
+            // Accepted range is 1 to 65535, as for ValidPort.
             if (port <= 0 || port >= 65535)
             {
                 throw new ArgumentOutOfRangeException();

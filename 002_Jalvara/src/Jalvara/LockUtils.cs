@@ -150,7 +150,8 @@ namespace Jalvara
                     var obj = allObjs[i];
                     if (obj is null) throw new ArgumentNullException();
                     // Each TryEnter gets only what remains of the budget. With msTimeout 1000 and
-                    // 300 ms already spent, the next wait is 700.
+                    // 300 ms already spent, the next wait is 700; an infinite budget stays infinite,
+                    // and a spent one tries once.
                     var total = (int)(msTimeout - stopwatch.ElapsedMilliseconds);
                     // Under a debugger the wait is unbounded, so pausing at a breakpoint does not
                     // cause timeouts.

@@ -8,6 +8,7 @@ namespace Jalvara
 {
     internal static class ModuleInitializer
     {
+        [ModuleInitializer]
         public static void Initialize() => ModuleInitialization.Initialize(typeof(ModuleInitializer).Assembly);
     }
 }

@@ -122,8 +122,9 @@ namespace Jalvara
 
                 public override bool Return(PooledTimer obj)
                 {
-                    // Detaches every handler added through PooledTimer.Elapsed and resets the wait
-                    // handle. The interval and the running state are left as they are.
+                    // Stops the timer, detaches every handler added through PooledTimer.Elapsed and
+                    // resets the wait handle, so a pooled timer never elapses while idle. The
+                    // interval is left as it is.
                     obj?.ReleaseCore();
 
                     // Always true, so every returned timer is offered back to the pool.

@@ -21,6 +21,7 @@ namespace Jalvara
         }
 
         private Task task = TaskEx.CompletedTask;
+        private readonly object sync = new object();
 
         public void Invoke(Action action)
         {
@@ -83,7 +84,7 @@ namespace Jalvara
             lock (task)
             {
                 // The token only cancels this continuation before it starts. Later ones still run
-                // after it is cancelled.
+                // after it is cancelled, but not before the previous one has finished.
                 awaitable = task = task.ContinueWith(t => method.DynamicInvoke(args), cancellationToken);
             }
             

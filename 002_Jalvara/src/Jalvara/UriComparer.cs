@@ -106,7 +106,7 @@ namespace Jalvara
 
         private static Uri RemoveDoubleSlashes(Uri y)
         {
-            y = new Uri(Uri.EscapeUriString(y.ToString()));
+            y = new Uri(Uri.EscapeUriString(y.ToString()), UriKind.RelativeOrAbsolute);
 
             int startIndex = y.ToString().IndexOf("//");
 
@@ -143,7 +143,7 @@ namespace Jalvara
                         s = s.Substring(0, index);
                     }
 
-                    return new Uri(s + p);
+                    return new Uri(s + p, UriKind.Relative);
                 }
             }
 
@@ -156,13 +156,12 @@ namespace Jalvara
 
         public int GetHashCode(Uri obj)
         {
-            if (CompareQuery)
-                return obj.GetHashCode();
-
-            // GetLeftPart(Path) drops the query and fragment, so URIs that differ only there hash
-            // alike. It throws InvalidOperationException for relative URIs.
-            var partial = new Uri(obj.GetLeftPart(UriPartial.Path));
-            return partial.GetHashCode();
+            // Hashes the same normalised parts Compare compares, ignoring case, so equal URIs
+            // hash alike.
+            if (IgnoreDoubleSlashes) obj = RemoveDoubleSlashes(obj);
+            if (IgnoreTrailingSlash) obj = obj.RemoveTrailingSlash();
+            var parts = UriComponents.Scheme | UriComponents.Host | UriComponents.StrongPort | (CompareQuery ? UriComponents.PathAndQuery : UriComponents.Path);
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(obj.IsAbsoluteUri ? obj.GetComponents(parts, UriFormat.SafeUnescaped) : obj.OriginalString);
         }
     }
 }

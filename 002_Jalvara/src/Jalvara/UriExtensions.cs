@@ -111,7 +111,7 @@ namespace Jalvara
                         fragment = uriString.Substring(fragmentIndex);
                     }
 
-                    if (queryIndex >= 0)
+                    if (queryIndex >= 0 && queryIndex < end)
                     {
                         stop = Math.Min(stop, queryIndex);
                         uriQuery = uriString.Substring(queryIndex, end - queryIndex);
@@ -198,8 +198,8 @@ namespace Jalvara
             if (path.IsAbsoluteUri)
                 return path;
 
-            var uriString = uri.ToString().EnsureTrailingSlash();
-            var result = new Uri(uriString + path.ToString().RemoveLeadingSlash());
+            var uriString = uri.GetLeftPart(UriPartial.Path).EnsureTrailingSlash();
+            var result = new Uri(uriString + path.ToString().RemoveLeadingSlash() + uri.Query + uri.Fragment);
             return result;
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -214,8 +214,8 @@ namespace Jalvara
             if (path.IsMissing())
                 return uri;
 
-            var uriString = uri.ToString().EnsureTrailingSlash();
-            var result = new Uri(uriString + path.RemoveLeadingSlash());
+            var uriString = uri.GetLeftPart(UriPartial.Path).EnsureTrailingSlash();
+            var result = new Uri(uriString + path.RemoveLeadingSlash() + uri.Query + uri.Fragment);
             return result;
         }
     }

@@ -234,8 +234,8 @@ public static class Utils
         public static readonly bool IsLinux = Environment.OSVersion.Platform is
             PlatformID.Unix;
 
-        public static readonly bool IsOsX = Environment.OSVersion.Platform is
-            PlatformID.MacOSX;
+        public static readonly bool IsOsX = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(
+            System.Runtime.InteropServices.OSPlatform.OSX);
     }
 
     public static class Random

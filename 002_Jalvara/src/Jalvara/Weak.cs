@@ -134,8 +134,8 @@ namespace Jalvara
             IWeakTargetAccessor<EventArgs> weakListener;
             // A closure object is referenced only by its delegate. A weak reference to it would be
             // collected almost at once and the handler would be lost, so closures are held
-            // strongly.
-            if (IsLambda(handler))
+            // strongly, as are static methods, which have no target to hold weakly.
+            if (IsLambda(handler) || handler.Method.IsStatic)
                 weakListener = new LambdaEventListener<EventArgs>((o, e) => handler(o, e), handler);
             else
                 weakListener = new LambdaWeakEventListener(handler);
@@ -192,7 +192,7 @@ namespace Jalvara
         public void AddHandler(EventHandler<T> handler)
         {
             IWeakTargetAccessor<T> weakListener;
-            if (IsLambda(handler))
+            if (IsLambda(handler) || handler.Method.IsStatic)
                 weakListener = new LambdaEventListener<T>(handler, handler);
             else
                 weakListener = new LambdaWeakEventListener<T>(handler);

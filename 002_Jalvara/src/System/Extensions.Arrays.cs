@@ -44,7 +44,7 @@ public static partial class Extensions
         try
         {
             Array.Copy(array, 0, rented, 0, count);
-            rented.AsSpan(0, count).CopyTo(target.Span);
+            rented.AsSpan(0, count).CopyTo(target.Span.Slice(dstIndex));
         }
         finally
         {

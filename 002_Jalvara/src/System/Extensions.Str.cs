@@ -222,7 +222,7 @@ partial class Extensions
 
     public static IEqualityComparer<string> ToComparer(this StringComparison comparison)
     {
-        // Any value not listed here, including InvariantCultureIgnoreCase, throws.
+        // Any value not listed here throws.
         return comparison switch
         {
             StringComparison.Ordinal => StringComparer.Ordinal,
@@ -230,6 +230,7 @@ partial class Extensions
             StringComparison.CurrentCultureIgnoreCase => StringComparer.CurrentCultureIgnoreCase,
             StringComparison.CurrentCulture => StringComparer.CurrentCulture,
             StringComparison.InvariantCulture => StringComparer.InvariantCulture,
+            StringComparison.InvariantCultureIgnoreCase => StringComparer.InvariantCultureIgnoreCase,
             _ => throw new ArgumentOutOfRangeException(nameof(comparison))
         };
     }

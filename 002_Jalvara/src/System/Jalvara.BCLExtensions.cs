@@ -22,13 +22,13 @@ namespace System
         {
             T result;
 
-            uint* flag1 = (uint*)&flag;
-            *flag1 = ~*flag1;
+            // Byte by byte, so enums of any size are handled.
+            byte* flag1 = (byte*)&flag;
+            byte* left = (byte*)&flags;
+            byte* combined = (byte*)&result;
 
-            uint* left = (uint*)&flags;
-            uint* combined = (uint*)&result;
-
-            *combined = *left & *flag1;
+            for (int i = 0; i < sizeof(T); i++)
+                combined[i] = (byte)(left[i] & ~flag1[i]);
 
             return result;
         }

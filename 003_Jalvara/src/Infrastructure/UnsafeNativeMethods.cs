@@ -115,6 +115,7 @@ namespace Jalvara.Infrastructure
         }
 
         private delegate int select32Fn(int nfd, int[]? readfds, int[]? writefds, int[]? exceptfds, ref timeval timeout);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, SetLastError = true)]
         private delegate int selectFn(int nfd, fd_set[]? readfds, fd_set[]? writefds, fd_set[]? exceptfds, ref timeval timeout);
         private delegate int setenvFn(string name, string value, bool overwrite);
         private delegate int strerrorFn(int errno, StringBuilder buffer, int bufSize);
@@ -149,8 +150,6 @@ namespace Jalvara.Infrastructure
             static DllHandle s_handle;
             const int NFDBITS = 64;
 
-            static nint s_errnoHandle;
-
             internal static string Name => "libc.so.6";
 
             /// <summary>
@@ -171,7 +170,7 @@ namespace Jalvara.Infrastructure
             private class Names
             {
                 internal const string select = nameof(select);
-                internal const string perror = nameof(perror);
+                internal const string strerror_r = "__xpg_strerror_r";
                 internal const string setenv = nameof(setenv);
                 internal const string malloc = nameof(malloc);
                 internal const string free = nameof(free);
@@ -222,9 +221,8 @@ namespace Jalvara.Infrastructure
             {
                 get 
                 {
-                    // The address is resolved once and reread on each access.
-                    s_errnoHandle = s_errnoHandle == IntPtr.Zero ? UnixRuntime.DlSym(LibC.Dll, "errno") : s_errnoHandle;
-                    return Marshal.ReadInt32(s_errnoHandle);
+                    // errno as saved by the runtime right after the last call made with SetLastError.
+                    return Marshal.GetLastWin32Error();
                 }
             }
 
@@ -232,10 +230,10 @@ namespace Jalvara.Infrastructure
 
             internal static string strerror(int num)
             {
-                GetMethod(Dll, Names.perror, ref s_strerror);
+                GetMethod(Dll, Names.strerror_r, ref s_strerror);
                 var sb = new StringBuilder(512);
-                // The delegate is resolved from the name in Names.perror.
-                s_strerror(num, sb, sb.Length);
+                // XSI strerror_r fills the buffer, whose capacity is passed.
+                s_strerror(num, sb, sb.Capacity);
                 return sb.ToString();
             }
 

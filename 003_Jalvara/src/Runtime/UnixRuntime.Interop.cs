@@ -23,7 +23,7 @@ namespace Jalvara.Runtime
 
 
             [DllImport(libname, EntryPoint = "dlerror")]
-            static internal extern string? dlerror();
+            static internal extern nint dlerror();
 
             [DllImport(libname, EntryPoint = "dlsym")]
             static internal extern nint dlsym(nint ptr, string symName);
@@ -46,6 +46,9 @@ namespace Jalvara.Runtime
                             // Calling dlopen_1 makes the runtime bind libname; if it cannot be
                             // loaded, DllNotFoundException selects the fallback.
                             dlopen_1(string.Empty, 0);
+                            // Binding dlerror now keeps the runtime's own dlopen/dlsym for it from
+                            // clearing the first failure's message later.
+                            dlerror();
                             s_dlOpenCallback = dlopen_1;
                         }
                         catch (DllNotFoundException)

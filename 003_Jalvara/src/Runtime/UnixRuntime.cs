@@ -52,7 +52,7 @@ namespace Jalvara.Runtime
             nint handle = Interop.dlopen(fpath ?? fileName, (int)flags);
             // dlerror is read right after the failure so its message belongs to this dlopen call.
             if (handle == IntPtr.Zero)
-                throw new DllNotFoundException($"Error loading '{fileName}': {Interop.dlerror()}");
+                throw new DllNotFoundException($"Error loading '{fileName}': {Marshal.PtrToStringAnsi(Interop.dlerror())}");
             return handle;
         }
 
@@ -95,7 +95,7 @@ namespace Jalvara.Runtime
             nint handlePtr = Interop.dlsym(handle, name);
             if (handlePtr == IntPtr.Zero)
             {
-                string message = $"Cannot find entry point '{name}' : {Interop.dlerror()}";
+                string message = $"Cannot find entry point '{name}' : {Marshal.PtrToStringAnsi(Interop.dlerror())}";
                 throw new EntryPointNotFoundException(message);
             }
             return handlePtr;

@@ -131,9 +131,9 @@ internal class DebugInformationEntry : LazyLoadedItem
     internal int GetDeclLine() => GetInt(DwarfAttributeKind.DeclLine);
 
     /// <summary>
-    /// Unlike the indexer, this checks only attributes already loaded.
+    /// Looks at the abbreviation's attribute specs, so nothing has to be decoded first.
     /// </summary>
-    internal bool Has(DwarfAttributeKind type) => values != null && values.Any(x => x.Tag == type);
+    internal bool Has(DwarfAttributeKind type) => abbrev.Has(type);
 
     internal void ReadAttributes(ref MemoryReader reader)
     {

@@ -16,4 +16,9 @@ internal sealed class StringTable : IStringTable
         log = logger;
         this.data = data;
     }
+
+    /// <summary>
+    /// The NUL-terminated UTF-8 string starting at the offset.
+    /// </summary>
+    public string GetAt(ulong offset) => Utils.DwarfUtils.ReadString(data.Span.Slice(checked((int)offset)), out _);
 }

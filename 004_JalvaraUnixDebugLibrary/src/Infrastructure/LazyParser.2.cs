@@ -79,15 +79,26 @@ internal abstract class LazyParser<TState, TEntry>
                 yield return entries[i];
             else
             {
+                // Taken again from the state: the section may have been loaded after the copy
+                // above, and another walk of this parser may have read further, or finished.
+                if (DoneParsing)
+                    break;
+                reader = parsingState.SectionData;
                 attrib = ReadEntry(ref reader);
+                // Written back at once so a caller that stops early resumes after this entry.
+                parsingState.SectionData = reader;
                 if (attrib is null)
                 {
                     // A null entry ends the walk in StopWhenDone mode, and otherwise ends it only
-                    // when the reader is empty; more data means the reader skips on.
+                    // when the reader is empty; more data means the reader skips on (i counts
+                    // cached entries only).
                     if (LazyLoadingMode == LazyLoadingMode.StopWhenDone)
                         break;
                     else if (reader.CanRead)
+                    {
+                        i--;
                         continue;
+                    }
                     else
                     {
                         onParsingDone();
@@ -96,9 +107,6 @@ internal abstract class LazyParser<TState, TEntry>
                 }
 
                 (entries ??= new()).Add(attrib);
-                // Written back before yielding so a caller that stops early resumes after this
-                // entry.
-                parsingState.SectionData = reader;
                 yield return attrib;
 
                 // Reading the last byte finishes parsing, so the next call serves only the cache.

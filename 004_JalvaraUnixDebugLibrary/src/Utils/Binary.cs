@@ -19,7 +19,7 @@ internal static class DwarfUtils
     /// <summary>
     /// True only for the four C++ language kinds listed; every other language kind gives false.
     /// </summary>
-    internal static bool IsCplusplus(DwarfLanguageKind lang)
+    internal static bool IsCplusplus(this DwarfLanguageKind lang)
         => lang switch
         {
             DwarfLanguageKind.CPlusPlus

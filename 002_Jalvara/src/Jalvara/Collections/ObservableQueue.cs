@@ -106,6 +106,10 @@ namespace Jalvara.Collections
                         // the loop retries.
                         semaphore.WaitOne(remainaingMs, cancellationToken);
                     }
+                    else if (timeOut == Timeout.InfiniteTimeSpan)
+                    {
+                        semaphore.WaitOne(Timeout.Infinite, cancellationToken);
+                    }
 
                     if (TryDequeue(out item))
                     {

@@ -676,6 +676,7 @@ namespace Jalvara.IO
                 // Slice throws when offset plus count2 exceeds the destination, and the cursor is
                 // then left unchanged.
                 checked { this.streamBuffer.CopyTo( (int)readPos, buffer.Slice( (int)offset, (int)count2 ) ); }
+                EventTrace.Streams.Read( this, checked( (int)count2 ) );
 
                 long newPos = positionUpdate( count2 );
                 // The ReadPosition setter takes ReadLock again, which is a no-op here because the

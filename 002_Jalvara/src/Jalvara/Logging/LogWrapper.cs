@@ -64,6 +64,7 @@ namespace Jalvara.Logging
 		private void detach(ILog log)
 		{
 			log.Logger.Repository.ConfigurationChanged -= Repository_ConfigurationChanged;
+			log.Logger.Repository.ConfigurationReset -= Repository_ConfigurationChanged;
 		}
 
 		private void attach(ILog log)
@@ -151,8 +152,8 @@ namespace Jalvara.Logging
 		}
 
 		/// <summary>
-		/// Unsubscribes from ConfigurationChanged so the repository stops calling back into this
-		/// wrapper.
+		/// Unsubscribes from ConfigurationChanged and ConfigurationReset so the repository stops
+		/// calling back into this wrapper.
 		/// </summary>
 		void System.IDisposable.Dispose()
 		{

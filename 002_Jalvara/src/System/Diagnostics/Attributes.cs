@@ -110,4 +110,10 @@ namespace System.Runtime.CompilerServices
     {
         public CompilerFeatureRequiredAttribute(string name) { }
     }
+
+    /// <summary>
+    /// The compiler calls a method marked with this attribute when the module is loaded.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
+    public sealed class ModuleInitializerAttribute : Attribute { }
 }

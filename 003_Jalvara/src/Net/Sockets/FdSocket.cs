@@ -26,6 +26,7 @@ namespace Jalvara.Net.Sockets
 
         public bool Select(long timeoutMs, CancellationToken cancellationToken)
         {
+            cancellationToken.ThrowIfCancellationRequested();
             // A negative timeoutMs makes this conversion throw ArgumentOutOfRangeException before
             // select is called.
             var tv = (UnsafeNativeMethods.timeval)timeoutMs;

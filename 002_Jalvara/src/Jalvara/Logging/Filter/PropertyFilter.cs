@@ -17,8 +17,8 @@ namespace Jalvara.Logging.Filter
 			var baseResult = base.Decide(loggingEvent);
 			
 			if(	(MinLevel != null || MaxLevel != null)
-				&& (!AcceptOnMatch && baseResult==FilterDecision.Deny)
-				|| (AcceptOnMatch && baseResult != FilterDecision.Deny))
+				&& ((!AcceptOnMatch && baseResult==FilterDecision.Deny)
+				|| (AcceptOnMatch && baseResult == FilterDecision.Accept)))
 			{
 				var logLevelMatches = true;
 				// Bounds are inclusive: with MinLevel Info and MaxLevel Warn, Info and Warn events

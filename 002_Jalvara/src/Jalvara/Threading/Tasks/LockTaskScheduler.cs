@@ -1142,6 +1142,9 @@ namespace Jalvara.Threading.Tasks
             private State state;
             private ExecutionContext executionContext;
             private int token;
+            // Set once Execute (or SetException) has settled the outcome; whichever of it and
+            // OnCompleted comes second runs the continuation.
+            private bool completed;
 
             private SchedulerTaskCompletionSourceCore() { }
 
@@ -1313,8 +1316,9 @@ namespace Jalvara.Threading.Tasks
                 lock (sync)
                 {
                     exception = ExceptionDispatchInfo.Capture(ex);
+                    completed = true;
 
-                    runCompletions();
+                    if (continuation != null) runCompletions();
                 }
             }
 
@@ -1344,7 +1348,7 @@ namespace Jalvara.Threading.Tasks
                 // entirely. The state is copied under the lock and then read outside it.
                 if (state.HasFlag(State.Cancelled))
                 {
-                    // Execution was canceled
+                    // Execution was canceled: the awaiter gets OperationCanceledException
                     return;
                 }
                 else if (executionContext == null)
@@ -1365,6 +1369,7 @@ namespace Jalvara.Threading.Tasks
                 {
                     var cont = continuation;
                     var contSt = continuationState;
+                    completed = true;
                     if (cont != null)
                         runCompletions();
                 }
@@ -1431,6 +1436,7 @@ namespace Jalvara.Threading.Tasks
                 continuation = null;
                 continuationState = null;
                 exception = null;
+                completed = false;
                 executionContext = null;
                 capturedContext = null;
 
@@ -1857,6 +1863,7 @@ namespace Jalvara.Threading.Tasks
 
                     EventTrace.Tpl.TaskExecuteEnd(this, token, System.Threading.Tasks.TaskStatus.Created);
                 }
+                // A worker that left no longer counts, so queued work can create a new one.
                 EventTrace.Tpl.ThreadEnd(scheduler.Id);
 
                 void setException(Exception exception)
@@ -2173,11 +2180,12 @@ namespace Jalvara.Threading.Tasks
                         Pools.Timers.Return(tmr);
                         switch (index)
                         {
-                            // Shutdown, the idle timeout from workerWaitTimeout (30 s) and a local
-                            // removal all return false, which ends the worker thread.
+                            // Shutdown, the idle timeout from workerWaitTimeout (30 s) of an unbound
+                            // worker and a local removal all return false, which ends the worker thread.
                             case ShutdownTokenIndex: // scheduler Shutdown
                             case TimeoutIndex:       // Requested timeout
                             case LocalRemoveIndex:
+                                // A bound worker stays, as later work for its context must run on it.
                                 waitResult = default;
                                 return false;
                             case ScheduledWorkIndex: // Scheduled on bound thread

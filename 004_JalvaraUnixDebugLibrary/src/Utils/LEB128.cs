@@ -1,0 +1,46 @@
+namespace Jalvara.Unix.DebugLibrary.Utils;
+
+/// <summary>
+/// Little-endian base 128 variable-length integers (DWARF 5, 7.6). An empty span reads 0 with
+/// read = 0.
+/// </summary>
+internal static class LEB128
+{
+    public static ulong ReadULEB128(ReadOnlySpan<byte> data, out int read)
+    {
+        ulong result = 0;
+        int shift = 0;
+        read = 0;
+        while (read < data.Length)
+        {
+            byte b = data[read++];
+            if (shift < 64)
+                result |= (ulong)(b & 0x7f) << shift;
+            shift += 7;
+            if ((b & 0x80) == 0)
+                break;
+        }
+        return result;
+    }
+
+    public static long ReadLEB128(ReadOnlySpan<byte> data, out int read)
+    {
+        long result = 0;
+        int shift = 0;
+        byte b = 0;
+        read = 0;
+        while (read < data.Length)
+        {
+            b = data[read++];
+            if (shift < 64)
+                result |= (long)(b & 0x7f) << shift;
+            shift += 7;
+            if ((b & 0x80) == 0)
+                break;
+        }
+        // Sign bit of the last byte extends the value.
+        if (shift < 64 && (b & 0x40) != 0)
+            result |= -1L << shift;
+        return result;
+    }
+}
