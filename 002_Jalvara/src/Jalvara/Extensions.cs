@@ -2222,6 +2222,8 @@ namespace Jalvara
             var cts = Pools.CancellationTokenSource.Get();
             // The pooled source goes back to the pool when its token is cancelled.
             var unreg = cts.Token.Register(() => Pools.CancellationTokenSource.Return(cts));
+            timer.Elapsed += (_, _) => cts.Cancel();
+            timer.Start();
             return new TimeoutCancellationToken(cts.Token, timer);
         }
 
@@ -2274,7 +2276,7 @@ namespace Jalvara
         [DebuggerStepThrough]
         public static void RethrowOrGetResult(this Task task, TaskCompletionSource tcs, Action onCompleted)
         {
-            rethrowOrGetResultInternal(task, tcs, result => tcs.SetCompleted());
+            rethrowOrGetResultInternal(task, tcs, _ => { });
             try
             {
                 onCompleted?.Invoke();
@@ -2297,7 +2299,7 @@ namespace Jalvara
             // A task that is no Task<T> (a plain Task, an async method's task) and the WhenAll
             // promise skip the result read and pass default(T) to onCompleted. A Task<T> has its
             // result read through GetResult.
-            if (kind != typeof(Task) && !isWhenAllPromiseOfTask(kind))
+            if (task is Task<T> && !isWhenAllPromiseOfTask(kind))
                 result = (T)task.GetResult();
             onCompleted(result);
         }

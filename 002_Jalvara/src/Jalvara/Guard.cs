@@ -454,7 +454,7 @@ namespace Jalvara
         public static void ValidIpPort(int port, [CallerArgumentExpression("port")] string? v = null)
         {
             // Accepted range is 1 to 65535, as for ValidPort.
-            if (port <= 0 || port >= 65535)
+            if (port <= 0 || port > 65535)
             {
                 throw new ArgumentOutOfRangeException();
             }

@@ -125,6 +125,7 @@ namespace Jalvara
                     // Stops the timer, detaches every handler added through PooledTimer.Elapsed and
                     // resets the wait handle, so a pooled timer never elapses while idle. The
                     // interval is left as it is.
+                    obj?.Stop();
                     obj?.ReleaseCore();
 
                     // Always true, so every returned timer is offered back to the pool.

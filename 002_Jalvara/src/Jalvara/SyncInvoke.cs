@@ -27,7 +27,7 @@ namespace Jalvara
         {
             Task awaitable;
 
-            lock (task)
+            lock (sync)
             {
                 // ContinueWith runs whatever the previous status was, so a failed action does not
                 // stop the ones queued after it.
@@ -81,11 +81,12 @@ namespace Jalvara
 
             Task awaitable;
 
-            lock (task)
+            lock (sync)
             {
                 // The token only cancels this continuation before it starts. Later ones still run
                 // after it is cancelled, but not before the previous one has finished.
-                awaitable = task = task.ContinueWith(t => method.DynamicInvoke(args), cancellationToken);
+                awaitable = task = task.ContinueWith(t => method.DynamicInvoke(args), cancellationToken,
+                    TaskContinuationOptions.LazyCancellation, TaskScheduler.Current);
             }
             
             var vt = new ValueTask(awaitable);
@@ -96,7 +97,7 @@ namespace Jalvara
 
         public void Complete()
         {
-            lock (task)
+            lock (sync)
             {
                 Task awaitable;
 

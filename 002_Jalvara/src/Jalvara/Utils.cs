@@ -189,7 +189,7 @@ public static class Utils
         var elapsed = checked(Stopwatch.GetTimestamp() - start);
         Debug.Assert(elapsed > 0);
         if (!(elapsed > 0)) throw new ArgumentOutOfRangeException(nameof(start), (string?)null);
-        return elapsed / TicksPerMillisecond;
+        return elapsed * 1000 / Stopwatch.Frequency;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -199,7 +199,7 @@ public static class Utils
         var elapsed = checked(Stopwatch.GetTimestamp() - start);
         Debug.Assert(elapsed > 0);
         if (!(elapsed > 0)) throw new ArgumentOutOfRangeException(nameof(start), (string?)null);
-        return TimeSpan.FromTicks(elapsed);
+        return TimeSpan.FromTicks((long)(elapsed * ((double)TicksPerSecond / Stopwatch.Frequency)));
     }
 
     public static class Interlocked
@@ -231,8 +231,8 @@ public static class Utils
         public static readonly bool IsWindows = Environment.OSVersion.Platform is
             PlatformID.Win32NT or PlatformID.Win32S or PlatformID.Win32Windows or PlatformID.WinCE;
 
-        public static readonly bool IsLinux = Environment.OSVersion.Platform is
-            PlatformID.Unix;
+        public static readonly bool IsLinux = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(
+            System.Runtime.InteropServices.OSPlatform.Linux);
 
         public static readonly bool IsOsX = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(
             System.Runtime.InteropServices.OSPlatform.OSX);

@@ -72,7 +72,7 @@ namespace System
                 return;
             }
 
-            if (timeout.TotalMilliseconds < 0)
+            if (timeout.TotalMilliseconds <= 0)
             {
                 // By standard conventions TimeoutException should be thrown when timed out
                 // However DB reader and writes throw OperationCanceledException when user request cancellation.

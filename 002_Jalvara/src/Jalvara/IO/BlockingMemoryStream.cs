@@ -16,7 +16,7 @@ namespace Jalvara.IO
 		public override int ReadTimeout { get; set; } = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
 		public override int WriteTimeout { get; set; } = (int)TimeSpan.FromMinutes(1).TotalMilliseconds;
 
-		internal virtual bool IsBlocking { get; }
+		internal virtual bool IsBlocking { get; } = true;
 
 		public BlockingMemoryStream()
 		{
@@ -51,7 +51,7 @@ namespace Jalvara.IO
 		}
 
 		public bool TryRead(byte[] buffer, long offset, long count, TimeSpan timeout, out long read) =>
-			TryRead(buffer, offset, count, out read);
+			(read = ReadLong(buffer, offset, count, timeout.TotalMilliseconds, false)) > 0;
 
 		/// <summary>
 		/// Never waits; true only when at least one byte was read.
@@ -89,9 +89,8 @@ namespace Jalvara.IO
 			}
 
 			var timer = new MiniStopwatch(timeout);
-			var readLock = ReadLock();
 			timer.Start();
-			dataAvailableEvent.WaitOne((TimeSpan)timer);
+			if (!DataAvailable) dataAvailableEvent.WaitOne((TimeSpan)timer);
 			if (DataAvailable)
 			{
 				using (ReadLock())
@@ -100,7 +99,7 @@ namespace Jalvara.IO
 				}
 			}
 
-			var success = WaitForData(timer.Counter, cancellationToken);
+			var success = WaitForData(timer.RemainingMilliseconds, cancellationToken);
 			timer.Stop();
 			if (!success)
 			{

@@ -359,12 +359,12 @@ namespace Jalvara.IO
                 // copy from buffer
                 this.streamBuffer.Copy( buffer, this.WritePos, bufferLength );
 
-                // Length and write cursor change together under the lock. count is the unread
-                // bytes; for example, read position 2 and write position 8 after the update give
-                // 6.
+                // Length and write cursor change together under the lock; an overwrite before the
+                // end keeps the length. count is the unread bytes; for example, read position 2
+                // and write position 8 after the update give 6.
                 using( this.SyncLock() )
                 {
-                    this._Length = checked( this._Length + bufferLength );
+                    this._Length = Math.Max( this._Length, checked( this.WritePos + bufferLength ) );
                     this.WritePos = checked( this.WritePos + bufferLength );
 
                     // value is always positive but to avoid accidental negative

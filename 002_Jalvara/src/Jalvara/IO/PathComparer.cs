@@ -40,10 +40,11 @@ namespace Jalvara.IO
         }
 
         /// <summary>
-        /// Equality is defined through the hash, so it always agrees with GetHashCode.
+        /// Missing paths are equal to each other; others are equal when they normalize to the same
+        /// string, which also gives them the same GetHashCode.
         /// </summary>
         public bool Equals([AllowNull] string x, [AllowNull] string y)
-            => this.GetHashCode( x ) == this.GetHashCode( y );
+            => x.IsMissing() || y.IsMissing() ? x.IsMissing() && y.IsMissing() : normalize( x ) == normalize( y );
 
         /// <summary>
         /// Gets the hashcode of the normalized path

@@ -259,12 +259,12 @@ namespace Jalvara.IO
             path = MakeRelative(directory, path);
 
             // MakeRelative returns a rooted string only when the roots differ. A leading ".."
-            // counts only when a separator follows it, so an entry named like "..foo" inside the
-            // directory stays inside.
+            // counts when it is the whole result (the parent) or a separator follows it, so an
+            // entry named like "..foo" inside the directory stays inside.
             return Path.IsPathRooted(path) ||
-                (path.Length >= 3 &&
-                 path.StartsWith("..") &&
-                 (path[2] == FileSystem.DirectorySeparatorChar ||
+                (path.StartsWith("..") &&
+                 (path.Length == 2 ||
+                  path[2] == FileSystem.DirectorySeparatorChar ||
                   path[2] == FileSystem.AltDirectorySeparatorChar));
         }
 
@@ -1098,15 +1098,15 @@ namespace Jalvara.IO
             }
 
             /// <summary>
-            /// True when path ends with file, compared case-insensitively by default. path must be
-            /// strictly longer than file, so an equal-length string never matches.
+            /// True when the last name in path is file, compared case-insensitively by default.
+            /// path must be strictly longer than file, so an equal-length string never matches.
             /// </summary>
             private static bool Matches(string path, string file,
                 bool ignoreCase = true)
             {
                 var idx = path.Length - file.Length;
 
-                if (idx <= 0) return false;
+                if (idx <= 0 || !IsDirectorySeparator(path[idx - 1])) return false;
 
                 for (var i = 0; i < file.Length; i++)
                 {
@@ -1312,10 +1312,11 @@ namespace Jalvara.IO
 
             public static string ConvertUnixPathToWindowsPath(string remotePath)
             {
-                // Trailing dots are removed after conversion, e.g. "dir/." becomes "dir\".
-                return remotePath
-                    .Replace(UnixDirectorySeparator, WindowsDirectorySeparator)
-                    .TrimEnd('.');
+                // Trailing dots are removed after conversion, e.g. "dir/." becomes "dir\", but a
+                // trailing ".." names the parent and is kept.
+                var windowsPath = remotePath
+                    .Replace(UnixDirectorySeparator, WindowsDirectorySeparator);
+                return windowsPath == ".." || windowsPath.EndsWith(@"\..") ? windowsPath : windowsPath.TrimEnd('.');
             }
 
             public static string ConvertWindowsPathToUnixPath(string remotePath)
@@ -1497,9 +1498,10 @@ namespace Jalvara.IO
                 path = RemoveLeadingSlash(path);
                 parentPath = RemoveLeadingSlash(parentPath);
 
-                // The prefix test is on raw text after each side loses one leading slash, e.g.
-                // "/src/app/x" with parent "src" gives "app/x".
-                if (path.StartsWith(parentPath))
+                // The prefix test is on raw text after each side loses one leading slash and must
+                // end at a separator, e.g. "/src/app/x" with parent "src" gives "app/x".
+                if (path.StartsWith(parentPath) && (path.Length == parentPath.Length
+                    || parentPath.EndsWith(UnixDirectorySeparator) || path[parentPath.Length] == UnixDirectorySeparatorChar))
                 {
                     path = path.Remove(0, parentPath.Length);
                 }
@@ -1535,14 +1537,14 @@ namespace Jalvara.IO
 
                 if (exclusionList != null)
                 {
+                    itemPath = RemoveParentPath(itemPath, sourceBasePath);
+
                     // The exclusion loses its leading slash so "/bin" matches an element "bin".
                     // Checks run in order: exact element, glob on any element, glob on the whole
                     // relative path, then whether the item lies under the exclusion.
                     foreach (var exclusionPath in exclusionList)
                     {
                         var exclusionPathWithNoLeadingSlash = RemoveLeadingSlash(exclusionPath);
-
-                        itemPath = RemoveParentPath(itemPath, sourceBasePath);
 
                         if (EqualsToAnyElement(itemPath, exclusionPathWithNoLeadingSlash)
                              || GlobMatchesAnyElement(itemPath, exclusionPathWithNoLeadingSlash)
@@ -1789,10 +1791,9 @@ namespace Jalvara.IO
                             continue;
                         }
 
-                        // In a relative path, a ".." with nothing to cancel is kept. After the
-                        // first kept "..", items stays 1 and later ".." elements are kept too.
-                        // "a/../../b" gives "../b".
-                        if ((result.Count == 0) | (items == 1))
+                        // In a relative path, a ".." with nothing to cancel, or following a kept
+                        // "..", is kept. "a/../../b" gives "../b" and "../a/.." gives "..".
+                        if ((result.Count == 0) || (result[result.Count - 1] == ".."))
                         {
                             // We're processing a relative dir and there are no dirs to go up
                             // or we're going up the second directory.
@@ -1843,7 +1844,7 @@ namespace Jalvara.IO
 
             public static string TranslateWSLPathToWindowsPath(string wslPath)
             {
-                if (!wslPath.Contains("/mnt/", StringComparison.Ordinal) || wslPath.Length < 6)
+                if (!wslPath.StartsWith("/mnt/", StringComparison.Ordinal) || wslPath.Length < 6)
                 {
                     // Outside "/mnt/", relative paths get backslashes and absolute Unix paths come
                     // back unchanged.

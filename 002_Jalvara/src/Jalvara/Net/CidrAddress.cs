@@ -146,13 +146,9 @@ namespace Jalvara.Net
                 var bits = new BitArray(SubnetMask);
                 var b = i * 8;
 
-                // BitArray numbers each byte's bits from the least significant, so mask bit b
-                // (most significant first) is bits[b + 7 - 2 * (b % 8)]: ones, then only zeros.
-                for (; b < bits.Length && bits.Get(b + 7 - 2 * (b % 8)); b++) ;
-                var ones = b;
-                for (; b < bits.Length && !bits.Get(b + 7 - 2 * (b % 8)); b++) ;
+                for (; b < bits.Length && !bits.Get(b); b++) ;
 
-                if (b == 32) cidr = ones;
+                if (b == 32) cidr = i * 8;
             }
 
             // uh oh, we can't use cidr notation

@@ -1289,7 +1289,7 @@ namespace Jalvara.Threading.Tasks
                     this.continuationState = state;
 
                     // Verify if status was completed or raced
-                    callCont = HasResult || IsCancelled;
+                    callCont = completed;
                 }
                 if (callCont)
                     continuation(state);
@@ -1349,7 +1349,7 @@ namespace Jalvara.Threading.Tasks
                 if (state.HasFlag(State.Cancelled))
                 {
                     // Execution was canceled: the awaiter gets OperationCanceledException
-                    return;
+                    exception = ExceptionDispatchInfo.Capture(new OperationCanceledException());
                 }
                 else if (executionContext == null)
                 {
@@ -1494,6 +1494,7 @@ namespace Jalvara.Threading.Tasks
                             Result = res;
                             HasResult = true;
                         }
+                        else exception = ExceptionDispatchInfo.Capture(new OperationCanceledException());
                     }
                 }
                 catch (Exception ex)
@@ -1864,6 +1865,11 @@ namespace Jalvara.Threading.Tasks
                     EventTrace.Tpl.TaskExecuteEnd(this, token, System.Threading.Tasks.TaskStatus.Created);
                 }
                 // A worker that left no longer counts, so queued work can create a new one.
+                using (scheduler.stateLock())
+                {
+                    scheduler.allWorkers.Remove(this);
+                    Interlocked.Decrement(ref scheduler.nbTotalWorker);
+                }
                 EventTrace.Tpl.ThreadEnd(scheduler.Id);
 
                 void setException(Exception exception)
@@ -2186,6 +2192,7 @@ namespace Jalvara.Threading.Tasks
                             case TimeoutIndex:       // Requested timeout
                             case LocalRemoveIndex:
                                 // A bound worker stays, as later work for its context must run on it.
+                                if (index == TimeoutIndex && worker.IsBounded) continue;
                                 waitResult = default;
                                 return false;
                             case ScheduledWorkIndex: // Scheduled on bound thread
