@@ -6,8 +6,6 @@ using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 
 using Jalvara.IO;
-using Jalvara.IO.Paths;
-using Jalvara.Text;
 using Jalvara.Threading;
 using Jalvara.VisualStudio;
 

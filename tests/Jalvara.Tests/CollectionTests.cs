@@ -75,7 +75,7 @@ public class CollectionTests
     public unsafe void CopyToMemory_WritesAtTheIndex_WithOrWithoutABackingArray()
     {
         var target = new int[4];
-        new[] { 7, 8 }.CopyTo(target.AsMemory(), 1, 2);
+        new[] { 7, 8 }.CopyTo(new Memory<int>(target), 1, 2);
         Assert.Equal(new[] { 0, 7, 8, 0 }, target);
 
         int* native = stackalloc int[4];

@@ -76,13 +76,7 @@ namespace Jalvara
         /// A span may live on the stack or in a movable array, so the memory is a copy of it.
         /// </summary>
         public static unsafe Memory<T> AsMemory<T>(this ReadOnlySpan<T> span) where T : unmanaged
-        {
-            fixed (T* ptr = &span.GetPinnableReference())
-            {
-                using var managed = new UnmanagedMemoryManager<T>(ptr, span.Length);
-                return managed.Memory;
-            }
-        }
+            => span.ToArray();
 
         [EditorBrowsable(EditorBrowsableState.Advanced)]
         public static Memory<T> AsMemory<T>(this ReadOnlyMemory<T> span)

@@ -29,6 +29,7 @@ public static partial class Extensions
         // (a decryptor that holds back its last block writes fewer).
         var final = new byte[data.Length];
         var written = transform.TransformBlock(data.ToArray(), 0, data.Length, final, 0);
+        Array.Resize(ref final, written);
         return final;
 
     }

@@ -222,7 +222,7 @@ namespace Jalvara.Infrastructure
                 get 
                 {
                     // errno as saved by the runtime right after the last call made with SetLastError.
-                    return Marshal.ReadInt32(UnixRuntime.DlSym(LibC.Dll, "errno"));
+                    return Marshal.GetLastWin32Error();
                 }
             }
 

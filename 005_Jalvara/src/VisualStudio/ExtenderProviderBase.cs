@@ -43,9 +43,9 @@ namespace Jalvara.VisualStudio {
 
             TypeConverter converter = TypeDescriptor.GetConverter( typeof( T ) );
 
-            // A converter that reports the value's whole type as valid makes this throw
+            // A converter that cannot convert from the value's type makes this throw
             // InvalidCastException.
-            if( converter.IsValid( value.GetType( ) ) ) {
+            if( !converter.CanConvertFrom( value.GetType( ) ) ) {
                 throw new InvalidCastException( );
             }
 

@@ -67,7 +67,7 @@ namespace Jalvara.VisualStudio
       /// </summary>
       internal ShellPropertyListener()
       {
-        var t = VisualStudioHelperExtensions.ThreadHelper;
+        var t = Platform.PlatformServices.ThreadService;
         var shell = ServiceProvider.GlobalProvider.GetService<SVsShell, IVsShell>();
         if (t.CheckAccess())
         {

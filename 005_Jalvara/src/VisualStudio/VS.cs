@@ -56,10 +56,10 @@ namespace Jalvara.VisualStudio
         internal static T Run<T>(Func<T> value)
         {
             // On the UI thread the delegate runs inline. Any other caller is marshalled.
-            if (VisualStudioHelperExtensions.ThreadHelper.CheckAccess())
+            if (Platform.PlatformServices.ThreadService.CheckAccess())
                 return value();
 
-            return VisualStudioHelperExtensions.ThreadHelper.RunOnUiThread(value);
+            return Platform.PlatformServices.ThreadService.RunOnUiThread(value);
         }
 
         internal static string GetLocalizedString(Type resType, string displayNameId)

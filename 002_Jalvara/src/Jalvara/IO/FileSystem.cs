@@ -212,9 +212,8 @@ namespace Jalvara.IO
             set
             {
                 throwIfDisposed();
-                // Only offsets inside the block are accepted. Setting Position equal to Length
-                // throws, so the end can be reached only by writing.
-                if (value < 0 || value >= length)
+                // Only offsets inside the block or at its end are accepted.
+                if (value < 0 || value > length)
                     throw new ArgumentOutOfRangeException();
                 position = value;
 
@@ -247,12 +246,28 @@ namespace Jalvara.IO
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            throw new NotImplementedException();
+            throwIfDisposed();
+
+            // Reads stop at the end of the block, so at the end 0 is returned.
+            var num = (int)Math.Min(count, length - position);
+            using (Guard.Lock(sync, -1))
+            {
+                Marshal.Copy(currentPtr, buffer, offset, num);
+                position = checked(position + num);
+                currentPtr = (IntPtr)currentPtr + num;
+            }
+            return num;
         }
 
         public override long Seek(long offset, SeekOrigin origin)
         {
-            throw new NotImplementedException();
+            Position = origin switch
+            {
+                SeekOrigin.Current => checked(position + offset),
+                SeekOrigin.End => checked(length + offset),
+                _ => offset,
+            };
+            return position;
         }
 
         public override void SetLength(long value)

@@ -412,12 +412,14 @@ namespace Jalvara.IO
                     long remaining = checked( this.length - this.Position );
                     if( remaining > 0L )
                     {
-                        byte[] newBuffer = new byte[remaining];
-                        this.streamBuffer.SetBuffer( newBuffer, true );
+                        // The unread bytes move to the front of the array; the smaller capacity
+                        // then copies them into a smaller one.
+                        byte[] buffer = this.streamBuffer.ByteArray;
+                        BufUtils.Copy( buffer, this.Position, buffer, 0, remaining );
                         this.ReadPosition = 0L;
-                        this._Length = newBuffer.Length;
-                        this.Capacity = newBuffer.Length;
-                        this.EnsureCapacity( newBuffer.Length );
+                        this._Length = remaining;
+                        this.Capacity = remaining;
+                        this.EnsureCapacity( remaining );
                     }
                     else
                     {
@@ -442,11 +444,11 @@ namespace Jalvara.IO
         {
             using( this.ReadLock() )
             {
-                var bytes = this.streamBuffer.ByteArray;
-                // No copy is made: the view shares the internal array and stops at length. It
-                // keeps pointing at the old array once a capacity change or Dispose returns that
-                // array to the pool. Lengths above int.MaxValue throw OverflowException.
-                return new ReadOnlyMemory<byte>( bytes, 0, checked( (int)this.length ) );
+                // No copy is made: the view shares the internal storage (array or read-only
+                // memory) and stops at length. It keeps pointing at the old array once a capacity
+                // change or Dispose returns that array to the pool. Lengths above int.MaxValue
+                // throw OverflowException.
+                return this.streamBuffer.Data.Slice( 0, checked( (int)this.length ) );
             }
         }
 
@@ -456,9 +458,8 @@ namespace Jalvara.IO
         public long ToArray( Span<byte> arrayPool )
         {
             using var _ = this.ReadLock();
-            var bytes = this.streamBuffer.ByteArray;
             // Span.CopyTo throws ArgumentException when the destination is shorter than length.
-            new Span<byte>( bytes, 0, checked( (int)this.length ) ).CopyTo( arrayPool );
+            this.streamBuffer.Data.Span.Slice( 0, checked( (int)this.length ) ).CopyTo( arrayPool );
 
             return this.length;
         }
@@ -925,17 +926,17 @@ namespace Jalvara.IO
             public MemoryBuffer(byte[] memory)
             {
                 this.bufferType = BufferType.ByteArray;
-                this.roMemory = memory;
+                this.roMemory = null;
                 this.memory = null;
-                this.byteArray = null;
+                this.byteArray = memory;
             }
 
             // memory ctor
             public MemoryBuffer(Memory<byte> memory)
             {
                 this.bufferType = BufferType.Memory;
-                this.roMemory = memory;
-                this.memory = null;
+                this.roMemory = null;
+                this.memory = memory;
                 this.byteArray = null;
             }
 
@@ -974,13 +975,13 @@ namespace Jalvara.IO
                 switch( this.bufferType )
                 {
                     case BufferType.ByteArray:
-                        if( this.byteArray != null ) BufUtils.Copy( this.byteArray, offset, buffer, pos, count );
+                        if( this.byteArray != null ) BufUtils.Copy( this.byteArray, pos, buffer, offset, count );
                         break;
                     case BufferType.Memory:
-                        if( this.memory != null ) BufUtils.Copy( (ReadOnlyMemory<byte>)this.memory.Value, offset, buffer, pos, count );
+                        if( this.memory != null ) BufUtils.Copy( (ReadOnlyMemory<byte>)this.memory.Value, pos, buffer, offset, count );
                         break;
                     case BufferType.ReadOnlyMemory:
-                        if( this.roMemory != null ) BufUtils.Copy( this.roMemory.Value, offset, buffer, pos, count );
+                        if( this.roMemory != null ) BufUtils.Copy( this.roMemory.Value, pos, buffer, offset, count );
                         break;
                     default:
                         throw new NotImplementedException();
@@ -1022,7 +1023,9 @@ namespace Jalvara.IO
 
                 if( len > 0 )
                 {
-                    BufUtils.Copy( oldBuffer, 0, newBuffer, 0, len );
+                    // A smaller new array takes only its own length; capacity never drops below
+                    // the data length, so the data still fits.
+                    BufUtils.Copy( oldBuffer, 0, newBuffer, 0, Math.Min( len, newBuffer.Length ) );
                 }
             }
 

@@ -146,9 +146,13 @@ namespace Jalvara.Net
                 var bits = new BitArray(SubnetMask);
                 var b = i * 8;
 
-                for (; b < bits.Length && !bits.Get(b); b++) ;
+                // BitArray numbers each byte's bits from the least significant, so mask bit b
+                // (most significant first) is bits[b + 7 - 2 * (b % 8)]: ones, then only zeros.
+                for (; b < bits.Length && bits.Get(b + 7 - 2 * (b % 8)); b++) ;
+                var ones = b;
+                for (; b < bits.Length && !bits.Get(b + 7 - 2 * (b % 8)); b++) ;
 
-                if (b == 32) cidr = i * 8;
+                if (b == 32) cidr = ones;
             }
 
             // uh oh, we can't use cidr notation

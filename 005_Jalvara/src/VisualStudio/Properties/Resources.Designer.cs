@@ -57,7 +57,7 @@ namespace Jalvara.VisualStudio.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The calling thread must be the UI thread because it is only valid to interact with windows and COM objects on their home thread..
+        ///   Looks up a localized string similar to The calling thread must not be the UI thread because this call would block it..
         /// </summary>
         internal static string ThreadHelper_MustNOTBeCalledOnUIThread {
             get {

@@ -44,7 +44,7 @@ namespace Jalvara.VisualStudio.Threading {
         /// <param name="cancellationToken"></param>
         /// <returns></returns>
         JoinableTaskFactory.MainThreadAwaitable SwitchToMainThreadAsync(
-            CancellationToken cancellationToken
+            CancellationToken cancellationToken = default
         );
 
         // I think this will allow packages to manage their own lifetimes without

@@ -24,8 +24,8 @@ namespace Jalvara.VisualStudio.Utils
 
             localProjectDir = localProjectDir.EnsureTrailing(Path.DirectorySeparatorChar);
 
-            var localDeploymentDirectory = localProjectDir;
-            string currentProjDir = null;
+            var remoteDeploymentDirectory = remoteProjectDir;
+            string currentProjDir = localProjectDir;
 
             var mappedItems = sharedItemsMappings.ToArray();
 
@@ -51,7 +51,7 @@ namespace Jalvara.VisualStudio.Utils
             // up, that adds e.g. "src/app".
             remoteProjectDir = Unix.Combine(remoteProjectDir, prefix);
 
-            return new ProjectMappingResponse(localDeploymentDirectory.RemoveTrailingSlash(), remoteProjectDir.RemoveTrailingSlash(), remoteMappings);
+            return new ProjectMappingResponse(remoteDeploymentDirectory.RemoveTrailingSlash(), remoteProjectDir.RemoveTrailingSlash(), remoteMappings);
         }
 
         /// <summary>
@@ -71,12 +71,12 @@ namespace Jalvara.VisualStudio.Utils
         }
 
         /// <summary>
-        /// A ".." counts only when more than three characters remain from index. So "..\x" gives 1,
-        /// but "..\" and ".." give 0.
+        /// A ".." counts when at least two characters remain from index, so "..\x", "..\" and ".."
+        /// each give 1.
         /// </summary>
         internal static bool pm(string path, ref int index)
         {
-            var ok = index < path.Length - 3 && path[index] == '.' && path[index + 1] == '.';
+            var ok = index <= path.Length - 2 && path[index] == '.' && path[index + 1] == '.';
             index = ok ? index + 2 : index;
             return ok;
         }

@@ -11,8 +11,6 @@ namespace LinuxDebugger.VisualStudio.Platform
 
 				public MainThreadAwaitableWrapper ( JoinableTaskFactory.MainThreadAwaitable inner ) => this.inner = inner;
 
-				public void GetAwaiter ( )
-					{
-					}
+				public JoinableTaskFactory.MainThreadAwaiter GetAwaiter ( ) => inner.GetAwaiter ( );
 			}
 	}
