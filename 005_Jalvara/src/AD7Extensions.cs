@@ -208,9 +208,8 @@ namespace Jalvara
 
         public static bool IsEqualTo(this AD_PROCESS_ID id1, AD_PROCESS_ID id2)
         {
-            // When both ids are GUID-typed and their GUIDs match, they are equal. In every other
-            // case, including two GUID-typed ids whose GUIDs differ, the result comes from
-            // comparing dwProcessId alone.
+            // When both ids are GUID-typed and their GUIDs match, they are equal. Otherwise only two
+            // system ids (not GUID-typed) with the same dwProcessId are equal.
             if (id1.ProcessIdType == id2.ProcessIdType &&
                 id1.ProcessIdType == (uint)enum_AD_PROCESS_ID.AD_PROCESS_ID_GUID &&
                 id1.guidProcessId == id2.guidProcessId)
@@ -218,7 +217,7 @@ namespace Jalvara
                 return true;
             }
 
-            return id1.dwProcessId == id2.dwProcessId;
+            return id1.ProcessIdType == id2.ProcessIdType && id1.ProcessIdType != (uint)enum_AD_PROCESS_ID.AD_PROCESS_ID_GUID && id1.dwProcessId == id2.dwProcessId;
         }
 
         /// <summary>

@@ -15,6 +15,10 @@ namespace Stubs.VisualStudio {
 
         public string LanguageName { get; }
 
+        public IDebugDocumentContext2 Document { get; set; }
+
+        public string ModuleUrl { get; set; }
+
         public int GetLanguageInfo(ref string pbstrLanguage, ref Guid pguidLanguage) {
             pbstrLanguage = LanguageName;
             pguidLanguage = LanguageId;
@@ -22,8 +26,8 @@ namespace Stubs.VisualStudio {
         }
 
         public int GetDocumentContext(out IDebugDocumentContext2 ppSrcCxt) {
-            ppSrcCxt = null;
-            return VSConstants.E_NOTIMPL;
+            ppSrcCxt = Document;
+            return Document == null ? VSConstants.E_FAIL : VSConstants.S_OK;
         }
 
         public int GetName(out string pbstrName) {
@@ -31,7 +35,11 @@ namespace Stubs.VisualStudio {
             return VSConstants.E_NOTIMPL;
         }
 
-        public int GetInfo(enum_CONTEXT_INFO_FIELDS dwFields, CONTEXT_INFO[] pinfo) => VSConstants.E_NOTIMPL;
+        public int GetInfo(enum_CONTEXT_INFO_FIELDS dwFields, CONTEXT_INFO[] pinfo) {
+            pinfo[0].dwFields = dwFields & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL;
+            pinfo[0].bstrModuleUrl = ModuleUrl;
+            return VSConstants.S_OK;
+        }
 
         public int Add(ulong dwCount, out IDebugMemoryContext2 ppMemCxt) {
             ppMemCxt = null;

@@ -67,6 +67,7 @@ namespace Jalvara.VisualStudio {
                     break;
 
                 case DBGMODE.DBGMODE_Run:
+                    if( Debugging ) break; // resumed after a break: the same session
                     Debugging = true;
                     OnDebugStart( );
                     break;
@@ -89,9 +90,7 @@ namespace Jalvara.VisualStudio {
             EventHandler<DebugStartEventArgs> debugStart = DebugStart;
 
             if( debugStart != null ) {
-                // The projects are not passed on; DebugStartEventArgs.Projects queries them again
-                // on first access.
-                IEnumerable<IVsHierarchy> projects = GetCurrentDebuggingProjects( );
+                // DebugStartEventArgs.Projects queries the projects on first access.
                 var args = new DebugStartEventArgs( this );
 
                 debugStart( this, args );
@@ -166,6 +165,7 @@ namespace Jalvara.VisualStudio {
             if( cookie != 0 ) {
                 try {
                     _ = debugger.UnadviseDebuggerEvents( cookie );
+                    _ = debugger.UnadviseDebugEventCallback( this );
                 } catch {
 
                 }

@@ -157,13 +157,14 @@ namespace Jalvara.VisualStudio
         }
         set
         {
+          var previous = projectRegistrations;
           projectRegistrations = value;
 
           if (value == 0)
           {
             deregisterProjects();
           }
-          else if (value == 1)
+          else if (value == 1 && previous == 0)
           {
             registerProjects();
           }

@@ -130,9 +130,11 @@ namespace Jalvara.VisualStudio.Debugger
 				return VSConstants.E_UNEXPECTED;
 			}
 
+			var previous = this.mode;
 			this.mode = dbgmodeNew;
-			// Break is treated like Design: a stop is reported once no programs remain.
-			if (dbgmodeNew == DBGMODE.DBGMODE_Run) {
+			// Break is treated like Design: a stop is reported once no programs remain. Run after
+			// Break resumes the same session.
+			if (dbgmodeNew == DBGMODE.DBGMODE_Run && previous == DBGMODE.DBGMODE_Design) {
 				this.OnDebuggingStart();
 			} else if (dbgmodeNew == DBGMODE.DBGMODE_Design || dbgmodeNew == DBGMODE.DBGMODE_Break) {
 				this.tryDebuggingStop();

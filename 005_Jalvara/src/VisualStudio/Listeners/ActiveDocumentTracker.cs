@@ -15,7 +15,7 @@ namespace Jalvara.VisualStudio.Listeners
 	/// <summary>
 	/// Tracks active document frames in Visual Studio
 	/// </summary>
-	public class ActiveDocumentTracker : IVsSelectionEvents
+	public class ActiveDocumentTracker : IVsSelectionEvents, IDisposable
 	{
 		/// <summary>
 		/// Fires after any change occurs to the tracked document frames.
@@ -26,6 +26,7 @@ namespace Jalvara.VisualStudio.Listeners
 		/// Cookie returned by AdviseSelectionEvents for this tracker.
 		/// </summary>
 		private readonly uint cookie;
+		private readonly IVsMonitorSelection monitorSelection;
 		/// <summary>
 		/// Null until the first frame is tracked; holds at most one listener per frame.
 		/// </summary>
@@ -59,6 +60,13 @@ namespace Jalvara.VisualStudio.Listeners
 
 			// NOTE: looks like IVsSelectionEvents is the only interface that has a chance to work from other than UI thread...
 			monitorSelection.AdviseSelectionEvents(this, out cookie).ThrowOnFailure();
+			this.monitorSelection = monitorSelection;
+		}
+
+		[SuppressMessage("Usage", "VSTHRD010:Invoke single-threaded types on Main thread", Justification = "Race condition?")]
+		public void Dispose()
+		{
+			_ = monitorSelection.UnadviseSelectionEvents(cookie);
 		}
 
 		#region Privates
@@ -135,6 +143,7 @@ namespace Jalvara.VisualStudio.Listeners
 			private readonly IVsWindowFrame2 windowFrame;
 			private readonly uint cookie;
 			private readonly ActiveDocumentTracker documentTracker;
+			private bool disconnected;
 
 			public IVsWindowFrame Frame
 			{
@@ -171,6 +180,10 @@ namespace Jalvara.VisualStudio.Listeners
 
 			private int Disconnect()
 			{
+				// Only the first hide/close notification disconnects; a repeated one finds the frame gone.
+				if (this.disconnected) return VSConstants.S_OK;
+				this.disconnected = true;
+
 				this.documentTracker.RemoveFrame(this);
 
 				// Unadvise only when Advise produced a cookie.

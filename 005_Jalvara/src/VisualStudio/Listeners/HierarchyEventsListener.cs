@@ -61,6 +61,7 @@ namespace Jalvara.VisualStudio.Listeners
 		int IVsHierarchyEvents.OnItemAdded(uint itemidParent, uint itemidSiblingPrev, uint itemidAdded)
 		{
 			if (Interlocked.CompareExchange(ref ItemAdded, null, null) != null) {
+				ItemAdded?.Invoke(this, new HierarchyEventArgs(this.hierarchy));
 			}
 
 			return VSConstants.S_OK;
@@ -74,6 +75,8 @@ namespace Jalvara.VisualStudio.Listeners
 		[SuppressMessage("Usage", "VSTHRD010:Invoke single-threaded types on Main thread", Justification = "Race condition?")]
 		int IVsHierarchyEvents.OnItemDeleted(uint itemid)
 		{
+			ItemDeleted?.Invoke(this, new HierarchyEventArgs(this.hierarchy));
+
 			return VSConstants.S_OK;
 		}
 
@@ -86,6 +89,7 @@ namespace Jalvara.VisualStudio.Listeners
 				case __VSHPROPID.VSHPROPID_SaveName: // Raised when a project get saved and/or the project file name changed...
 
 					if (Interlocked.CompareExchange(ref FilePathChanged, null, null) != null) {
+						FilePathChanged?.Invoke(this, new HierarchyEventArgs(this.hierarchy));
 					}
 
 					break;

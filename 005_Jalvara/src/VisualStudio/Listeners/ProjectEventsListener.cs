@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell.Events;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Jalvara.VisualStudio.Listeners
@@ -17,15 +18,27 @@ namespace Jalvara.VisualStudio.Listeners
 		/// <param name="project">Project to listen to</param>
 		public ProjectEventsListener(IVsProject project)
 		{
-			// The constructor only stores the project and subscribes to nothing.
 			this.project = project;
+			_ = Register();
 		}
 
 		#region Register
 
 		private Task Register()
 		{
+			SolutionEvents.OnBeforeUnloadProject += onBeforeUnloadProject;
+			SolutionEvents.OnBeforeCloseProject += onBeforeCloseProject;
 			return Task.CompletedTask;
+		}
+
+		private void onBeforeUnloadProject(object sender, LoadProjectEventArgs e)
+		{
+			if (e.RealHierarchy == project) Unloaded?.Invoke(this, EventArgs.Empty);
+		}
+
+		private void onBeforeCloseProject(object sender, CloseProjectEventArgs e)
+		{
+			if (e.Hierarchy == project) Closed?.Invoke(this, EventArgs.Empty);
 		}
 
 		#endregion

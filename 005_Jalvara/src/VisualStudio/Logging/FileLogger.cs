@@ -4,16 +4,19 @@ namespace Jalvara.VisualStudio.Logging
 {
 	internal sealed class FileLogger : Logger
 	{
-		public FileLogger() : base()
+		private readonly string path;
+
+		public FileLogger(string path) : base()
 		{
+			this.path = path;
 		}
 
 		/// <summary>
-		/// Opening always throws NotSupportedException, so this logger never produces a writer.
+		/// Appends to the file at the path given to the constructor.
 		/// </summary>
 		protected override TextWriter Open()
 		{
-			throw new System.NotSupportedException();
+			return File.AppendText(path);
 		}
 	}
 }

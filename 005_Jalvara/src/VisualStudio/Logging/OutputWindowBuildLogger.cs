@@ -81,7 +81,7 @@ namespace Jalvara.VisualStudio.Logging
             DateTime timeStamp;
             // The duration is appended only when a start time is stored for this ProjectContextId,
             // e.g. ", took 1250 ms".
-            if (e.BuildEventContext != null && timeStamps.TryGetValue(e.BuildEventContext.ProjectContextId, out timeStamp))
+            if (timeStamps.TryGetValue(e.BuildEventContext?.ProjectContextId ?? BuildEventContext.InvalidProjectContextId, out timeStamp))
             {
                 message += $", took {(e.Timestamp - timeStamp).TotalMilliseconds} ms";
             }
@@ -99,6 +99,8 @@ namespace Jalvara.VisualStudio.Logging
 
         private void onBuildStarted(object sender, BuildStartedEventArgs e)
         {
+            // MSBuild raises build started/finished without a BuildEventContext.
+            timeStamps[e.BuildEventContext?.ProjectContextId ?? BuildEventContext.InvalidProjectContextId] = e.Timestamp;
             var projectName = project.GetName();
             writeLine(formatBuildState(e.Message + ", Project: " + projectName), e);
         }

@@ -1,7 +1,18 @@
+using System;
+using Microsoft.VisualStudio.Shell;
+
 namespace Jalvara.VisualStudio.Threading
 {
     public class WaitDialogController
     {
+        private readonly IProgress<ThreadedWaitDialogProgressData> progress;
+
+        internal WaitDialogController(IProgress<ThreadedWaitDialogProgressData> progress, System.Threading.CancellationToken cancellationToken)
+        {
+            this.progress = progress;
+            CancellationToken = cancellationToken;
+        }
+
         public string Message
         {
             get;
@@ -16,6 +27,10 @@ namespace Jalvara.VisualStudio.Threading
         /// <summary>
         /// Each step overwrites the previous message.
         /// </summary>
-        public void Step(string v) => this.Message = v;
+        public void Step(string v)
+        {
+            this.Message = v;
+            progress.Report(new ThreadedWaitDialogProgressData(null, v, null, isCancelable: true));
+        }
     }
 }
