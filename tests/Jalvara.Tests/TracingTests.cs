@@ -75,19 +75,20 @@ public class TracingTests
     public void StreamAndSchedulerEvents_ReachTheirListeners()
     {
         var streamLog = new ListLogger();
-        using var streamListener = EventSourceListener.Create(
+        var stream = new TestStream();
+        using (var streamListener = EventSourceListener.Create(
             s => s.Name == SwTraceParser.Providers.ProviderNames.Streams, streamLog, EventLevel.Verbose,
-            e => e.EventName is "StreamWrite" or "StreamRead" && Equals(e.Payload![1], "[t41] "));
-        using (var stream = new TestStream())
+            e => e.EventName!.StartsWith("Stream") && Equals(e.Payload![0], stream.ID)))
+        using (stream)
         {
-            ((ISetDebugLogName)stream).SetLogName("t41");
             stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
             stream.Read(new byte[2], 0, 2);
         }
         var streamLines = streamLog.Snapshot();
-        Assert.Equal(2, streamLines.Length);
+        Assert.Equal(3, streamLines.Length);
         Assert.EndsWith("/StreamWrite (7)'", streamLines[0]);
-        Assert.EndsWith("/StreamRead (8)'", streamLines[1]);
+        Assert.EndsWith("/StreamDataAvailable (9)'", streamLines[1]);
+        Assert.EndsWith("/StreamRead (8)'", streamLines[2]);
 
         var tplLog = new ListLogger();
         TplTracing.Enable(tplLog, EventLevel.Verbose);

@@ -58,7 +58,10 @@ namespace Jalvara.Diagnostics.Debug
                     length);
             }
 
-            internal static void DataAvailable(BlockingMemoryStream blockingMemoryStream, long count) { }
+            internal static void DataAvailable(BlockingMemoryStream blockingMemoryStream, long count)
+            {
+                s_instance.StreamDataAvailable(blockingMemoryStream.ID, count);
+            }
         }
 
         /// <summary>
@@ -232,6 +235,12 @@ namespace Jalvara.Diagnostics.Debug
             internal void StreamRead(long streamId, string debugPrefix, int length)
             {
                 if (IsEnabled()) WriteEvent(EventIds.Read, streamId, debugPrefix, length);
+            }
+
+            [Event(EventIds.DataAvailable, Level = EventLevel.Verbose, Keywords = Keywords.Stream)]
+            internal void StreamDataAvailable(long streamId, long count)
+            {
+                if (IsEnabled()) WriteEvent(EventIds.DataAvailable, streamId, count);
             }
         }
         #endregion
