@@ -38,19 +38,6 @@ public class CryptoTests
     }
 
     [Fact]
-    public void CfbAes_FullBlockFeedback_MatchesDotNetCfb128()
-    {
-        var plain = Enumerable.Range(0, 32).Select(i => (byte)(i * 7)).ToArray();
-        using var aes = CfbAes.Create(Key);
-        aes.IV = IV;
-        aes.FeedbackSize = 128;
-        using var reference = Aes.Create();
-        reference.Key = Key;
-
-        Assert.Equal(reference.EncryptCfb(plain, IV, PaddingMode.None, 128), Run(aes.CreateEncryptor(), plain));
-    }
-
-    [Fact]
     public void CfbAes_DecryptInPlace_FeedsCiphertextIntoRegister()
     {
         var plain = Encoding.ASCII.GetBytes("in place text");

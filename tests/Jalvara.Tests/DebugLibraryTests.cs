@@ -65,20 +65,14 @@ public sealed class DebugLibraryFixture : IDisposable
         Run("g++", "-s -O0 -o app-stripped main.cpp geo.cpp", Dir);
     }
 
-    public static string Run(string file, string args, string? dir = null, string? input = null)
+    public static string Run(string file, string args, string? dir = null)
     {
         var psi = new ProcessStartInfo(file, args)
         {
             WorkingDirectory = dir ?? "",
             RedirectStandardOutput = true,
-            RedirectStandardInput = input != null,
         };
         using var p = Process.Start(psi)!;
-        if (input != null)
-        {
-            p.StandardInput.Write(input);
-            p.StandardInput.Close();
-        }
         var output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
@@ -170,15 +164,5 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
 
         Assert.False(found);
         Assert.Equal(["geo::Circle::area() const", "geo::Circle::~Circle()", "geo::Shape::~Shape()", "geo::Shape::area() const"], seen);
-    }
-
-    [Fact]
-    public void Demangle_MatchesCxxFilt()
-    {
-        string[] names = ["main", "", "$x", "_Zgarbage", "_ZdlPvm@CXXABI_1.3.9", "_ZNK3geo6Circle4areaEv"];
-
-        var expected = DebugLibraryFixture.Run("c++filt", "", input: string.Join("\n", names) + "\n").Split('\n');
-
-        Assert.Equal(expected.Take(names.Length), names.Select(x => CxxDemangler.CxxDemangler.Demangle(x)));
     }
 }

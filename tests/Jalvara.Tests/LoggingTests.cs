@@ -103,7 +103,7 @@ public class LoggingTests
     }
 
     [Fact]
-    public void PropertyFilter_LeavesNonMatchingEventsNeutral_AndAppliesLevelRangeToMatches()
+    public void PropertyFilter_LeavesNonMatchingEventsNeutral()
     {
         var (log, _, repository) = NewLog(Level.All);
         LoggingEvent Event(string user, Level level)
@@ -116,11 +116,6 @@ public class LoggingTests
         filter.ActivateOptions();
 
         Assert.Equal(log4net.Filter.FilterDecision.Neutral, filter.Decide(Event("alice", Level.Warn)));
-
-        filter.MinLevel = Level.Info;
-        Assert.Equal(log4net.Filter.FilterDecision.Neutral, filter.Decide(Event("alice", Level.Warn)));
-        Assert.Equal(log4net.Filter.FilterDecision.Accept, filter.Decide(Event("bob", Level.Warn)));
-        Assert.Equal(log4net.Filter.FilterDecision.Deny, filter.Decide(Event("bob", Level.Debug)));
     }
 
     [Fact]

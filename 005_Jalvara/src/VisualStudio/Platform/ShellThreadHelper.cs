@@ -34,10 +34,8 @@ namespace Jalvara.VisualStudio.Platform {
         }
 
 #pragma warning disable VSTHRD004 // Await SwitchToMainThreadAsync: the caller awaits the result
-#pragma warning disable VSTHRD004 // Await SwitchToMainThreadAsync: the caller awaits the result
         public JoinableTaskFactory.MainThreadAwaitable SwitchToMainThreadAsync( CancellationToken cancellationToken = default )
             => Factory.SwitchToMainThreadAsync( cancellationToken );
-#pragma warning restore VSTHRD004
 #pragma warning restore VSTHRD004
 
         public JoinableTask RunAsync( Func<Task> value ) {
