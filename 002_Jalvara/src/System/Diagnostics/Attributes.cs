@@ -115,5 +115,5 @@ namespace System.Runtime.CompilerServices
     /// The compiler calls a method marked with this attribute when the module is loaded.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
-    public sealed class ModuleInitializerAttribute : Attribute { }
+    internal sealed class ModuleInitializerAttribute : Attribute { }
 }
