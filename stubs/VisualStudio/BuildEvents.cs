@@ -1,6 +1,6 @@
 // Stand-in for Visual Studio: a plain MSBuild event source (IEventSource), in place of the build the
-// IDE runs. Raise(e) delivers an event as MSBuild's event sink does: to the event of its own kind,
-// then to StatusEventRaised (build/project/target/task started and finished) and AnyEventRaised.
+// IDE runs. Raise(e) delivers a build started/finished, message, warning or error event to the event
+// of its own kind, the ones the build logger listens to.
 using Microsoft.Build.Framework;
 
 namespace Stubs.VisualStudio {
@@ -27,16 +27,7 @@ namespace Stubs.VisualStudio {
                 case BuildWarningEventArgs m: WarningRaised?.Invoke(this, m); break;
                 case BuildStartedEventArgs m: BuildStarted?.Invoke(this, m); break;
                 case BuildFinishedEventArgs m: BuildFinished?.Invoke(this, m); break;
-                case ProjectStartedEventArgs m: ProjectStarted?.Invoke(this, m); break;
-                case ProjectFinishedEventArgs m: ProjectFinished?.Invoke(this, m); break;
-                case TargetStartedEventArgs m: TargetStarted?.Invoke(this, m); break;
-                case TargetFinishedEventArgs m: TargetFinished?.Invoke(this, m); break;
-                case TaskStartedEventArgs m: TaskStarted?.Invoke(this, m); break;
-                case TaskFinishedEventArgs m: TaskFinished?.Invoke(this, m); break;
-                case CustomBuildEventArgs m: CustomEventRaised?.Invoke(this, m); break;
             }
-            if (e is BuildStatusEventArgs status) StatusEventRaised?.Invoke(this, status);
-            AnyEventRaised?.Invoke(this, e);
         }
     }
 }

@@ -111,15 +111,8 @@ namespace Stubs.VisualStudio {
             return pceltFetched == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
         }
 
-        public int Reset() {
-            next = 0;
-            return VSConstants.S_OK;
-        }
-
-        public int GetCount(out uint pceltCount) {
-            pceltCount = (uint)items.Length;
-            return VSConstants.S_OK;
-        }
+        public int Reset() => throw new NotImplementedException();
+        public int GetCount(out uint pceltCount) => throw new NotImplementedException();
 
         public int Skip(uint celt) => throw new NotImplementedException();
         public int Clone(out IVsEnumGUID ppEnum) => throw new NotImplementedException();

@@ -23,7 +23,7 @@ namespace Stubs.VisualStudio {
             return VSConstants.S_OK;
         }
 
-        public int DeletePane(ref Guid rguidPane) => panes.Remove(rguidPane) ? VSConstants.S_OK : VSConstants.E_INVALIDARG;
+        public int DeletePane(ref Guid rguidPane) => throw new NotImplementedException();
 
         public int GetPane(ref Guid rguidPane, out IVsOutputWindowPane ppPane) {
             ppPane = panes.TryGetValue(rguidPane, out var pane) ? pane : null;
@@ -49,7 +49,7 @@ namespace Stubs.VisualStudio {
 
         public int Activate() { Activations++; return VSConstants.S_OK; }
 
-        public int Clear() { lock (text) text.Clear(); return VSConstants.S_OK; }
+        public int Clear() => throw new NotImplementedException();
 
         public int FlushToTaskList() => VSConstants.S_OK;
 
@@ -67,6 +67,6 @@ namespace Stubs.VisualStudio {
         public int OutputTaskItemStringEx(string pszOutputString, VSTASKPRIORITY nPriority, VSTASKCATEGORY nCategory, string pszSubcategory, int nBitmap, string pszFilename, uint nLineNum, string pszTaskItemText, string pszLookupKwd)
             => OutputString(pszOutputString);
 
-        public int SetName(string pszPaneName) { Name = pszPaneName; return VSConstants.S_OK; }
+        public int SetName(string pszPaneName) => throw new NotImplementedException();
     }
 }

@@ -61,7 +61,7 @@ internal abstract class LazyParser<TState, TEntry>
         }
 
         // Copied by value, so the stored state only moves forward when it is written back after
-        // each entry.
+        // each read.
         var reader = parsingState.SectionData;
         // With no section data supplied, a derived class must override LoadSectiondatas or this
         // throws.
@@ -79,8 +79,8 @@ internal abstract class LazyParser<TState, TEntry>
                 yield return entries[i];
             else
             {
-                // Taken again from the state: the section may have been loaded after the copy
-                // above, and another walk of this parser may have read further, or finished.
+                // Taken from the state before each read: the section may have been loaded after the
+                // copy above, and another walk of this parser may have read further, or finished.
                 if (DoneParsing)
                     break;
                 reader = parsingState.SectionData;

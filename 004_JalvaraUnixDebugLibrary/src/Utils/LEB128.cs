@@ -25,22 +25,11 @@ internal static class LEB128
 
     public static long ReadLEB128(ReadOnlySpan<byte> data, out int read)
     {
-        long result = 0;
-        int shift = 0;
-        byte b = 0;
-        read = 0;
-        while (read < data.Length)
-        {
-            b = data[read++];
-            if (shift < 64)
-                result |= (long)(b & 0x7f) << shift;
-            shift += 7;
-            if ((b & 0x80) == 0)
-                break;
-        }
+        var result = ReadULEB128(data, out read);
         // Sign bit of the last byte extends the value.
-        if (shift < 64 && (b & 0x40) != 0)
-            result |= -1L << shift;
-        return result;
+        int shift = 7 * read;
+        if (read > 0 && shift < 64 && (data[read - 1] & 0x40) != 0)
+            result |= ~0UL << shift;
+        return (long)result;
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 
 namespace Jalvara.Runtime
@@ -21,11 +20,7 @@ namespace Jalvara.Runtime
             ReleaseResources();
         }
 
-        protected void ThrowIfDisposed()
-        {
-            if (IsDisposed)
-                throw new ObjectDisposedException(GetType().FullName);
-        }
+        protected void ThrowIfDisposed() => Jalvara.Extensions.ThrowIfDisposed(this);
 
         protected virtual void ReleaseResources()
         {

@@ -44,6 +44,7 @@ namespace Jalvara.Diagnostics.Debug
 
             internal static void Write(MemoryStreamBase memoryStreamBase, int length)
             {
+                if (!s_instance.IsEnabled()) return;
                 s_instance.StreamWrite(
                     memoryStreamBase.ID,
                     memoryStreamBase.DebugPrefix,
@@ -52,6 +53,7 @@ namespace Jalvara.Diagnostics.Debug
 
             internal static void Read(MemoryStreamBase memoryStreamBase, int length)
             {
+                if (!s_instance.IsEnabled()) return;
                 s_instance.StreamRead(
                     memoryStreamBase.ID,
                     memoryStreamBase.DebugPrefix,

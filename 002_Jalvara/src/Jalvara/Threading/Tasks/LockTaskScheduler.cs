@@ -1238,7 +1238,7 @@ namespace Jalvara.Threading.Tasks
                     // Reports Pending until a continuation has been registered, even when the work
                     // has already finished. Canceled is reported only when the captured exception
                     // is an OperationCanceledException.
-                    return continuation != null && (HasResult || IsCancelled) ?
+                    return continuation != null && completed ?
                         (exception != null || IsCancelled || !HasResult) ?
                             ((exception?.SourceException is OperationCanceledException) ?
                             ValueTaskSourceStatus.Canceled :

@@ -8,20 +8,10 @@ namespace Jalvara.Threading.Tasks;
 /// cancelled; the result is the task array.
 /// </summary>
 public sealed class TaskWhenFinishesAwaiter : BaseAwaiter<Task[]> {
-	private int remaining;
-
 	public TaskWhenFinishesAwaiter(Task[] tasks) {
-		remaining = tasks.Length;
-		if(remaining == 0) {
-			SetResult(tasks);
-			return;
-		}
-
-		foreach(var task in tasks)
-			task.ContinueWith(_ => {
-				if(Interlocked.Decrement(ref remaining) == 0)
-					SetResult(tasks);
-			}, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+		// WhenAll finishes once every task has, in whatever state.
+		Task.WhenAll(tasks).ContinueWith(_ => SetResult(tasks), CancellationToken.None,
+			TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
 	}
 
 	public TaskWhenFinishesAwaiter GetAwaiter() => this;

@@ -14,7 +14,8 @@ namespace Jalvara.Security.Cryptography.Engines
 
         public void Init(ReadOnlyMemory<byte> key)
         {
-            this.key = key;
+            // Copied: Reset keys again from it after every message.
+            this.key = key.ToArray();
             Reset();
         }
 
