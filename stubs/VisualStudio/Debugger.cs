@@ -17,9 +17,8 @@ using Microsoft.VisualStudio.TextManager.Interop;
 
 namespace Stubs.VisualStudio {
     public class StubDebugger : IVsDebugger, IVsDebugger2 {
-        private readonly Dictionary<uint, IVsDebuggerEvents> sinks = new Dictionary<uint, IVsDebuggerEvents>();
+        private readonly SinkTable<IVsDebuggerEvents> sinks = new SinkTable<IVsDebuggerEvents>();
         private readonly List<IDebugEventCallback2> callbacks = new List<IDebugEventCallback2>();
-        private uint nextCookie = 1;
 
         public DBGMODE Mode { get; private set; } = DBGMODE.DBGMODE_Design;
 
@@ -49,13 +48,9 @@ namespace Stubs.VisualStudio {
             return VSConstants.S_OK;
         }
 
-        public int AdviseDebuggerEvents(IVsDebuggerEvents pSink, out uint pdwCookie) {
-            pdwCookie = nextCookie++;
-            sinks[pdwCookie] = pSink;
-            return VSConstants.S_OK;
-        }
+        public int AdviseDebuggerEvents(IVsDebuggerEvents pSink, out uint pdwCookie) => sinks.Advise(pSink, out pdwCookie);
 
-        public int UnadviseDebuggerEvents(uint dwCookie) => sinks.Remove(dwCookie) ? VSConstants.S_OK : VSConstants.E_INVALIDARG;
+        public int UnadviseDebuggerEvents(uint dwCookie) => sinks.Unadvise(dwCookie);
 
         public int AdviseDebugEventCallback(object punkDebuggerEvents) {
             callbacks.Add((IDebugEventCallback2)punkDebuggerEvents);

@@ -19,9 +19,8 @@ namespace Stubs.VisualStudio {
         }
 
         private readonly Dictionary<uint, Item> items = new Dictionary<uint, Item>();
-        private readonly Dictionary<uint, IVsHierarchyEvents> sinks = new Dictionary<uint, IVsHierarchyEvents>();
+        private readonly SinkTable<IVsHierarchyEvents> sinks = new SinkTable<IVsHierarchyEvents>();
         private uint nextId = 1;
-        private uint nextCookie = 1;
 
         public StubHierarchy(string name = "Project") {
             items[VSConstants.VSITEMID_ROOT] = new Item { Id = VSConstants.VSITEMID_ROOT, Name = name, Visible = true };
@@ -65,13 +64,9 @@ namespace Stubs.VisualStudio {
         // The IDE hands item ids back as VT_I4.
         private static object Box(Item item) => unchecked((int)(item?.Id ?? VSConstants.VSITEMID_NIL));
 
-        public int AdviseHierarchyEvents(IVsHierarchyEvents pEventSink, out uint pdwCookie) {
-            pdwCookie = nextCookie++;
-            sinks[pdwCookie] = pEventSink;
-            return VSConstants.S_OK;
-        }
+        public int AdviseHierarchyEvents(IVsHierarchyEvents pEventSink, out uint pdwCookie) => sinks.Advise(pEventSink, out pdwCookie);
 
-        public int UnadviseHierarchyEvents(uint dwCookie) => sinks.Remove(dwCookie) ? VSConstants.S_OK : VSConstants.E_INVALIDARG;
+        public int UnadviseHierarchyEvents(uint dwCookie) => sinks.Unadvise(dwCookie);
 
         public int GetGuidProperty(uint itemid, int propid, out Guid pguid) {
             pguid = Guid.Empty;

@@ -12,8 +12,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Stubs.VisualStudio {
     public sealed class StubMonitorSelection : IVsMonitorSelection {
-        private readonly Dictionary<uint, IVsSelectionEvents> sinks = new Dictionary<uint, IVsSelectionEvents>();
-        private uint nextCookie = 1;
+        private readonly SinkTable<IVsSelectionEvents> sinks = new SinkTable<IVsSelectionEvents>();
 
         public object DocumentFrame { get; set; }
 
@@ -32,13 +31,9 @@ namespace Stubs.VisualStudio {
             return pvarValue == null ? VSConstants.E_FAIL : VSConstants.S_OK;
         }
 
-        public int AdviseSelectionEvents(IVsSelectionEvents pSink, out uint pdwCookie) {
-            pdwCookie = nextCookie++;
-            sinks[pdwCookie] = pSink;
-            return VSConstants.S_OK;
-        }
+        public int AdviseSelectionEvents(IVsSelectionEvents pSink, out uint pdwCookie) => sinks.Advise(pSink, out pdwCookie);
 
-        public int UnadviseSelectionEvents(uint dwCookie) => sinks.Remove(dwCookie) ? VSConstants.S_OK : VSConstants.E_INVALIDARG;
+        public int UnadviseSelectionEvents(uint dwCookie) => sinks.Unadvise(dwCookie);
 
         public int GetCurrentSelection(out IntPtr ppHier, out uint pitemid, out IVsMultiItemSelect ppMIS, out IntPtr ppSC) => throw new NotImplementedException();
         public int GetCmdUIContextCookie(ref Guid rguidCmdUI, out uint pdwCmdUICookie) => throw new NotImplementedException();

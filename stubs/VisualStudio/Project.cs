@@ -24,22 +24,14 @@ namespace Stubs.VisualStudio {
     }
 
     public sealed class StubBuildableProjectCfg : IVsBuildableProjectCfg {
-        private readonly Dictionary<uint, IVsBuildStatusCallback> sinks = new Dictionary<uint, IVsBuildStatusCallback>();
-        private uint nextCookie = 1;
+        private readonly SinkTable<IVsBuildStatusCallback> sinks = new SinkTable<IVsBuildStatusCallback>();
 
         /// <summary>Whether the builds StartBuild reports succeed.</summary>
         public bool Succeeds { get; set; } = true;
 
-        /// <summary>The callbacks currently advised through AdviseBuildStatusCallback.</summary>
-        public IReadOnlyCollection<IVsBuildStatusCallback> BuildStatusCallbacks => sinks.Values;
+        public int AdviseBuildStatusCallback(IVsBuildStatusCallback pIVsBuildStatusCallback, out uint pdwCookie) => sinks.Advise(pIVsBuildStatusCallback, out pdwCookie);
 
-        public int AdviseBuildStatusCallback(IVsBuildStatusCallback pIVsBuildStatusCallback, out uint pdwCookie) {
-            pdwCookie = nextCookie++;
-            sinks[pdwCookie] = pIVsBuildStatusCallback;
-            return VSConstants.S_OK;
-        }
-
-        public int UnadviseBuildStatusCallback(uint dwCookie) => sinks.Remove(dwCookie) ? VSConstants.S_OK : VSConstants.E_INVALIDARG;
+        public int UnadviseBuildStatusCallback(uint dwCookie) => sinks.Unadvise(dwCookie);
 
         public int StartBuild(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions) {
             foreach (var sink in sinks.Values.ToList()) {

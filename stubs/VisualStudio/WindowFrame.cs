@@ -13,19 +13,14 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Stubs.VisualStudio {
     public sealed class StubWindowFrame : IVsWindowFrame, IVsWindowFrame2 {
-        private readonly Dictionary<uint, IVsWindowFrameNotify> sinks = new Dictionary<uint, IVsWindowFrameNotify>();
-        private uint nextCookie = 1;
+        private readonly SinkTable<IVsWindowFrameNotify> sinks = new SinkTable<IVsWindowFrameNotify>();
 
         /// <summary>The sinks currently advised through Advise.</summary>
         public IReadOnlyCollection<IVsWindowFrameNotify> NotifySinks => sinks.Values;
 
-        public int Advise(IVsWindowFrameNotify pNotify, out uint pdwCookie) {
-            pdwCookie = nextCookie++;
-            sinks[pdwCookie] = pNotify;
-            return VSConstants.S_OK;
-        }
+        public int Advise(IVsWindowFrameNotify pNotify, out uint pdwCookie) => sinks.Advise(pNotify, out pdwCookie);
 
-        public int Unadvise(uint dwCookie) => sinks.Remove(dwCookie) ? VSConstants.S_OK : VSConstants.E_INVALIDARG;
+        public int Unadvise(uint dwCookie) => sinks.Unadvise(dwCookie);
 
         public int Hide() {
             foreach (var sink in sinks.Values.ToList()) sink.OnShow((int)__FRAMESHOW.FRAMESHOW_WinHidden);
