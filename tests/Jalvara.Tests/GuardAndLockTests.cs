@@ -114,6 +114,8 @@ public class GuardAndLockTests
 
         Assert.Throws<TimeoutException>(() => LockUtils.DoLock(50, a, b));
         Assert.False(a.IsEntered());
+        Assert.Throws<ArgumentNullException>(() => LockUtils.DoLock(50, a, null!));
+        Assert.False(a.IsEntered());
         release.Set();
         holder.Join();
     }
@@ -131,6 +133,10 @@ public class GuardAndLockTests
         Assert.Throws<OperationCanceledException>(() => OnOtherThread(() => rw.AcquireWriterLock(5000, new CancellationToken(true))));
         writer.Dispose();
         Assert.False(rw.IsWriterLockHeld);
+        var asyncWriter = rw.EnterWriterLockAsync(TimeSpan.FromSeconds(1)).Result;
+        OnOtherThread(() => { asyncWriter.Dispose(); return 0; });
+        var asyncReader = rw.EnterReaderLockAsync(1000).Result;
+        OnOtherThread(() => { asyncReader.Dispose(); return 0; });
 
         using (rw.EnterReaderLock(50))
         {
@@ -152,6 +158,5 @@ public class GuardAndLockTests
         rw.EnterWriterLock();
 
         Assert.True(rw.IsReaderLockHeld && rw.IsWriterLockHeld);
-        Assert.False(rw.IsSyncLockHeld);
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Diagnostics.Tracing;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -30,6 +32,44 @@ public class SchedulerAndTaskTests
         scheduler.Unbind(ctx);
         scheduler.Shutdown();
         Assert.Throws<ObjectDisposedException>(() => scheduler.Run(ctx, () => 1));
+    }
+
+    // A context whose worker waits before binding it until the test has parked work for it, and once it has
+    // bound it (event 111) until the test has queued more.
+    private sealed class HeldContext : EventListener, LockTaskScheduler.IThreadBindingContext
+    {
+        public readonly ManualResetEventSlim Parked = new(), Bound = new(), Queued = new();
+
+        public void OnBind(LockTaskScheduler.Worker worker) => Parked.Wait(Long);
+
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "Jalvara-Ldap-Server") EnableEvents(source, EventLevel.Informational);
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            if (e.EventId == 111 && Equals(e.Payload![1], ToString())) { Bound.Set(); Queued.Wait(Long); }
+        }
+    }
+
+    [Fact]
+    public async Task LockTaskScheduler_RunsOneContextsWorkInTheOrderItWasQueued()
+    {
+        using var ctx = new HeldContext();
+        var scheduler = new LockTaskScheduler(1);
+        var order = new ConcurrentQueue<int>();
+        Func<int, Task> run = i => scheduler.Run(ctx, () => order.Enqueue(i)).AsTask();
+
+        var runs = Enumerable.Range(0, 5).Select(run).ToList();
+        ctx.Parked.Set();
+        Assert.True(ctx.Bound.Wait(Long));
+        runs.AddRange(Enumerable.Range(5, 5).Select(run));
+        ctx.Queued.Set();
+
+        await Task.WhenAll(runs).WaitAsync(Long);
+        Assert.Equal(Enumerable.Range(0, 10), order);
+        scheduler.Shutdown();
     }
 
     [Fact]
@@ -89,6 +129,14 @@ public class SchedulerAndTaskTests
 
         await Task.WhenAll(pending).WaitAsync(Long);
         Assert.Equal(Enumerable.Range(0, 6), order);
+
+        ISynchronizeInvoke sync = invoker;
+        Assert.Equal(42, sync.Invoke(new Func<int, int>(x => x * 2), new object[] { 21 }));
+        Assert.Equal(42, sync.EndInvoke(sync.BeginInvoke(new Func<int, int>(x => x + 1), new object[] { 41 })));
+        var faulted = sync.BeginInvoke(new Action(() => throw new InvalidOperationException()), null);
+        Assert.True(faulted.AsyncWaitHandle.WaitOne(Long));
+        var fault = Assert.Throws<TargetInvocationException>(() => sync.EndInvoke(faulted));
+        Assert.IsType<InvalidOperationException>(fault.InnerException);
     }
 
     [Fact]
@@ -134,7 +182,6 @@ public class SchedulerAndTaskTests
         var fault = new InvalidOperationException();
         var mixed = new[] { Task.FromResult(1), Task.FromException<int>(fault) };
         await TaskEx.WhenAll(mixed).WaitAsync(Long);
-        Task.FromException(fault).FireAndForget();
 
         var tcs = new TaskCompletionSource<int>();
         Assert.Same(fault, Assert.Throws<InvalidOperationException>(() => mixed[1].RethrowOrGetResult(tcs)));
@@ -193,6 +240,7 @@ public class SchedulerAndTaskTests
         var mini = new MiniStopwatch(60);
         mini.Start();
         Assert.True(fired.Wait(Long));
+        Assert.Throws<OperationCanceledException>(() => new ManualResetEvent(false).WaitOne(5000, timer));
         Thread.Sleep(20);
 
         Assert.InRange(Utils.GetElapsedMilliseconds(start), 45, 5000);
@@ -230,6 +278,5 @@ public class SchedulerAndTaskTests
         var semaphore = new SemaphoreSlim(1);
         semaphore.Enter(50, CancellationToken.None);
         Assert.Equal(0, semaphore.CurrentCount);
-        new ManualResetEvent(true).WaitOne(5000, new CancellationToken(true));
     }
 }

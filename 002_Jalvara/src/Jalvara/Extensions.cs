@@ -2214,8 +2214,6 @@ namespace Jalvara
             // per start.
             var timer = new System.Timers.Timer(span.TotalMilliseconds) { AutoReset = false };
             var cts = Pools.CancellationTokenSource.Get();
-            // The pooled source goes back to the pool when its token is cancelled.
-            var unreg = cts.Token.Register(() => Pools.CancellationTokenSource.Return(cts));
             timer.Elapsed += (_, _) => cts.Cancel();
             timer.Start();
             return new TimeoutCancellationToken(cts.Token, timer);

@@ -163,7 +163,7 @@ namespace Jalvara
                     locksTook[i] = obj;
                 }
             }
-            catch (TimeoutException)
+            catch (Exception)
             {
                 // Releases only the locks already taken. The loop stops at the first empty slot.
                 for (i = 0; locksTook[i] != null; ++i) Monitor.Exit(locksTook[i]);

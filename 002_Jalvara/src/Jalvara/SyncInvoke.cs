@@ -53,22 +53,16 @@ namespace Jalvara
 
         object ISynchronizeInvoke.EndInvoke(IAsyncResult result)
         {
-            var task = (Task)result;
-
-            // Waits only if the task is still running. The delegate's result is never returned.
-            if (!task.IsCompleted)
-            {
-                task.GetAwaiter().GetResult();
-            }
-
-            return null;
+            // BeginInvoke's task holds the delegate's result: this waits for it, or rethrows its
+            // fault.
+            return ((Task<object>)result).GetAwaiter().GetResult();
         }
 
         object ISynchronizeInvoke.Invoke(Delegate method, object[] args)
         {
-            // The delegate's return value is discarded, and null is returned.
-            Invoke(new Action(() => method.DynamicInvoke(args)));
-            return null;
+            object result = null;
+            Invoke(new Action(() => result = method.DynamicInvoke(args)));
+            return result;
         }
 
         public ValueTask InvokeAsync(Action action, CancellationToken cancellationToken = default)

@@ -52,17 +52,24 @@ namespace System.Threading
         }
 
         /// <summary>
-        /// The enter runs on a pool thread, so the per-thread held flags are recorded for that
-        /// thread.
+        /// The enter runs on a pool thread, which then gives up its held flag, so the handle
+        /// releases the lock on whichever thread disposes it.
         /// </summary>
         public Task<IDisposable> EnterReaderLockAsync(int timeout)
-            => TaskEx.Run(() => EnterReaderLock(timeout));
+            => TaskEx.Run(() => detach(EnterReaderLock(timeout), readLockHeld, readEvent));
 
         public Task<IDisposable> EnterReaderLockAsync(TimeSpan timeout)
-            => TaskEx.Run(() => EnterReaderLock(timeout));
+            => TaskEx.Run(() => detach(EnterReaderLock(timeout), readLockHeld, readEvent));
 
         public Task<IDisposable> EnterWriterLockAsync(TimeSpan timeout)
-            => TaskEx.Run(() => EnterWriterLock(timeout));
+            => TaskEx.Run(() => detach(EnterWriterLock(timeout), writeLockHeld, writeEvent));
+
+        private static IDisposable detach(IDisposable op, ThreadLocal<bool> held, SemaphoreSlim slot)
+        {
+            if (op == Disposable.NoOp) return op;
+            held.Value = false;
+            return Disposable.From(() => slot.Release());
+        }
 
         public IDisposable EnterReaderLock() => EnterReaderLock(readTimeout);
 

@@ -537,7 +537,7 @@ namespace Jalvara.Threading.Tasks
                     return new ValueTask<T>(task, token);
                 }
                 // The first request for an unbound context registers an empty parking list.
-                // RemoveConcurrentContext drains and removes it after the worker binds.
+                // RemoveConcurrentContext drains and removes it as the worker binds.
                 concurrentRuns.Add(tnx, new List<ITaskContext>());
                 Debug.Assert(concurrentRuns.Count > 0);
                 Console.WriteLine($"Adding concurrent run: {tnx.GetHashCode()}");
@@ -806,7 +806,11 @@ namespace Jalvara.Threading.Tasks
                     return false;
                 }
                 tnxDict[transaction] = worker;
-                
+                // Work parked for this context before it was bound is handed to the worker under
+                // the same lock, so it runs before any work queued once the binding is seen.
+                foreach (var pending in RemoveConcurrentContext(transaction) ?? Array.Empty<ITaskContext>())
+                    worker.ScheduleFast(pending, transaction);
+
                 // Check binding was assingned
                 Debug.Assert(tnxDict.TryGetValue(transaction, out var tnx) && tnx == worker);
 
@@ -1760,7 +1764,7 @@ namespace Jalvara.Threading.Tasks
                 token = -1;
 
                 // When the thread starts with a parameter, the context is bound before the first
-                // item runs. Items parked for that context in concurrentRuns are then moved onto
+                // item runs. Binding moves the items parked for that context in concurrentRuns onto
                 // this worker's queue.
                 if (parameter != null)
                 {
@@ -1770,7 +1774,6 @@ namespace Jalvara.Threading.Tasks
                         try
                         {
                             Context = parameter.ThreadContext;
-                            scheduleConcurrentContexts(parameter.ThreadContext);
                         }
                         catch (Exception ex)
                         {
@@ -1831,7 +1834,6 @@ namespace Jalvara.Threading.Tasks
                         try
                         {
                             this.Context = threadContext;
-                            scheduleConcurrentContexts(threadContext);
                         }
                         catch (Exception ex)
                         {
@@ -1880,18 +1882,6 @@ namespace Jalvara.Threading.Tasks
                     }
                     catch
                     {
-                    }
-                }
-
-                void scheduleConcurrentContexts(object boundContext)
-                {
-                    var pending = scheduler.RemoveConcurrentContext(boundContext);
-                    if (pending != null)
-                    {
-                        foreach (var pendingContext in pending)
-                        {
-                            ScheduleFast(pendingContext, boundContext);
-                        }
                     }
                 }
             }
