@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Jalvara.Tests;
@@ -25,6 +26,8 @@ public class BinaryTests
         Assert.Equal(0x01020304u, bytes.ReadUInt32(ByteOrder.BigEndian));
         Assert.Equal(0x04030201u, bytes.ReadUInt32(ByteOrder.LittleEndian));
         Assert.Equal((short)0x0304, bytes.ReadInt16(2, ByteOrder.BigEndian));
+        ReadOnlySpan<byte> guid = Enumerable.Range(0, 16).Select(i => (byte)(i * 0x11)).ToArray();
+        Assert.Equal(new Guid("00112233-4455-6677-8899-aabbccddeeff"), guid.ReadGuid(ByteOrder.BigEndian));
 
         var buffer = new byte[4];
         ByteOrder.BigEndian.WriteUInt32(0x01020304, buffer);
@@ -67,6 +70,7 @@ public class BinaryTests
         Assert.Equal(new byte[] { 0xF0, 0, 7 }, span);
 
         Assert.Equal(new byte[] { 1, 2, 0, 0 }, new byte[] { 1, 2 }.PadTo(4));
+        Assert.Equal(new byte[] { 1, 2, 0xFF, 0xFF }, new byte[] { 1, 2 }.PadTo(4, 0xFF));
         Assert.Equal(new byte[] { 1, 0 }, new byte[] { 1 }.Pad(1));
         Assert.Equal(new byte[] { 1, 2, 3 }, new byte[] { 1 }.Concatenate(new byte[] { 2, 3 }));
 

@@ -47,6 +47,13 @@ public class LoggingTests
         log.Verbose("v");
 
         Assert.Equal(new[] { "TRACE:t", "DEBUG:d", "INFO:i", "WARN:w", "ERROR:e", "FATAL:f", "CRITICAL:c", "VERBOSE:v" }, Lines(memory));
+
+        memory.Clear();
+        var props = new System.Collections.Generic.Dictionary<string, object> { ["p"] = 1 };
+        log.Trace("pt", props);
+        log.Trace(() => "pf", props);
+        Assert.All(memory.GetEvents(), e => Assert.Equal(1, e.Properties["p"]));
+        Assert.Equal(new[] { "TRACE:pt", "TRACE:pf" }, Lines(memory));
     }
 
     [Fact]

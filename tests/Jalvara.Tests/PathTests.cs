@@ -122,6 +122,8 @@ public sealed class PathTests : IDisposable
         Assert.Equal(3, info.Length);
         using (var reader = new StreamReader(info.CreateReadStream()))
             Assert.Equal("abc", reader.ReadToEnd());
+        var sub = fs.Root.GetDirectory(Path.GetRelativePath(fs.Root.FullPath, root)).GetDirectory("sub");
+        Assert.Equal(Path.Combine(root, "sub", "b.txt"), sub.GetFile("b.txt", false).FullPath);
 
         using var provider = new PhysicalFileProvider(root);
         Assert.Equal(new[] { "a.txt" }, provider.GetFiles().Select(f => f.Name).ToArray());

@@ -32,12 +32,13 @@ public class StreamTests
     public void MemoryStream_OverwriteAfterSeekKeepsLength_AndShrinkKeepsUnreadBytes()
     {
         using var stream = new TestStream { ReadTimeout = 2000 };
-        stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+        stream.Write(new byte[] { 1, 2, 3, 4, 5 }, 0, 5);
+        Assert.Equal(2, stream.Read(new byte[2], 0, 2));
         stream.Seek(0, StreamCursor.Write);
         stream.Write(new byte[] { 9 }, 0, 1);
-        Assert.Equal(3, stream.Length);
-        Assert.Equal(0, stream.Position);
-        Assert.Equal(new byte[] { 9, 2, 3 }, stream.ToArray().ToArray());
+        Assert.Equal(5, stream.Length);
+        Assert.Equal(3, stream.Available); // the unread bytes
+        Assert.Equal(new byte[] { 9, 2, 3, 4, 5 }, stream.ToArray().ToArray());
 
         using var big = new TestStream { ReadTimeout = 2000 };
         var data = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
@@ -89,6 +90,11 @@ public class StreamTests
         Assert.Equal(0, read);
         Assert.InRange(watch.ElapsedMilliseconds, 80, 1500);
         Assert.Throws<TimeoutException>(() => stream.Read(new byte[1], 0, 1, 50));
+
+        using var cts = new CancellationTokenSource(100);
+        watch.Restart();
+        Assert.Throws<OperationCanceledException>(() => stream.Read(new byte[3], 0, 3, 3000, cts.Token));
+        Assert.InRange(watch.ElapsedMilliseconds, 80, 2000);
     }
 
     [Fact]

@@ -24,6 +24,8 @@ public class TextAndUriTests
         Assert.True("Abc".EqualsOrdI("aBC"));
         Assert.True(new[] { "x", "y" }.ContainsO("y"));
         Assert.True("Hello".ContainsOI("ELL"));
+        Assert.False("co\u00ADop".ContainsO("coop"));
+        Assert.False("ab".ContainsO("\u00AD"));
         Assert.True(StringComparison.OrdinalIgnoreCase.ToComparer().Equals("a", "A"));
         Assert.True(StringComparison.InvariantCultureIgnoreCase.ToComparer().Equals("a", "A"));
         Assert.True(new StringBuilder("abc").StartsWith("ab"));
@@ -66,6 +68,7 @@ public class TextAndUriTests
         var set = new HashSet<Uri>(UriComparer.Instance) { new Uri("http://host/a"), new Uri("a/b", UriKind.Relative) };
         Assert.Contains(new Uri("http://Host/A/"), set);
         Assert.Contains(new Uri("A/B/", UriKind.Relative), set);
+        Assert.Contains(new Uri("a//b", UriKind.Relative), set);
     }
 
     [Fact]

@@ -104,5 +104,14 @@ public class TracingTests
         Assert.Contains(lines, l => l.Contains("] done Task "));
     }
 
-    internal sealed class TestStream : BlockingMemoryStream { }
+    internal sealed class TestStream : BlockingMemoryStream
+    {
+        public long Available;
+
+        internal override void OnDataAvailable(long count)
+        {
+            Available = count;
+            base.OnDataAvailable(count);
+        }
+    }
 }

@@ -731,7 +731,7 @@ namespace Jalvara
                 try
                 {
                     var msg = str();
-                    log.Trace(msg);
+                    log.Trace(msg, typeof(Extensions), properties);
                 }
                 catch (Exception ex)
                 {
@@ -746,7 +746,7 @@ namespace Jalvara
         public static void Trace(this ILog log, string str, IReadOnlyDictionary<string, object> properties = null)
         {
             if (IsTraceEnabled(log))
-                log.Trace(str);
+                log.Trace(str, typeof(Extensions), properties);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -131,7 +131,7 @@ namespace Jalvara
             else
             {
 
-                if (y.ToString().IndexOf("//", startIndex + 1) >= 0)
+                if (startIndex >= 0)
                 {
                     string s = y.ToString();
                     int index = s.IndexOf("?");
@@ -143,7 +143,8 @@ namespace Jalvara
                         s = s.Substring(0, index);
                     }
 
-                    return new Uri(s + p, UriKind.Relative);
+                    // The query is kept as it is; every "//" before it becomes "/".
+                    return new Uri(s.Replace("//", "/") + p, UriKind.Relative);
                 }
             }
 

@@ -257,8 +257,8 @@ public static partial class Extensions
     [DebuggerStepThrough]
     public static bool Contains(this string str, string pattern, StringComparison comparison)
     {
-        // Only the three IgnoreCase values change anything: both strings are lowered first. Every
-        // comparison value then goes through the same IndexOf(string) call.
+        // For the three IgnoreCase values both strings are lowered first; the search then uses
+        // the given comparison.
         if (comparison is StringComparison.OrdinalIgnoreCase
             or StringComparison.InvariantCultureIgnoreCase
             or StringComparison.CurrentCultureIgnoreCase)
@@ -267,7 +267,7 @@ public static partial class Extensions
             pattern = pattern.ToLower();
         }
 
-        return str.IndexOf(pattern) >= 0;
+        return str.IndexOf(pattern, comparison) >= 0;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

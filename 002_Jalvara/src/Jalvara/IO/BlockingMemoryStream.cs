@@ -91,9 +91,10 @@ namespace Jalvara.IO
 			var timer = new MiniStopwatch(timeout);
 			var readLock = ReadLock();
 			timer.Start();
-			// Waits only when nothing is buffered. The check takes the writer lock, which gives
-			// back the read lock taken above, so other readers are not held off while waiting.
-			if (!DataAvailable) dataAvailableEvent.WaitOne((TimeSpan)timer);
+			// Waits only when nothing is buffered, until data comes, the time is up or the token is
+			// cancelled. The check takes the writer lock, which gives back the read lock taken
+			// above, so other readers are not held off while waiting.
+			if (!DataAvailable) dataAvailableEvent.WaitOne((TimeSpan)timer, cancellationToken);
 			if (DataAvailable)
 			{
 				using (ReadLock())

@@ -134,10 +134,7 @@ namespace Jalvara.IO
             }
         }
 
-        public IDirectory GetDirectory(string item)
-        {
-            throw new NotImplementedException();
-        }
+        public IDirectory GetDirectory(string item) => new DirectoryObject(FileSystem, Path.Combine(FullPath, item));
 
         public IFile GetFile(string subPath, bool ignoreCase)
         {

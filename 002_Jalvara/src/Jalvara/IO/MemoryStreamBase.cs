@@ -361,7 +361,7 @@ namespace Jalvara.IO
 
                 // Length and write cursor change together under the lock; an overwrite before the
                 // end keeps the length. count is the unread bytes; for example, read position 2
-                // and write position 8 after the update give 6.
+                // and length 8 after the update give 6.
                 using( this.SyncLock() )
                 {
                     this._Length = Math.Max( this._Length, checked( this.WritePos + bufferLength ) );
@@ -369,7 +369,7 @@ namespace Jalvara.IO
 
                     // value is always positive but to avoid accidental negative
                     // we'll use checked
-                    count = checked( this.writePos - this.readPos );
+                    count = checked( this._Length - this.readPos );
                     Debug.Assert( count > 0 );
                 }
             }

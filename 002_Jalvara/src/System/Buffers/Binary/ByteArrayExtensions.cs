@@ -15,9 +15,10 @@ namespace System.Buffers.Binary
         private static readonly int UInt64Size = SizeOf(typeof(UInt64));
         public static Guid ReadGuid(this ReadOnlySpan<byte> s, ByteOrder endian)
         {
-            if (endian != ByteOrder.LittleEndian && BitConverter.IsLittleEndian) throw new NotImplementedException();
-            // Only the first 16 bytes are used; fewer make Slice throw. The byte order is not
-            // applied to the Guid layout itself.
+            // Only the first 16 bytes are used; fewer make Slice throw. In big-endian order the
+            // first three fields are read big-endian; Guid(byte[]) reads them little-endian.
+            if (endian != ByteOrder.LittleEndian)
+                return new Guid(s.ReadInt32(endian, 0), s.ReadInt16(endian, 4), s.ReadInt16(endian, 6), s.Slice(8, 8).ToArray());
             var str = new Guid(s.Slice(0, 16).ToArray());
             return str;
         }
@@ -130,7 +131,7 @@ namespace System.Buffers.Binary
             var res = new byte[checked(memory.Length + count)];
             memory.CopyTo(res);
             if (val != 0)
-                throw new NotImplementedException();
+                res.AsSpan(memory.Length).Fill(val);
             return res;
         }
 
