@@ -67,6 +67,7 @@ public class NetworkTests
     {
         Assert.Contains(LocalNetwork.GetLocalSubnets(), x => x.Address.Equals(IPAddress.Loopback) && x.IPv4Mask.Equals(Ip("255.0.0.0")));
         Assert.Equal(IPAddress.Loopback, LocalNetwork.GetBestAddress(new[] { Ip("203.0.113.9"), IPAddress.Loopback }));
+        Assert.Equal(new IPEndPoint(IPAddress.Loopback, 7001), LocalNetwork.GetBestAddress(new[] { "198.51.100.23", "127.0.0.1" }.Select(a => new IPEndPoint(Ip(a), 7001))));
         Assert.IsType<IPEndPoint>(LocalNetwork.GetEndpoints("127.0.0.1", 80));
         Assert.IsType<DnsEndPoint>(LocalNetwork.GetEndpoints("example.invalid", 80));
         Assert.Equal(new IPEndPoint(IPAddress.Loopback, 80), await new DnsEndPoint("127.0.0.1", 80).GetBestAddressAsync(CancellationToken.None));
