@@ -82,14 +82,14 @@ public class NetworkTests
         Assert.Equal(IPAddress.IPv6Loopback, await LocalNetwork.GetNetworkAddressAsync("::1"));
     }
 
-    private static (Socket server, Task<byte[]> request) NtpServer(byte[]? reply)
+    private static (Socket server, Task<byte[]> request) NtpServer(byte[]? reply, IPAddress address)
     {
-        var server = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        server.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        var server = new Socket(address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+        server.Bind(new IPEndPoint(address, 0));
         var request = Task.Run(() =>
         {
             var buffer = new byte[100];
-            EndPoint client = new IPEndPoint(IPAddress.Any, 0);
+            EndPoint client = new IPEndPoint(address, 0);
             var count = server.ReceiveFrom(buffer, ref client);
             if (reply != null) server.SendTo(reply, client);
             return buffer.AsSpan(0, count).ToArray();
@@ -103,7 +103,8 @@ public class NetworkTests
         var reply = new byte[48];
         // 2020-01-01T00:00:00Z is 3786825600 s after 1900; the fraction 0x80000000 adds 500 ms.
         new byte[] { 0xE1, 0xB6, 0x5F, 0x80, 0x80, 0, 0, 0 }.CopyTo(reply, 40);
-        var (server, request) = NtpServer(reply);
+        // The server listens on [::1]: the client's socket takes the endpoint's address family.
+        var (server, request) = NtpServer(reply, IPAddress.IPv6Loopback);
         using (server)
         {
             var time = await LocalNetwork.GetNetworkTimeAsync((IPEndPoint)server.LocalEndPoint!, CancellationToken.None);
@@ -118,7 +119,7 @@ public class NetworkTests
     [Fact(Timeout = 8000)]
     public async Task NetworkTime_LostReply_EndsAfterReceiveTimeoutOrOnCancel()
     {
-        var (server, _) = NtpServer(null);
+        var (server, _) = NtpServer(null, IPAddress.Loopback);
         using (server)
         {
             var endPoint = (IPEndPoint)server.LocalEndPoint!;
