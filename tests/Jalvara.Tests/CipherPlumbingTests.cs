@@ -25,11 +25,12 @@ public class CipherPlumbingTests
         // TransformBlock over a span gives what the transform writes: "hello" → F6C4552186.
         Assert.Equal("F6C4552186", Convert.ToHexString(aes.CreateEncryptor().TransformBlock(plain.AsSpan())));
 
-        // The hash helper feeds the hash and hands back the bytes it copied.
+        // The hash helper feeds the hash and hands back the bytes it copied, however many.
+        var data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
         using var sha = SHA256.Create();
-        Assert.Equal(plain, sha.TransformBlock(plain));
+        Assert.Equal(data, sha.TransformBlock(data));
         sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
-        Assert.Equal(SHA256.HashData(plain), sha.Hash);
+        Assert.Equal(SHA256.HashData(data), sha.Hash);
 
         // BufferedStreamCipher over the RC4 engine: the classic "Key"/"Plaintext" vector.
         var asm = typeof(CfbAes).Assembly;

@@ -11,12 +11,12 @@ namespace System;
 public static partial class Extensions
 {
     /// <summary>
-    /// Returns only the bytes TransformBlock reports as written, copied out of a fixed 1024-byte
-    /// scratch buffer.
+    /// Returns only the bytes TransformBlock reports as written, copied out of a scratch buffer
+    /// as long as the input.
     /// </summary>
     public static byte[] TransformBlock(this System.Security.Cryptography.HashAlgorithm algorithm, byte[] data, int len = 16)
     {
-        var buffer = new byte[1024];
+        var buffer = new byte[data.Length];
         var length = algorithm.TransformBlock(
             data, 0,
             data.Length, buffer,
