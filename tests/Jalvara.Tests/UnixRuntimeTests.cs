@@ -25,7 +25,8 @@ public class UnixRuntimeTests
         DllHandle libm = UnixRuntime.DlOpen("libm.so.6");
         Assert.Equal(Math.Cos(0.5), UnixRuntime.DlSym<Cos>(libm, "cos")(0.5));
 
-        // LoadFunction searches only LD_LIBRARY_PATH, /usr/local/lib and /usr/lib for a bare name; a full path always works.
+        // A bare name outside LD_LIBRARY_PATH, /usr/local/lib and /usr/lib goes to dlopen; a full path is taken as is.
+        Assert.Equal(0.8775825618903728, UnixRuntime.LoadFunction<Cos>("libm.so.6", "cos")(0.5));
         Assert.True(UnixRuntime.DlAddress(UnixRuntime.DlSym(libm, "cos"), out var info));
         Assert.Equal(Math.Cos(0.5), UnixRuntime.LoadFunction<Cos>(info.PathName, "cos")(0.5));
     }
@@ -39,7 +40,7 @@ public class UnixRuntimeTests
             Assert.Contains("': libnothere.so.9", Assert.Throws<DllNotFoundException>(() => UnixRuntime.DlOpen("libnothere.so.9")).Message);
             Assert.EndsWith("no_such_fn", Assert.Throws<EntryPointNotFoundException>(() => UnixRuntime.DlSym(libm, "no_such_fn")).Message);
         }
-        Assert.Throws<FileNotFoundException>(() => UnixRuntime.LoadFunction<Cos>("libnothere.so.9", "cos"));
+        Assert.Contains("': libnothere.so.9", Assert.Throws<DllNotFoundException>(() => UnixRuntime.LoadFunction<Cos>("libnothere.so.9", "cos")).Message);
         Assert.Throws<FileNotFoundException>(() => UnixRuntime.DlOpen("/no/such/lib.so"));
     }
 

@@ -116,8 +116,8 @@ namespace Jalvara.Runtime
 
 
             string? fpath;
-            // Unlike DlOpen, an unresolved relative name fails here instead of being handed to
-            // dlopen.
+            // As in DlOpen, a relative name not found in the library paths is handed to dlopen,
+            // whose own search rules apply.
             if (Path.IsPathRooted(libName))
             {
                 if (!System.IO.File.Exists(libName))
@@ -126,9 +126,7 @@ namespace Jalvara.Runtime
             }
             else
             {
-                fpath = findDynamicLibrary(libName, throwOnNotFoundd: false);
-                if (fpath.IsMissing())
-                    throw new FileNotFoundException(null, libName);
+                fpath = findDynamicLibrary(libName, throwOnNotFoundd: false) ?? libName;
             }
             
             // The handle is not closed, so the library stays loaded for the life of the returned
