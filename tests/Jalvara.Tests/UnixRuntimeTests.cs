@@ -90,7 +90,7 @@ public class UnixRuntimeTests
         {
             Directory.CreateDirectory(Path.Combine(dir, "a"));
             File.CreateSymbolicLink(Path.Combine(dir, "link"), Path.Combine(dir, "a"));
-            Assert.Equal(UnixRuntime.RealPath(Path.Combine(dir, "a")), UnixRuntime.RealPath(Path.Combine(dir, "link/../link/.")));
+            Assert.Equal(Path.Combine(dir, "a"), UnixRuntime.RealPath(Path.Combine(dir, "link/../link/.")));
         }
         finally { Directory.Delete(dir, true); }
     }
