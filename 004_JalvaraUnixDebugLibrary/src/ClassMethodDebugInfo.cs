@@ -16,10 +16,11 @@ namespace Jalvara.Unix.DebugLibrary {
         public string? Signature => signature.Value;
 
         /// <summary>
-        /// The casts to uint reinterpret the declared line and column read from the entry.
+        /// The casts to uint reinterpret the declared line and column read from the entry; each is
+        /// 0 when the entry has none, as for a destructor the compiler wrote.
         /// </summary>
-        public uint Line => (uint) entry.GetDeclLine();
-        public uint Column => (uint) entry.GetDeclColumn();
+        public uint Line => entry.Has(Utils.DwarfAttributeKind.DeclLine) ? (uint) entry.GetDeclLine() : 0;
+        public uint Column => entry.Has(Utils.DwarfAttributeKind.DeclColumn) ? (uint) entry.GetDeclColumn() : 0;
 
         internal ClassMethodDebugInfo(CompilationUnit compilationUnit, DebugInformationEntry entry) {
             CompilationUnit = compilationUnit;

@@ -42,6 +42,15 @@ public sealed class DebugLibraryFixture : IDisposable
         }
         }
 
+        namespace zoo {
+        class Goat : public geo::Shape {
+        public:
+            double area() const override { return 1.0; }
+        };
+
+        double graze() { return Goat().area(); }
+        }
+
         """;
 
     private const string Main = """
@@ -102,6 +111,11 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
         // Destructor entries have fixed-size attributes, decoded only on demand.
         Assert.True(binary.TryGetMethod(m => m.Signature == "geo::Shape::~Shape()", out var dtor));
         Assert.Equal((4u, 13u), (dtor.Line, dtor.Column));
+
+        // Before geo::Shape::area the predicate reads Line of zoo::Goat's destructor, which the
+        // compiler wrote without a declared line.
+        Assert.True(binary.TryGetMethod(m => m.Line == 5, out var pure));
+        Assert.Equal("geo::Shape::area() const", pure.Signature);
     }
 
     [Fact]
@@ -163,6 +177,6 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
         }, out _);
 
         Assert.False(found);
-        Assert.Equal(["geo::Circle::area() const", "geo::Circle::~Circle()", "geo::Shape::~Shape()", "geo::Shape::area() const"], seen);
+        Assert.Equal(["zoo::Goat::area() const", "zoo::Goat::~Goat()", "geo::Shape::~Shape()", "geo::Shape::area() const", "geo::Circle::area() const", "geo::Circle::~Circle()"], seen);
     }
 }
