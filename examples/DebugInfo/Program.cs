@@ -1,4 +1,6 @@
-// Prints where a C++ class method is declared, read from an ELF file's DWARF debug information.
+// Prints the line and column where a C++ class method is declared, read from an ELF file's DWARF
+// debug information, and the compilation unit whose entries hold it. The declaration may be in
+// another file, such as a header.
 // Usage: DebugInfo <elf-file> "<signature>", e.g. DebugInfo ./app "geo::Circle::area() const"
 using System;
 using Jalvara.Unix.DebugLibrary;
@@ -14,7 +16,8 @@ try {
         Console.Error.WriteLine($"{args[1]}: not found");
         return 1;
     }
-    Console.WriteLine($"{method.CompilationUnit.FullPath}:{method.Line}:{method.Column}");
+    Console.WriteLine($"declared at line {method.Line}, column {method.Column}");
+    Console.WriteLine($"compilation unit: {method.CompilationUnit.FullPath}");
     return 0;
 } finally {
     binary.Close();
