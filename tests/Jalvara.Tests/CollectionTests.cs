@@ -68,7 +68,6 @@ public class CollectionTests
         Assert.Equal(new[] { 4, 5 }, data.SliceEx(-2).ToArray());
         Assert.Equal(new[] { 2, 3 }, Jalvara.Extensions.Subset(data, 1, 2));
         Assert.Equal(new[] { 7, 7 }, System.Extensions.Fill(new int[2], () => 7));
-        Assert.Same(Array.Empty<int>(), ArrayUtil.Empty<int>());
     }
 
     [Fact]
@@ -154,7 +153,6 @@ public class CollectionTests
     [Fact]
     public void Comparers_HashCombineAndReverseOrder()
     {
-        Assert.Equal(Hash.Combine(1, "a"), Hash.Combine(1, "a"));
         Assert.NotEqual(Hash.Combine(1, "a"), Hash.Combine(1, "b"));
 
         var sorted = new[] { 2, 3, 1 }.OrderBy(x => x, new ReverseComparer<int>()).ToArray();

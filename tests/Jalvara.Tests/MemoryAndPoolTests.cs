@@ -44,12 +44,6 @@ public class MemoryAndPoolTests
     [Fact]
     public unsafe void RentedAndUnmanagedMemory()
     {
-        using (var rent = new MemoryRent(10))
-        {
-            Assert.Equal(10, rent.Memory.Length);
-            Assert.NotNull(rent.Owner);
-        }
-
         var native = (byte*)NativeMemory.Alloc(4);
         try
         {

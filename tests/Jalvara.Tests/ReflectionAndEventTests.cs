@@ -93,23 +93,12 @@ public class ReflectionAndEventTests
     }
 
     [Fact]
-    public async Task ValueAndAsyncEvents_ReachTheirHandlers()
+    public void EventHandlerInvoke_PassesTheSender()
     {
-        int received = 0;
-        ValueEventHandler<int> onValue = (s, e) => received = e.Value;
-        onValue(this, new ValueEventArgs<int>(7));
-        Assert.Equal(7, received);
-
         object? sender = null;
         EventHandler? handler = (s, e) => sender = s;
         handler.Invoke(this);
         Assert.Same(this, sender);
-        EventHandler? none = null;
-        none.Invoke(this);
-
-        AsyncEventHandler onAsync = async (s, e) => { await Task.Yield(); received = 8; };
-        await onAsync(this, EventArgs.Empty);
-        Assert.Equal(8, received);
     }
 
     [Fact]

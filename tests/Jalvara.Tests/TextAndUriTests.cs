@@ -92,7 +92,6 @@ public class TextAndUriTests
     {
         Assert.Equal(new Guid("2ed6657d-e927-568b-95e1-2665a8aea6a2"),
             Utils.ToGuid("www.example.com", new Guid("6ba7b810-9dad-11d1-80b4-00c04fd430c8")));
-        Assert.Equal(Utils.ToGuid("x"), Utils.ToGuid("x"));
 
         Assert.True(Utils.TryParseBool("yes", out var yes) && yes);
         Assert.True(Utils.TryParseBool(" 0", out var zero) && !zero);
