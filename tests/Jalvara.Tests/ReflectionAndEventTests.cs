@@ -4,7 +4,6 @@ using System.ComponentModel.Design;
 using System.Linq;
 using System.Reflection;
 using System.Security;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Jalvara.Tests;
