@@ -46,6 +46,11 @@ namespace Jalvara.VisualStudio.Tests
             Assert.Equal("/home/u/proj/app", result.RemoteProjectDirectory);
             Assert.Equal("/home/u/proj", result.RemoteDeploymentDirectory);
             Assert.Equal(new RemotePathHelper.DirectoryMapping("/src/repo/lib", "/home/u/proj/lib"), result.SharedItemsMappings.Single());
+
+            result = RemotePathHelper.MapProjectDirectory("/w/a/b/app", "/r", new[] { "/w/a/lib" });
+
+            Assert.Equal("/r/b/app", result.RemoteProjectDirectory);
+            Assert.Equal("/r/lib", result.SharedItemsMappings.Single().Remote);
         }
 
         [Fact]

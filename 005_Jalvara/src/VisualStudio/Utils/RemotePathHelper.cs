@@ -36,8 +36,8 @@ namespace Jalvara.VisualStudio.Utils
                 if (currentHops > highestHops)
                 {
                     highestHops = currentHops;
-                    // Example: 2 hops gives "..\.." and resolves to the project's grandparent.
-                    var rel = string.Join("\\", Enumerable.Range(0, currentHops).Select(x => ".."));
+                    // Example: 2 hops gives "../.." (on Windows "..\..") and resolves to the project's grandparent.
+                    var rel = string.Join(Path.DirectorySeparatorChar.ToString(), Enumerable.Range(0, currentHops).Select(x => ".."));
                     currentProjDir = Path.GetFullPath(Path.Combine(localProjectDir, rel));
                 }
             }
