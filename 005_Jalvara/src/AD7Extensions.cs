@@ -784,7 +784,7 @@ namespace Jalvara
             if (!(process is IDebugProcess3 proc3))
                 return false;
 
-            return ErrorHandler.Succeeded(proc3.Step(thread, kind, unit).NoFail());
+            return ErrorHandler.Succeeded(proc3.Step(thread, kind, unit));
         }
         public static bool StepInto(this IDebugProcess2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_INTO, unit);
         public static bool StepOut(this IDebugProcess2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_OUT, unit);

@@ -183,7 +183,7 @@ namespace Stubs.VisualStudio {
     }
 
     /// <summary>A debugged process: its file name; records the calls it gets.</summary>
-    public sealed class StubProcess : IDebugProcess2 {
+    public sealed class StubProcess : IDebugProcess2, IDebugProcess3 {
         private readonly string fileName;
 
         public StubProcess(string fileName) => this.fileName = fileName;
@@ -200,6 +200,15 @@ namespace Stubs.VisualStudio {
             return VSConstants.S_OK;
         }
 
+        /// <summary>Steps a thread of this process; a thread of another process can't be stepped here.</summary>
+        public int Step(IDebugThread2 pThread, enum_STEPKIND sk, enum_STEPUNIT Step) {
+            pThread.GetProgram(out var program);
+            program.GetProcess(out var process);
+            if (process != this) return VSConstants.E_FAIL;
+            Calls.Add($"{nameof(Step)} {sk} {Step}");
+            return VSConstants.S_OK;
+        }
+
         public int GetInfo(enum_PROCESS_INFO_FIELDS Fields, PROCESS_INFO[] pProcessInfo) => throw new NotImplementedException();
         public int EnumPrograms(out IEnumDebugPrograms2 ppEnum) => throw new NotImplementedException();
         public int GetServer(out IDebugCoreServer2 ppServer) => throw new NotImplementedException();
@@ -212,6 +221,14 @@ namespace Stubs.VisualStudio {
         public int GetAttachedSessionName(out string pbstrSessionName) => throw new NotImplementedException();
         public int EnumThreads(out IEnumDebugThreads2 ppEnum) => throw new NotImplementedException();
         public int GetPort(out IDebugPort2 ppPort) => throw new NotImplementedException();
+        public int Execute(IDebugThread2 pThread) => throw new NotImplementedException();
+        public int Continue(IDebugThread2 pThread) => throw new NotImplementedException();
+        public int GetDebugReason(enum_DEBUG_REASON[] pReason) => throw new NotImplementedException();
+        public int SetHostingProcessLanguage(ref Guid guidLang) => throw new NotImplementedException();
+        public int GetHostingProcessLanguage(out Guid pguidLang) => throw new NotImplementedException();
+        public int DisableENC(EncUnavailableReason reason) => throw new NotImplementedException();
+        public int GetENCAvailableState(EncUnavailableReason[] pReason) => throw new NotImplementedException();
+        public int GetEngineFilter(GUID_ARRAY[] pEngineArray) => throw new NotImplementedException();
     }
 
     /// <summary>A program of a process; records the calls it gets.</summary>

@@ -332,6 +332,11 @@ namespace Jalvara.VisualStudio.Tests
             Assert.Equal(new[] { "Step STEP_OVER STEP_STATEMENT", "CauseBreak" }, program.Calls);
             Assert.Equal(new[] { "CauseBreak" }, process.Calls);
 
+            Assert.True(process.StepInto(thread));
+            // The process can't step a thread of another process: the step fails.
+            Assert.False(process.StepOut(new StubThread(new StubProgram(new StubProcess("/home/u/other")))));
+            Assert.Equal(new[] { "CauseBreak", "Step STEP_INTO STEP_STATEMENT" }, process.Calls);
+
             var location = new StubCodeContext(LanguageIds.Cpp) { Document = new StubDocumentContext("/src/app/main.cpp", 11, 12) }.GetLocation();
             var sameFile = new StubDocumentContext("/src/app/./main.cpp", 11, 12).GetLocation();
             var later = new StubDocumentContext("/src/app/main.cpp", 20, 20).GetLocation();
