@@ -14,7 +14,20 @@ namespace Jalvara.VisualStudio
   /// </summary>
   public sealed class ShellEvents
   {
-    public static event EventHandler ShutdownStarted;
+    private static EventHandler s_shutdownStarted;
+    /// <summary>
+    /// Subscribing creates the listener that raises the event, after adding the handler so the
+    /// initial read reaches it.
+    /// </summary>
+    public static event EventHandler ShutdownStarted
+    {
+      add
+      {
+        s_shutdownStarted += value;
+        var _ = Listener;
+      }
+      remove => s_shutdownStarted -= value;
+    }
 
     private static ShellPropertyListener s_listener;
     /// <summary>
@@ -53,7 +66,7 @@ namespace Jalvara.VisualStudio
           // already begun.
           if(SetProperty(ref shutdownStarted, value))
           {
-            ShellEvents.ShutdownStarted?.Invoke(this, EventArgs.Empty);
+            s_shutdownStarted?.Invoke(this, EventArgs.Empty);
           }
         }
       }
