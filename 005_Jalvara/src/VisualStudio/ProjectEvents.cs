@@ -18,11 +18,12 @@ namespace Jalvara.VisualStudio
     private static ProjectEventManager s_instance;
     /// <summary>
     /// The manager advises COM services, so it is created on the main thread, blocking a background
-    /// caller until the switch completes.
+    /// caller until the switch completes. A manager whose last handler left was unadvised, so a new
+    /// one is created.
     /// </summary>
     private static ProjectEventManager getInstance()
     {
-      if (s_instance == null)
+      if (s_instance == null || s_instance.References == 0)
       {
         if (ThreadHelper.CheckAccess())
         {
@@ -45,8 +46,6 @@ namespace Jalvara.VisualStudio
     {
       add
       {
-        // Reassigns s_instance because a remove that dropped the count to zero leaves the old
-        // manager unadvised, while getInstance may still hand it back.
         s_instance = getInstance();
         s_instance.BuildBegin += value;
         s_instance.References++;
