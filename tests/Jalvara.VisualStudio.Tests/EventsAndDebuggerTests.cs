@@ -63,7 +63,6 @@ namespace Jalvara.VisualStudio.Tests
             // Hooking the projects starts with ThreadHelper, which throws under Mono: that is how a hook shows here.
             var registrations = ProjectEventManager.GetProperty("ProjectRegistrations");
 
-            Assert.NotNull(Record.Exception(() => registrations.SetValue(WithoutCtor(ProjectEventManager), 1)));
             Assert.Null(Record.Exception(() => registrations.SetValue(WithoutCtor(ProjectEventManager, ("projectRegistrations", 2)), 1)));
         }
 

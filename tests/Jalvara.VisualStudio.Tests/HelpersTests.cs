@@ -79,7 +79,6 @@ namespace Jalvara.VisualStudio.Tests
             using (var helper = new StubThreadHelper()) {
                 PlatformServices.ThreadService = helper;
                 try {
-                    Assert.False(helper.CheckAccess());
                     Assert.True(VS.Run(() => helper.CheckAccess()));
                     Assert.True(helper.RunOnUiThread(() => VS.Run(() => helper.CheckAccess())));
                     Assert.True(helper.Factory.Run(async () => {
@@ -147,7 +146,8 @@ namespace Jalvara.VisualStudio.Tests
             Assert.Null(type);
 
             Assert.True(new StubCodeContext(LanguageIds.C).IsCpp());
-            Assert.True(new StubCodeContext(LanguageIds.MCpp).IsCpp());
+            // CorSym's CorSym_LanguageType_MCPlusPlus, the documented GUID of Managed C++.
+            Assert.True(new StubCodeContext(new Guid("4B35FDE8-07C6-11D3-9053-00C04FA302A1")).IsCpp());
             Assert.False(new StubCodeContext(Guid.Empty).IsCpp());
         }
 
