@@ -2,8 +2,8 @@
 // IThreadHelper over a new JoinableTaskContext whose main thread is a dedicated thread running a
 // message loop, as the IDE's UI thread does. Install it with
 // PlatformServices.ThreadService = new StubThreadHelper().
-// IThreadHelper is declared in Jalvara.VisualStudio, which references this stubs project, so this
-// file is compiled by the test project (it is excluded from VisualStudio.Stubs.csproj).
+// IThreadHelper is declared in Jalvara.VisualStudio, which this host stand-in doesn't reference, so
+// this file is compiled by the test project (it is excluded from VisualStudio.Stubs.csproj).
 using System;
 using System.Collections.Concurrent;
 using System.Threading;

@@ -1,5 +1,6 @@
-// Stand-in for Visual Studio: the IDE-private interop assembly that declares these debugger event
-// interfaces is served by no package registry. Plain empty declarations in the same namespace.
+// Stand-in for the four Microsoft.VisualStudio.Debugger.Interop.Internal debugger event interfaces: the
+// IDE-private interop assembly that declares them is served by no package registry. Plain empty
+// declarations in the same namespace.
 // The IIDs below are this stand-in's own values, not the IDE's: inside a real IDE no event would
 // match them until the real IIDs are put in.
 using System.Runtime.InteropServices;
