@@ -102,6 +102,9 @@ public class TracingTests
         Assert.Contains(lines, l => l.StartsWith("Trace:[Thread ") && l.Contains("] created ("));
         Assert.Contains(lines, l => l.Contains("] exec task "));
         Assert.Contains(lines, l => l.Contains("] done Task "));
+
+        EventTrace.Tpl.ThreadUnbind(Environment.CurrentManagedThreadId, null);
+        Assert.Contains(tplLog.Snapshot(), l => l.EndsWith("] Unbind ''"));
     }
 
     internal sealed class TestStream : BlockingMemoryStream

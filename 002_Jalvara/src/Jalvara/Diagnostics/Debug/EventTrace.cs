@@ -448,7 +448,7 @@ public static class Keywords
             {
                 if (InfoEnabled)
                 {
-                    var oldValueString = oldValue.ToString() ?? string.Empty;
+                    var oldValueString = oldValue?.ToString() ?? string.Empty;
                     Instance.SchedulerThreadUnbind(threadId, oldValueString);
                 }
             }
