@@ -64,6 +64,8 @@ public class BinaryTests
         Assert.Equal("", new byte[0].ToHex());
         Assert.True(new byte[] { 1, 2 }.BinaryEqual(new byte[] { 1, 2 }));
         Assert.False(new byte[] { 1, 2 }.BinaryEqual(new byte[] { 1, 3 }));
+        Assert.True(ReadOnlySpan<byte>.Empty.BinaryEqual(ReadOnlySpan<byte>.Empty));
+        Assert.True(new byte[0].BinaryEqual(ReadOnlySpan<byte>.Empty));
 
         var span = new byte[] { 0xFF, 0x0F, 7 };
         span.AsSpan().Xor(new byte[] { 0x0F, 0x0F });

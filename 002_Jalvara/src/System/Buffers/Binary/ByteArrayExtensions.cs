@@ -327,10 +327,9 @@ namespace System.Buffers.Binary
         {
             if (bts.Length != bts2.Length)
                 return false;
-            // Two empty spans compare unequal here, and so do the overloads that forward to this
-            // one.
+            // Two empty spans compare equal, as in the memory-to-memory overload.
             if (bts.Length == 0 || bts2.Length == 0)
-                return false;
+                return true;
             for (var i = 0; i < bts.Length; i++)
             {
                 if (bts[i] != bts2[i])
@@ -349,7 +348,7 @@ namespace System.Buffers.Binary
             if (bts.Length != bts2.Length)
                 return false;
             if (bts.Length == 0 || bts2.Length == 0)
-                return false;
+                return true;
             for (var i = 0; i < bts.Length; i++)
             {
                 if (bts[i] != bts2[i])
