@@ -93,6 +93,7 @@ public sealed class PathTests : IDisposable
         var comparer = PathComparer.Default;
         Assert.True(comparer.Equals("/tmp/a/", "/tmp/a"));
         Assert.Contains("/tmp/a", new HashSet<string>(new[] { "/tmp/a/" }, comparer));
+        Assert.Equal(0, comparer.Compare(null, ""));
 
         // Two different paths with the same hash (string hashing is randomized per process).
         var seen = new Dictionary<int, string>();
@@ -121,6 +122,7 @@ public sealed class PathTests : IDisposable
         Assert.True(info.Exists);
         Assert.Equal(3, info.Length);
         using (var reader = new StreamReader(info.CreateReadStream()))
+        using (info.CreateReadStream())
             Assert.Equal("abc", reader.ReadToEnd());
         var sub = fs.Root.GetDirectory(Path.GetRelativePath(fs.Root.FullPath, root)).GetDirectory("sub");
         Assert.Equal(Path.Combine(root, "sub", "b.txt"), sub.GetFile("b.txt", false).FullPath);

@@ -251,6 +251,7 @@ public class SchedulerAndTaskTests
         Assert.Throws<TimeoutException>(() => mini.Counter);
         Assert.Equal(-1, new MiniStopwatch(Timeout.Infinite).RemainingMilliseconds);
         Assert.Equal(1577836800, Epoch.Unix.TotalSeconds(new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc)));
+        Assert.Equal(1577836800e9, Epoch.Unix.TotalNanoSeconds(new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime()));
     }
 
     [Fact]

@@ -26,8 +26,8 @@ namespace Jalvara
 				// 1e9 ns divided by 10,000,000 ticks per second gives 100 ns per tick. One second
 				// after the epoch is 10,000,000 ticks, which gives 1e9.
 				const double c = 1000000000.0 / TimeSpan.TicksPerSecond;
-				// Ticks are subtracted as given, without converting dt to UTC first.
-				var t = checked(dt.Ticks - DateTime.Ticks);
+				// dt is converted to UTC first, as TotalSeconds does.
+				var t = checked(dt.ToUniversalTime().Ticks - DateTime.Ticks);
 				return t * c;
 			}
 

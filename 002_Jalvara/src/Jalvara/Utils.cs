@@ -241,16 +241,18 @@ public static class Utils
     public static class Random
     {
         private static global::System.Random? s_random;
+        private static readonly object s_lock = new();
         /// <summary>
         /// Created on first use without locking. Concurrent first calls may each create an
         /// instance, and the last one written wins.
         /// </summary>
         public static System.Random Shared => s_random ??= new ();
 
-        public static int Next() => Shared.Next();
-        public static int Next(int min, int max) => Shared.Next(min, max);
-        public static int Next(int max) => Shared.Next(max);
-        public static void NextBytes(byte[] buffer) => Shared.NextBytes(buffer);
+        // System.Random is not thread-safe, so these calls take the instance in turn.
+        public static int Next() { lock (s_lock) return Shared.Next(); }
+        public static int Next(int min, int max) { lock (s_lock) return Shared.Next(min, max); }
+        public static int Next(int max) { lock (s_lock) return Shared.Next(max); }
+        public static void NextBytes(byte[] buffer) { lock (s_lock) Shared.NextBytes(buffer); }
     }
     internal static class GuidUtility
     {

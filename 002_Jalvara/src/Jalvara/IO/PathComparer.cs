@@ -28,9 +28,8 @@ namespace Jalvara.IO
         /// </summary>
         public int Compare(string x, string y)
         {
-            // A missing x sorts first and is checked before y, so two missing paths give -1, not
-            // 0.
-            if( x.IsMissing() ) return -1;
+            // A missing path sorts first, and two missing paths are equal.
+            if( x.IsMissing() ) return y.IsMissing() ? 0 : -1;
             if( y.IsMissing() ) return 1;
             var a = normalize( x );
             var b = normalize( y );

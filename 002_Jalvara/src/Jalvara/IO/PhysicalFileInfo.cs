@@ -35,6 +35,6 @@ internal class PhysicalFileInfo : IFileInfo {
 	public Stream CreateReadStream() {
 		if(IsDirectory) throw new InvalidOperationException();
 		if(!Exists) throw new FileNotFoundException();
-		return File.Open(path, FileMode.Open);
+		return File.OpenRead(path);
 	}
 }
