@@ -48,7 +48,8 @@ public class RuntimeTests
 
         pending.SetResult(1);
         await all;
-        await tasks;
+        Task[] finished = await tasks;
+        Assert.Equal(tasks, finished);
         Assert.True(Array.Empty<Task>().WhenAll().IsCompleted);
     }
 

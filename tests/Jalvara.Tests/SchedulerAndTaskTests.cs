@@ -27,7 +27,15 @@ public class SchedulerAndTaskTests
 
         Assert.Equal(42, await scheduler.Run(ctx, () => { thread = Environment.CurrentManagedThreadId; return 42; }).AsTask().WaitAsync(Long));
         Assert.Equal(thread, await scheduler.Run(ctx, () => Environment.CurrentManagedThreadId).AsTask().WaitAsync(Long));
+        Assert.Equal(thread, await scheduler.Run(ctx, () =>
+        {
+            int sent = 0;
+            SynchronizationContext.Current!.Send(_ => sent = Environment.CurrentManagedThreadId, null);
+            return sent;
+        }).AsTask().WaitAsync(Long));
         Assert.Equal(7, await Task.Factory.StartNew(() => 7, CancellationToken.None, TaskCreationOptions.None, scheduler).WaitAsync(Long));
+        await scheduler.Run(() => { }, TaskScheduleFlag.None).AsTask().WaitAsync(Long);
+        Assert.Equal(0, typeof(LockTaskScheduler).GetField("nbQueuedTasks", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(scheduler));
 
         scheduler.Unbind(ctx);
         scheduler.Shutdown();
@@ -115,6 +123,14 @@ public class SchedulerAndTaskTests
         Assert.Equal(thread, await bound.Run(ctx, () => Environment.CurrentManagedThreadId).AsTask().WaitAsync(Long));
         unbound.Shutdown();
         bound.Shutdown();
+
+        var cleaned = new LockTaskScheduler();
+        var contexts = Enumerable.Range(0, 6).Select(_ => new object()).ToArray();
+        await Task.WhenAll(contexts.Select(c => cleaned.Run(c, () => { }).AsTask())).WaitAsync(Long);
+        await Task.Delay(50);
+        Assert.Equal(0, cleaned.Cleanup());
+        await cleaned.Run(contexts[0], () => { }).AsTask().WaitAsync(Long);
+        cleaned.Shutdown();
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public abstract class BaseAwaiter<T> : INotifyCompletion {
 
 	public virtual bool IsCompleted { get; private set; }
 
-	public object GetResult() => result;
+	public T GetResult() => result;
 
 	protected void SetResult(T result) {
 		List<Action>? previousContinuations = null;

@@ -413,11 +413,11 @@ namespace Jalvara.Threading.Tasks
             workParameter = null;
             // A worker created with an initial item is counted busy before it starts, so it is not
             // seen as free. ExecuteTasks balances this with onWorkerDone after running that item.
-            // The null task leaves the queued counter unchanged.
+            // It was not taken from the shared queue, so the queued counter stays unchanged.
             if (taskContext != null || threadContext != null)
             {
                 workParameter = createParameter(taskContext, threadContext, token);
-                onWorkerBusy(worker, null);
+                onWorkerBusy(worker, false);
             }
 
             thread.Start(workParameter);
@@ -728,8 +728,8 @@ namespace Jalvara.Threading.Tasks
                     continue;
                 }
 
-                // Worker is sleeping AND has no task scheduled AND is not removed yet -> Remove
-                if (!worker.IsWorking && worker.NbScheduledTasks <= 0 &&
+                // Worker is sleeping AND unbound AND has no task scheduled AND is not removed yet -> Remove
+                if (!worker.IsWorking && !worker.IsBounded && worker.NbScheduledTasks <= 0 &&
                     !worker.IsRemoved)
                 {
                     allocatedList.Add(worker);
@@ -882,7 +882,7 @@ namespace Jalvara.Threading.Tasks
             EventTrace.Tpl.ShutdownEnd(this);
         }
 
-        private void onWorkerBusy(Worker worker, Task task)
+        private void onWorkerBusy(Worker worker, bool dequeued)
         {
             using (stateLock())
             {
@@ -893,9 +893,9 @@ namespace Jalvara.Threading.Tasks
                 if (!hasFreeWorkers)
                     workerAvailableEvent.Reset();
 
-                // A value task context stay in scope once task is done
-                // Value 'task' is used to check this as we don't track value task context
-                if (task != null)
+                // Every item queueTask counted on the shared queue is uncounted once a worker
+                // takes it, whether or not it carries a Task.
+                if (dequeued)
                 {
                     // Handle raw task queue dequeue PER worker
                     Debug.Assert(nbQueuedTasks > 0);
@@ -1524,6 +1524,14 @@ namespace Jalvara.Threading.Tasks
 
             public override void Send(SendOrPostCallback d, object state)
             {
+                // On the worker's own thread the callback runs inline, as queuing it behind the
+                // blocked worker would never let it run.
+                if (scheduler.IsOnLocalThread)
+                {
+                    d(state);
+                    return;
+                }
+
                 var evt = s_eventPool.Get();
                 Action<object> action = s =>
                 {
@@ -1846,9 +1854,8 @@ namespace Jalvara.Threading.Tasks
                     }
 
                     // The queued-task counter is decremented only for items taken from the shared
-                    // queue that carry a Task. TaskContext always carries one. Work from a
-                    // worker's own queue leaves the counter untouched.
-                    scheduler.onWorkerBusy(this, isUnboundRequest ? ctx.Task : null);
+                    // queue. Work from a worker's own queue leaves the counter untouched.
+                    scheduler.onWorkerBusy(this, isUnboundRequest);
                     try
                     {
                         EventTrace.Tpl.TaskExecuteStart(this, token, waitResult.Reason);
@@ -2038,9 +2045,11 @@ namespace Jalvara.Threading.Tasks
             internal bool Remove()
             {
                 // Expects an idle worker with an empty private queue. Signalling localRemoval
-                // wakes its waiter, which returns false, and the thread leaves its loop.
+                // wakes its waiter, which returns false, and the thread leaves its loop. A bound
+                // worker refuses the Removed flag and is not signalled.
                 Debug.Assert(scheduledTasks.Count == 0 && !IsWorking);
-                atomicStateUpdate((int)WorkerState.Removed, (int)(WorkerState.Bounded));
+                if (!atomicStateUpdate((int)WorkerState.Removed, (int)(WorkerState.Bounded)))
+                    return false;
                 localRemoval.Set();
                 return true;
             }
