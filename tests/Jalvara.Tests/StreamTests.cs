@@ -1,4 +1,5 @@
 using System;
+using System.Buffers;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -124,5 +125,25 @@ public class StreamTests
         Assert.Equal(data, target.ToArray().ToArray());
         await Assert.ThrowsAnyAsync<OperationCanceledException>(
             () => Jalvara.Extensions.CopyToAsync(new MemoryStream(data), target, new CancellationToken(true)));
+    }
+
+    [Fact]
+    public void MemoryStream_SkipsOffsetBytes_ShowsOnlyWrittenData_AndReturnsItsArrayOnce()
+    {
+        var pool = ArrayPool<byte>.Create();
+        pool.Rent(256); // another renter's array is out, so the pool has room for a second return
+        var stream = new PooledStream(pool);
+        stream.Write(new byte[] { 0, 1, 2 }, 1, 2); // the byte before the offset is skipped
+        Assert.Equal(new byte[] { 1, 2 }, stream.ToArray().ToArray());
+        Assert.Equal(new byte[] { 1, 2 }, stream.Data.ToArray()); // not the whole rented array
+
+        stream.Close();
+        stream.Dispose();
+        Assert.NotSame(pool.Rent(256), pool.Rent(256));
+    }
+
+    private sealed class PooledStream : BlockingMemoryStream
+    {
+        public PooledStream(ArrayPool<byte> pool) : base(pool) { }
     }
 }

@@ -126,7 +126,7 @@ namespace Jalvara.IO
         /// Returns a read-only <see cref="Memory{byte}"/> view over the stream's internal data.
         /// No copy is made; the caller is responsible for keeping the stream open while using the memory.
         /// </summary>
-        public ReadOnlyMemory<byte> Data => this.streamBuffer.Data;
+        public ReadOnlyMemory<byte> Data => this.ToArray();
 
         internal IStreamBlockCopy Copy { get; set; } = BlockCopy.Instance;
 
@@ -330,7 +330,7 @@ namespace Jalvara.IO
                 throw new ArgumentOutOfRangeException();
 
             // prefer the whole  span variant
-            if( end == length )
+            if( offset == 0 && end == length )
                 this.Write( buffer );
             else
                 this.Write( buffer.Slice( offset, count ) );
@@ -706,11 +706,13 @@ namespace Jalvara.IO
 
             if( disposing )
             {
-                // Only an attached array is returned to the pool. The read-only variant holds no
+                // Only an attached array is returned to the pool, and then dropped, so a second
+                // Dispose (Close then Dispose) returns nothing. The read-only variant holds no
                 // array, and a null pool skips the return.
                 if( this.streamBuffer.ByteArray != null && this.pool != null )
                 {
                     this.pool.Return( this.streamBuffer.ByteArray );
+                    this.streamBuffer.Release();
                 }
             }
         }
