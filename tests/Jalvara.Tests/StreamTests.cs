@@ -112,6 +112,11 @@ public class StreamTests
         Assert.Equal(3, stream.Read(buffer, 0, 4));
         Assert.Equal(new byte[] { 2, 3, 4, 0 }, buffer);
         Assert.Equal(0, stream.Read(buffer, 0, 4));
+
+        var block = Marshal.AllocHGlobal(4);
+        using (var borrowed = new HGlobalMemoryStream(block, 4, false))
+            Assert.Throws<NotSupportedException>(() => borrowed.SetLength(8)); // the block is not its own to move
+        Marshal.FreeHGlobal(block);
     }
 
     [Fact]

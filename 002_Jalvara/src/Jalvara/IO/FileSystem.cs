@@ -246,14 +246,14 @@ namespace Jalvara.IO
             throwIfDisposed();
 
             // Reads stop at the end of the block, so at the end 0 is returned.
-            var num = (int)Math.Min(count, length - position);
             using (Guard.Lock(sync, -1))
             {
+                var num = (int)Math.Min(count, length - position);
                 Marshal.Copy(currentPtr, buffer, offset, num);
                 position = checked(position + num);
                 currentPtr = (IntPtr)currentPtr + num;
+                return num;
             }
-            return num;
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -273,6 +273,11 @@ namespace Jalvara.IO
 
             Guard.PositiveArgument(value, true, nameof(value));
 
+            // A borrowed block belongs to its caller, who keeps using and freeing it, so only an
+            // owned block is reallocated.
+            if (!ownsHandle)
+                throw new NotSupportedException();
+
             if (value > 0)
             {
                 Handle = Marshal.ReAllocHGlobal(Handle, new IntPtr(value));
@@ -291,16 +296,16 @@ namespace Jalvara.IO
         {
             throwIfDisposed();
 
-            // The bounds check comes before any copy, so an oversized write copies nothing. For
-            // example, length 10, position 8 and count 4 give 12, which throws
+            // The bounds check comes before any copy, under the same lock, so an oversized write
+            // copies nothing. For example, length 10, position 8 and count 4 give 12, which throws
             // EndOfStreamException.
-            var num = checked(position + count);
-            if (num > length)
-            {
-                throw new EndOfStreamException();
-            }
             using (Guard.Lock(sync, -1))
             {
+                var num = checked(position + count);
+                if (num > length)
+                {
+                    throw new EndOfStreamException();
+                }
                 Marshal.Copy(buffer, offset, currentPtr, count);
                 position = checked(position + count);
                 // Advanced together with position so the pointer stays at Handle plus position.
