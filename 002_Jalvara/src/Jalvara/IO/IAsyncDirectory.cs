@@ -9,12 +9,12 @@ namespace Jalvara.IO;
 /// </summary>
 public interface IAsyncDirectory : IFileSystemEntry
 {
-    Task<IAsyncDirectory[]> EnumerateFilesAsync(CancellationToken cancellationToken);
+    Task<IAsyncFile[]> EnumerateFilesAsync(CancellationToken cancellationToken);
     Task<IAsyncDirectory[]> EnumerateDirectoriesAsync(CancellationToken cancellationToken);
     /// <summary>
     /// Streaming variants yield entries as they arrive instead of one completed array.
     /// </summary>
     IAsyncEnumerable<IFileSystemEntry> AsyncEnumerateEntries(CancellationToken cancellationToken);
     IAsyncEnumerable<IAsyncDirectory> AsyncEnumerateDirectories(CancellationToken cancellationToken);
-    IAsyncEnumerable<IAsyncDirectory> AsyncEnumerateFiles(CancellationToken cancellationToken);
+    IAsyncEnumerable<IAsyncFile> AsyncEnumerateFiles(CancellationToken cancellationToken);
 }
