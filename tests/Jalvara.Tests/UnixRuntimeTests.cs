@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Jalvara.Infrastructure;
 using Jalvara.Net.Sockets;
 using Jalvara.Runtime;
 using Xunit;
@@ -71,6 +72,10 @@ public class UnixRuntimeTests
         Assert.False(fd.Select(TimeSpan.FromMilliseconds(20), CancellationToken.None));
         udp.SendTo(new byte[] { 1 }, udp.LocalEndPoint!);
         Assert.True(fd.Select(1000, CancellationToken.None));
+        // Several read descriptors share one fd_set: the readable one is seen wherever it stands.
+        using var idle = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        Assert.Equal(1, UnsafeNativeMethods.LibC.select(new[] { (int)idle.Handle, fd.FileDescriptor }, null, null, 0));
+        Assert.Equal(1, UnsafeNativeMethods.LibC.select(new[] { fd.FileDescriptor, (int)idle.Handle }, null, null, 0));
         Assert.Throws<OperationCanceledException>(() => fd.Select(1000, new CancellationToken(true)));
     }
 

@@ -96,7 +96,7 @@ namespace Jalvara.Infrastructure
             public long[] fds_bits;
 
             /// <summary>
-            /// One fd_set is built for each descriptor, each with a freshly allocated fds_bits.
+            /// Builds count fd_sets, each with a freshly allocated fds_bits.
             /// </summary>
             internal static fd_set[] Build(int count)
             {
@@ -182,7 +182,7 @@ namespace Jalvara.Infrastructure
                 // Word index and bit for descriptor x; for example, fd 70 maps to word 1, bit 6.
                 var n = x / NFDBITS;
                 var mask = 1L << (int)(x % 64);
-                p.fds_bits[n] = mask;
+                p.fds_bits[n] |= mask;
             }
 
             internal static int select(int[] readFds, int[]? writeFds, int[]? exceptFds, timeval timeval)
@@ -192,14 +192,15 @@ namespace Jalvara.Infrastructure
                 // PlatformNotSupportedException.
                 if (Environment.Is64BitProcess)
                 {
-                    var fdRead = fd_set.Build(readFds.Length);
+                    // select takes one fd_set for all the read descriptors.
+                    var fdRead = fd_set.Build(1);
                     // select needs the highest descriptor plus one, hence nfd + 1 below.
                     int nfd = 0;
                     for (int i = 0; i < readFds.Length; i++)
                     {
                         int fd = readFds[i];
                         nfd = Math.Max(fd, nfd);
-                        FD_SET(fd, ref fdRead[i]);
+                        FD_SET(fd, ref fdRead[0]);
                     }
 
                     GetMethod(Dll, LibC.Names.select, ref s_select64);
