@@ -37,6 +37,7 @@ public class NetworkTests
         Assert.Equal("0.0.0.0/0", CidrAddress.Parse("0.0.0.0/0").ToString());
         Assert.Equal("10.0.0.0 255.0.255.0", new CidrAddress(Ip("10.0.0.0"), new byte[] { 255, 0, 255, 0 }).ToString());
         Assert.False(CidrAddress.TryParse("10.0.0.0", out _));
+        Assert.False(CidrAddress.TryParse("10.0.0.0/x", out _));
         Assert.Throws<FormatException>(() => CidrAddress.Parse("10.0.0.0/x"));
     }
 
@@ -79,6 +80,7 @@ public class NetworkTests
         Assert.Equal(IPAddress.Loopback, LocalNetwork.GetBestAddress(new[] { IPAddress.IPv6Loopback, IPAddress.Loopback }));
         Assert.Equal(Ip("203.0.113.9"), LocalNetwork.GetBestAddress(new[] { Ip("203.0.113.9"), Ip("198.51.100.9") }));
         Assert.Null(LocalNetwork.GetBestAddress(Array.Empty<IPAddress>()));
+        Assert.Null(LocalNetwork.GetBestAddress(Array.Empty<IPEndPoint>()));
         Assert.Equal(IPAddress.IPv6Loopback, await LocalNetwork.GetNetworkAddressAsync("::1"));
     }
 

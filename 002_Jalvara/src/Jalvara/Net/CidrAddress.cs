@@ -107,15 +107,15 @@ namespace Jalvara.Net
                 if (IPAddress.TryParse(pieces[0], out var ip))
                 {
                     byte[] mask;
-                    // A prefix that is not an integer throws FormatException here rather than
-                    // returning false.
+                    // A prefix that is not an integer returns false.
                     if (int.TryParse(pieces[1], out var cidr))
                     {
                         mask = ToMask(cidr);
                     }
                     else
                     {
-                        throw new FormatException();
+                        address = null;
+                        return false;
                     }
 
                     address = new CidrAddress(ip, mask);
