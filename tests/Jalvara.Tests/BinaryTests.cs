@@ -55,6 +55,8 @@ public class BinaryTests
         Assert.Equal(6, reader.Skip(2));
         Assert.Equal(new DateTime(1601, 1, 1, 0, 0, 1, DateTimeKind.Utc), reader.ReadFileTime(ByteOrder.LittleEndian).UtcDateTime);
         Assert.Empty(reader.Read(0));
+        // A stream that ends two bytes into a four-byte value throws instead of padding with zeros.
+        Assert.Throws<EndOfStreamException>(() => new Reader(new MemoryStream(new byte[] { 0, 1 }), ByteOrder.BigEndian).ReadInt32());
     }
 
     [Fact]

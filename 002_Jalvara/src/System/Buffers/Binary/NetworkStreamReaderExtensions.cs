@@ -25,7 +25,12 @@ namespace System.Buffers.Binary
             // A zero count returns an empty array without calling the reader.
             if (count == 0) return Empty<byte>();
             var array = new Byte[count];
-            reader.Read((Span<byte>)array);
+            // A read may return fewer bytes than asked for, so reads repeat until the array is full.
+            for (int offset = 0, read; offset < count; offset += read)
+            {
+                read = reader.Read(((Span<byte>)array).Slice(offset));
+                if (read == 0) throw new IO.EndOfStreamException();
+            }
             return array;
         }
 
