@@ -47,15 +47,18 @@ internal static class NativeMethods {
 	internal const int ERROR_INSUFFICIENT_BUFFER = 122;
 	internal const int ERROR_NO_DATA             = 232;
 
-	[DllImport("kernel32.dll")]
-	private static extern void CreateSymbolicLink(string fileName, string targetFilename, SymbolicLink flags);
+	[DllImport("kernel32.dll", SetLastError = true)]
+	[return: MarshalAs(UnmanagedType.I1)]
+	private static extern bool CreateSymbolicLink(string fileName, string targetFilename, SymbolicLink flags);
 
 	/// <exception cref="PlatformNotSupportedException" />
 	internal static void MakeLink(string fileName, string target) {
 		if(!Environment.OSVersion.IsWin32()) {
 			throw new PlatformNotSupportedException("TODO");
 		}
-		CreateSymbolicLink(fileName, target, SymbolicLink.File);
+		if(!CreateSymbolicLink(fileName, target, SymbolicLink.File)) {
+			throw new Win32Exception();
+		}
 	}
 
 	/// <exception cref="PlatformNotSupportedException" />
@@ -63,7 +66,9 @@ internal static class NativeMethods {
 		if(!Environment.OSVersion.IsWin32()) {
 			throw new PlatformNotSupportedException("TODO");
 		}
-		CreateSymbolicLink(directoryPath, target, SymbolicLink.Directory);
+		if(!CreateSymbolicLink(directoryPath, target, SymbolicLink.Directory)) {
+			throw new Win32Exception();
+		}
 	}
 	
 	[DllImport("iphlpapi", CharSet = CharSet.Auto)]
@@ -113,6 +118,9 @@ internal static class NativeMethods {
 		fwdTable = Marshal.AllocHGlobal(size);
 		try {
 			ret = GetIpForwardTable(fwdTable, ref size, true);
+			if(ret != 0) {
+				throw new Win32Exception(ret);
+			}
 			foreach(var row in ReadIPForwardTable(fwdTable)) {
 				yield return new Ip4RouteEntry(row);
 			}
