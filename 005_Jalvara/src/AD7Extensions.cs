@@ -432,9 +432,9 @@ namespace Jalvara
         [DebuggerStepThrough]
         public static IDebugMemoryContext2 Seek(this IDebugCodeContext2 context, int count)
         {
-            // The int is reinterpreted as uint, so a negative count wraps. For example, -1 becomes
-            // 4294967295.
-            context.Add((uint)count, out var result).NoFail();
+            // A negative count moves backward: its magnitude is subtracted.
+            IDebugMemoryContext2 result;
+            (count < 0 ? context.Subtract((ulong)-(long)count, out result) : context.Add((ulong)count, out result)).NoFail();
             return result;
         }
 
@@ -525,16 +525,16 @@ namespace Jalvara
             thread.GetProgram(out var program).NoFail();
             const enum_DISASSEMBLY_STREAM_SCOPE scope = enum_DISASSEMBLY_STREAM_SCOPE.DSS_MODULE;
             program.GetDisassemblyStream(scope, code, out var stream).NoFail();
-            stream.Seek(enum_SEEK_START.SEEK_START_CURRENT, code, 0, 20);
+            stream.Seek(enum_SEEK_START.SEEK_START_CODECONTEXT, code, 0, 0).NoFail();
             // The order here matters: the code context comes from the document, the disassembly
             // stream is opened on that context within module scope, and the current frame is
             // captured before the target context is read back from the stream. Execution is then
             // moved within that frame.
             var frame = thread.GetCurrentFrame();
 
-            // Offset 0 reads the code context at the stream's current position, which is where the
-            // Seek above placed it.
-            stream.GetCodeContext(0, out var target).NoFail();
+            // The stream's current location is where the Seek above placed it.
+            stream.GetCurrentLocation(out var locationId).NoFail();
+            stream.GetCodeContext(locationId, out var target).NoFail();
             var hresult = thread.SetNextStatement(frame, target).NoFail();
         }
 

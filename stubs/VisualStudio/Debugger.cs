@@ -254,6 +254,11 @@ namespace Stubs.VisualStudio {
             return VSConstants.S_OK;
         }
 
+        public int GetDisassemblyStream(enum_DISASSEMBLY_STREAM_SCOPE dwScope, IDebugCodeContext2 pCodeContext, out IDebugDisassemblyStream2 ppDisassemblyStream) {
+            ppDisassemblyStream = new StubDisassemblyStream(pCodeContext);
+            return VSConstants.S_OK;
+        }
+
         public int EnumThreads(out IEnumDebugThreads2 ppEnum) => throw new NotImplementedException();
         public int GetName(out string pbstrName) => throw new NotImplementedException();
         public int Terminate() => throw new NotImplementedException();
@@ -267,29 +272,38 @@ namespace Stubs.VisualStudio {
         public int GetEngineInfo(out string pbstrEngine, out Guid pguidEngine) => throw new NotImplementedException();
         public int EnumCodeContexts(IDebugDocumentPosition2 pDocPos, out IEnumDebugCodeContexts2 ppEnum) => throw new NotImplementedException();
         public int GetMemoryBytes(out IDebugMemoryBytes2 ppMemoryBytes) => throw new NotImplementedException();
-        public int GetDisassemblyStream(enum_DISASSEMBLY_STREAM_SCOPE dwScope, IDebugCodeContext2 pCodeContext, out IDebugDisassemblyStream2 ppDisassemblyStream) => throw new NotImplementedException();
         public int EnumModules(out IEnumDebugModules2 ppEnum) => throw new NotImplementedException();
         public int GetENCUpdate(out object ppUpdate) => throw new NotImplementedException();
         public int EnumCodePaths(string pszHint, IDebugCodeContext2 pStart, IDebugStackFrame2 pFrame, int fSource, out IEnumCodePaths2 ppEnum, out IDebugCodeContext2 ppSafety) => throw new NotImplementedException();
         public int WriteDump(enum_DUMPTYPE DUMPTYPE, string pszDumpUrl) => throw new NotImplementedException();
     }
 
-    /// <summary>A thread of a program.</summary>
+    /// <summary>A thread of a program, without frames; keeps the code context its next statement is set to.</summary>
     public sealed class StubThread : IDebugThread2 {
         private readonly IDebugProgram2 program;
 
         public StubThread(IDebugProgram2 program) => this.program = program;
+
+        public IDebugCodeContext2 NextStatement { get; private set; }
 
         public int GetProgram(out IDebugProgram2 ppProgram) {
             ppProgram = program;
             return VSConstants.S_OK;
         }
 
-        public int EnumFrameInfo(enum_FRAMEINFO_FLAGS dwFieldSpec, uint nRadix, out IEnumDebugFrameInfo2 ppEnum) => throw new NotImplementedException();
+        public int EnumFrameInfo(enum_FRAMEINFO_FLAGS dwFieldSpec, uint nRadix, out IEnumDebugFrameInfo2 ppEnum) {
+            ppEnum = null;
+            return VSConstants.S_OK;
+        }
+
+        public int SetNextStatement(IDebugStackFrame2 pStackFrame, IDebugCodeContext2 pCodeContext) {
+            NextStatement = pCodeContext;
+            return VSConstants.S_OK;
+        }
+
         public int GetName(out string pbstrName) => throw new NotImplementedException();
         public int SetThreadName(string pszName) => throw new NotImplementedException();
         public int CanSetNextStatement(IDebugStackFrame2 pStackFrame, IDebugCodeContext2 pCodeContext) => throw new NotImplementedException();
-        public int SetNextStatement(IDebugStackFrame2 pStackFrame, IDebugCodeContext2 pCodeContext) => throw new NotImplementedException();
         public int GetThreadId(out uint pdwThreadId) => throw new NotImplementedException();
         public int Suspend(out uint pdwSuspendCount) => throw new NotImplementedException();
         public int Resume(out uint pdwSuspendCount) => throw new NotImplementedException();

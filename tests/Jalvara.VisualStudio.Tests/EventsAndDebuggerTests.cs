@@ -344,6 +344,12 @@ namespace Jalvara.VisualStudio.Tests
             Assert.True(location == sameFile);
             Assert.Equal(location.GetHashCode(), sameFile.GetHashCode());
             Assert.Equal(new[] { location, later }, new[] { later, location }.OrderBy(x => x));
+
+            // The next statement goes to the location's code; a code context seeks back and forth.
+            var code = new StubCodeContext(LanguageIds.Cpp) { Address = 0x1000 };
+            thread.SetNextStatement(new StubDocumentContext("/src/app/main.cpp", 11, 12) { Code = code }.GetLocation());
+            Assert.Equal(0x1000UL, ((StubCodeContext)thread.NextStatement).Address);
+            Assert.Equal(new[] { 0xFFEUL, 0x1003UL }, new[] { code.Seek(-2), code.Seek(3) }.Select(x => ((StubCodeContext)x).Address));
         }
 
         [Fact]
