@@ -283,6 +283,11 @@ namespace Jalvara.VisualStudio.Tests
 
             debugger.RaiseEvent(new StubProgramDestroyEvent());
             Assert.Equal(new[] { "start", "stop" }, listener.Log);
+
+            // A listener disposed through IDisposable is closed: it handles no more events.
+            ((IDisposable)listener).Dispose();
+            debugger.SetMode(DBGMODE.DBGMODE_Run);
+            Assert.Equal(new[] { "start", "stop" }, listener.Log);
         }
 
         [Fact]

@@ -63,7 +63,12 @@ namespace Jalvara.VisualStudio.Debugger
 			register(debugger);
 		}
 
-		void IDisposable.Dispose() => GC.SuppressFinalize(this);
+		[SuppressMessage("Usage", "VSTHRD010:Invoke single-threaded types on Main thread", Justification = "Close can be called from any thread")]
+		void IDisposable.Dispose()
+		{
+			this.Close();
+			GC.SuppressFinalize(this);
+		}
 
 		/// <summary>
 		/// UI thread only. Subscribes to both callbacks, then reads the current mode so a session
