@@ -283,6 +283,11 @@ namespace Jalvara.VisualStudio.Tests
 
             debugger.RaiseEvent(new StubProgramDestroyEvent());
             Assert.Equal(new[] { "start", "stop" }, listener.Log);
+
+            // A listener disposed through IDisposable is closed: it handles no more events.
+            ((IDisposable)listener).Dispose();
+            debugger.SetMode(DBGMODE.DBGMODE_Run);
+            Assert.Equal(new[] { "start", "stop" }, listener.Log);
         }
 
         [Fact]
@@ -344,6 +349,12 @@ namespace Jalvara.VisualStudio.Tests
             Assert.True(location == sameFile);
             Assert.Equal(location.GetHashCode(), sameFile.GetHashCode());
             Assert.Equal(new[] { location, later }, new[] { later, location }.OrderBy(x => x));
+
+            // The next statement goes to the location's code; a code context seeks back and forth.
+            var code = new StubCodeContext(LanguageIds.Cpp) { Address = 0x1000 };
+            thread.SetNextStatement(new StubDocumentContext("/src/app/main.cpp", 11, 12) { Code = code }.GetLocation());
+            Assert.Equal(0x1000UL, ((StubCodeContext)thread.NextStatement).Address);
+            Assert.Equal(new[] { 0xFFEUL, 0x1003UL }, new[] { code.Seek(-2), code.Seek(3) }.Select(x => ((StubCodeContext)x).Address));
         }
 
         [Fact]
