@@ -11,7 +11,8 @@ using Xunit;
 namespace Jalvara.Tests;
 
 /// <summary>
-/// Builds a small two-file C++ program with g++ -g -gdwarf-4 -O0 once, plus a stripped copy.
+/// Builds a small two-file C++ program with g++ -g -gdwarf-4 -O0 once, plus a DWARF 5 build and a
+/// stripped copy.
 /// </summary>
 public sealed class DebugLibraryFixture : IDisposable
 {
@@ -49,6 +50,9 @@ public sealed class DebugLibraryFixture : IDisposable
         };
 
         double graze() { return Goat().area(); }
+
+        enum Side { Left = -1, Right = 1 };
+        Side side() { return Left; }
         }
 
         """;
@@ -64,6 +68,7 @@ public sealed class DebugLibraryFixture : IDisposable
 
     public string Dir { get; } = Directory.CreateTempSubdirectory("dbglib").FullName;
     public string App => Path.Combine(Dir, "app");
+    public string App5 => Path.Combine(Dir, "app5");
     public string Stripped => Path.Combine(Dir, "app-stripped");
 
     public DebugLibraryFixture()
@@ -71,6 +76,7 @@ public sealed class DebugLibraryFixture : IDisposable
         File.WriteAllText(Path.Combine(Dir, "geo.cpp"), Geo);
         File.WriteAllText(Path.Combine(Dir, "main.cpp"), Main);
         Run("g++", "-g -gdwarf-4 -O0 -o app main.cpp geo.cpp", Dir);
+        Run("g++", "-g -gdwarf-5 -O0 -o app5 main.cpp geo.cpp", Dir);
         Run("g++", "-s -O0 -o app-stripped main.cpp geo.cpp", Dir);
     }
 
@@ -102,6 +108,7 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
     {
         using var binary = new ElfDebugBinary(fx.App);
 
+        // The walk to it passes zoo::Left, a negative enumerator with a signed LEB128 value.
         var area = binary.GetMethod("geo::Circle::area() const");
         Assert.Equal("geo::Circle::area() const", area.Signature);
         Assert.Equal((11u, 12u), (area.Line, area.Column));
@@ -116,6 +123,13 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
         // compiler wrote without a declared line.
         Assert.True(binary.TryGetMethod(m => m.Line == 5, out var pure));
         Assert.Equal("geo::Shape::area() const", pure.Signature);
+
+        // In DWARF 5 the unit's name and directory are .debug_line_str offsets, and the column
+        // is an implicit constant of the method's abbreviation.
+        using var binary5 = new ElfDebugBinary(fx.App5);
+        var area5 = binary5.GetMethod("geo::Circle::area() const");
+        Assert.Equal((11u, 12u), (area5.Line, area5.Column));
+        Assert.Equal(Path.Combine(fx.Dir, "geo.cpp"), area5.CompilationUnit.FullPath);
     }
 
     [Fact]

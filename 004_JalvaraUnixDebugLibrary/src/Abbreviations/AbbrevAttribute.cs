@@ -29,8 +29,9 @@ internal sealed class AbbrevAttribute
     }
 
     /// <summary>
-    /// Reads from the entry's bytes using the form and the unit's address size.
+    /// Gives the spec's constant, which takes no entry bytes, or else reads from the entry's bytes
+    /// using the form and the unit's address size.
     /// </summary>
     internal AttribValue GetValue(DwarfAddressSize pointerSize, ref MemoryReader reader) =>
-        DwarfUtils.ReadAttribute(Kind, Form, pointerSize, ref reader);
+        constantValue ?? DwarfUtils.ReadAttribute(Kind, Form, pointerSize, ref reader);
 }

@@ -139,11 +139,8 @@ internal class DebugInformationEntry : LazyLoadedItem
     {
         foreach (var abbrevAttrib in abbrev.Attributes)
         {
-            // Implicit constants take no bytes in the entry, so they are skipped to keep the
-            // reader aligned.
-            if (abbrevAttrib.Form == DwarfAttributeForm.ImplicitConst)
-                continue;
-
+            // Implicit constants take no bytes in the entry: GetValue gives the spec's constant
+            // and leaves the reader where it is.
             LoggerMessages.AttributeRead(log, abbrevAttrib);
             var value = abbrevAttrib.GetValue(Unit.PointerSize, ref reader);
             Add(value);

@@ -56,6 +56,12 @@ internal sealed class DieValue
             ulong str_offset = this.value.Raw;
             return entry.Unit.Loader.GetString(str_offset);
         }
+        else if (Form == DwarfAttributeForm.LineStrp)
+        {
+            // For LineStrp the raw value is an offset into .debug_line_str.
+            var lineStrings = entry.Unit.Loader.File.GetSectionContent(".debug_line_str");
+            return DwarfUtils.ReadString(lineStrings.Span.Slice(checked((int)value.Raw)), out _);
+        }
         else if (Form == DwarfAttributeForm.String)
         {
             return value.GetString();

@@ -48,8 +48,12 @@ internal abstract class LazyParser<TState, TEntry>
 
     private protected virtual LazyLoadingMode LazyLoadingMode { get; }
 
-    private protected void onParsingDone() =>
+    private protected void onParsingDone()
+    {
+        // Parsing can end before any entry was read, and DoneParsing promises the list.
+        entries ??= new();
         parsingState = null;
+    }
 
     private protected IEnumerable<TEntry> GetAllEntries()
     {

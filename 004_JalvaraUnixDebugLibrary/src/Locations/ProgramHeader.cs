@@ -77,12 +77,28 @@ internal sealed class ProgramHeader
         else
         {
             readDirectoriesV4(ref reader, includeDirectories);
-            readDirectoriesV4(ref reader, files);
+            readFilesV4(ref reader, files);
         }
     }
 
-    private static void readFilesV4(ref MemoryReader reader, List<DwarfProgramFile> list)
+    /// <summary>
+    /// Reads file entries until an empty name, which ends the list. Each name is followed by
+    /// three ULEB128 numbers: directory index, modification time and length.
+    /// </summary>
+    private static void readFilesV4(ref MemoryReader reader, List<string> list)
     {
+        while (true)
+        {
+            var itemName = reader.ReadString(true);
+
+            if (string.IsNullOrEmpty(itemName))
+                break;
+
+            reader.ReadULEB128();
+            reader.ReadULEB128();
+            reader.ReadULEB128();
+            list.Add(itemName);
+        }
     }
 
     /// <summary>

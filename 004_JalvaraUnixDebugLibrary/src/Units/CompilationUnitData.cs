@@ -203,7 +203,7 @@ namespace Jalvara.Unix.DebugLibrary.Units
             if (!abbrev.HasFixedLength)
             {
                 entry.ReadAttributes(ref reader);
-                var length = contentStart - beginning;
+                var length = reader.Offset - contentStart;
                 entry.Length = (int)length;
             }
 

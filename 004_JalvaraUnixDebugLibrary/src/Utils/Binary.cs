@@ -59,19 +59,19 @@ internal static class DwarfUtils
                 // The expression is prefixed by a ULEB128 count of the bytes that follow.
                 var length = reader.ReadULEB128();
                 var expr = reader.ReadData((int)length);
-                return new AttribValue(kind, 0UL, form);
+                return new AttribValue(kind, expr, form);
 
             case DwarfAttributeForm.Data2:
             case DwarfAttributeForm.Data4:
             case DwarfAttributeForm.Data8:
             default: // rest is in data
-                // Strp and SecOffset use ReadInt, so their width follows the reader's IntSize (4
-                // or 8 bytes). FlagPresent consumes no bytes. An unknown form throws, because its
-                // byte count cannot be known.
+                // Strp, LineStrp and SecOffset use ReadInt, so their width follows the reader's
+                // IntSize (4 or 8 bytes). FlagPresent consumes no bytes. An unknown form throws,
+                // because its byte count cannot be known.
                 data = form switch
                 {
                     // length-sized integer
-                    DwarfAttributeForm.Strp =>
+                    DwarfAttributeForm.Strp or DwarfAttributeForm.LineStrp =>
                         reader.ReadInt(),
 
                     // numerical size
@@ -79,6 +79,7 @@ internal static class DwarfUtils
                     DwarfAttributeForm.Data2 => reader.ReadUInt16(),
                     DwarfAttributeForm.Data4 => reader.ReadUInt32(),
                     DwarfAttributeForm.Data8 => reader.ReadUInt64(),
+                    DwarfAttributeForm.Sdata => (ulong)reader.ReadLEB128(),
 
                     // machine size
                     DwarfAttributeForm.Addr => readAddressSize(pointerSize, ref reader),
@@ -86,6 +87,7 @@ internal static class DwarfUtils
                     // section offsets
                     DwarfAttributeForm.SecOffset =>
                         reader.ReadInt(),
+                    DwarfAttributeForm.Loclistx => reader.ReadULEB128(),
 
                     // others
                     DwarfAttributeForm.Ref4 => reader.ReadUInt32(),
@@ -246,8 +248,7 @@ internal static class DwarfUtils
 
     /// <summary>
     /// Gives the fixed byte width of a form: 0 for FlagPresent and -1 for any form not listed. Strp
-    /// and StrpSup follow the 32- or 64-bit format, while Addr and Loclistx follow the address
-    /// size.
+    /// and StrpSup follow the 32- or 64-bit format, while Addr follows the address size.
     /// </summary>
     internal static int GetLength(
         DwarfAttributeForm form,
@@ -261,7 +262,7 @@ internal static class DwarfUtils
             DwarfAttributeForm.Data2 or DwarfAttributeForm.Ref2 or DwarfAttributeForm.Addrx2 => 2,
             DwarfAttributeForm.Data4 or DwarfAttributeForm.Ref4 or DwarfAttributeForm.RefSup4 or DwarfAttributeForm.Addrx4 => 4,
             DwarfAttributeForm.Data8 or DwarfAttributeForm.Ref8 or DwarfAttributeForm.RefSig8 or DwarfAttributeForm.RefSup8 => 8,
-            DwarfAttributeForm.Addr or DwarfAttributeForm.Loclistx => GetLength(addressSize),
+            DwarfAttributeForm.Addr => GetLength(addressSize),
             DwarfAttributeForm.Strp or DwarfAttributeForm.StrpSup => GetLength(intSize),
             _ => -1
         };
@@ -300,7 +301,7 @@ internal ref struct Integral
         where T : unmanaged
     {
         T val = default;
-        DwarfUtils.UnsafeCast(ref val, UI4);
+        DwarfUtils.UnsafeCast(ref val, UI8);
 
         return val;
     }
