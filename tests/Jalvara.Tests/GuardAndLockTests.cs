@@ -55,6 +55,7 @@ public class GuardAndLockTests
             Assert.Throws<TimeoutException>(() => OnOtherThread(() => Guard.Lock(sync, 50)));
         }
         Assert.False(sync.IsEntered());
+        using (Guard.SyncRoot()) { }
     }
 
     [Fact]

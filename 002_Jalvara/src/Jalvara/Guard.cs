@@ -447,7 +447,7 @@ namespace Jalvara
         [DebuggerStepThrough]
         internal static IDisposable SyncRoot() => LockUtils.From<object>(syncRoot, -1);
 
-        private static object? syncRoot;
+        private static readonly object syncRoot = new object();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
