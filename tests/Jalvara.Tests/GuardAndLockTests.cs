@@ -144,6 +144,7 @@ public class GuardAndLockTests
             using (rw.EnterReaderLock(50)) { }
             Assert.True(rw.IsReaderLockHeld);
             Assert.False(OnOtherThread(() => rw.TryEnterReadLock(50, out _)));
+            Assert.Throws<TimeoutException>(() => OnOtherThread(() => rw.AcquireWriterLock(50)));
         }
         Assert.False(rw.IsReaderLockHeld);
         Assert.True(OnOtherThread(() => rw.TryEnterReadLock(50, out _)));
@@ -155,6 +156,7 @@ public class GuardAndLockTests
         var rw = new ReaderWriterSyncLock();
         rw.EnterReaderLock();
         rw.ReleaseReadLock();
+        Assert.False(rw.IsReaderLockHeld);
         rw.EnterReaderLock();
         rw.EnterWriterLock();
 

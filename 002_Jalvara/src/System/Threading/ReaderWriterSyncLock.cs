@@ -84,6 +84,7 @@ namespace System.Threading
         /// </summary>
         public void ReleaseReadLock()
         {
+            this.IsReaderLockHeld = false;
             readEvent.Set();
         }
     }

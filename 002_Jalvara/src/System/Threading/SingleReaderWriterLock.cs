@@ -16,7 +16,7 @@ namespace System.Threading
     {
         private const    int      c_defaultTimeout = 30000;
         private readonly object   sync = new object();
-        private readonly long                  readerCount;
+        private readonly int                   readerCount;
         private readonly SemaphoreSlim            readEvent;
         private readonly SemaphoreSlim           writeEvent;
         private readonly ThreadLocal<bool>     readLockHeld = new ThreadLocal<bool>();
@@ -46,6 +46,7 @@ namespace System.Threading
         {
             // All maxReaderCount slots start free; a count below 1 makes SemaphoreSlim throw.
             this.readEvent = new SemaphoreSlim(maxReaderCount, maxReaderCount);
+            this.readerCount = maxReaderCount;
             this.writeEvent = new SemaphoreSlim(1, 1);
             this.readTimeout = defaultReadTimeout;
             this.writeTimeout = defaultWriteTimeout;
@@ -120,20 +121,35 @@ namespace System.Threading
                 return Disposable.NoOp;
             }
 
+            // A reader of this thread gives back its slot before waiting, so the writer never waits
+            // for its own reader.
+            if (IsReaderLockHeld)
+            {
+                ReleaseReaderLock();
+            }
+
             // Wait returns false on timeout, while a canceled token throws
             // OperationCanceledException.
             if (!writeEvent.Wait(millisecondsTimeout, cancellationToken))
                 throw new TimeoutException();
+
+            // Every read slot is taken and handed straight back, so the writer waits for the
+            // active readers to leave; new readers wait for the write slot it holds.
+            for (var taken = 0; taken < readerCount; ++taken)
+            {
+                if (!readEvent.Wait(millisecondsTimeout))
+                {
+                    // Gives back the slots taken above so a failed attempt holds nothing.
+                    if (taken > 0) readEvent.Release(taken);
+                    writeEvent.Release(1);
+                    throw new TimeoutException();
+                }
+            }
+            readEvent.Release(readerCount);
                 
             lock (sync)
             {
                 writeLockHeld.Value = true;
-                // This is always true once the writer flag is set; ReleaseReaderLock still gives
-                // back a slot only if this thread took one.
-                if (IsReaderLockHeld)
-                {
-                    ReleaseReaderLock();
-                }
 
                 return Disposable.From(() => ReleaseWriterLock());
             }
@@ -192,26 +208,23 @@ namespace System.Threading
             sw.Start();
             try
             {
-                if (!readEvent.Wait(sw.RemainingMilliseconds))
+                // The write slot is held while the read slot is taken and then handed back, so a
+                // reader waits for an active writer to leave and a writer sees every reader.
+                if (!writeEvent.Wait(sw.RemainingMilliseconds))
                 {
                     op = null;
                     return false;
                 }
-                
-                if (!writeLockHeld.Value)
+
+                if (!readEvent.Wait(sw.RemainingMilliseconds))
                 {
-                    // The write slot is taken and handed straight back, so a reader only waits for
-                    // an active writer to leave.
-                    if (!writeEvent.Wait(sw.RemainingMilliseconds))
-                    {
-                        // Gives back the read slot taken above so a failed attempt holds nothing.
-                        readEvent.Release();
-                        op = null;
-                        return false;
-                    }
-                    
+                    // Gives back the write slot taken above so a failed attempt holds nothing.
                     writeEvent.Release(1);
+                    op = null;
+                    return false;
                 }
+
+                writeEvent.Release(1);
 
                 readLockHeld.Value = true;
                 op = Disposable.From(() => ReleaseReaderLock());
