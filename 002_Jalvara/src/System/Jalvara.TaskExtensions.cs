@@ -83,7 +83,7 @@ namespace System
             var cancellationToken = new CancellationTokenSource();
             TaskCompletionSource<bool> tcs  = new TaskCompletionSource<bool>();
 
-            System.Timers.Timer timer = new System.Timers.Timer(timeout.TotalMilliseconds);
+            using System.Timers.Timer timer = new System.Timers.Timer(timeout.TotalMilliseconds);
             // Elapsed cancels the source, whose registration completes tcs so that it wins the
             // race.
             timer.Elapsed += (o, e) => cancellationToken.Cancel();
