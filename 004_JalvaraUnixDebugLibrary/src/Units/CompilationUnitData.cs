@@ -169,7 +169,6 @@ namespace Jalvara.Unix.DebugLibrary.Units
             // IntSize is set before any read, so offset-sized forms use this unit's 32- or 64-bit
             // width.
             reader.IntSize = this.IntSize;
-            var beginning = reader.Offset;
 
             reader.IntSize = this.IntSize;
             var abbrevCode = reader.ReadULEB128();
