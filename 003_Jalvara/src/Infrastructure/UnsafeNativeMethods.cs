@@ -46,7 +46,7 @@ namespace Jalvara.Infrastructure
             public long tv_sec;
             public long tv_usec;
 
-            internal static timeval FromMillisenconds(int timeoutMs)
+            internal static timeval FromMilliseconds(int timeoutMs)
             {
                 // Splits milliseconds, e.g. 2500 ms gives 2 s and 500000 us.
                 return new timeval { tv_sec = timeoutMs / 1000, tv_usec = (timeoutMs % 1000) * 1000 };
@@ -57,7 +57,7 @@ namespace Jalvara.Infrastructure
                 if (ms < 0)
                     throw new ArgumentOutOfRangeException();
 
-                // Same split as FromMillisenconds, e.g. 1250 ms gives tv_sec 1 and tv_usec 250000.
+                // Same split as FromMilliseconds, e.g. 1250 ms gives tv_sec 1 and tv_usec 250000.
                 return new timeval { tv_sec = ms / 1000, tv_usec = (ms % 1000) * 1000 };
             }
 

@@ -43,7 +43,7 @@ namespace Jalvara.Runtime
             // passed to dlopen so its own search rules apply.
             if (! Path.IsPathRooted(fileName))
             {
-                fpath = findDynamicLibrary(fileName, throwOnNotFoundd: false);
+                fpath = findDynamicLibrary(fileName, throwOnNotFound: false);
             }
             else if (!System.IO.File.Exists(fpath))
                 throw new FileNotFoundException(null, fileName);
@@ -126,7 +126,7 @@ namespace Jalvara.Runtime
             }
             else
             {
-                fpath = findDynamicLibrary(libName, throwOnNotFoundd: false) ?? libName;
+                fpath = findDynamicLibrary(libName, throwOnNotFound: false) ?? libName;
             }
             
             // The handle is not closed, so the library stays loaded for the life of the returned
@@ -166,7 +166,7 @@ namespace Jalvara.Runtime
                                     overwrite: true);
         }
 
-        static string? findDynamicLibrary(string dllName, bool throwOnNotFoundd)
+        static string? findDynamicLibrary(string dllName, bool throwOnNotFound)
         {
             Guard.ValidPath(dllName, nameof(dllName));
 
@@ -195,7 +195,7 @@ namespace Jalvara.Runtime
                     return fullname;
             }
 
-            if (throwOnNotFoundd)
+            if (throwOnNotFound)
                 throw new DllNotFoundException(dllName);
             return default;
         }
