@@ -85,20 +85,20 @@ namespace Jalvara.Runtime
         {
             // Throws before delegate marshalling when the symbol is absent, so a null pointer is
             // never converted.
-            nint handlePtr = DlSym(handle, name);
+            nint symbolPtr = DlSym(handle, name);
 
-            return Marshal.GetDelegateForFunctionPointer<T>(handlePtr);
+            return Marshal.GetDelegateForFunctionPointer<T>(symbolPtr);
         }
 
         public static nint DlSym(DllHandle handle, string name)
         {
-            nint handlePtr = Interop.dlsym(handle, name);
-            if (handlePtr == IntPtr.Zero)
+            nint symbolPtr = Interop.dlsym(handle, name);
+            if (symbolPtr == IntPtr.Zero)
             {
                 string message = $"Cannot find entry point '{name}' : {Marshal.PtrToStringAnsi(Interop.dlerror())}";
                 throw new EntryPointNotFoundException(message);
             }
-            return handlePtr;
+            return symbolPtr;
         }
 
         /// <summary>
