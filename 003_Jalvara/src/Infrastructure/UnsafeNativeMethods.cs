@@ -181,7 +181,7 @@ namespace Jalvara.Infrastructure
             {
                 // Word index and bit for descriptor x; for example, fd 70 maps to word 1, bit 6.
                 var n = x / NFDBITS;
-                var mask = 1L << (int)(x % 64);
+                var mask = 1L << (int)(x % NFDBITS);
                 p.fds_bits[n] |= mask;
             }
 
