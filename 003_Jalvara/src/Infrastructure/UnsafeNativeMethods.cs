@@ -229,12 +229,12 @@ namespace Jalvara.Infrastructure
 
             internal static string strerror() => strerror(Errno);
 
-            internal static string strerror(int num)
+            internal static string strerror(int errnum)
             {
                 GetMethod(Dll, Names.strerror_r, ref s_strerror);
                 var sb = new StringBuilder(512);
                 // XSI strerror_r fills the buffer, whose capacity is passed.
-                s_strerror(num, sb, sb.Capacity);
+                s_strerror(errnum, sb, sb.Capacity);
                 return sb.ToString();
             }
 
@@ -299,7 +299,7 @@ namespace Jalvara.Infrastructure
             }
         }
 
-        delegate nint realpathFn(string count, nint ptr);
+        delegate nint realpathFn(string path, nint resolvedPath);
 
         delegate nint mallocFn(int count);
 
