@@ -121,7 +121,7 @@ namespace Jalvara.Infrastructure
         private delegate int strerrorFn(int errno, StringBuilder buffer, int bufSize);
 
         private static selectFn? s_select64;
-        private static select32Fn? s_select;
+        private static select32Fn? s_select32;
         private static strerrorFn? s_strerror;
         private static setenvFn? s_setenv;
 
@@ -208,7 +208,7 @@ namespace Jalvara.Infrastructure
                 }
                 else
                 {
-                    GetMethod(Dll, LibC.Names.select, ref s_select);
+                    GetMethod(Dll, LibC.Names.select, ref s_select32);
                     throw new PlatformNotSupportedException();
                 }
                 
