@@ -11,15 +11,15 @@ namespace Jalvara.Runtime
             /// dlerror, dlsym and dladdr always bind to this name; only dlopen has a fallback.
             /// </summary>
             const string libname = "libdl.so.2";
-            const string libname2 = "libdl";
+            const string fallbackLibname = "libdl";
 
             private static Func<string, int, nint>? s_dlOpenCallback;
 
             [DllImport(libname, EntryPoint = "dlopen")]
-            static internal extern nint dlopen_1(string fname, int flags);
+            static internal extern nint dlopen_primary(string fname, int flags);
 
-            [DllImport(libname2, EntryPoint = "dlopen")]
-            static internal extern nint dlopen_2(string fname, int flags);
+            [DllImport(fallbackLibname, EntryPoint = "dlopen")]
+            static internal extern nint dlopen_fallback(string fname, int flags);
 
 
             [DllImport(libname, EntryPoint = "dlerror")]
@@ -43,18 +43,18 @@ namespace Jalvara.Runtime
                     {
                         try
                         {
-                            // Calling dlopen_1 makes the runtime bind libname; if it cannot be
+                            // Calling dlopen_primary makes the runtime bind libname; if it cannot be
                             // loaded, DllNotFoundException selects the fallback.
-                            dlopen_1(string.Empty, 0);
+                            dlopen_primary(string.Empty, 0);
                             // Binding dlerror now keeps the runtime's own dlopen/dlsym for it from
                             // clearing the first failure's message later.
                             dlerror();
-                            s_dlOpenCallback = dlopen_1;
+                            s_dlOpenCallback = dlopen_primary;
                         }
                         catch (DllNotFoundException)
                         {
                             // The fallback binds by the unversioned name libdl.
-                            s_dlOpenCallback = dlopen_2;
+                            s_dlOpenCallback = dlopen_fallback;
                         }
                     }
 
