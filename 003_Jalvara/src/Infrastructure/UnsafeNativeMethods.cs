@@ -46,7 +46,7 @@ namespace Jalvara.Infrastructure
             public long tv_sec;
             public long tv_usec;
 
-            internal static timeval FromMillisenconds(int timeoutMs)
+            internal static timeval FromMilliseconds(int timeoutMs)
             {
                 // Splits milliseconds, e.g. 2500 ms gives 2 s and 500000 us.
                 return new timeval { tv_sec = timeoutMs / 1000, tv_usec = (timeoutMs % 1000) * 1000 };
@@ -57,7 +57,7 @@ namespace Jalvara.Infrastructure
                 if (ms < 0)
                     throw new ArgumentOutOfRangeException();
 
-                // Same split as FromMillisenconds, e.g. 1250 ms gives tv_sec 1 and tv_usec 250000.
+                // Same split as FromMilliseconds, e.g. 1250 ms gives tv_sec 1 and tv_usec 250000.
                 return new timeval { tv_sec = ms / 1000, tv_usec = (ms % 1000) * 1000 };
             }
 
@@ -121,7 +121,7 @@ namespace Jalvara.Infrastructure
         private delegate int strerrorFn(int errno, StringBuilder buffer, int bufSize);
 
         private static selectFn? s_select64;
-        private static select32Fn? s_select;
+        private static select32Fn? s_select32;
         private static strerrorFn? s_strerror;
         private static setenvFn? s_setenv;
 
@@ -181,7 +181,7 @@ namespace Jalvara.Infrastructure
             {
                 // Word index and bit for descriptor x; for example, fd 70 maps to word 1, bit 6.
                 var n = x / NFDBITS;
-                var mask = 1L << (int)(x % 64);
+                var mask = 1L << (int)(x % NFDBITS);
                 p.fds_bits[n] |= mask;
             }
 
@@ -208,7 +208,7 @@ namespace Jalvara.Infrastructure
                 }
                 else
                 {
-                    GetMethod(Dll, LibC.Names.select, ref s_select);
+                    GetMethod(Dll, LibC.Names.select, ref s_select32);
                     throw new PlatformNotSupportedException();
                 }
                 
@@ -229,12 +229,12 @@ namespace Jalvara.Infrastructure
 
             internal static string strerror() => strerror(Errno);
 
-            internal static string strerror(int num)
+            internal static string strerror(int errnum)
             {
                 GetMethod(Dll, Names.strerror_r, ref s_strerror);
                 var sb = new StringBuilder(512);
                 // XSI strerror_r fills the buffer, whose capacity is passed.
-                s_strerror(num, sb, sb.Capacity);
+                s_strerror(errnum, sb, sb.Capacity);
                 return sb.ToString();
             }
 
@@ -299,7 +299,7 @@ namespace Jalvara.Infrastructure
             }
         }
 
-        delegate nint realpathFn(string count, nint ptr);
+        delegate nint realpathFn(string path, nint resolvedPath);
 
         delegate nint mallocFn(int count);
 
