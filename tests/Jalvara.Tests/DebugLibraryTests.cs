@@ -104,7 +104,7 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
     public DebugLibraryTests(DebugLibraryFixture fx) => this.fx = fx;
 
     [Fact]
-    public void D1_GetMethod_FindsClassMethodBySignature()
+    public void GetMethod_FindsClassMethodBySignature()
     {
         using var binary = new ElfDebugBinary(fx.App);
 
@@ -133,7 +133,7 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
     }
 
     [Fact]
-    public void D2_GetFunction_GivesLineAndColumn()
+    public void GetFunction_GivesLineAndColumn()
     {
         using var binary = new ElfDebugBinary(fx.App);
         var unit = binary.GetMethod("geo::Circle::area() const").CompilationUnit;
@@ -144,7 +144,7 @@ public class DebugLibraryTests : IClassFixture<DebugLibraryFixture>
     }
 
     [Fact]
-    public void D3_SymbolsAndDependencies()
+    public void SymbolsAndDependencies()
     {
         Assert.True(ElfDebugBinary.TryOpen(fx.App, NullLoggerFactory.Instance, out var binary));
         using (binary)
