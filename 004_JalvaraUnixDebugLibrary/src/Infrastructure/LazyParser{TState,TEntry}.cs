@@ -67,17 +67,17 @@ internal abstract class LazyParser<TState, TEntry>
         // Copied by value, so the stored state only moves forward when it is written back after
         // each read.
         var reader = parsingState.SectionData;
-        // With no section data supplied, a derived class must override LoadSectiondatas or this
+        // With no section data supplied, a derived class must override LoadSectionData or this
         // throws.
         if (parsingState.IsEmpty)
         {
-            var data = LoadSectiondatas();
+            var data = LoadSectionData();
             parsingState.SectionData = new MemoryReader(data, DwarfIntSize.Bit32);
         }
 
         for (int i = 0; ; i++)
         {
-            TEntry? attrib;
+            TEntry? entry;
             // Cached entries are replayed first, so several enumerations can share one parse.
             if (entries != null && i < entries.Count)
                 yield return entries[i];
@@ -88,10 +88,10 @@ internal abstract class LazyParser<TState, TEntry>
                 if (DoneParsing)
                     break;
                 reader = parsingState.SectionData;
-                attrib = ReadEntry(ref reader);
+                entry = ReadEntry(ref reader);
                 // Written back at once so a caller that stops early resumes after this entry.
                 parsingState.SectionData = reader;
-                if (attrib is null)
+                if (entry is null)
                 {
                     // A null entry ends the walk in StopWhenDone mode, and otherwise ends it only
                     // when the reader is empty; more data means the reader skips on (i counts
@@ -110,8 +110,8 @@ internal abstract class LazyParser<TState, TEntry>
                     }
                 }
 
-                (entries ??= new()).Add(attrib);
-                yield return attrib;
+                (entries ??= new()).Add(entry);
+                yield return entry;
 
                 // Reading the last byte finishes parsing, so the next call serves only the cache.
                 if (!reader.CanRead)
@@ -139,6 +139,6 @@ internal abstract class LazyParser<TState, TEntry>
         return result is not null;
     }
 
-    private protected virtual ReadOnlyMemory<byte> LoadSectiondatas() =>
+    private protected virtual ReadOnlyMemory<byte> LoadSectionData() =>
         throw new NotImplementedException();
 }

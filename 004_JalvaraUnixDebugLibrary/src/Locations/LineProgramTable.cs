@@ -24,7 +24,7 @@ namespace Jalvara.Unix.DebugLibrary.Locations
         /// <summary>
         /// Entries are parsed from the .debug_line section.
         /// </summary>
-        private protected override ReadOnlyMemory<byte> LoadSectiondatas()
+        private protected override ReadOnlyMemory<byte> LoadSectionData()
             => file.GetSectionContent(".debug_line");
 
         private protected override ProgramHeader ReadEntry(ref MemoryReader reader)
