@@ -123,13 +123,12 @@ internal struct MemoryReader
 
     internal ulong ReadInt(DwarfIntSize intSize)
     {
-        ulong value = intSize switch
+        return intSize switch
         {
             DwarfIntSize.Bit64 => ReadUInt64(),
             DwarfIntSize.Bit32 => ReadUInt32(),
             _ => throw new UnreachableException()
         };
-        return value;
     }
 
     internal void ReadULEB128<T>(ref T value)
@@ -194,7 +193,7 @@ internal struct MemoryReader
         };
 
         // Lengths past int.MaxValue wrap to negative in the casts above and make Slice throw.
-        return ReadData((int)len);
+        return ReadData(len);
     }
 
     internal uint ReadUnitLength() =>
@@ -204,10 +203,10 @@ internal struct MemoryReader
     /// A 32-bit length up to 0xFFFFFFEF is the length itself; 0xFFFFFFFF means a 64-bit length
     /// follows, giving read = 12. Other values from 0xFFFFFFF0 up are rejected.
     /// </summary>
-    internal uint ReadUnitLength(out int read, out DwarfIntSize unitLength)
+    internal uint ReadUnitLength(out int read, out DwarfIntSize intSize)
     {
         var length = ReadUInt32();
-        unitLength = DwarfIntSize.Bit32;
+        intSize = DwarfIntSize.Bit32;
         read = 4;
         if (length >= 0xFFFFFFF0)
         {
@@ -218,11 +217,11 @@ internal struct MemoryReader
             // The 64-bit length is cut down to 32 bits here.
             length = (uint)ReadUInt64();
             read += 8;
-            unitLength = DwarfIntSize.Bit64;
+            intSize = DwarfIntSize.Bit64;
         }
 
         // Later offset reads through ReadInt use the width chosen by the length prefix.
-        IntSize = unitLength;
+        IntSize = intSize;
         return length;
     }
 
