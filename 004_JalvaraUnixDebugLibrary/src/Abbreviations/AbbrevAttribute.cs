@@ -17,14 +17,14 @@ internal sealed class AbbrevAttribute
     public DwarfAttributeKind Kind { get; }
     public DwarfAttributeForm Form { get; }
 
-    public AbbrevAttribute(DwarfAttributeKind tag, DwarfAttributeForm form, ulong? value)
+    public AbbrevAttribute(DwarfAttributeKind kind, DwarfAttributeForm form, ulong? value)
     {
-        Kind = tag;
+        Kind = kind;
         Form = form;
         // A constant is kept only when the spec supplies one, as implicit-constant forms do.
         if (value.HasValue)
         {
-            constantValue = new(tag, value.Value, form);
+            constantValue = new(kind, value.Value, form);
         }
     }
 

@@ -23,7 +23,7 @@ internal class DebugInformationEntry : LazyLoadedItem
         {
             ensureLoaded();
             // With several attributes of one kind, the first one is returned.
-            var temp = values?.Find(x => x.Tag == kind);
+            var temp = values?.Find(x => x.Kind == kind);
             return temp;
         }
     }
@@ -111,7 +111,7 @@ internal class DebugInformationEntry : LazyLoadedItem
     private DieValue find(DwarfAttributeKind attribute)
     {
         ensureLoaded();
-        var temp = values.Find(x => x.Tag == attribute);
+        var temp = values.Find(x => x.Kind == attribute);
         if (temp is not null)
             return temp;
 

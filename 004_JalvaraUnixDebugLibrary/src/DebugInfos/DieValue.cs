@@ -16,7 +16,7 @@ internal sealed class DieValue
 {
     private readonly DebugInformationEntry entry;
     private readonly AttribValue value;
-    public DwarfAttributeKind Tag => value.Kind;
+    public DwarfAttributeKind Kind => value.Kind;
     public DwarfAttributeForm Form => value.Form;
 
     public bool ValueLoaded { get; private set; }
@@ -44,7 +44,7 @@ internal sealed class DieValue
             this.value = value;
         }
 
-        public string Name => $"{value.Tag} ({value.Form})";
+        public string Name => $"{value.Kind} ({value.Form})";
         public string Value => value.value.GetPrintString();
     }
 
@@ -53,8 +53,8 @@ internal sealed class DieValue
         if (Form == DwarfAttributeForm.Strp)
         {
             // For Strp the raw value is an offset into the string table, not the text.
-            ulong str_offset = this.value.Raw;
-            return entry.Unit.Loader.GetString(str_offset);
+            ulong stringOffset = this.value.Raw;
+            return entry.Unit.Loader.GetString(stringOffset);
         }
         else if (Form == DwarfAttributeForm.LineStrp)
         {
