@@ -23,8 +23,7 @@ internal class DebugInformationEntry : LazyLoadedItem
         {
             ensureLoaded();
             // With several attributes of one kind, the first one is returned.
-            var temp = values?.Find(x => x.Kind == kind);
-            return temp;
+            return values?.Find(x => x.Kind == kind);
         }
     }
 
@@ -55,12 +54,12 @@ internal class DebugInformationEntry : LazyLoadedItem
     public string? Name => name.Value;
     public DW_TAG Tag => abbrev.Tag;
 
-    public DebugInformationEntry(IDwarfUnit unit, ulong code, AbbreviationItem abbrev, ReadOnlyMemory<byte> data, int nbAttrib, ILogger<DebugInformationEntry> log)
+    public DebugInformationEntry(IDwarfUnit unit, ulong code, AbbreviationItem abbrev, ReadOnlyMemory<byte> data, int attributeCount, ILogger<DebugInformationEntry> log)
     {
         Unit = unit;
-        // Capacity nbAttrib with Count 0 marks attributes that are still to be read; see
+        // Capacity attributeCount with Count 0 marks attributes that are still to be read; see
         // ensureLoaded.
-        values = new List<DieValue>(nbAttrib);
+        values = new List<DieValue>(attributeCount);
         Code = code;
         this.abbrev = abbrev;
         this.data = data;
@@ -80,18 +79,18 @@ internal class DebugInformationEntry : LazyLoadedItem
 
     private string? getName()
     {
-        var temp = this[DwarfAttributeKind.Name];
-        if (temp is null)
+        var value = this[DwarfAttributeKind.Name];
+        if (value is null)
             return null;
 
-        return temp.GetValueAsString();
+        return value.GetValueAsString();
     }
 
     internal string GetString(DwarfAttributeKind attribute)
     {
         var value = find(attribute);
         // Throws unless the attribute exists and its form is a string form.
-        return (string)value.GetValueAsString()!;
+        return value.GetValueAsString()!;
     }
 
     internal T GetEnum<T>(DwarfAttributeKind attribute)
@@ -105,15 +104,15 @@ internal class DebugInformationEntry : LazyLoadedItem
     {
         var value = find(attribute);
         // Only two bytes are read, whatever the attribute's form.
-        return (int)value.GetNumber<ushort>();
+        return value.GetNumber<ushort>();
     }
 
     private DieValue find(DwarfAttributeKind attribute)
     {
         ensureLoaded();
-        var temp = values.Find(x => x.Kind == attribute);
-        if (temp is not null)
-            return temp;
+        var value = values.Find(x => x.Kind == attribute);
+        if (value is not null)
+            return value;
 
         throw new NotImplementedException();
     }
