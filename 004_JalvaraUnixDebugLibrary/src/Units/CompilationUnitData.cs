@@ -169,8 +169,6 @@ namespace Jalvara.Unix.DebugLibrary.Units
             // IntSize is set before any read, so offset-sized forms use this unit's 32- or 64-bit
             // width.
             reader.IntSize = this.IntSize;
-
-            reader.IntSize = this.IntSize;
             var abbrevCode = reader.ReadULEB128();
 
             // Abbreviation code 0 yields null instead of an entry.
