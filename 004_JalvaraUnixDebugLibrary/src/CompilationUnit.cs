@@ -58,7 +58,7 @@ namespace Jalvara.Unix.DebugLibrary {
             qualifiedMethodName = qualifiedMethodName.Trim();
 
             DebugInformationEntry? f;
-            if (qualifiedMethodName.StartsWith(Constants.CxxMangledNamespaceSeparator, StringComparison.Ordinal)) {
+            if (qualifiedMethodName.StartsWith(Constants.CxxMangledNestedNamePrefix, StringComparison.Ordinal)) {
                 tryFindByLinkageName(qualifiedMethodName, out f);
             } else {
                 throw new NotImplementedException();

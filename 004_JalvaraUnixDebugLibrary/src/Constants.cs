@@ -11,7 +11,7 @@ namespace Jalvara.Unix.DebugLibrary {
         /// <summary>
         /// Prefix of a mangled nested name; GetClassMethod checks it with an ordinal comparison.
         /// </summary>
-        internal const string CxxMangledNamespaceSeparator = "_ZN";
+        internal const string CxxMangledNestedNamePrefix = "_ZN";
         /// <summary>
         /// This indicate that the length of the data should be determine by reading the first byte. See <see cref="LoadVariableSize"/>
         /// </summary>
