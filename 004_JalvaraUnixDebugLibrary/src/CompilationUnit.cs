@@ -35,11 +35,11 @@ namespace Jalvara.Unix.DebugLibrary {
         /// Throws NotImplementedException when the unit holds no entry with this name.
         /// </summary>
         public FunctionDebugInfo GetFunction(string name) {
-            if (!data.TryGetEntry(name, out var f)) {
+            if (!data.TryGetEntry(name, out var entry)) {
                 throw new NotImplementedException();
             }
 
-            return new FunctionDebugInfo(this, f);
+            return new FunctionDebugInfo(this, entry);
         }
         internal ClassMethodDebugInfo GetClassMethod(string className, string methodName)
             => GetClassMethod(className + "::" + methodName);
@@ -57,18 +57,18 @@ namespace Jalvara.Unix.DebugLibrary {
 
             qualifiedMethodName = qualifiedMethodName.Trim();
 
-            DebugInformationEntry? f;
+            DebugInformationEntry? entry;
             if (qualifiedMethodName.StartsWith(Constants.CxxMangledNestedNamePrefix, StringComparison.Ordinal)) {
-                tryFindByLinkageName(qualifiedMethodName, out f);
+                tryFindByLinkageName(qualifiedMethodName, out entry);
             } else {
                 throw new NotImplementedException();
             }
 
-            if (f is null){
+            if (entry is null){
                 throw new NotImplementedException();
             }
 
-            return new ClassMethodDebugInfo(this, f);
+            return new ClassMethodDebugInfo(this, entry);
         }
 
         private bool tryFindByLinkageName(string qualifiedMethodName, out DebugInformationEntry? entry) {

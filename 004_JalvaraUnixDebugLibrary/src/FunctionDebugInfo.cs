@@ -7,15 +7,15 @@ namespace Jalvara.Unix.DebugLibrary {
     /// </summary>
     public class FunctionDebugInfo
     {
-        private DebugInformationEntry infos;
-        public int Line => infos.GetInt(Utils.DwarfAttributeKind.DeclLine);
-        public int Column => infos.GetInt(Utils.DwarfAttributeKind.DeclColumn);
+        private DebugInformationEntry entry;
+        public int Line => entry.GetInt(Utils.DwarfAttributeKind.DeclLine);
+        public int Column => entry.GetInt(Utils.DwarfAttributeKind.DeclColumn);
 
         public CompilationUnit CompilationUnit { get; }
 
-        internal FunctionDebugInfo(CompilationUnit compilationUnit, DebugInformationEntry infos) {
+        internal FunctionDebugInfo(CompilationUnit compilationUnit, DebugInformationEntry entry) {
             this.CompilationUnit = compilationUnit;
-            this.infos = infos;
+            this.entry = entry;
         }
     }
 
