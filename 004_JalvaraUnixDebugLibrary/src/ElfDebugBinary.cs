@@ -49,11 +49,11 @@ namespace Jalvara.Unix.DebugLibrary {
             => GetMethod(x => string.Equals(x.Signature, name, StringComparison.Ordinal));
         [return: NotNull]
         public ClassMethodDebugInfo GetMethod(Func<ClassMethodDebugInfo, bool> predicate){
-            if (!TryGetMethod(predicate, out var f)){
+            if (!TryGetMethod(predicate, out var method)){
                 throw new NotImplementedException();
             }
 
-            return f;
+            return method;
         }
 
         /// <summary>
@@ -95,10 +95,10 @@ namespace Jalvara.Unix.DebugLibrary {
 
                 compUnit = new CompilationUnit(item);
                 compilationUnits.Add(item, compUnit);
-                foreach (var f in compUnit.GetClassMethods())
+                foreach (var classMethod in compUnit.GetClassMethods())
                 {
-                    if (predicate(f)){
-                        method = f;
+                    if (predicate(classMethod)){
+                        method = classMethod;
                         return true;
                     }
                 }

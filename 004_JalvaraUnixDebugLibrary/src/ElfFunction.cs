@@ -6,11 +6,11 @@ namespace Jalvara.Unix.DebugLibrary {
     /// Exposes the name of a 64-bit ELF symbol entry.
     /// </summary>
     public sealed class ElfFunction {
-        private readonly SymbolEntry<ulong> f;
+        private readonly SymbolEntry<ulong> symbol;
 
-        internal ElfFunction(SymbolEntry<ulong> f){
-            this.f = f;
+        internal ElfFunction(SymbolEntry<ulong> symbol){
+            this.symbol = symbol;
         }
-        public string Name => f.Name;
+        public string Name => symbol.Name;
     }
 }
