@@ -83,8 +83,7 @@ namespace Jalvara.Unix.DebugLibrary {
                 // The dictionary is sized from the unit count on first use so it holds every unit
                 // without resizing.
                 if(compilationUnits is null) {
-                    var cnt = elf.DebugInfos.CompilationUnitCount;
-                    compilationUnits = new(cnt);
+                    compilationUnits = new(elf.DebugInfos.CompilationUnitCount);
                 }
 
                 // Skips units loaded by an earlier call, whose methods were already searched at
@@ -142,7 +141,7 @@ namespace Jalvara.Unix.DebugLibrary {
         /// </summary>
         public void Close() {
             if (elf is {}) {
-                Guard.SafeDispose(elf, (log4net.ILog?)null);
+                Guard.SafeDispose(elf, null);
             }
         }
 
