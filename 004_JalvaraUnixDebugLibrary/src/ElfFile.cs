@@ -8,7 +8,6 @@ using Jalvara.Unix.DebugLibrary.DebugInfos;
 using Jalvara.Unix.DebugLibrary.Locations;
 
 namespace Jalvara.Unix.DebugLibrary {
-    using IReader = ELFSharp.ELF.IELF;
     using ELFSharp.ELF.Sections;
     using Jalvara.Unix.DebugLibrary.Utils;
 
@@ -17,7 +16,7 @@ namespace Jalvara.Unix.DebugLibrary {
     /// but also <strong>line numbers</strong>.
     /// </summary>
     internal class ElfFile : IElfFile, IDisposable {
-        private readonly IReader elf;
+        private readonly ELFSharp.ELF.IELF elf;
         private readonly ILoggerFactory loggerFactory;
         /// <summary>
         /// Caches section bytes by name so each section is read from the file at most once.
@@ -55,7 +54,7 @@ namespace Jalvara.Unix.DebugLibrary {
             this.elf = ELFSharp.ELF.ELFReader.Load(elf);
             loggerFactory = AppLog.Safe(log);
         }
-        internal ElfFile(IReader elf, ILoggerFactory? log = null) {
+        internal ElfFile(ELFSharp.ELF.IELF elf, ILoggerFactory? log = null) {
             this.elf = elf;
             loggerFactory = AppLog.Safe(log);
         }
