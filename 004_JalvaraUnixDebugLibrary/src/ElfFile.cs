@@ -64,11 +64,11 @@ namespace Jalvara.Unix.DebugLibrary {
         /// TryGetSectionContent to probe.
         /// </summary>
         public ReadOnlyMemory<byte> GetSectionContent(string sectionName) {
-            if (!TryGetSectionContent(sectionName, out var x)) {
+            if (!TryGetSectionContent(sectionName, out var content)) {
                 throw new ArgumentOutOfRangeException(nameof(sectionName), "Section " + sectionName + " not found");
             }
 
-            return x;
+            return content;
         }
 
         public bool TryGetSectionContent(string sectionName, out ReadOnlyMemory<byte> section)
@@ -76,11 +76,11 @@ namespace Jalvara.Unix.DebugLibrary {
             if (!m_sections.TryGetValue(sectionName, out var value))
             {
                 // Missing sections are not cached, so each probe asks the reader again.
-                if (!elf.TryGetSection(sectionName, out var x)) {
+                if (!elf.TryGetSection(sectionName, out var elfSection)) {
                     section = ReadOnlyMemory<byte>.Empty;
                     return false;
                 }
-                value = x.GetContents();
+                value = elfSection.GetContents();
                 m_sections.Add(sectionName, value);
             }
 
@@ -124,12 +124,12 @@ namespace Jalvara.Unix.DebugLibrary {
         /// Throws NotImplementedException when the section is absent.
         /// </summary>
         public static byte[] GetSectionContent(this ELFSharp.ELF.IELF elf, string name) {
-            var m = elf.GetSection(name);
-            if (m is null) {
+            var section = elf.GetSection(name);
+            if (section is null) {
                 throw new NotImplementedException();
             }
 
-            return m.GetContents();
+            return section.GetContents();
         }
     }
 }
