@@ -39,7 +39,7 @@ internal sealed class ProgramHeader
         // version 4 adds the maximum operations per instruction. Fields missing in older versions
         // stay -1.
         bool hasAddressingInfo = version >= DwarfVersion.v5;
-        bool hasMinimumOperations = version >= DwarfVersion.v4;
+        bool hasMaxOperations = version >= DwarfVersion.v4;
 
         int addressSize = hasAddressingInfo ? reader.ReadByte() : -1;
         int segmentSelectorSize = hasAddressingInfo ? reader.ReadByte() : -1;
@@ -48,7 +48,7 @@ internal sealed class ProgramHeader
         var headerLength = reader.ReadInt();
 
         var minInstructionLength = reader.ReadByte();
-        int maxOpInstructions = hasMinimumOperations ? reader.ReadByte() : -1;
+        int maxOpInstructions = hasMaxOperations ? reader.ReadByte() : -1;
         bool defaultIsStmt = reader.ReadBool();
         int lineBase = reader.ReadSByte();
         var lineRange = reader.ReadByte();
@@ -57,12 +57,12 @@ internal sealed class ProgramHeader
         // Standard opcodes are numbered 1 to opcodeBase - 1, so an opcodeBase of 13 gives 12
         // lengths. An opcodeBase of 0 makes the count negative, and the array allocation throws.
         var standardOpcodeLengthsCount = opcodeBase - 1;
-        var standardOpcodeLenths = new uint[standardOpcodeLengthsCount];
+        var standardOpcodeLengths = new uint[standardOpcodeLengthsCount];
 
         for (int i = 1; i < opcodeBase; i++)
         {
             var val = (uint)reader.ReadULEB128();
-            standardOpcodeLenths[i - 1] = val;
+            standardOpcodeLengths[i - 1] = val;
         }
 
         List<string> includeDirectories = new();
@@ -124,8 +124,8 @@ internal sealed class ProgramHeader
         var directoryEntryFormatCount = reader.ReadByte();
         for (int i = 0; i < directoryEntryFormatCount; i++)
         {
-            var contenttypecode = reader.ReadULEB128();
-            var formcode = reader.ReadULEB128();
+            var contentTypeCode = reader.ReadULEB128();
+            var formCode = reader.ReadULEB128();
         }
 
         var directoriesCount = reader.ReadULEB128();
