@@ -8,7 +8,7 @@ using Jalvara.Unix.DebugLibrary.Infrastructure;
 namespace Jalvara.Unix.DebugLibrary.Locations
 {
     /// <summary>
-    /// Abstracts programms for line numbers.
+    /// Abstracts programs for line numbers.
     /// </summary>
     internal sealed class LineProgramTable
         : LazyParser<ProgramHeader>
@@ -37,10 +37,8 @@ namespace Jalvara.Unix.DebugLibrary.Locations
 
             // Reading the slice moves the reader to the next program, and the header is parsed
             // later from this slice.
-            var dieData = reader.ReadData((int)unitLength);
-            var entry = new ProgramHeader(this, dieData, reader.IntSize);
-
-            return entry;
+            var programData = reader.ReadData((int)unitLength);
+            return new ProgramHeader(this, programData, reader.IntSize);
         }
     }
 }
