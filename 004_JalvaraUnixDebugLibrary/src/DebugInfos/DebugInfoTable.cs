@@ -66,14 +66,14 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
         log.LogDebug("Initializing debug info table");
 
         List<IDwarfUnit> list = new();
-        var span = DebugInfoSection;
-        while (span.Length > 0)
+        var remaining = DebugInfoSection;
+        while (remaining.Length > 0)
         {
             // Offset from the section start, e.g. 100 bytes left of 400 gives 300.
-            var offset = DebugInfoSection.Length - span.Length;
+            var offset = DebugInfoSection.Length - remaining.Length;
             log.LogInformation("Creating CU at Offset: {offset}", offset);
-            // readUnit moves span past the unit it reads.
-            var cu = readUnit((ulong)offset, ref span);
+            // readUnit moves remaining past the unit it reads.
+            var cu = readUnit((ulong)offset, ref remaining);
             list.Add(cu);
         }
 
@@ -95,9 +95,9 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
         }
     }
 
-    private IDwarfUnit readUnit(ulong sectionOffset, ref ReadOnlyMemory<byte> array)
+    private IDwarfUnit readUnit(ulong sectionOffset, ref ReadOnlyMemory<byte> remaining)
     {
-        MemoryReader reader = new MemoryReader(array);
+        MemoryReader reader = new MemoryReader(remaining);
 
         // Versioned prefix is shared
 
@@ -128,7 +128,7 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
                 throw new NotImplementedException();
         }
 
-        array = reader.Buffer;
+        remaining = reader.Buffer;
         return data;
     }
 
