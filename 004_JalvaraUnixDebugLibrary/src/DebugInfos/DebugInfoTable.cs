@@ -101,23 +101,23 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
 
         // Versioned prefix is shared
 
-        uint entryLen = reader.ReadUnitLength();
+        uint unitLength = reader.ReadUnitLength();
         // The unit length counts from just after the length field, so this is where measurement
         // starts.
         ulong startOffset = reader.Offset;
         DwarfVersion version = reader.ReadUInt16<DwarfVersion>();
 
-        DwarfUnitKind unitTag = DwarfUnitKind.Compile;
+        DwarfUnitKind unitKind = DwarfUnitKind.Compile;
         // Only version 5 puts a unit kind in the header; older units are treated as compile units.
         if (version == DwarfVersion.Version5)
-            reader.Read(ref unitTag);
+            reader.Read(ref unitKind);
 
         IDwarfUnit data;
-        switch (unitTag)
+        switch (unitKind)
         {
             case DwarfUnitKind.Compile:
             case DwarfUnitKind.SplitCompile:
-                data = readCompilationUnit(sectionOffset, entryLen, startOffset, unitTag, version, reader.IntSize, ref reader);
+                data = readCompilationUnit(sectionOffset, unitLength, startOffset, unitKind, version, reader.IntSize, ref reader);
                 break;
 
             case DwarfUnitKind.Type:
@@ -132,7 +132,7 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
         return data;
     }
 
-    private CompilationUnitData readCompilationUnit(ulong sectionOffset, uint entryLen, ulong startOffset, DwarfUnitKind tag, DwarfVersion version, DwarfIntSize intSize, ref MemoryReader reader)
+    private CompilationUnitData readCompilationUnit(ulong sectionOffset, uint unitLength, ulong startOffset, DwarfUnitKind tag, DwarfVersion version, DwarfIntSize intSize, ref MemoryReader reader)
     {
         ulong abbrevOffset;
         var pointerSize = DwarfAddressSize.None;
@@ -151,7 +151,7 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
 
         // Header bytes already read are taken off the length; e.g. length 100 after 7 header bytes
         // leaves 93 for entries.
-        var dataLen = (int)((ulong)entryLen - (reader.Offset - startOffset));
+        var dataLen = (int)((ulong)unitLength - (reader.Offset - startOffset));
         var compUnitData = reader.Buffer.Slice(0, dataLen);
 
         // Steps over the entry bytes so the caller's buffer starts at the next unit.
