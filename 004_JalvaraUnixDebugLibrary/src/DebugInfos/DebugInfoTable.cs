@@ -151,14 +151,13 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
 
         // Header bytes already read are taken off the length; e.g. length 100 after 7 header bytes
         // leaves 93 for entries.
-        var dataLen = (int)((ulong)unitLength - (reader.Offset - startOffset));
+        var dataLen = (int)(unitLength - (reader.Offset - startOffset));
         var compUnitData = reader.Buffer.Slice(0, dataLen);
 
         // Steps over the entry bytes so the caller's buffer starts at the next unit.
         reader.Advance(dataLen);
 
-        var unit = new CompilationUnitData(this, compUnitData, sectionOffset, abbrevOffset, pointerSize, tag, intSize, loggerFactory);
-        return unit;
+        return new CompilationUnitData(this, compUnitData, sectionOffset, abbrevOffset, pointerSize, tag, intSize, loggerFactory);
     }
 
     public bool TryGetEntry(Predicate<DebugInformationEntry> predicate, [NotNullWhen(true)] out DebugInformationEntry? entry)
