@@ -199,8 +199,6 @@ internal static class DwarfUtils
         where T : unmanaged
         where TVal : unmanaged
     {
-        void* ptr = &val;
-
         value = *(T*)&val;
     }
 
