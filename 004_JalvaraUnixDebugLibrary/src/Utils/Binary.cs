@@ -82,7 +82,7 @@ internal static class DwarfUtils
                     DwarfAttributeForm.Sdata => (ulong)reader.ReadLEB128(),
 
                     // machine size
-                    DwarfAttributeForm.Addr => readAddressSize(pointerSize, ref reader),
+                    DwarfAttributeForm.Addr => readAddress(pointerSize, ref reader),
 
                     // section offsets
                     DwarfAttributeForm.SecOffset =>
@@ -103,7 +103,7 @@ internal static class DwarfUtils
     /// <summary>
     /// The width comes from the unit's address size: 8, 4, 2 or 1 bytes.
     /// </summary>
-    private static ulong readAddressSize(
+    private static ulong readAddress(
         DwarfAddressSize pointerSize,
         ref MemoryReader reader)
     {
