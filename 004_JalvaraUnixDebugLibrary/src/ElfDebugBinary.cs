@@ -49,11 +49,11 @@ namespace Jalvara.Unix.DebugLibrary {
             => GetMethod(x => string.Equals(x.Signature, name, StringComparison.Ordinal));
         [return: NotNull]
         public ClassMethodDebugInfo GetMethod(Func<ClassMethodDebugInfo, bool> predicate){
-            if (!TryGetMethod(predicate, out var f)){
+            if (!TryGetMethod(predicate, out var method)){
                 throw new NotImplementedException();
             }
 
-            return f;
+            return method;
         }
 
         /// <summary>
@@ -83,8 +83,7 @@ namespace Jalvara.Unix.DebugLibrary {
                 // The dictionary is sized from the unit count on first use so it holds every unit
                 // without resizing.
                 if(compilationUnits is null) {
-                    var cnt = elf.DebugInfos.CompilationUnitCount;
-                    compilationUnits = new(cnt);
+                    compilationUnits = new(elf.DebugInfos.CompilationUnitCount);
                 }
 
                 // Skips units loaded by an earlier call, whose methods were already searched at
@@ -95,10 +94,10 @@ namespace Jalvara.Unix.DebugLibrary {
 
                 compUnit = new CompilationUnit(item);
                 compilationUnits.Add(item, compUnit);
-                foreach (var f in compUnit.GetClassMethods())
+                foreach (var classMethod in compUnit.GetClassMethods())
                 {
-                    if (predicate(f)){
-                        method = f;
+                    if (predicate(classMethod)){
+                        method = classMethod;
                         return true;
                     }
                 }
@@ -142,7 +141,7 @@ namespace Jalvara.Unix.DebugLibrary {
         /// </summary>
         public void Close() {
             if (elf is {}) {
-                Guard.SafeDispose(elf, (log4net.ILog?)null);
+                Guard.SafeDispose(elf, null);
             }
         }
 

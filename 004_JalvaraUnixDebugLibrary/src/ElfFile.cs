@@ -8,7 +8,6 @@ using Jalvara.Unix.DebugLibrary.DebugInfos;
 using Jalvara.Unix.DebugLibrary.Locations;
 
 namespace Jalvara.Unix.DebugLibrary {
-    using IReader = ELFSharp.ELF.IELF;
     using ELFSharp.ELF.Sections;
     using Jalvara.Unix.DebugLibrary.Utils;
 
@@ -17,7 +16,7 @@ namespace Jalvara.Unix.DebugLibrary {
     /// but also <strong>line numbers</strong>.
     /// </summary>
     internal class ElfFile : IElfFile, IDisposable {
-        private readonly IReader elf;
+        private readonly ELFSharp.ELF.IELF elf;
         private readonly ILoggerFactory loggerFactory;
         /// <summary>
         /// Caches section bytes by name so each section is read from the file at most once.
@@ -55,7 +54,7 @@ namespace Jalvara.Unix.DebugLibrary {
             this.elf = ELFSharp.ELF.ELFReader.Load(elf);
             loggerFactory = AppLog.Safe(log);
         }
-        internal ElfFile(IReader elf, ILoggerFactory? log = null) {
+        internal ElfFile(ELFSharp.ELF.IELF elf, ILoggerFactory? log = null) {
             this.elf = elf;
             loggerFactory = AppLog.Safe(log);
         }
@@ -65,11 +64,11 @@ namespace Jalvara.Unix.DebugLibrary {
         /// TryGetSectionContent to probe.
         /// </summary>
         public ReadOnlyMemory<byte> GetSectionContent(string sectionName) {
-            if (!TryGetSectionContent(sectionName, out var x)) {
+            if (!TryGetSectionContent(sectionName, out var content)) {
                 throw new ArgumentOutOfRangeException(nameof(sectionName), "Section " + sectionName + " not found");
             }
 
-            return x;
+            return content;
         }
 
         public bool TryGetSectionContent(string sectionName, out ReadOnlyMemory<byte> section)
@@ -77,11 +76,11 @@ namespace Jalvara.Unix.DebugLibrary {
             if (!m_sections.TryGetValue(sectionName, out var value))
             {
                 // Missing sections are not cached, so each probe asks the reader again.
-                if (!elf.TryGetSection(sectionName, out var x)) {
+                if (!elf.TryGetSection(sectionName, out var elfSection)) {
                     section = ReadOnlyMemory<byte>.Empty;
                     return false;
                 }
-                value = x.GetContents();
+                value = elfSection.GetContents();
                 m_sections.Add(sectionName, value);
             }
 
@@ -125,12 +124,12 @@ namespace Jalvara.Unix.DebugLibrary {
         /// Throws NotImplementedException when the section is absent.
         /// </summary>
         public static byte[] GetSectionContent(this ELFSharp.ELF.IELF elf, string name) {
-            var m = elf.GetSection(name);
-            if (m is null) {
+            var section = elf.GetSection(name);
+            if (section is null) {
                 throw new NotImplementedException();
             }
 
-            return m.GetContents();
+            return section.GetContents();
         }
     }
 }

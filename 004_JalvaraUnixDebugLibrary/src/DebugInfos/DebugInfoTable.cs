@@ -66,14 +66,14 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
         log.LogDebug("Initializing debug info table");
 
         List<IDwarfUnit> list = new();
-        var span = DebugInfoSection;
-        while (span.Length > 0)
+        var remaining = DebugInfoSection;
+        while (remaining.Length > 0)
         {
             // Offset from the section start, e.g. 100 bytes left of 400 gives 300.
-            var offset = DebugInfoSection.Length - span.Length;
+            var offset = DebugInfoSection.Length - remaining.Length;
             log.LogInformation("Creating CU at Offset: {offset}", offset);
-            // readUnit moves span past the unit it reads.
-            var cu = readUnit((ulong)offset, ref span);
+            // readUnit moves remaining past the unit it reads.
+            var cu = readUnit((ulong)offset, ref remaining);
             list.Add(cu);
         }
 
@@ -95,29 +95,29 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
         }
     }
 
-    private IDwarfUnit readUnit(ulong sectionOffset, ref ReadOnlyMemory<byte> array)
+    private IDwarfUnit readUnit(ulong sectionOffset, ref ReadOnlyMemory<byte> remaining)
     {
-        MemoryReader reader = new MemoryReader(array);
+        MemoryReader reader = new MemoryReader(remaining);
 
         // Versioned prefix is shared
 
-        uint entryLen = reader.ReadUnitLength();
+        uint unitLength = reader.ReadUnitLength();
         // The unit length counts from just after the length field, so this is where measurement
         // starts.
         ulong startOffset = reader.Offset;
         DwarfVersion version = reader.ReadUInt16<DwarfVersion>();
 
-        DwarfUnitKind unitTag = DwarfUnitKind.Compile;
+        DwarfUnitKind unitKind = DwarfUnitKind.Compile;
         // Only version 5 puts a unit kind in the header; older units are treated as compile units.
         if (version == DwarfVersion.Version5)
-            reader.Read(ref unitTag);
+            reader.Read(ref unitKind);
 
         IDwarfUnit data;
-        switch (unitTag)
+        switch (unitKind)
         {
             case DwarfUnitKind.Compile:
             case DwarfUnitKind.SplitCompile:
-                data = readCompilationUnit(sectionOffset, entryLen, startOffset, unitTag, version, reader.IntSize, ref reader);
+                data = readCompilationUnit(sectionOffset, unitLength, startOffset, unitKind, version, reader.IntSize, ref reader);
                 break;
 
             case DwarfUnitKind.Type:
@@ -128,11 +128,11 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
                 throw new NotImplementedException();
         }
 
-        array = reader.Buffer;
+        remaining = reader.Buffer;
         return data;
     }
 
-    private CompilationUnitData readCompilationUnit(ulong sectionOffset, uint entryLen, ulong startOffset, DwarfUnitKind tag, DwarfVersion version, DwarfIntSize intSize, ref MemoryReader reader)
+    private CompilationUnitData readCompilationUnit(ulong sectionOffset, uint unitLength, ulong startOffset, DwarfUnitKind tag, DwarfVersion version, DwarfIntSize intSize, ref MemoryReader reader)
     {
         ulong abbrevOffset;
         var pointerSize = DwarfAddressSize.None;
@@ -151,14 +151,13 @@ internal class DebugInfoTable : IDebugInfoTable, IDebugInfoLoader
 
         // Header bytes already read are taken off the length; e.g. length 100 after 7 header bytes
         // leaves 93 for entries.
-        var dataLen = (int)((ulong)entryLen - (reader.Offset - startOffset));
+        var dataLen = (int)(unitLength - (reader.Offset - startOffset));
         var compUnitData = reader.Buffer.Slice(0, dataLen);
 
         // Steps over the entry bytes so the caller's buffer starts at the next unit.
         reader.Advance(dataLen);
 
-        var unit = new CompilationUnitData(this, compUnitData, sectionOffset, abbrevOffset, pointerSize, tag, intSize, loggerFactory);
-        return unit;
+        return new CompilationUnitData(this, compUnitData, sectionOffset, abbrevOffset, pointerSize, tag, intSize, loggerFactory);
     }
 
     public bool TryGetEntry(Predicate<DebugInformationEntry> predicate, [NotNullWhen(true)] out DebugInformationEntry? entry)
