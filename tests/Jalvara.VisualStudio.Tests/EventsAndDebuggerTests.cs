@@ -39,7 +39,7 @@ namespace Jalvara.VisualStudio.Tests
         private static readonly Type ProjectEventManager = typeof(ProjectEvents).GetNestedType("ProjectEventManager", BindingFlags.NonPublic);
 
         [Fact]
-        public void V4_BuildBeginAndEndOfAProjectReachTheSubscribers()
+        public void BuildBeginAndEndOfAProjectReachTheSubscribers()
         {
             // ProjectEvents creates its manager through ThreadHelper and ServiceProvider.GlobalProvider, and reads the
             // active configuration through the latter: the manager is created without them and the project's build
@@ -58,7 +58,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V4_ProjectsAreHookedOnlyByTheFirstRegistration()
+        public void ProjectsAreHookedOnlyByTheFirstRegistration()
         {
             // Hooking the projects starts with ThreadHelper, which throws under Mono: that is how a hook shows here.
             var registrations = ProjectEventManager.GetProperty("ProjectRegistrations");
@@ -67,7 +67,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V5_HierarchyItemEventsAreRaisedWithTheHierarchy()
+        public void HierarchyItemEventsAreRaisedWithTheHierarchy()
         {
             var hierarchy = new StubHierarchy();
             var listener = WithoutCtor<HierarchyEventsListener>(("hierarchy", hierarchy));
@@ -91,7 +91,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V6_UnloadAndCloseAreRaisedForThisProjectOnly()
+        public void UnloadAndCloseAreRaisedForThisProjectOnly()
         {
             // The handlers are called as SolutionEvents calls them once subscribed.
             var project = new StubProject();
@@ -110,7 +110,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V7_TracksTheActiveDocumentFrame()
+        public void TracksTheActiveDocumentFrame()
         {
             var first = new StubWindowFrame();
             var second = new StubWindowFrame();
@@ -132,7 +132,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V7_AClosedFrameIsDroppedOnceAndTrackedAnewWhenActivated()
+        public void AClosedFrameIsDroppedOnceAndTrackedAnewWhenActivated()
         {
             var frame = new StubWindowFrame();
             var selection = new StubMonitorSelection();
@@ -156,7 +156,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V8_CommandUIContextChangesAreRaised()
+        public void CommandUIContextChangesAreRaised()
         {
             using (var helper = new StubThreadHelper()) {
                 // The advise step fetches the selection monitor with GetServiceAsync<,> (WPF under Mono) and fails
@@ -176,7 +176,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V9_ShutdownStartedIsRaisedOnceWhenTheShellReportsIt()
+        public void ShutdownStartedIsRaisedOnceWhenTheShellReportsIt()
         {
             // The shell listener's ctor asks ServiceProvider.GlobalProvider for SVsShell: the shared listener is one
             // created without it, told of property changes as the shell does.
@@ -211,7 +211,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V10_TracksTheDebugSessionItsEnginesAndProcesses()
+        public void TracksTheDebugSessionItsEnginesAndProcesses()
         {
             var gdb = Guid.NewGuid();
             var debugger = new StubDebugger { Engines = { [gdb] = "GDB" } }; // no IVsDebugger4
@@ -265,7 +265,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V11_ListenerCountsProgramsAndKeepsModules()
+        public void ListenerCountsProgramsAndKeepsModules()
         {
             var debugger = new StubDebugger();
             var listener = AdvisedListener(debugger);
@@ -291,7 +291,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V11_AnUnloadedModuleIsForgotten()
+        public void AnUnloadedModuleIsForgotten()
         {
             var debugger = new StubDebugger();
             var listener = AdvisedListener(debugger);
@@ -306,7 +306,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V10_V11_AResumeAfterABreakStartsNoNewSession()
+        public void AResumeAfterABreakStartsNoNewSession()
         {
             var debugger = new StubDebugger();
             var service = AdvisedService(debugger);
@@ -324,7 +324,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V12_StepsBreaksAndLocatesCode()
+        public void StepsBreaksAndLocatesCode()
         {
             var process = new StubProcess("/home/u/app");
             var program = new StubProgram(process);
@@ -358,7 +358,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V12_ProcessIdsAreEqualOnlyOfTheSameKindAndValue()
+        public void ProcessIdsAreEqualOnlyOfTheSameKindAndValue()
         {
             AD_PROCESS_ID byGuid(Guid id) => new AD_PROCESS_ID { ProcessIdType = (uint)enum_AD_PROCESS_ID.AD_PROCESS_ID_GUID, guidProcessId = id };
             AD_PROCESS_ID bySystem(uint id) => new AD_PROCESS_ID { ProcessIdType = (uint)enum_AD_PROCESS_ID.AD_PROCESS_ID_SYSTEM, dwProcessId = id };
@@ -372,7 +372,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V13_TheDteAsyncServiceProviderIsTheComOneWrapped()
+        public void TheDteAsyncServiceProviderIsTheComOneWrapped()
         {
             // GetServiceProvider's provider and GetProject reach ThreadHelper; this part is handed all it needs.
             var dte = new StubDte { Services = { [typeof(SAsyncServiceProvider).GUID] = new StubComAsyncServiceProvider() } };

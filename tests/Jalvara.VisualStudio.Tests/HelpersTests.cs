@@ -17,7 +17,7 @@ namespace Jalvara.VisualStudio.Tests
     public class HelpersTests
     {
         [Fact]
-        public void V14_HierarchyWalkFollowsChildrenAndSiblings()
+        public void HierarchyWalkFollowsChildrenAndSiblings()
         {
             var hierarchy = new StubHierarchy();
             uint root = VSConstants.VSITEMID_ROOT;
@@ -39,7 +39,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V15_MapsTheProjectAndSharedItemsUnderTheRemoteRoot()
+        public void MapsTheProjectAndSharedItemsUnderTheRemoteRoot()
         {
             var result = RemotePathHelper.MapProjectDirectory("/src/repo/app", "/home/u/proj", new[] { "/src/repo/lib" });
 
@@ -54,7 +54,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V15_WithoutSharedItemsTheProjectIsTheRoot()
+        public void WithoutSharedItemsTheProjectIsTheRoot()
         {
             var result = RemotePathHelper.MapProjectDirectory("/home/u/proj/app", "/r", new string[0]);
 
@@ -64,7 +64,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V15_AParentDirectoryAsSharedItemMovesTheRootUp()
+        public void AParentDirectoryAsSharedItemMovesTheRootUp()
         {
             // MakeRelative gives a bare ".." for the parent: one level up, like "../x".
             var result = RemotePathHelper.MapProjectDirectory("/home/u/proj/app", "/r", new[] { "/home/u/proj/app/inc", "/home/u/proj" });
@@ -74,7 +74,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V17_UiThreadGlueRunsWorkOnTheMainThread()
+        public void UiThreadGlueRunsWorkOnTheMainThread()
         {
             using (var helper = new StubThreadHelper()) {
                 PlatformServices.ThreadService = helper;
@@ -92,7 +92,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public async Task V17_WithCancellationTokenEndsTheWaitNotTheTask()
+        public async Task WithCancellationTokenEndsTheWaitNotTheTask()
         {
             var pending = new TaskCompletionSource<int>();
             using (var cts = new CancellationTokenSource()) {
@@ -121,7 +121,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V18_GetPropertyValueConvertsThroughTheTypeConverter()
+        public void GetPropertyValueConvertsThroughTheTypeConverter()
         {
             var extender = new Extender();
             var settings = new Settings();
@@ -134,7 +134,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V19_NamesAndConstants()
+        public void NamesAndConstants()
         {
             Assert.True(ProjectCapabilities.IsValidProjectCapabilityName(ProjectCapabilities.CSharp));
             Assert.False(ProjectCapabilities.IsValidProjectCapabilityName("C#-Web"));
@@ -152,7 +152,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V20_LocalizedStringsComeFromTheEmbeddedResources()
+        public void LocalizedStringsComeFromTheEmbeddedResources()
         {
             var resources = typeof(Properties.Resources);
 

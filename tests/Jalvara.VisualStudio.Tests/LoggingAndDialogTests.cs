@@ -46,7 +46,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V1_OutputWindowLoggerCreatesAndActivatesItsPaneOnceOnTheMainThread()
+        public void OutputWindowLoggerCreatesAndActivatesItsPaneOnceOnTheMainThread()
         {
             using (var helper = new StubThreadHelper()) {
                 PlatformServices.ThreadService = helper;
@@ -70,7 +70,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V1_AnExistingPaneIsReusedAsIs()
+        public void AnExistingPaneIsReusedAsIs()
         {
             using (var helper = new StubThreadHelper()) {
                 PlatformServices.ThreadService = helper;
@@ -89,7 +89,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V1_LoggerKeepsEntriesAtOrAboveTheMinimumAndAlwaysLogAlways()
+        public void LoggerKeepsEntriesAtOrAboveTheMinimumAndAlwaysLogAlways()
         {
             var logger = new StringLogger(new Formatter()) { MinimumLevel = LogLevel.Warning };
 
@@ -108,7 +108,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public async Task V1_AMainThreadLoggerWritesOnTheMainThread()
+        public async Task AMainThreadLoggerWritesOnTheMainThread()
         {
             using (var helper = new StubThreadHelper()) {
                 PlatformServices.ThreadService = helper;
@@ -131,7 +131,7 @@ namespace Jalvara.VisualStudio.Tests
         private static readonly DateTime Start = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
 
         [Fact]
-        public void V2_BuildLoggerWritesBuildLinesWithTheDurationToThePane()
+        public void BuildLoggerWritesBuildLinesWithTheDurationToThePane()
         {
             var pane = new StubOutputPane("Build");
             var source = new StubEventSource();
@@ -157,7 +157,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V2_DurationOnlyAfterAStartAndNothingAfterDispose()
+        public void DurationOnlyAfterAStartAndNothingAfterDispose()
         {
             var pane = new StubOutputPane("Build");
             var source = new StubEventSource();
@@ -178,7 +178,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V3_FileLoggerAppendsLinesToItsFile()
+        public void FileLoggerAppendsLinesToItsFile()
         {
             var path = Path.GetTempFileName();
             try {
@@ -208,7 +208,7 @@ namespace Jalvara.VisualStudio.Tests
         }
 
         [Fact]
-        public void V16_WaitDialogControllerReportsEachStepAsCancelableProgress()
+        public void WaitDialogControllerReportsEachStepAsCancelableProgress()
         {
             // ThreadedWaitDialog.RunAsync hands the controller the dialog session's progress and the linked
             // token; the session itself (ThreadedWaitDialogHelper.StartWaitDialog) needs WPF.

@@ -13,7 +13,7 @@ namespace Jalvara.VisualStudio.Tests
     public class PackageTests
     {
         [Fact]
-        public void P1_PackageRegistersTheOptionsPageWithItsResourceNames()
+        public void PackageRegistersTheOptionsPageWithItsResourceNames()
         {
             var package = typeof(MsTestAdapterDebuggerPackage);
             Assert.True(package.GetCustomAttribute<PackageRegistrationAttribute>().UseManagedResourcesOnly);
