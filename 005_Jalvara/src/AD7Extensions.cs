@@ -198,7 +198,7 @@ namespace Jalvara
             // Passing this HRESULT as an accepted value makes ThrowOnFailure return it instead of
             // throwing. The empty sequence below then covers that failure, while any other failure
             // still throws.
-            int result = ErrorHandler.ThrowOnFailure(process.EnumBoundBreakpoints(out var breakpoints), unchecked((int)0x80004005));
+            int result = ErrorHandler.ThrowOnFailure(process.EnumBoundBreakpoints(out var breakpoints), VSConstants.E_FAIL);
 
             // The enumerable wraps the COM enumerator only when the call succeeded. On the
             // accepted failure the breakpoints out value is not used.

@@ -1,3 +1,5 @@
+using Microsoft.VisualStudio.Shell.Interop;
+
 namespace Jalvara.VisualStudio {
     /// <summary>
     /// Context ids paired with the frame and project levels.
@@ -6,7 +8,7 @@ namespace Jalvara.VisualStudio {
         /// <summary>
         /// These are negative values, matched exactly where used.
         /// </summary>
-        Frame = -3002,
-        Project = -3003
+        Frame = (int)__VSFPROPID.VSFPROPID_SPFrame,
+        Project = (int)__VSFPROPID.VSFPROPID_SPProjContext
     }
 }
