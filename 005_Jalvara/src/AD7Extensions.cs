@@ -166,9 +166,9 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IEnumerable<IDebugThread2> EnumThreads(this IDebugProgram2 process)
+        public static IEnumerable<IDebugThread2> EnumThreads(this IDebugProgram2 program)
         {
-            ErrorHandler.ThrowOnFailure(process.EnumThreads(out var threads));
+            ErrorHandler.ThrowOnFailure(program.EnumThreads(out var threads));
 
             // The program overload maps a null enumerator to an empty sequence. The process
             // overload below wraps whatever it receives.
@@ -193,12 +193,12 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IEnumerable<IDebugBoundBreakpoint2> EnumBoundBreakpoints(this IDebugBreakpointBoundEvent2 process)
+        public static IEnumerable<IDebugBoundBreakpoint2> EnumBoundBreakpoints(this IDebugBreakpointBoundEvent2 boundEvent)
         {
             // Passing this HRESULT as an accepted value makes ThrowOnFailure return it instead of
             // throwing. The empty sequence below then covers that failure, while any other failure
             // still throws.
-            int result = ErrorHandler.ThrowOnFailure(process.EnumBoundBreakpoints(out var breakpoints), VSConstants.E_FAIL);
+            int result = ErrorHandler.ThrowOnFailure(boundEvent.EnumBoundBreakpoints(out var breakpoints), VSConstants.E_FAIL);
 
             // The enumerable wraps the COM enumerator only when the call succeeded. On the
             // accepted failure the breakpoints out value is not used.
@@ -226,9 +226,9 @@ namespace Jalvara
         /// </summary>
         public static void Break(this IDebugThread2 thread)
         {
-            var process = thread.GetProgram();
+            var program = thread.GetProgram();
 
-            process.Break();
+            program.Break();
         }
         /// <summary>
         /// Breaks the program first and then its owning process. Either call that fails throws, and
@@ -249,12 +249,12 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static AD_PROCESS_ID GetProcessId(this IDebugProcess2 program)
+        public static AD_PROCESS_ID GetProcessId(this IDebugProcess2 process)
         {
             // GetInfo fills a caller-supplied array of length one, and only PIF_PROCESS_ID is
             // requested, so other fields are left unset.
             var info = new PROCESS_INFO[1];
-            ErrorHandler.ThrowOnFailure(program.GetInfo(enum_PROCESS_INFO_FIELDS.PIF_PROCESS_ID, info));
+            ErrorHandler.ThrowOnFailure(process.GetInfo(enum_PROCESS_INFO_FIELDS.PIF_PROCESS_ID, info));
             return info[0].ProcessId;
         }
         /// <summary>
@@ -276,9 +276,9 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IDebugBreakpointResolution2 GetResolved(this IDebugBreakpointEvent2 process)
+        public static IDebugBreakpointResolution2 GetResolved(this IDebugBreakpointEvent2 breakpointEvent)
         {
-            var hr = process.Get().GetBreakpointResolution(out var res).NoFail();
+            var hr = breakpointEvent.Get().GetBreakpointResolution(out var res).NoFail();
 
             return res;
         }
@@ -289,15 +289,15 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IDebugBoundBreakpoint2 Get(this IDebugBreakpointEvent2 process)
+        public static IDebugBoundBreakpoint2 Get(this IDebugBreakpointEvent2 breakpointEvent)
         {
             // Only the first bound breakpoint of the event is returned. Use EnumBreakpoints when
             // the event may carry several.
-            process.EnumBreakpoints(out var enumeratation).NoFail();
+            breakpointEvent.EnumBreakpoints(out var enumeration).NoFail();
 
             var result = new IDebugBoundBreakpoint2[1];
             uint fetched = 0;
-            enumeratation.Next((uint)result.Length, result, ref fetched).NoFail();
+            enumeration.Next((uint)result.Length, result, ref fetched).NoFail();
 
             // An event with no bound breakpoints throws here, so callers that expect an empty
             // event should check Count first.
@@ -311,10 +311,10 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static uint Count(this IDebugBreakpointEvent2 process)
+        public static uint Count(this IDebugBreakpointEvent2 breakpointEvent)
         {
-            process.EnumBreakpoints(out var enumeratation).NoFail();
-            enumeratation.GetCount(out var value).NoFail();
+            breakpointEvent.EnumBreakpoints(out var enumeration).NoFail();
+            enumeration.GetCount(out var value).NoFail();
 
             return value;
         }
@@ -324,11 +324,11 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IEnumerable<IDebugBoundBreakpoint2> EnumBreakpoints(this IDebugBreakpointEvent2 process)
+        public static IEnumerable<IDebugBoundBreakpoint2> EnumBreakpoints(this IDebugBreakpointEvent2 breakpointEvent)
         {
-            process.EnumBreakpoints(out var enumeratation).NoFail();
+            breakpointEvent.EnumBreakpoints(out var enumeration).NoFail();
 
-            return new AD7Extensions.BoundBreakpointEnumerable(enumeratation);
+            return new AD7Extensions.BoundBreakpointEnumerable(enumeration);
         }
 
         #endregion
@@ -401,15 +401,15 @@ namespace Jalvara
         public static IDebugCodeContext2 EnumCodeContext(this IDebugDocumentContext2 context)
         {
             context.EnumCodeContexts(out var ctx).NoFail();
-            var resul = new IDebugCodeContext2[1];
-            uint f = 0;
-            ctx.Next(1, resul, ref f).NoFail();
+            var result = new IDebugCodeContext2[1];
+            uint fetched = 0;
+            ctx.Next(1, result, ref fetched).NoFail();
 
             // Only the first code context is returned, and an empty enumeration throws.
-            if (f == 0)
+            if (fetched == 0)
                 throw new ArgumentOutOfRangeException();
 
-            return resul[0];
+            return result[0];
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
@@ -540,21 +540,21 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string GetUrlAndLoadAddress(this IDebugModule2 context, out ulong loadAddress)
+        public static string GetUrlAndLoadAddress(this IDebugModule2 module, out ulong loadAddress)
         {
             // Only the URL and load-address fields are requested. The other module info fields are
             // left unset.
-            var info = context.GetInfo(enum_MODULE_INFO_FIELDS.MIF_URL | enum_MODULE_INFO_FIELDS.MIF_LOADADDRESS);
+            var info = module.GetInfo(enum_MODULE_INFO_FIELDS.MIF_URL | enum_MODULE_INFO_FIELDS.MIF_LOADADDRESS);
             loadAddress = info.m_addrLoadAddress;
             return info.m_bstrUrl;
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static MODULE_INFO GetInfo(this IDebugModule2 context, enum_MODULE_INFO_FIELDS fields)
+        public static MODULE_INFO GetInfo(this IDebugModule2 module, enum_MODULE_INFO_FIELDS fields)
         {
             var result = new MODULE_INFO[1];
 
-            context.GetInfo(fields, result).NoFail();
+            module.GetInfo(fields, result).NoFail();
 
             return result[0];
         }
@@ -577,28 +577,28 @@ namespace Jalvara
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsModuleUnload(this IDebugModuleLoadEvent2 context)
+        public static bool IsModuleUnload(this IDebugModuleLoadEvent2 loadEvent)
         {
             // The event reports a load or an unload through the same call, and unload is the
             // negation of the load flag.
-            context.GetModule(out var _, out var load);
+            loadEvent.GetModule(out var _, out var load);
             return !load;
         }
 
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IDebugModule2 GetModule(this IDebugModuleLoadEvent2 context)
+        public static IDebugModule2 GetModule(this IDebugModuleLoadEvent2 loadEvent)
         {
-            return context.GetModule(out var _, out var _);
+            return loadEvent.GetModule(out var _, out var _);
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IDebugModule2 GetModule(this IDebugModuleLoadEvent2 context, out string message, out bool load)
+        public static IDebugModule2 GetModule(this IDebugModuleLoadEvent2 loadEvent, out string message, out bool load)
         {
             string result = default(string);
             int loaded = default(int);
-            context.GetModule(out var module, ref result, ref loaded).NoFail();
+            loadEvent.GetModule(out var module, ref result, ref loaded).NoFail();
 
             message = result;
             // Convert.ToBoolean treats any nonzero value as true, so a nonzero flag means a load
@@ -716,20 +716,20 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static FRAMEINFO GetInfo(this IDebugStackFrame2 thread, enum_FRAMEINFO_FLAGS flag, uint radix = 0)
+        public static FRAMEINFO GetInfo(this IDebugStackFrame2 frame, enum_FRAMEINFO_FLAGS flag, uint radix = 0)
         {
             var info = new FRAMEINFO[1];
-            thread.GetInfo(flag, radix, info).NoFail();
+            frame.GetInfo(flag, radix, info).NoFail();
 
             return info[0];
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static Guid GetLanguageInfo(this IDebugStackFrame2 thread, out string name)
+        public static Guid GetLanguageInfo(this IDebugStackFrame2 frame, out string name)
         {
             var n = default(string);
             var value = Guid.Empty;
-            thread.GetLanguageInfo(ref n, ref value).NoFail();
+            frame.GetLanguageInfo(ref n, ref value).NoFail();
 
             name = n;
             return value;
@@ -769,9 +769,9 @@ namespace Jalvara
             return property.bstrLocation;
         }
 
-        public static IDebugProgram2 GetProgram(this IDebugThread2 process)
+        public static IDebugProgram2 GetProgram(this IDebugThread2 thread)
         {
-            process.GetProgram(out var program).NoFail();
+            thread.GetProgram(out var program).NoFail();
             return program;
         }
 
@@ -790,22 +790,22 @@ namespace Jalvara
         public static bool StepOut(this IDebugProcess2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_OUT, unit);
         public static bool StepOver(this IDebugProcess2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_OVER, unit);
         public static bool StepBackward(this IDebugProcess2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_BACKWARDS, unit);
-        public static void StepInto(this IDebugProgram2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_INTO, unit).NoFail();
-        public static void StepOut(this IDebugProgram2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_OUT, unit).NoFail();
-        public static void StepOver(this IDebugProgram2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_OVER, unit).NoFail();
-        public static void StepBackward(this IDebugProgram2 process, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(thread, enum_STEPKIND.STEP_BACKWARDS, unit).NoFail();
+        public static void StepInto(this IDebugProgram2 program, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => program.Step(thread, enum_STEPKIND.STEP_INTO, unit).NoFail();
+        public static void StepOut(this IDebugProgram2 program, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => program.Step(thread, enum_STEPKIND.STEP_OUT, unit).NoFail();
+        public static void StepOver(this IDebugProgram2 program, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => program.Step(thread, enum_STEPKIND.STEP_OVER, unit).NoFail();
+        public static void StepBackward(this IDebugProgram2 program, IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => program.Step(thread, enum_STEPKIND.STEP_BACKWARDS, unit).NoFail();
         /// <summary>
         /// Steps through the owning program. The default is a statement-level step over.
         /// </summary>
-        public static void Step(this IDebugThread2 process, enum_STEPKIND kind = enum_STEPKIND.STEP_OVER, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT)
+        public static void Step(this IDebugThread2 thread, enum_STEPKIND kind = enum_STEPKIND.STEP_OVER, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT)
         {
-            var program = process.GetProgram();
-            program.Step(process, kind, unit).NoFail();
+            var program = thread.GetProgram();
+            program.Step(thread, kind, unit).NoFail();
         }
-        public static void StepInto(this IDebugThread2 process, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(enum_STEPKIND.STEP_INTO, unit);
-        public static void StepOut(this IDebugThread2 process, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(enum_STEPKIND.STEP_OUT, unit);
-        public static void StepOver(this IDebugThread2 process, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(enum_STEPKIND.STEP_OVER, unit);
-        public static void StepBackward(this IDebugThread2 process, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => process.Step(enum_STEPKIND.STEP_BACKWARDS, unit);
+        public static void StepInto(this IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => thread.Step(enum_STEPKIND.STEP_INTO, unit);
+        public static void StepOut(this IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => thread.Step(enum_STEPKIND.STEP_OUT, unit);
+        public static void StepOver(this IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => thread.Step(enum_STEPKIND.STEP_OVER, unit);
+        public static void StepBackward(this IDebugThread2 thread, enum_STEPUNIT unit = enum_STEPUNIT.STEP_STATEMENT) => thread.Step(enum_STEPKIND.STEP_BACKWARDS, unit);
         #endregion
 
     }
