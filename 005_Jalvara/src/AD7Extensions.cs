@@ -278,7 +278,7 @@ namespace Jalvara
         [DebuggerStepThrough]
         public static IDebugBreakpointResolution2 GetResolved(this IDebugBreakpointEvent2 breakpointEvent)
         {
-            var hr = breakpointEvent.Get().GetBreakpointResolution(out var res).NoFail();
+            breakpointEvent.Get().GetBreakpointResolution(out var res).NoFail();
 
             return res;
         }
@@ -535,7 +535,7 @@ namespace Jalvara
             // The stream's current location is where the Seek above placed it.
             stream.GetCurrentLocation(out var locationId).NoFail();
             stream.GetCodeContext(locationId, out var target).NoFail();
-            var hresult = thread.SetNextStatement(frame, target).NoFail();
+            thread.SetNextStatement(frame, target).NoFail();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

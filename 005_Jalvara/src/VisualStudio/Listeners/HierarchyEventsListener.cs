@@ -51,10 +51,10 @@ namespace Jalvara.VisualStudio.Listeners
 			// other thread throws.
 			ThreadHelper.ThrowIfNotOnUIThread(nameof(HierarchyEventsListener) + " ctor");
 
-			IVsHierarchy p = hierarchy = project;
+			hierarchy = project;
 
 			// The cookie from this call is the one Dispose passes to UnadviseHierarchyEvents.
-			p.AdviseHierarchyEvents(this, out cookie).ThrowOnFailure();
+			hierarchy.AdviseHierarchyEvents(this, out cookie).ThrowOnFailure();
 		}
 
 		[SuppressMessage("Usage", "VSTHRD010:Invoke single-threaded types on Main thread", Justification = "Race condition?")]

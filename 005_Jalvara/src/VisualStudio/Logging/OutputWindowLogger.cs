@@ -44,7 +44,7 @@ namespace Jalvara.VisualStudio.Logging
 			// reads reuse the same instance.
 			this.pane = new Lazy<IVsOutputWindowPane>(
 				() => {
-					var p = this.threadHelper.RunOnUiThread(() => {
+					return this.threadHelper.RunOnUiThread(() => {
 						// GetPane and CreatePane take the guid by ref, so a local copy is passed
 						// instead of the captured parameter.
 						Guid paneGuid = guid;
@@ -59,16 +59,12 @@ namespace Jalvara.VisualStudio.Logging
 
 						return pane;
 					});
-
-					return p;
 				});
 		}
 
 		protected override TextWriter Open()
 		{
-			var pane = this.Pane;
-
-			return new OutputWindowTextWriter(pane);
+			return new OutputWindowTextWriter(this.Pane);
 		}
 	}
 }
