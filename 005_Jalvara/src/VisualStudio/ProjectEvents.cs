@@ -244,7 +244,7 @@ namespace Jalvara.VisualStudio
           SolutionEvents.OnAfterOpenProject += onAfterOpenProject;
           SolutionEvents.OnBeforeCloseProject += onBeforeCloseProject;
 
-          foreach (var p in Solution.GetAllProjects(__VSENUMPROJFLAGS.EPF_LOADEDINSOLUTION).Cast<IVsHierarchy>())
+          foreach (var p in Solution.GetAllProjects(__VSENUMPROJFLAGS.EPF_LOADEDINSOLUTION))
           {
             registerBuildStatus(p);
           }
@@ -342,7 +342,7 @@ namespace Jalvara.VisualStudio
 
         private void onAfterLoadProject(object sender, EventArgs e)
         {
-          cfg = hierarchy.GetActiveCfg() as IVsBuildableProjectCfg;
+          cfg = hierarchy.GetActiveCfg();
         }
 
         void onAfterLoadProject(object sender, LoadProjectEventArgs e)
@@ -385,7 +385,7 @@ namespace Jalvara.VisualStudio
 
         internal void Register()
         {
-          var newCfg = hierarchy.GetActiveCfg() as IVsBuildableProjectCfg;
+          var newCfg = hierarchy.GetActiveCfg();
 
           // Already advised on the current active configuration; advising again would duplicate
           // callbacks.

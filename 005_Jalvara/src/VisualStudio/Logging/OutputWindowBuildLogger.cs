@@ -126,7 +126,7 @@ namespace Jalvara.VisualStudio.Logging
             if (disposing)
             {
                 this.Shutdown();
-                this.eventSource = (IEventSource)null;
+                this.eventSource = null;
             }
         }
     }
