@@ -224,9 +224,9 @@ namespace Jalvara.VisualStudio
         lock (configs)
         {
           var guid = e.Hierarchy.GetProjectGuid();
-          if (configs.TryGetValue(guid, out var bs))
+          if (configs.TryGetValue(guid, out var buildStatus))
           {
-            bs?.Unregister();
+            buildStatus?.Unregister();
           }
           configs.Remove(guid);
         }
@@ -301,15 +301,15 @@ namespace Jalvara.VisualStudio
       {
         if (guid == default) guid = pIVsHierarchy.GetProjectGuid();
 
-        if (!configs.TryGetValue(guid, out var cprovider))
+        if (!configs.TryGetValue(guid, out var buildStatus))
         {
           var proj = pIVsHierarchy.GetVsProject();
           // Projects whose active configuration cannot be built get no entry and raise no build
           // events.
           if (proj.GetActiveCfg() is IVsBuildableProjectCfg bProjCfg)
           {
-            cprovider = new ProjectBuildStatus(proj, bProjCfg, this);
-            configs[guid] = cprovider;
+            buildStatus = new ProjectBuildStatus(proj, bProjCfg, this);
+            configs[guid] = buildStatus;
           }
           else
           {
@@ -318,7 +318,7 @@ namespace Jalvara.VisualStudio
         }
         // Register is also called for an existing entry so it follows a changed active
         // configuration.
-        cprovider?.Register();
+        buildStatus?.Register();
       }
 
       /// <summary>
@@ -327,14 +327,14 @@ namespace Jalvara.VisualStudio
       /// </summary>
       private sealed class ProjectBuildStatus : IVsBuildStatusCallback
       {
-        private readonly IVsProject hierarchy;
+        private readonly IVsProject project;
         private readonly ProjectEventManager mgr;
         private IVsBuildableProjectCfg cfg;
         private uint cookie;
 
-        public ProjectBuildStatus(IVsProject hierarchy, IVsBuildableProjectCfg bcfg, ProjectEventManager mgr)
+        public ProjectBuildStatus(IVsProject project, IVsBuildableProjectCfg bcfg, ProjectEventManager mgr)
         {
-          this.hierarchy = hierarchy;
+          this.project = project;
           this.mgr = mgr;
           cfg = bcfg;
           cfg?.AdviseBuildStatusCallback(this, out cookie);
@@ -342,12 +342,12 @@ namespace Jalvara.VisualStudio
 
         private void onAfterLoadProject(object sender, EventArgs e)
         {
-          cfg = hierarchy.GetActiveCfg();
+          cfg = project.GetActiveCfg();
         }
 
         void onAfterLoadProject(object sender, LoadProjectEventArgs e)
         {
-          if (e.RealHierarchy == hierarchy)
+          if (e.RealHierarchy == project)
           {
             SolutionEvents.OnAfterLoadProject -= onAfterLoadProject;
           }
@@ -367,14 +367,14 @@ namespace Jalvara.VisualStudio
 
         public int BuildBegin(ref int pfContinue)
         {
-          mgr.BuildBegin?.Invoke(mgr, new HierarchyEventArgs((IVsHierarchy)hierarchy));
+          mgr.BuildBegin?.Invoke(mgr, new HierarchyEventArgs((IVsHierarchy)project));
           return VSConstants.S_OK;
         }
 
         public int BuildEnd(int fSuccess)
         {
           // Any nonzero fSuccess counts as success.
-          mgr.BuildEnd?.Invoke(mgr, new ProjectBuildEndEventArgs((IVsHierarchy)hierarchy, fSuccess != 0));
+          mgr.BuildEnd?.Invoke(mgr, new ProjectBuildEndEventArgs((IVsHierarchy)project, fSuccess != 0));
           return VSConstants.S_OK;
         }
 
@@ -385,7 +385,7 @@ namespace Jalvara.VisualStudio
 
         internal void Register()
         {
-          var newCfg = hierarchy.GetActiveCfg();
+          var newCfg = project.GetActiveCfg();
 
           // Already advised on the current active configuration; advising again would duplicate
           // callbacks.
