@@ -134,14 +134,14 @@ namespace Jalvara.VisualStudio {
         public IEnumerable<string> GetDebugEngineNames( ) {
             IVsDebugger2 dbg = (IVsDebugger2)debugger;
 
-            Guid[] ar;
+            Guid[] engineIds;
             // Copies the set under the lock so that the lazy enumeration below can call the
             // debugger without holding the lock.
             lock( debuggedEngines ) {
-                ar = debuggedEngines.ToArray( );
+                engineIds = debuggedEngines.ToArray( );
             }
 
-            foreach( var id in ar ) {
+            foreach( var id in engineIds ) {
                 var guid = id;
                 ErrorHandler.ThrowOnFailure( dbg.GetEngineName( ref guid, out var result ) );
                 yield return result;

@@ -46,11 +46,11 @@ namespace Jalvara.VisualStudio
       /// Raises PropertyChanged and returns true only when the value actually differs, so repeated
       /// notifications with the same value are ignored.
       /// </summary>
-      private bool SetProperty<T>(ref T value, T nval, [CallerMemberName]string propertyName = null)
+      private bool SetProperty<T>(ref T value, T newValue, [CallerMemberName]string propertyName = null)
       {
-        if(!EqualityComparer<T>.Default.Equals(value, nval))
+        if(!EqualityComparer<T>.Default.Equals(value, newValue))
         {
-          value = nval;
+          value = newValue;
           PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
           return true;
         }
@@ -80,16 +80,16 @@ namespace Jalvara.VisualStudio
       /// </summary>
       internal ShellPropertyListener()
       {
-        var t = Platform.PlatformServices.ThreadService;
+        var threadService = Platform.PlatformServices.ThreadService;
         var shell = ServiceProvider.GlobalProvider.GetService<SVsShell, IVsShell>();
-        if (t.CheckAccess())
+        if (threadService.CheckAccess())
         {
           shell.AdviseShellPropertyChanges(this, out cookie).NoFail();
           initialize(shell);
         }
         else
         {
-          t.RunOnUiThread(() =>
+          threadService.RunOnUiThread(() =>
           {
             shell.AdviseShellPropertyChanges(this, out cookie).NoFail();
             initialize(shell);

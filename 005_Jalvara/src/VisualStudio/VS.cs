@@ -36,9 +36,9 @@ namespace Jalvara.VisualStudio
             _ => 0,
         };
 
-        internal static T UnboxAs<T>(object potentialIntPtr) => (T)potentialIntPtr;
+        internal static T UnboxAs<T>(object value) => (T)value;
 
-        internal static bool UnboxAsBool(object potentialIntPtr) => (bool)potentialIntPtr;
+        internal static bool UnboxAsBool(object value) => (bool)value;
 
         /// <summary>
         /// Anything other than int, long or IntPtr, null included, yields IntPtr.Zero.

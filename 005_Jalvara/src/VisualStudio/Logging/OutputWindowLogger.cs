@@ -35,7 +35,7 @@ namespace Jalvara.VisualStudio.Logging
 			}
 		}
 
-		public OutputWindowLogger(Guid guid, IVsOutputWindow window, string paneTItle, IThreadHelper threadHelper = null, ILogFormatter formatter = null)
+		public OutputWindowLogger(Guid guid, IVsOutputWindow window, string paneTitle, IThreadHelper threadHelper = null, ILogFormatter formatter = null)
 			: base(formatter)
 		{
 			this.threadHelper = threadHelper ?? PlatformServices.ThreadService;
@@ -51,7 +51,7 @@ namespace Jalvara.VisualStudio.Logging
 						// An existing pane is reused as is; only a newly created pane is fetched
 						// again and activated.
 						if (window.GetPane(ref paneGuid, out IVsOutputWindowPane pane).Failed()) {
-							window.CreatePane(ref paneGuid, paneTItle, 0, 0).ThrowOnFailure();
+							window.CreatePane(ref paneGuid, paneTitle, 0, 0).ThrowOnFailure();
 							window.GetPane(ref paneGuid, out pane).ThrowOnFailure();
 							if (pane.Activate().Failed()) {
 							}

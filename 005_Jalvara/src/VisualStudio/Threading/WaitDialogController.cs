@@ -27,10 +27,10 @@ namespace Jalvara.VisualStudio.Threading
         /// <summary>
         /// Each step overwrites the previous message.
         /// </summary>
-        public void Step(string v)
+        public void Step(string message)
         {
-            this.Message = v;
-            progress.Report(new ThreadedWaitDialogProgressData(null, v, null, isCancelable: true));
+            this.Message = message;
+            progress.Report(new ThreadedWaitDialogProgressData(null, message, null, isCancelable: true));
         }
     }
 }

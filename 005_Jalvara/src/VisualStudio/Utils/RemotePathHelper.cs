@@ -62,7 +62,7 @@ namespace Jalvara.VisualStudio.Utils
         {
             int count = 0;
             int index = 0;
-            while (pm(path, ref index))
+            while (skipParentSegment(path, ref index))
             {
                 index++;
                 count++;
@@ -74,7 +74,7 @@ namespace Jalvara.VisualStudio.Utils
         /// A ".." counts when at least two characters remain from index, so "..\x", "..\" and ".."
         /// each give 1.
         /// </summary>
-        internal static bool pm(string path, ref int index)
+        internal static bool skipParentSegment(string path, ref int index)
         {
             var ok = index <= path.Length - 2 && path[index] == '.' && path[index + 1] == '.';
             index = ok ? index + 2 : index;
