@@ -469,11 +469,11 @@ namespace Jalvara
         {
             // The ref arguments start at null and Guid.Empty, so whatever the context writes back
             // is returned unchanged.
-            string n = default(string);
+            string languageName = default(string);
             var value = Guid.Empty;
-            context.GetLanguageInfo(ref n, ref value).NoFail();
+            context.GetLanguageInfo(ref languageName, ref value).NoFail();
 
-            name = n;
+            name = languageName;
             return value;
         }
 
@@ -727,11 +727,11 @@ namespace Jalvara
         [DebuggerStepThrough]
         public static Guid GetLanguageInfo(this IDebugStackFrame2 frame, out string name)
         {
-            var n = default(string);
+            var languageName = default(string);
             var value = Guid.Empty;
-            frame.GetLanguageInfo(ref n, ref value).NoFail();
+            frame.GetLanguageInfo(ref languageName, ref value).NoFail();
 
-            name = n;
+            name = languageName;
             return value;
         }
 
