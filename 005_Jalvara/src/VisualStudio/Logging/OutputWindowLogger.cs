@@ -35,7 +35,7 @@ namespace Jalvara.VisualStudio.Logging
 			}
 		}
 
-		public OutputWindowLogger(Guid guid, IVsOutputWindow window, string paneTItle, IThreadHelper threadHelper = null, ILogFormatter formatter = null)
+		public OutputWindowLogger(Guid guid, IVsOutputWindow window, string paneTitle, IThreadHelper threadHelper = null, ILogFormatter formatter = null)
 			: base(formatter)
 		{
 			this.threadHelper = threadHelper ?? PlatformServices.ThreadService;
@@ -44,14 +44,14 @@ namespace Jalvara.VisualStudio.Logging
 			// reads reuse the same instance.
 			this.pane = new Lazy<IVsOutputWindowPane>(
 				() => {
-					var p = this.threadHelper.RunOnUiThread(() => {
+					return this.threadHelper.RunOnUiThread(() => {
 						// GetPane and CreatePane take the guid by ref, so a local copy is passed
 						// instead of the captured parameter.
 						Guid paneGuid = guid;
 						// An existing pane is reused as is; only a newly created pane is fetched
 						// again and activated.
 						if (window.GetPane(ref paneGuid, out IVsOutputWindowPane pane).Failed()) {
-							window.CreatePane(ref paneGuid, paneTItle, 0, 0).ThrowOnFailure();
+							window.CreatePane(ref paneGuid, paneTitle, 0, 0).ThrowOnFailure();
 							window.GetPane(ref paneGuid, out pane).ThrowOnFailure();
 							if (pane.Activate().Failed()) {
 							}
@@ -59,16 +59,12 @@ namespace Jalvara.VisualStudio.Logging
 
 						return pane;
 					});
-
-					return p;
 				});
 		}
 
 		protected override TextWriter Open()
 		{
-			var pane = this.Pane;
-
-			return new OutputWindowTextWriter(pane);
+			return new OutputWindowTextWriter(this.Pane);
 		}
 	}
 }
