@@ -39,8 +39,7 @@ namespace System.Threading
         public void EnterSyncLock()
         {
             int index = WaitHandle.WaitAny(new AutoResetEvent[] { syncAcquiredEvent }, syncTimeout);
-            // WaitAny returns 258, WaitHandle.WaitTimeout, when no handle was signalled in time.
-            if (258 == index)
+            if (WaitHandle.WaitTimeout == index)
                 throw new TimeoutException();
 
             // Resetting syncFreeEvent holds new writers at their first wait until it is set again.
@@ -56,7 +55,7 @@ namespace System.Threading
 
             int index = WaitHandle.WaitAny(new AutoResetEvent[] { writeEvent, syncAcquiredEvent }, writeTimeout);
 
-            if (258 == index)
+            if (WaitHandle.WaitTimeout == index)
                 throw new TimeoutException();
 
             // Blocked on Sync Event - wait until other thread completes sync
@@ -72,7 +71,7 @@ namespace System.Threading
         {
             int index = WaitHandle.WaitAny( new AutoResetEvent[] { readEvent }, readTimeout);    
 
-            if (258 == index)
+            if (WaitHandle.WaitTimeout == index)
                 throw new TimeoutException();
 
             this.IsReaderLockHeld = true;
