@@ -9,7 +9,7 @@ namespace System.Threading
     /// </summary>
     public sealed class ReaderWriterSyncLock
     {
-        private const int c_defaultReadTimeout = 30000;
+        private const int c_defaultTimeout = 30000;
         private readonly TaskScheduler taskScheduler;
 
         public bool IsReaderLockHeld { get; private set; }
@@ -29,9 +29,9 @@ namespace System.Threading
         /// </summary>
         private readonly AutoResetEvent           syncAcquiredEvent = new AutoResetEvent(false);
         private readonly ManualResetEventSlim       syncReleaseEvent = new ManualResetEventSlim(false);
-        private readonly int       readTimeout = c_defaultReadTimeout;
-        private readonly int       writeTimeout = c_defaultReadTimeout;
-        private readonly int       syncTimeout = c_defaultReadTimeout;
+        private readonly int       readTimeout = c_defaultTimeout;
+        private readonly int       writeTimeout = c_defaultTimeout;
+        private readonly int       syncTimeout = c_defaultTimeout;
 
         public ReaderWriterSyncLock()
         {
