@@ -76,8 +76,7 @@ public static partial class Extensions
         // Runs forward because every write goes to a lower index that has already been read.
         for (int j = count; j < len; j++)
         {
-            var t = span[j];
-            span[j - count] = t; // shift-left
+            span[j - count] = span[j]; // shift-left
         }
 
         rotated.CopyTo(span.Slice(len - count));

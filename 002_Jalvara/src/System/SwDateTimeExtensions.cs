@@ -6,8 +6,7 @@ namespace System
         {
             // One tick is 100 ns, so 250 ns adds 2 ticks and the fraction is dropped; a quotient
             // outside the long range throws OverflowException.
-            DateTime sum = dateTime.AddTicks(checked((long)(nanoseconds / 100.0)));
-            return sum;
+            return dateTime.AddTicks(checked((long)(nanoseconds / 100.0)));
         }
     }
 }

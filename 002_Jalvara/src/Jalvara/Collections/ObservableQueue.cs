@@ -66,8 +66,7 @@ namespace Jalvara.Collections
         [DebuggerStepThrough]
         public ValueTask<T> DequeueAsync(CancellationToken cancellationToken)
         {
-            var timeout = Timeout.InfiniteTimeSpan;
-            return DequeueAsync(timeout, cancellationToken);
+            return DequeueAsync(Timeout.InfiniteTimeSpan, cancellationToken);
         }
 
         public ValueTask<T> DequeueAsync(TimeSpan timeOut, CancellationToken cancellationToken)

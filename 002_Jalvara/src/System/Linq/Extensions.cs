@@ -177,8 +177,7 @@ namespace System.Linq
 
         public static HashSet<T> HashSet<T>(this IEnumerable<T> items, Func<T, T, bool> equalityComparer)
         {
-            var set = new HashSet<T>(items, new LambdaEqualityComparer<T>(equalityComparer, null));
-            return set;
+            return new HashSet<T>(items, new LambdaEqualityComparer<T>(equalityComparer, null));
         }
 
         /// <summary>
@@ -265,15 +264,13 @@ namespace System.Linq
             this IEnumerable<T> enumerables,
             IEqualityComparer<T> equalityComparer)
         {
-            var hashSet = new HashSet<T>(enumerables, equalityComparer);
-            return hashSet;
+            return new HashSet<T>(enumerables, equalityComparer);
         }
 
         public static HashSet<T> ToHashSet<T>(
             this IEnumerable<T> enumerables)
         {
-            var hashSet = new HashSet<T>(enumerables);
-            return hashSet;
+            return new HashSet<T>(enumerables);
         }
 
         /// <summary>

@@ -19,8 +19,7 @@ namespace System.Buffers.Binary
             // first three fields are read big-endian; Guid(byte[]) reads them little-endian.
             if (endian != ByteOrder.LittleEndian)
                 return new Guid(s.ReadInt32(endian, 0), s.ReadInt16(endian, 4), s.ReadInt16(endian, 6), s.Slice(8, 8).ToArray());
-            var str = new Guid(s.Slice(0, 16).ToArray());
-            return str;
+            return new Guid(s.Slice(0, 16).ToArray());
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

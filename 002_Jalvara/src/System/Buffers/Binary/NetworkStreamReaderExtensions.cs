@@ -43,8 +43,7 @@ namespace System.Buffers.Binary
         public static Guid ReadGuid(this INetworkStreamReader reader)
         {
             var bytes = reader.Read(16);
-            var guid = new Guid(bytes);
-            return guid;
+            return new Guid(bytes);
         }
 
         public static Int16 ReadInt16(this INetworkStreamReader reader) => reader.ReadInt16(reader.ByteOrder);

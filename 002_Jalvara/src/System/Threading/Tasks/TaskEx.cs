@@ -339,8 +339,7 @@ namespace System.Threading.Tasks
                 );
             }
 
-            Task task = tcs.Task;
-            return task;
+            return tcs.Task;
         }
     }
 }
