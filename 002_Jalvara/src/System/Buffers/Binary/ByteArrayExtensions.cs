@@ -364,7 +364,7 @@ namespace System.Buffers.Binary
             // bytes 0 and 1.
             var len = Math.Min(span.Length, other.Length);
             for (var i = 0; i < len; i++)
-                span[i] ^= (byte)other[i];
+                span[i] ^= other[i];
         }
 
         public static void WriteTo(this ReadOnlyMemory<byte> memory, System.IO.Stream stream)

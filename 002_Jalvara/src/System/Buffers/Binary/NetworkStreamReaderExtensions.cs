@@ -11,7 +11,7 @@ namespace System.Buffers.Binary
     [EditorBrowsable(EditorBrowsableState.Never)]
     public static class NetworkStreamReaderExtensions
     {
-        public static void Read(this INetworkStreamReader reader, Byte[] count) => ((INetworkStreamReader)reader).Read((Span<byte>)count);
+        public static void Read(this INetworkStreamReader reader, Byte[] count) => reader.Read((Span<byte>)count);
 
         /// <summary>
         /// checked makes counts above Int32.MaxValue throw OverflowException before anything is

@@ -257,7 +257,7 @@ namespace System.Threading.Tasks
         [ DebuggerStepThrough ]
         public static ConfiguredValueTaskAwaitable<T> NoAwait<T>(this ValueTask<T> task)
         {
-            Guard.NotNull((object) task, nameof(task));
+            Guard.NotNull(task, nameof(task));
 
             return task.ConfigureAwait(false);
         }
