@@ -21,10 +21,10 @@ namespace System.Buffers.Binary
         {
             WriteUInt16LittleEndian(writer, checked((ushort)bts.Length));
             WriteUInt16LittleEndian(writer, checked((ushort)bts.Length));
-            int offSet = Marshal.SizeOf(typeof(System.UInt32));
+            int offsetFieldSize = Marshal.SizeOf(typeof(System.UInt32));
 
             position = writer.BaseStream.Position;
-            WriteUInt32LittleEndian(writer, checked(writer.BaseStream.Position + offSet));
+            WriteUInt32LittleEndian(writer, checked(writer.BaseStream.Position + offsetFieldSize));
 
             return writer;
         }
@@ -67,9 +67,9 @@ namespace System.Buffers.Binary
         public static byte[] GetUInt32LittleEndian(
             this long val)
         {
-            UInt32 newV = Convert.ToUInt32(val);
+            UInt32 converted = Convert.ToUInt32(val);
             byte[] bytes = new byte[Marshal.SizeOf(typeof(UInt32))];
-            BinaryPrimitives.WriteUInt32LittleEndian(new Span<byte>(bytes), newV);
+            BinaryPrimitives.WriteUInt32LittleEndian(new Span<byte>(bytes), converted);
             return bytes;
         }
         /// <summary>

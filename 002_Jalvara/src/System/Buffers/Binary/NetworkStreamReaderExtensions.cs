@@ -11,7 +11,7 @@ namespace System.Buffers.Binary
     [EditorBrowsable(EditorBrowsableState.Never)]
     public static class NetworkStreamReaderExtensions
     {
-        public static void Read(this INetworkStreamReader reader, Byte[] count) => reader.Read((Span<byte>)count);
+        public static void Read(this INetworkStreamReader reader, Byte[] buffer) => reader.Read((Span<byte>)buffer);
 
         /// <summary>
         /// checked makes counts above Int32.MaxValue throw OverflowException before anything is
@@ -72,10 +72,10 @@ namespace System.Buffers.Binary
             return byteOrder.ReadUInt16(arr);
         }
 
-        public static UInt32 ReadUInt32(this INetworkStreamReader reader, ByteOrder bo)
+        public static UInt32 ReadUInt32(this INetworkStreamReader reader, ByteOrder byteOrder)
         {
             var arr = reader.Read(4);
-            return bo.ReadUInt32(arr);
+            return byteOrder.ReadUInt32(arr);
         }
 
         public static UInt32 ReadUInt32(this INetworkStreamReader reader)
@@ -125,8 +125,8 @@ namespace System.Buffers.Binary
         /// </summary>
         public static DateTimeOffset ReadFileTime(this INetworkStreamReader stream, ByteOrder byteOrder)
         {
-            var num = ReadInt64(stream, byteOrder);
-            return DateTimeOffset.FromFileTime(num);
+            var fileTime = ReadInt64(stream, byteOrder);
+            return DateTimeOffset.FromFileTime(fileTime);
         }
     }
 }
