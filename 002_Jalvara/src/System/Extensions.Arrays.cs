@@ -208,7 +208,7 @@ public static partial class Extensions
         // tries i = 2, 3, 4.
         for (int i = segment.Offset; (i + len) <= max; i++)
         {
-            bool found = false;
+            bool mismatch = false;
             for (int j = 0; j < len; j++)
             {
                 var left = segment.Array[i + j];
@@ -220,12 +220,12 @@ public static partial class Extensions
                 {
                     // Set on the first differing element. If it stays false, all len elements
                     // matched.
-                    found = true;
+                    mismatch = true;
                     break;
                 }
             }
 
-            if (!found)
+            if (!mismatch)
             {
                 return i - segment.Offset;
             }
@@ -286,11 +286,11 @@ public static partial class Extensions
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [DebuggerStepThrough]
-    public static void CopyTo(this byte[] segment, System.IO.Stream ptr)
+    public static void CopyTo(this byte[] array, System.IO.Stream stream)
     {
-        Guard.NotNull(ptr);
-        if (segment.Length == 0) return;
-        System.IO.StreamExtension.Write(ptr, segment);
+        Guard.NotNull(stream);
+        if (array.Length == 0) return;
+        System.IO.StreamExtension.Write(stream, array);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
