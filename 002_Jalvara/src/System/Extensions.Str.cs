@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.Extensions.Primitives;
 using Jalvara;
-using SR = System.String;
 using Enumerable = System.Linq.Enumerable;
 
 namespace System;
@@ -30,7 +29,7 @@ partial class Extensions
         }
 
         list = new List<string>(
-            Enumerable.Concat([str1], additionalStrs.Where(x => !SR.IsNullOrEmpty(x)))
+            Enumerable.Concat([str1], additionalStrs.Where(x => !string.IsNullOrEmpty(x)))
         );
         sb = new StringBuilder(str);
 
