@@ -15,27 +15,27 @@ partial class Extensions
     /// Removes one matching candidate at a time and rescans from the first candidate after each
     /// removal, until none matches. Example: TrimEnd("a--b----", "--") gives "a--b".
     /// </summary>
-    private static string TrimImpl(this string str, bool end, Func<StringBuilder, string, bool> func, string str1, string[] additionalStrs)
+    private static string TrimImpl(this string str, bool end, Func<StringBuilder, string, bool> func, string trimString, string[] additionalStrs)
     {
         Guard.NotNull(str);
-        Guard.NotNull(str1);
+        Guard.NotNull(trimString);
         List<string>? list;
         StringBuilder? sb;
-        // An empty str1 returns here, and empty extras are filtered out below. An empty candidate
+        // An empty trimString returns here, and empty extras are filtered out below. An empty candidate
         // would always match and the loop would never end.
-        if (str.Length == 0 || str1.Length == 0)
+        if (str.Length == 0 || trimString.Length == 0)
         {
             return str;
         }
 
         list = new List<string>(
-            Enumerable.Concat([str1], additionalStrs.Where(x => !string.IsNullOrEmpty(x)))
+            Enumerable.Concat([trimString], additionalStrs.Where(x => !string.IsNullOrEmpty(x)))
         );
         sb = new StringBuilder(str);
 
         while (true)
         {
-            bool c = false;
+            bool removed = false;
             // List order sets priority: the first candidate that matches is the one removed.
             foreach (var x in list)
             {
@@ -47,23 +47,23 @@ partial class Extensions
                         sb = sb.Remove(trimmedLen, x.Length);
                     }
                     else sb = sb.Remove(0, x.Length);
-                    c = true;
+                    removed = true;
                     break;
                 }
             }
 
-            if (c) continue;
+            if (removed) continue;
 
             break;
         }
 
         return sb.ToString();
     }
-    public static string TrimEnd(this string str, string str1, params string[] additionalStrs)
-        => TrimImpl(str, true, (sb, x) => sb.EndsWith(x), str1, additionalStrs);
+    public static string TrimEnd(this string str, string trimString, params string[] additionalStrs)
+        => TrimImpl(str, true, (sb, x) => sb.EndsWith(x), trimString, additionalStrs);
 
-    public static string TrimStart(this string str, string str1, params string[] additionalStrs)
-        => TrimImpl(str, false, (sb, x) => sb.StartsWith(x), str1, additionalStrs);
+    public static string TrimStart(this string str, string trimString, params string[] additionalStrs)
+        => TrimImpl(str, false, (sb, x) => sb.StartsWith(x), trimString, additionalStrs);
 
     /// <summary>
     /// Ordinal comparison of the builder's last characters with <paramref name="value"/>; false
@@ -318,19 +318,19 @@ partial class Extensions
     {
         // str must be non-empty, since str[0] is read. A match returns an index relative to the
         // segment.
-        var pl = str.Length;
+        var patternLength = str.Length;
         for (int i = startat; i < segment.Length; i++)
         {
             if (segment[i] == str[0])
             {
                 int j = 1;
                 i++;
-                for (; (i < segment.Length && j < pl) && segment[i] == str[j]; j++, i++)
+                for (; (i < segment.Length && j < patternLength) && segment[i] == str[j]; j++, i++)
                 {
                 }
                 // After a full match, i is one past the match. Example: segment "abcd", str "bc"
                 // ends with i = 3 and returns 1.
-                if (j == pl) return i - pl;
+                if (j == patternLength) return i - patternLength;
                 i -= j;
             }
         }
