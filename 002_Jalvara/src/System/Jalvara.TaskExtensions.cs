@@ -80,16 +80,16 @@ namespace System
                 throw new OperationCanceledException(null, new TimeoutException());
             }
 
-            var cancellationToken = new CancellationTokenSource();
+            var cancellationSource = new CancellationTokenSource();
             TaskCompletionSource<bool> tcs  = new TaskCompletionSource<bool>();
 
             using System.Timers.Timer timer = new System.Timers.Timer(timeout.TotalMilliseconds);
             // Elapsed cancels the source, whose registration completes tcs so that it wins the
             // race.
-            timer.Elapsed += (o, e) => cancellationToken.Cancel();
+            timer.Elapsed += (o, e) => cancellationSource.Cancel();
 
             CancellationTokenRegistration registration =
-                cancellationToken.Token.Register(
+                cancellationSource.Token.Register(
                     static src =>
                     {
                         Debug.Assert(src != null);
@@ -109,7 +109,7 @@ namespace System
                     throw new OperationCanceledException(
                         null,
                         new TimeoutException(),
-                        cancellationToken.Token
+                        cancellationSource.Token
                     );
                 }
             }

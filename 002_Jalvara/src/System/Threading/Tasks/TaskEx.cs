@@ -284,16 +284,16 @@ namespace System.Threading.Tasks
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [ DebuggerStepThrough ]
-        internal static Task Run( System.Action p, CancellationToken cancellationToken = default)
+        internal static Task Run( System.Action action, CancellationToken cancellationToken = default)
         {
-            return Task.Run(p, cancellationToken);
+            return Task.Run(action, cancellationToken);
         }
         
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [ DebuggerStepThrough ]
-        internal static Task<T> Run<T>(Func<T> p, CancellationToken cancellationToken = default)
+        internal static Task<T> Run<T>(Func<T> func, CancellationToken cancellationToken = default)
         {
-            return Task.Run(p, cancellationToken);
+            return Task.Run(func, cancellationToken);
         }
 
         public static Task CompletedTask => Task.CompletedTask;
