@@ -57,9 +57,9 @@ namespace Jalvara.Collections
         {
             // Array.SetValue throws InvalidCastException when an element cannot be stored in the
             // requested element type.
-            Array m = Array.CreateInstance(type, list.Count);
-            for(int index = 0; index < Count; index++) m.SetValue(list[index], index);
-            return m;
+            Array array = Array.CreateInstance(type, list.Count);
+            for(int index = 0; index < Count; index++) array.SetValue(list[index], index);
+            return array;
         }
 
 

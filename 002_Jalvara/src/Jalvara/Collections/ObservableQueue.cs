@@ -86,15 +86,15 @@ namespace Jalvara.Collections
                 {
                     if (wait)
                     {
-                        int remainaingMs;
+                        int remainingMs;
                         try
                         {
                             // Remaining time is measured from the original start, so repeated
                             // wakeups never extend the total wait; e.g. 5 s timeout, 3.2 s elapsed
                             // → 1800 ms. An ArgumentOutOfRangeException from this arithmetic is
                             // also reported as a timeout.
-                            remainaingMs = (int)(timeOut - Utils.GetElapsedTime(ts)).TotalMilliseconds;
-                            if (remainaingMs <= 0) throw new TimeoutException();
+                            remainingMs = (int)(timeOut - Utils.GetElapsedTime(ts)).TotalMilliseconds;
+                            if (remainingMs <= 0) throw new TimeoutException();
                         }
                         catch (ArgumentOutOfRangeException)
                         {
@@ -103,7 +103,7 @@ namespace Jalvara.Collections
 
                         // A wakeup does not guarantee an item; another consumer may take it, so
                         // the loop retries.
-                        semaphore.WaitOne(remainaingMs, cancellationToken);
+                        semaphore.WaitOne(remainingMs, cancellationToken);
                     }
                     else if (timeOut == Timeout.InfiniteTimeSpan)
                     {

@@ -42,9 +42,9 @@ namespace Jalvara.Collections.Frugals
 		/// <summary>
 		/// Only ThreeObjectMap can be built here; any other state throws NotSupportedException.
 		/// </summary>
-		internal static FrugalMapBase<TKey, TValue> New(FrugalMapStoreState myState, FrugalMapBase<TKey, TValue> oldStore)
+		internal static FrugalMapBase<TKey, TValue> New(FrugalMapStoreState state, FrugalMapBase<TKey, TValue> oldStore)
 		{
-			var map = myState switch 
+			var map = state switch 
 			{
 				FrugalMapStoreState.ThreeObjectMap => new ThreeObjectMap<TKey, TValue>(),
 				_ => throw new NotSupportedException()

@@ -50,20 +50,20 @@ namespace Jalvara.Collections.Frugals
 			Capacity = size;
 		}
 
-		internal void Add(T tnx)
+		internal void Add(T item)
 		{
 			if(store == null) 
 			{
 				store = new SingleItemList<T>();
 			}
 
-			var state = store.Add(tnx);
+			var state = store.Add(item);
 			if(state == FrugalListStoreState.Success)
 				return;
 
 			// NewStore copies the old items over first, so the new item lands after them.
 			var newList = FrugalListBase<T>.NewStore(state, store);
-			newList.Add(tnx);
+			newList.Add(item);
 			
 			store = newList;
 		}

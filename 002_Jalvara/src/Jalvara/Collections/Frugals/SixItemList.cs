@@ -8,18 +8,18 @@ namespace Jalvara.Collections.Frugals
 		/// <summary>
 		/// Up to six items are held in entry0..entry5, packed at indices 0..count-1.
 		/// </summary>
-		private const int c_sIZE = 6;
+		private const int c_size = 6;
 		private int count;
 		private T? entry0, entry1, entry2, entry3, entry4, entry5;
 
-		public sealed override int Capacity => c_sIZE;
+		public sealed override int Capacity => c_size;
 
 		public override int Count 
 		{ 
 			get => count;
 			protected set 
 			{
-				if(value < 0 || value > c_sIZE) {
+				if(value < 0 || value > c_size) {
 					throw new ArgumentOutOfRangeException();
 				}
 				count = value;
@@ -39,7 +39,7 @@ namespace Jalvara.Collections.Frugals
 
 		private void setCount(int value) 
 		{
-			if(value < 0 || value > c_sIZE)
+			if(value < 0 || value > c_size)
 				throw new ArgumentOutOfRangeException(nameof(value));
 			
 			count = value;
@@ -53,7 +53,7 @@ namespace Jalvara.Collections.Frugals
 		{
 			var newCount = store.Count;
 
-			if(newCount > c_sIZE)
+			if(newCount > c_size)
 				throw new ArgumentException(nameof(store));
 
 			setCount(newCount);
@@ -210,7 +210,7 @@ namespace Jalvara.Collections.Frugals
 				RemoveAt(4);
 				return true;
 			}
-			else if (c_sIZE == count && EqualityComparer<T>.Default.Equals(entry5, value)) 
+			else if (c_size == count && EqualityComparer<T>.Default.Equals(entry5, value)) 
 			{
 				RemoveAt(5);
 				return true;
