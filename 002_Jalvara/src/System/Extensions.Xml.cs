@@ -8,8 +8,8 @@ partial class Extensions
     {
         // Matches on local name and namespace URI, so no prefix has to be registered. Returns the
         // first match in document order.
-        string str = $"//*[local-name()={ToXPathLiteral(localName)} and namespace-uri()={ToXPathLiteral(@namespace)}]";
-        return document.SelectSingleNode(str);
+        string xpath = $"//*[local-name()={ToXPathLiteral(localName)} and namespace-uri()={ToXPathLiteral(@namespace)}]";
+        return document.SelectSingleNode(xpath);
     }
 
     /// <summary>
@@ -24,9 +24,9 @@ partial class Extensions
         return "concat('" + value.Replace("'", "',\"'\",'") + "')";
     }
 
-    public static string? GetPrefixOfNamespace(this XmlNamespaceManager document, string @namespace)
+    public static string? GetPrefixOfNamespace(this XmlNamespaceManager namespaceManager, string @namespace)
     {
-        foreach (var item in document.GetNamespacesInScope(XmlNamespaceScope.ExcludeXml))
+        foreach (var item in namespaceManager.GetNamespacesInScope(XmlNamespaceScope.ExcludeXml))
         {
             // Returns the first prefix in scope for the URI. The default namespace comes back as
             // the empty prefix.
@@ -36,10 +36,10 @@ partial class Extensions
         return null;
     }
 
-    public static XmlNamespaceManager GetNamespaceManager(this XmlElement document, string defaultPrefix, XmlNameTable nameTable)
+    public static XmlNamespaceManager GetNamespaceManager(this XmlElement element, string defaultPrefix, XmlNameTable nameTable)
     {
         Guard.NotNullOrWhitespace(defaultPrefix);
-        var nav = document.CreateNavigator();
+        var nav = element.CreateNavigator();
         return CreateNamespaceManager(defaultPrefix, nameTable, nav);
     }
 
