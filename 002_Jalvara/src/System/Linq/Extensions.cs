@@ -103,8 +103,8 @@ namespace System.Linq
         /// </summary>
         public static T SelectSingleOrDefault<T>(
             this IEnumerable<T> items,
-            Func<T, bool> errorMessage)
-            => items.SelectSingleOrDefault(errorMessage, (x) => default(string));
+            Func<T, bool> predicate)
+            => items.SelectSingleOrDefault(predicate, (x) => default(string));
 
         /// <summary>
         /// Materializes the matches first. Zero matches give default(T), one gives that item, and
