@@ -184,9 +184,9 @@ namespace System.Threading
         }
 
         public bool TryEnterReadLock(
-            TimeSpan totalMs,
+            TimeSpan timeout,
             [NotNullWhen(true)] out IDisposable? op
-        ) => TryEnterReadLock(totalMs.TotalMilliseconds, out op);
+        ) => TryEnterReadLock(timeout.TotalMilliseconds, out op);
 
         public bool TryEnterReadLock(
             double totalMs,
