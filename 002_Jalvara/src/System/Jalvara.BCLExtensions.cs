@@ -23,12 +23,12 @@ namespace System
             T result;
 
             // Byte by byte, so enums of any size are handled.
-            byte* flag1 = (byte*)&flag;
-            byte* left = (byte*)&flags;
-            byte* combined = (byte*)&result;
+            byte* flagBytes = (byte*)&flag;
+            byte* flagsBytes = (byte*)&flags;
+            byte* resultBytes = (byte*)&result;
 
             for (int i = 0; i < sizeof(T); i++)
-                combined[i] = (byte)(left[i] & ~flag1[i]);
+                resultBytes[i] = (byte)(flagsBytes[i] & ~flagBytes[i]);
 
             return result;
         }
