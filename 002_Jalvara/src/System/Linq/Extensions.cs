@@ -286,7 +286,7 @@ namespace System.Linq
             // Overflows only for a very negative count such as int.MinValue, which throws
             // OverflowException.
             var takeCount = checked(total - count);
-            return enumerable.TakeWhile((x, y) => y < takeCount);
+            return enumerable.TakeWhile((x, index) => index < takeCount);
         }
 
         /// <summary>
