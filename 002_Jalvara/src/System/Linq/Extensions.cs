@@ -103,8 +103,8 @@ namespace System.Linq
         /// </summary>
         public static T SelectSingleOrDefault<T>(
             this IEnumerable<T> items,
-            Func<T, bool> errorMessage)
-            => items.SelectSingleOrDefault(errorMessage, (x) => default(string));
+            Func<T, bool> predicate)
+            => items.SelectSingleOrDefault(predicate, (x) => default(string));
 
         /// <summary>
         /// Materializes the matches first. Zero matches give default(T), one gives that item, and
@@ -177,8 +177,7 @@ namespace System.Linq
 
         public static HashSet<T> HashSet<T>(this IEnumerable<T> items, Func<T, T, bool> equalityComparer)
         {
-            var set = new HashSet<T>(items, new LambdaEqualityComparer<T>(equalityComparer, null));
-            return set;
+            return new HashSet<T>(items, new LambdaEqualityComparer<T>(equalityComparer, null));
         }
 
         /// <summary>
@@ -265,15 +264,13 @@ namespace System.Linq
             this IEnumerable<T> enumerables,
             IEqualityComparer<T> equalityComparer)
         {
-            var hashSet = new HashSet<T>(enumerables, equalityComparer);
-            return hashSet;
+            return new HashSet<T>(enumerables, equalityComparer);
         }
 
         public static HashSet<T> ToHashSet<T>(
             this IEnumerable<T> enumerables)
         {
-            var hashSet = new HashSet<T>(enumerables);
-            return hashSet;
+            return new HashSet<T>(enumerables);
         }
 
         /// <summary>
@@ -289,7 +286,7 @@ namespace System.Linq
             // Overflows only for a very negative count such as int.MinValue, which throws
             // OverflowException.
             var takeCount = checked(total - count);
-            return enumerable.TakeWhile((x, y) => y < takeCount);
+            return enumerable.TakeWhile((x, index) => index < takeCount);
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ namespace System.Threading
     /// </summary>
     public sealed class ReaderWriterSyncLock
     {
-        private const int c_defaultReadTimeout = 30000;
+        private const int c_defaultTimeout = 30000;
         private readonly TaskScheduler taskScheduler;
 
         public bool IsReaderLockHeld { get; private set; }
@@ -29,9 +29,9 @@ namespace System.Threading
         /// </summary>
         private readonly AutoResetEvent           syncAcquiredEvent = new AutoResetEvent(false);
         private readonly ManualResetEventSlim       syncReleaseEvent = new ManualResetEventSlim(false);
-        private readonly int       readTimeout = c_defaultReadTimeout;
-        private readonly int       writeTimeout = c_defaultReadTimeout;
-        private readonly int       syncTimeout = c_defaultReadTimeout;
+        private readonly int       readTimeout = c_defaultTimeout;
+        private readonly int       writeTimeout = c_defaultTimeout;
+        private readonly int       syncTimeout = c_defaultTimeout;
 
         public ReaderWriterSyncLock()
         {
@@ -39,8 +39,7 @@ namespace System.Threading
         public void EnterSyncLock()
         {
             int index = WaitHandle.WaitAny(new AutoResetEvent[] { syncAcquiredEvent }, syncTimeout);
-            // WaitAny returns 258, WaitHandle.WaitTimeout, when no handle was signalled in time.
-            if (258 == index)
+            if (WaitHandle.WaitTimeout == index)
                 throw new TimeoutException();
 
             // Resetting syncFreeEvent holds new writers at their first wait until it is set again.
@@ -56,7 +55,7 @@ namespace System.Threading
 
             int index = WaitHandle.WaitAny(new AutoResetEvent[] { writeEvent, syncAcquiredEvent }, writeTimeout);
 
-            if (258 == index)
+            if (WaitHandle.WaitTimeout == index)
                 throw new TimeoutException();
 
             // Blocked on Sync Event - wait until other thread completes sync
@@ -72,7 +71,7 @@ namespace System.Threading
         {
             int index = WaitHandle.WaitAny( new AutoResetEvent[] { readEvent }, readTimeout);    
 
-            if (258 == index)
+            if (WaitHandle.WaitTimeout == index)
                 throw new TimeoutException();
 
             this.IsReaderLockHeld = true;

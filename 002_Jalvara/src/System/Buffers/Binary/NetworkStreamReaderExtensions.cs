@@ -11,7 +11,7 @@ namespace System.Buffers.Binary
     [EditorBrowsable(EditorBrowsableState.Never)]
     public static class NetworkStreamReaderExtensions
     {
-        public static void Read(this INetworkStreamReader reader, Byte[] count) => ((INetworkStreamReader)reader).Read((Span<byte>)count);
+        public static void Read(this INetworkStreamReader reader, Byte[] buffer) => reader.Read((Span<byte>)buffer);
 
         /// <summary>
         /// checked makes counts above Int32.MaxValue throw OverflowException before anything is
@@ -43,8 +43,7 @@ namespace System.Buffers.Binary
         public static Guid ReadGuid(this INetworkStreamReader reader)
         {
             var bytes = reader.Read(16);
-            var guid = new Guid(bytes);
-            return guid;
+            return new Guid(bytes);
         }
 
         public static Int16 ReadInt16(this INetworkStreamReader reader) => reader.ReadInt16(reader.ByteOrder);
@@ -73,10 +72,10 @@ namespace System.Buffers.Binary
             return byteOrder.ReadUInt16(arr);
         }
 
-        public static UInt32 ReadUInt32(this INetworkStreamReader reader, ByteOrder bo)
+        public static UInt32 ReadUInt32(this INetworkStreamReader reader, ByteOrder byteOrder)
         {
             var arr = reader.Read(4);
-            return bo.ReadUInt32(arr);
+            return byteOrder.ReadUInt32(arr);
         }
 
         public static UInt32 ReadUInt32(this INetworkStreamReader reader)
@@ -126,8 +125,8 @@ namespace System.Buffers.Binary
         /// </summary>
         public static DateTimeOffset ReadFileTime(this INetworkStreamReader stream, ByteOrder byteOrder)
         {
-            var num = ReadInt64(stream, byteOrder);
-            return DateTimeOffset.FromFileTime(num);
+            var fileTime = ReadInt64(stream, byteOrder);
+            return DateTimeOffset.FromFileTime(fileTime);
         }
     }
 }

@@ -257,7 +257,7 @@ namespace System.Threading.Tasks
         [ DebuggerStepThrough ]
         public static ConfiguredValueTaskAwaitable<T> NoAwait<T>(this ValueTask<T> task)
         {
-            Guard.NotNull((object) task, nameof(task));
+            Guard.NotNull(task, nameof(task));
 
             return task.ConfigureAwait(false);
         }
@@ -284,16 +284,16 @@ namespace System.Threading.Tasks
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [ DebuggerStepThrough ]
-        internal static Task Run( System.Action p, CancellationToken cancellationToken = default)
+        internal static Task Run( System.Action action, CancellationToken cancellationToken = default)
         {
-            return Task.Run(p, cancellationToken);
+            return Task.Run(action, cancellationToken);
         }
         
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [ DebuggerStepThrough ]
-        internal static Task<T> Run<T>(Func<T> p, CancellationToken cancellationToken = default)
+        internal static Task<T> Run<T>(Func<T> func, CancellationToken cancellationToken = default)
         {
-            return Task.Run(p, cancellationToken);
+            return Task.Run(func, cancellationToken);
         }
 
         public static Task CompletedTask => Task.CompletedTask;
@@ -339,8 +339,7 @@ namespace System.Threading.Tasks
                 );
             }
 
-            Task task = tcs.Task;
-            return task;
+            return tcs.Task;
         }
     }
 }
