@@ -315,10 +315,10 @@ namespace Jalvara.IO
 
             // The common length is cut back to whole segments and uses FileSystem.IgnoreCase
             // rather than comparisonType, which only governs the root check above. Example:
-            // "C:\a\b" and "C:\a\c\d" share "C:\a\", so num is 5.
-            int num = GetCommonPathLength(relativeTo, path, FileSystem.IgnoreCase);
+            // "C:\a\b" and "C:\a\c\d" share "C:\a\", so commonLength is 5.
+            int commonLength = GetCommonPathLength(relativeTo, path, FileSystem.IgnoreCase);
 
-            if (num == 0) return path;
+            if (commonLength == 0) return path;
 
             var length1 = relativeTo.Length;
 
@@ -326,26 +326,26 @@ namespace Jalvara.IO
             // same directory.
             if (EndsInDirectorySeparator(relativeTo)) --length1;
 
-            var flag = EndsInDirectorySeparator(path);
+            var pathEndsInSeparator = EndsInDirectorySeparator(path);
             var length2 = path.Length;
 
-            if (flag) --length2;
+            if (pathEndsInSeparator) --length2;
 
             // Identical directories, with or without trailing separators, yield ".".
-            if (length1 == length2 && num >= length1) return ".";
+            if (length1 == length2 && commonLength >= length1) return ".";
 
             var stringBuilder = new StringBuilder(MaxPath);
 
             stringBuilder.EnsureCapacity(Math.Max(relativeTo.Length, path.Length));
 
             // The source has segments beyond the common part: one ".." for the first and one more
-            // for each further separator. With relativeTo "C:\a\b" and num 5, only "b" remains,
-            // giving a single "..".
-            if (num < length1)
+            // for each further separator. With relativeTo "C:\a\b" and commonLength 5, only "b"
+            // remains, giving a single "..".
+            if (commonLength < length1)
             {
                 stringBuilder.Append("..");
 
-                for (int i = num + 1; i < length1; ++i)
+                for (int i = commonLength + 1; i < length1; ++i)
                 {
                     if (IsDirectorySeparator(relativeTo[i]))
                     {
@@ -354,17 +354,17 @@ namespace Jalvara.IO
                     }
                 }
             }
-            else if (IsDirectorySeparator(path[num]))
+            else if (IsDirectorySeparator(path[commonLength]))
             {
-                ++num;
+                ++commonLength;
             }
 
             // This is the rest of path after the common part. A trailing separator on path is put
             // back so a directory destination stays marked. Finishing the first example, count is
             // 4 and the result is "..\c\d".
-            var count = length2 - num;
+            var count = length2 - commonLength;
 
-            if (flag) ++count;
+            if (pathEndsInSeparator) ++count;
 
             if (count > 0)
             {
@@ -373,7 +373,7 @@ namespace Jalvara.IO
                     stringBuilder.Append(FileSystem.DirectorySeparatorChar);
                 }
 
-                stringBuilder.Append(path.Substring(num, count));
+                stringBuilder.Append(path.Substring(commonLength, count));
             }
 
             return stringBuilder.ToString();
@@ -386,18 +386,18 @@ namespace Jalvara.IO
         /// </summary>
         internal static int GetCommonPathLength(string first, string second, bool ignoreCase)
         {
-            int num = EqualStartingCharacterCount(first, second, ignoreCase);
+            int commonLength = EqualStartingCharacterCount(first, second, ignoreCase);
 
-            if (num == 0) return num;
+            if (commonLength == 0) return commonLength;
             // An exact end on one string counts as a whole segment only if the other continues
             // with a separator. "C:\a" and "C:\a\b" give 4, while "C:\a" and "C:\ab" fall through
             // and give 3.
-            if (num == first.Length && (num == second.Length || IsDirectorySeparator(second[num]))) return num;
-            if (num == second.Length && IsDirectorySeparator(first[num])) return num;
+            if (commonLength == first.Length && (commonLength == second.Length || IsDirectorySeparator(second[commonLength]))) return commonLength;
+            if (commonLength == second.Length && IsDirectorySeparator(first[commonLength])) return commonLength;
 
-            while (num > 0 && !IsDirectorySeparator(first[num - 1])) --num;
+            while (commonLength > 0 && !IsDirectorySeparator(first[commonLength - 1])) --commonLength;
 
-            return num;
+            return commonLength;
         }
 
         /// <summary>
@@ -408,27 +408,27 @@ namespace Jalvara.IO
         {
             if (string.IsNullOrEmpty(first) || string.IsNullOrEmpty(second)) return 0;
 
-            var num = 0;
+            var count = 0;
 
-            fixed (char* chPtr1 = first)
+            fixed (char* firstStart = first)
             {
-                fixed (char* chPtr2 = second)
+                fixed (char* secondStart = second)
                 {
-                    var chPtr3 = chPtr1;
-                    var chPtr4 = chPtr2;
-                    var chPtr5 = chPtr1 + first.Length;
-                    var chPtr6 = chPtr2 + second.Length;
+                    var firstPtr = firstStart;
+                    var secondPtr = secondStart;
+                    var firstEnd = firstStart + first.Length;
+                    var secondEnd = secondStart + second.Length;
 
-                    while (chPtr3 != chPtr5 && chPtr4 != chPtr6 && (*chPtr3 == *chPtr4 || ignoreCase && char.ToUpperInvariant(*chPtr3) == char.ToUpperInvariant(*chPtr4)))
+                    while (firstPtr != firstEnd && secondPtr != secondEnd && (*firstPtr == *secondPtr || ignoreCase && char.ToUpperInvariant(*firstPtr) == char.ToUpperInvariant(*secondPtr)))
                     {
-                        ++num;
-                        ++chPtr3;
-                        ++chPtr4;
+                        ++count;
+                        ++firstPtr;
+                        ++secondPtr;
                     }
                 }
             }
 
-            return num;
+            return count;
         }
 
         /// <summary>
