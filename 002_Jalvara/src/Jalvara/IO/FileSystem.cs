@@ -35,7 +35,7 @@ namespace Jalvara.IO
     {
         public static FileSystem Instance { get; } = new FileSystem();
 
-        private DirectoryObject s_root;
+        private DirectoryObject root;
 
         internal FileSystem() {}
 
@@ -52,7 +52,7 @@ namespace Jalvara.IO
         /// Created on first access from the current directory at that moment. Later changes to the
         /// current directory do not change it.
         /// </summary>
-        public IDirectory Root => s_root ?? ( s_root = new DirectoryObject(this, Path.GetPathRoot(Environment.CurrentDirectory)));
+        public IDirectory Root => root ?? ( root = new DirectoryObject(this, Path.GetPathRoot(Environment.CurrentDirectory)));
 
         /// <summary>Gets whether path comparisons on this file system ignore case.</summary>
         public bool IgnoreCase => Extensions.IsWin32(Environment.OSVersion);
@@ -109,7 +109,7 @@ namespace Jalvara.IO
 
     class DirectoryObject : FileSystemObject, IDirectory, IFileSystemEntry
     {
-        public DirectoryObject(IFileSystem fileSystem, string currentDirectory) : base(fileSystem, currentDirectory)
+        public DirectoryObject(IFileSystem fileSystem, string path) : base(fileSystem, path)
         {
         }
 
@@ -162,7 +162,7 @@ namespace Jalvara.IO
     {
         public IDirectory Parent { get; }
 
-        internal FileObject(IDirectory fileSystem, string path) : base(fileSystem.FileSystem, path) => Parent = fileSystem;
+        internal FileObject(IDirectory parent, string path) : base(parent.FileSystem, path) => Parent = parent;
 
         public Stream OpenRead() => File.OpenRead(FullPath);
     }
@@ -248,11 +248,11 @@ namespace Jalvara.IO
             // Reads stop at the end of the block, so at the end 0 is returned.
             using (Guard.Lock(sync, -1))
             {
-                var num = (int)Math.Min(count, length - position);
-                Marshal.Copy(currentPtr, buffer, offset, num);
-                position = checked(position + num);
-                currentPtr = (IntPtr)currentPtr + num;
-                return num;
+                var bytesRead = (int)Math.Min(count, length - position);
+                Marshal.Copy(currentPtr, buffer, offset, bytesRead);
+                position = checked(position + bytesRead);
+                currentPtr = (IntPtr)currentPtr + bytesRead;
+                return bytesRead;
             }
         }
 
@@ -301,8 +301,8 @@ namespace Jalvara.IO
             // EndOfStreamException.
             using (Guard.Lock(sync, -1))
             {
-                var num = checked(position + count);
-                if (num > length)
+                var end = checked(position + count);
+                if (end > length)
                 {
                     throw new EndOfStreamException();
                 }
