@@ -73,7 +73,7 @@ namespace Jalvara.IO
         {
             // A directory yields its files and an existing file yields a one-item sequence holding
             // the path itself. Anything else yields an empty sequence rather than throwing.
-            return !Directory.Exists(path) ? (!File.Exists(path) ? Enumerable.Empty<string>() : (IEnumerable<string>)new string[1]
+            return !Directory.Exists(path) ? (!File.Exists(path) ? Enumerable.Empty<string>() : new string[1]
             {
                 path
             }) : Directory.GetFiles(path);
@@ -251,7 +251,7 @@ namespace Jalvara.IO
                 var bytesRead = (int)Math.Min(count, length - position);
                 Marshal.Copy(currentPtr, buffer, offset, bytesRead);
                 position = checked(position + bytesRead);
-                currentPtr = (IntPtr)currentPtr + bytesRead;
+                currentPtr = currentPtr + bytesRead;
                 return bytesRead;
             }
         }
@@ -309,7 +309,7 @@ namespace Jalvara.IO
                 Marshal.Copy(buffer, offset, currentPtr, count);
                 position = checked(position + count);
                 // Advanced together with position so the pointer stays at Handle plus position.
-                currentPtr = (IntPtr)currentPtr + count;
+                currentPtr = currentPtr + count;
             }
         }
 

@@ -980,7 +980,7 @@ namespace Jalvara.IO
                         if( this.byteArray != null ) BufUtils.Copy( this.byteArray, pos, buffer, offset, count );
                         break;
                     case BufferType.Memory:
-                        if( this.memory != null ) BufUtils.Copy( (ReadOnlyMemory<byte>)this.memory.Value, pos, buffer, offset, count );
+                        if( this.memory != null ) BufUtils.Copy( this.memory.Value, pos, buffer, offset, count );
                         break;
                     case BufferType.ReadOnlyMemory:
                         if( this.roMemory != null ) BufUtils.Copy( this.roMemory.Value, pos, buffer, offset, count );

@@ -10,5 +10,5 @@ public enum StreamCursor : int
     /// <summary>
     /// Both bits are set, value 3, so ReadWrite.HasFlag(Read) is true.
     /// </summary>
-    ReadWrite = (int)Read | (int)Write,
+    ReadWrite = Read | Write,
 }
