@@ -178,7 +178,7 @@ namespace Jalvara.IO
 
                 // Capacity and length are read together under the lock, so the checks below
                 // compare against one consistent state.
-                long currentCapacity = 0L, fallbackLength = 0L, seq = 0L;
+                long currentCapacity = 0L, currentLength = 0L, seq = 0L;
                 byte[] newBuf = null, oldBuffer = null;
 
                 using( this.WriteLock() )
@@ -186,13 +186,13 @@ namespace Jalvara.IO
                     using( this.SyncLock() )
                     {
                         currentCapacity = this.capacity;
-                        fallbackLength = this.Length;
+                        currentLength = this.Length;
                         seq = this.bufSeq;
                     }
 
                     // Capacity may never drop below the current length, so this setter never cuts
                     // off written data.
-                    if( value < fallbackLength )
+                    if( value < currentLength )
                         throw new ArgumentOutOfRangeException();
 
                     if( !this.expandable && value != currentCapacity )
@@ -455,11 +455,11 @@ namespace Jalvara.IO
         /// <summary>
         /// Writes the data in the stream to the specified buffer.
         /// </summary>
-        public long ToArray( Span<byte> arrayPool )
+        public long ToArray( Span<byte> destination )
         {
             using var _ = this.ReadLock();
             // Span.CopyTo throws ArgumentException when the destination is shorter than length.
-            this.streamBuffer.Data.Span.Slice( 0, checked( (int)this.length ) ).CopyTo( arrayPool );
+            this.streamBuffer.Data.Span.Slice( 0, checked( (int)this.length ) ).CopyTo( destination );
 
             return this.length;
         }
@@ -670,21 +670,21 @@ namespace Jalvara.IO
                 long readPos = this.readPos;
                 // Copies at most the unread bytes. At the end of the data it returns 0, which
                 // Stream callers read as end of stream.
-                long count2 = Math.Min( count, checked( this.length - this.readPos ) );
-                if( count2 <= 0 )
+                long bytesToCopy = Math.Min( count, checked( this.length - this.readPos ) );
+                if( bytesToCopy <= 0 )
                     return 0;
 
-                // Slice throws when offset plus count2 exceeds the destination, and the cursor is
-                // then left unchanged.
-                checked { this.streamBuffer.CopyTo( (int)readPos, buffer.Slice( (int)offset, (int)count2 ) ); }
-                EventTrace.Streams.Read( this, checked( (int)count2 ) );
+                // Slice throws when offset plus bytesToCopy exceeds the destination, and the cursor
+                // is then left unchanged.
+                checked { this.streamBuffer.CopyTo( (int)readPos, buffer.Slice( (int)offset, (int)bytesToCopy ) ); }
+                EventTrace.Streams.Read( this, checked( (int)bytesToCopy ) );
 
-                long newPos = positionUpdate( count2 );
+                long newPos = positionUpdate( bytesToCopy );
                 // The ReadPosition setter takes ReadLock again, which is a no-op here because the
                 // reader lock is held.
                 this.ReadPosition = newPos;
 
-                return count2;
+                return bytesToCopy;
             }
         }
 
