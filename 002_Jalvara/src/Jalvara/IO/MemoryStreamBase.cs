@@ -795,8 +795,7 @@ namespace Jalvara.IO
                     {
                         string msg = $"{dbgPrefix} timeout acquiring {lockName} lock";
 
-                        TimeoutException excp = new TimeoutException();
-                        throw excp;
+                        throw new TimeoutException();
                     }
 
                     // Only monitors entered here are recorded, so Dispose never exits one that was

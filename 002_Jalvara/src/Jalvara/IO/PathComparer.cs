@@ -34,8 +34,7 @@ namespace Jalvara.IO
             var a = normalize( x );
             var b = normalize( y );
             // string.CompareTo uses the current culture, so the ordering can vary with it.
-            var _int = a.CompareTo( b );
-            return _int;
+            return a.CompareTo( b );
         }
 
         /// <summary>
@@ -52,14 +51,13 @@ namespace Jalvara.IO
         {
             if( obj.IsMissing() ) return 0;
             // string.GetHashCode is ordinal, so paths differing only in case hash differently.
-            var cpath = normalize( obj ).GetHashCode();
+            var pathHash = normalize( obj ).GetHashCode();
 
             // unchecked so the addition wraps instead of throwing in a checked build.
             unchecked
             {
-                var hash = 12141544
-                         + cpath;
-                return hash;
+                return 12141544
+                     + pathHash;
             }
         }
 

@@ -1058,15 +1058,13 @@ namespace Jalvara.IO
             // Drops everything below a second, e.g. 10:15:30.750 becomes 10:15:30, so times that
             // differ only in fractions of a second compare equal. The result's Kind is Unspecified
             // whatever the input Kind was.
-            var dt = new DateTime(
+            return new DateTime(
                 dateTime.Year,
                 dateTime.Month,
                 dateTime.Day,
                 dateTime.Hour,
                 dateTime.Minute,
                 dateTime.Second);
-
-            return dt;
         }
 
         /// <summary>
@@ -1867,10 +1865,8 @@ namespace Jalvara.IO
                     return windowsPath;
                 }
 
-                var repopath = windowsPath;
-
-                repopath += ConvertUnixPathToWindowsPath(wslPath.Substring(7));
-                return repopath.Replace(@"\ ", " ");
+                windowsPath += ConvertUnixPathToWindowsPath(wslPath.Substring(7));
+                return windowsPath.Replace(@"\ ", " ");
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
