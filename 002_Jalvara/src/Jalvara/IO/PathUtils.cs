@@ -486,38 +486,38 @@ namespace Jalvara.IO
                 {
                     current.Clear();
 
-                    string current0;
-                    string currentString0;
+                    string itemPath;
+                    string ancestorPath;
 
                     // Once either path is rooted, both are made absolute, and different roots mean
                     // there is no common ancestor.
                     if (Path.IsPathRooted(item) || Path.IsPathRooted(currentString))
                     {
-                        current0 = Path.GetFullPath(item);
-                        currentString0 = Path.GetFullPath(currentString);
+                        itemPath = Path.GetFullPath(item);
+                        ancestorPath = Path.GetFullPath(currentString);
 
-                        if (Path.GetPathRoot(current0) != Path.GetPathRoot(currentString0))
+                        if (Path.GetPathRoot(itemPath) != Path.GetPathRoot(ancestorPath))
                             return null;
                     }
                     else
                     {
-                        current0 = item;
-                        currentString0 = currentString;
+                        itemPath = item;
+                        ancestorPath = currentString;
                     }
 
-                    var min = Math.Min(current0.Length, currentString0.Length);
+                    var min = Math.Min(itemPath.Length, ancestorPath.Length);
 
                     // Comparison is ordinal, character by character. Only segments closed by a
                     // separator reach sb, so the ancestor ends with a separator and a partly
                     // shared name is dropped: "C:\a\bc" and "C:\a\bd" give "C:\a\".
                     for (int i = 0; i < min; i++)
                     {
-                        if (current0[i] != currentString0[i])
+                        if (itemPath[i] != ancestorPath[i])
                         {
                             break;
                         }
 
-                        if (DirectorySeparatorChars.Contains(current0[i]))
+                        if (DirectorySeparatorChars.Contains(itemPath[i]))
                         {
                             // Either separator in the input is written back as the primary one.
                             sb.Append($"{current.ToString()}{FileSystem.DirectorySeparatorChar}");
@@ -525,7 +525,7 @@ namespace Jalvara.IO
                         }
                         else
                         {
-                            current.Append(current0[i]);
+                            current.Append(itemPath[i]);
                         }
                     }
 
