@@ -14,13 +14,13 @@ namespace Jalvara.Net
         /// 255.255.240.0. Zero or negative gives all zeros, and anything past 32 stops after 4
         /// bytes.
         /// </summary>
-        internal static byte[] ToMask(long bytes)
+        internal static byte[] ToMask(long prefixLength)
         {
             const int MaxSize = 4;
             var result = new byte[MaxSize];
-            for (var i = 0; i < MaxSize && bytes > 0; bytes -= 8, i++)
+            for (var i = 0; i < MaxSize && prefixLength > 0; prefixLength -= 8, i++)
             {
-                var left = (byte)(8 - Math.Min(8, bytes));
+                var left = (byte)(8 - Math.Min(8, prefixLength));
                 // The shift leaves a value above 255, so the unchecked cast keeps only its low 8
                 // bits. With left = 4 this gives 240.
                 result[i] = unchecked((byte)(255 << left));
@@ -34,14 +34,14 @@ namespace Jalvara.Net
         /// Big-endian: the first byte is the most significant. For example, 0x0A000001 gives
         /// 10.0.0.1.
         /// </summary>
-        internal static byte[] ToIp(long bytes)
+        internal static byte[] ToIp(long value)
         {
             const int MaxSize = 4;
             var result = new byte[MaxSize];
-            result[0] = (byte)((bytes >> 24) & 0xFF);
-            result[1] = (byte)((bytes >> 16) & 0xFF);
-            result[2] = (byte)((bytes >> 8) & 0xFF);
-            result[3] = (byte)(bytes & 0xFF);
+            result[0] = (byte)((value >> 24) & 0xFF);
+            result[1] = (byte)((value >> 16) & 0xFF);
+            result[2] = (byte)((value >> 8) & 0xFF);
+            result[3] = (byte)(value & 0xFF);
             return result;
         }
 
@@ -60,15 +60,15 @@ namespace Jalvara.Net
                 if (subnet is null)
                 {
                     var bytes = Address.GetAddressBytes();
-                    var mask = new byte[4];
+                    var network = new byte[4];
 
                     for (int i = 0; i < 4; i++)
                     {
                         var b = bytes[i] & SubnetMask[i];
-                        mask[i] = (byte)b;
+                        network[i] = (byte)b;
                     }
 
-                    subnet = mask;
+                    subnet = network;
                 }
 
                 return subnet;
