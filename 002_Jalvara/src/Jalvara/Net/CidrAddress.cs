@@ -64,8 +64,7 @@ namespace Jalvara.Net
 
                     for (int i = 0; i < 4; i++)
                     {
-                        var b = bytes[i] & SubnetMask[i];
-                        network[i] = (byte)b;
+                        network[i] = (byte)(bytes[i] & SubnetMask[i]);
                     }
 
                     subnet = network;
