@@ -9,11 +9,11 @@ public interface IBlockCipher
     ///     Processes a singular block of bytes
     /// </summary>
     /// <param name="inBuf">The input buffer.</param>
-    /// <param name="inDiff">The difference at which to read input from.</param>
+    /// <param name="inOff">The offset at which to read input from.</param>
     /// <param name="outBuf">The output buffer.</param>
     /// <param name="outOff">The offset at which to cipher content to.</param>
     /// <returns>
     ///     The amount of bytes processed.
     /// </returns>
-    int ProcessBlock(byte[] inBuf, int inDiff, byte[] outBuf, int outOff);
+    int ProcessBlock(byte[] inBuf, int inOff, byte[] outBuf, int outOff);
 }

@@ -130,14 +130,14 @@ namespace Jalvara.Security.Cryptography.Transforms
             Array.Copy(outputBuffer, outputOffset, cfbV, cfbV.Length - blk.Length, blk.Length);
         }
 
-        private int ComputeRounds(ReadOnlySpan<byte> readOnlySpan)
+        private int ComputeRounds(ReadOnlySpan<byte> data)
         {
-            if (readOnlySpan.Length % InputBlockSize != 0)
+            if (data.Length % InputBlockSize != 0)
             {
                 throw new NotSupportedException();
             }
 
-            return readOnlySpan.Length / InputBlockSize;
+            return data.Length / InputBlockSize;
         }
 
         public void Dispose()
