@@ -97,7 +97,7 @@ namespace Jalvara.IO
 
         public bool IsEnabled => this.sw != null;
 
-        public static implicit operator TimeSpan(MiniStopwatch mn)
-            => mn.sw is null ? Timeout.InfiniteTimeSpan : TimeSpan.FromMilliseconds( mn.Counter );
+        public static implicit operator TimeSpan(MiniStopwatch stopwatch)
+            => stopwatch.sw is null ? Timeout.InfiniteTimeSpan : TimeSpan.FromMilliseconds( stopwatch.Counter );
     }
 }
