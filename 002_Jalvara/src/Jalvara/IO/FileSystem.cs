@@ -55,7 +55,7 @@ namespace Jalvara.IO
         public IDirectory Root => root ?? ( root = new DirectoryObject(this, Path.GetPathRoot(Environment.CurrentDirectory)));
 
         /// <summary>Gets whether path comparisons on this file system ignore case.</summary>
-        public bool IgnoreCase => Extensions.IsWin32(Environment.OSVersion);
+        public bool IgnoreCase => Environment.OSVersion.IsWin32();
 
         public virtual bool FileExists(string str) => File.Exists(str);
 
