@@ -130,8 +130,8 @@ namespace Jalvara.Diagnostics.Debug
             internal unsafe void WriteLockAcquired(string name)
             {
                 // Checked first so no string is pinned and no payload is built unless a Verbose
-                // listener has keyword 0x1 (Stream) enabled.
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                // listener has the Stream keyword enabled.
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     // A null name is logged as an empty string, so the pinned pointer always
                     // refers to a real string.
@@ -157,7 +157,7 @@ namespace Jalvara.Diagnostics.Debug
 
             public unsafe void WriteLockReleased(string name)
             {
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
                     fixed (char* iptr = name)
@@ -175,7 +175,7 @@ namespace Jalvara.Diagnostics.Debug
 
             internal unsafe void ReadLockAcquired(string name)
             {
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
                     fixed (char* iptr = name)
@@ -193,7 +193,7 @@ namespace Jalvara.Diagnostics.Debug
 
             internal unsafe void ReadLockReleased(string name)
             {
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
                     fixed (char* iptr = name)
@@ -352,11 +352,10 @@ public static class Keywords
             private static readonly TplEventSource Instance = new TplEventSource();
 
             /// <summary>
-            /// Keyword 0x1 is Keywords.Scheduler; a session enabled at Verbose also passes this
-            /// Informational check.
+            /// A session enabled at Verbose also passes this Informational check.
             /// </summary>
-            internal static bool InfoEnabled => Instance.IsEnabled(EventLevel.Informational, (EventKeywords)0x1);
-            internal static bool VerboseEnabled => Instance.IsEnabled(EventLevel.Verbose, (EventKeywords)0x1);
+            internal static bool InfoEnabled => Instance.IsEnabled(EventLevel.Informational, TplEventSource.Keywords.Scheduler);
+            internal static bool VerboseEnabled => Instance.IsEnabled(EventLevel.Verbose, TplEventSource.Keywords.Scheduler);
 
             internal static void CreateNewThread(int managedThreadId, ThreadCreationReason reason, Task? forTask)
             {
