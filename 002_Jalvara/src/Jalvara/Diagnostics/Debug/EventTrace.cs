@@ -266,86 +266,86 @@ public static class Keywords
                 /// <summary>
                 /// The attribute ID must match the first WriteEvent argument, here 100.
                 /// </summary>
-                [Event(100, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadStart(int managedThreadId)
                 {
-                    WriteEvent(100, managedThreadId);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadStart, managedThreadId);
                 }
 
-                [Event(101, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadEnd(int schedulerId, int managedThreadId)
                 {
-                    WriteEvent(101, schedulerId, managedThreadId);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadEnd, schedulerId, managedThreadId);
                 }
 
-                [Event(102, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerQueueTaskRequest, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerQueueTaskRequest(int taskId, int nbBusyWorkers, int nbTotalWorkers, int nbQueuedTasks)
                 {
-                    WriteEvent(102, taskId, nbBusyWorkers, nbTotalWorkers, nbQueuedTasks);
+                    WriteEvent(TplTracing.EventIds.SchedulerQueueTaskRequest, taskId, nbBusyWorkers, nbTotalWorkers, nbQueuedTasks);
                 }
 
-                [Event(103, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadCreated, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadCreated(int managedThreadId, ThreadCreationReason reason, int taskId)
                 {
-                    WriteEvent(103, managedThreadId, (int)reason, taskId);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadCreated, managedThreadId, (int)reason, taskId);
                 }
 
-                [Event(104, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerTaskExecuteStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerTaskExecuteStart(int managedThreadId, int taskId, SchedulerWorkOrigin reason)
                 {
-                    WriteEvent(104, managedThreadId, taskId, (int)reason);
+                    WriteEvent(TplTracing.EventIds.SchedulerTaskExecuteStart, managedThreadId, taskId, (int)reason);
                 }
 
-                [Event(105, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerTaskExecuteEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerTaskExecuteEnd(int managedThreadId, int taskId, TaskStatus status)
                 {
-                    WriteEvent(105, managedThreadId, taskId, (int)status);
+                    WriteEvent(TplTracing.EventIds.SchedulerTaskExecuteEnd, managedThreadId, taskId, (int)status);
                 }
 
                 /// <summary>
                 /// Fired when wait for work has begun.
                 /// </summary>
-                [Event(106, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.WaitWorkStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerWaitWorkStart(int tid)
                 {
-                    WriteEvent(106, tid);
+                    WriteEvent(TplTracing.EventIds.WaitWorkStart, tid);
                 }
 
                 /// <summary>
                 /// Fired when wait for work has ended.
                 /// </summary>
-                [Event(107, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.WaitWorkEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerWaitWorkEnd(int tid, int index)
                 {
-                    WriteEvent(107, tid, index);
+                    WriteEvent(TplTracing.EventIds.WaitWorkEnd, tid, index);
                 }
 
-                [Event(108, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadShutdown, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadShutdown(int tid)
                 {
-                    WriteEvent(108, tid);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadShutdown, tid);
                 }
 
                 /// <summary>
                 /// Shutdown end is 110 and shutdown start is 109; the IDs, not declaration order,
                 /// identify them.
                 /// </summary>
-                [Event(110, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
-                internal void SchedulerShutdownEnd(int id) => WriteEvent(110, id);
+                [Event(TplTracing.EventIds.SchedulerShutdownEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerShutdownEnd(int id) => WriteEvent(TplTracing.EventIds.SchedulerShutdownEnd, id);
 
-                [Event(109, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
-                internal void SchedulerShutdownStart(int id) => WriteEvent(109, id);
+                [Event(TplTracing.EventIds.SchedulerShutdownStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerShutdownStart(int id) => WriteEvent(TplTracing.EventIds.SchedulerShutdownStart, id);
 
-                [Event(111, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadBinding, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadBinding(int tid, string str)
                 {
-                    WriteEvent(111, tid, str);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadBinding, tid, str);
                 }
 
-                [Event(112, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadUnbind, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadUnbind(int tid, string str)
                 {
-                    WriteEvent(112, tid, str);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadUnbind, tid, str);
                 }
             }
 
