@@ -136,14 +136,14 @@ namespace Jalvara.Diagnostics.Debug
                     // A null name is logged as an empty string, so the pinned pointer always
                     // refers to a real string.
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
                         // The descriptor points into the pinned string, so it is valid only inside
                         // the fixed block and WriteEventCore must run there.
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.WriteLockAcquired, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.WriteLockAcquired, 1, data);
                     }
                 }
             }
@@ -160,12 +160,12 @@ namespace Jalvara.Diagnostics.Debug
                 if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.WriteLockReleased, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.WriteLockReleased, 1, data);
                     }
                 }
             }
@@ -178,12 +178,12 @@ namespace Jalvara.Diagnostics.Debug
                 if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.ReadLockAcquired, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.ReadLockAcquired, 1, data);
                     }
                 }
             }
@@ -196,12 +196,12 @@ namespace Jalvara.Diagnostics.Debug
                 if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.ReadLockReleased, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.ReadLockReleased, 1, data);
                     }
                 }
             }
@@ -382,12 +382,12 @@ public static class Keywords
                 if (InfoEnabled) Instance.SchedulerShutdownEnd(lockTaskScheduler.Id);
             }
 
-            internal static void TaskExecuteStart(LockTaskScheduler.Worker worker, int id, SchedulerWorkOrigin reason)
+            internal static void TaskExecuteStart(LockTaskScheduler.Worker worker, int taskId, SchedulerWorkOrigin reason)
             {
                 // Must be called on the worker's own thread; the assertion only runs in debug
                 // builds.
                 Debug.Assert(worker.ThreadId == Environment.CurrentManagedThreadId);
-                if (VerboseEnabled) Instance.SchedulerTaskExecuteStart(Environment.CurrentManagedThreadId, id, reason);
+                if (VerboseEnabled) Instance.SchedulerTaskExecuteStart(Environment.CurrentManagedThreadId, taskId, reason);
             }
 
             internal static void TaskExecuteEnd(LockTaskScheduler.Worker worker, int taskId, TaskStatus status)
