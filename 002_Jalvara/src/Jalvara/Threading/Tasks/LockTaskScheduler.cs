@@ -623,13 +623,13 @@ namespace Jalvara.Threading.Tasks
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
         private static WorkerParameter createParameter(
-                ITaskContext context1,
+                ITaskContext taskContext,
                 object threadContext,
                 int token = 0)
         {
             var p = s_parameterPool.Get();
             p.ThreadContext = threadContext;
-            p.TaskContext = context1;
+            p.TaskContext = taskContext;
             p.Token = token;
             return p;
         }
@@ -799,10 +799,10 @@ namespace Jalvara.Threading.Tasks
             {
                 // Binding the same context again from its owning worker returns false. Binding it
                 // from a different worker throws.
-                if (tnxDict.TryGetValue(transaction, out var thread))
+                if (tnxDict.TryGetValue(transaction, out var boundWorker))
                 {
-                    if (thread != worker)
-                        throw new Exception($"Context '{transaction}' already bound to context {thread.ThreadId} (Request by {worker.ThreadId})");
+                    if (boundWorker != worker)
+                        throw new Exception($"Context '{transaction}' already bound to context {boundWorker.ThreadId} (Request by {worker.ThreadId})");
                     return false;
                 }
                 tnxDict[transaction] = worker;
@@ -839,12 +839,12 @@ namespace Jalvara.Threading.Tasks
                 // This could fail to unbind a worker if ...
                 // We've added binding blocker to prever Task.Run to happen before complete binding (not sure this will happend)
                 // OR a concurrent unbinfd was requested
-                if (!tnxDict.TryRemove(transaction, out var result))
+                if (!tnxDict.TryRemove(transaction, out var boundWorker))
                 {
                     throw new NotImplementedException();
                 }
 
-                if(result != worker)
+                if(boundWorker != worker)
                 {
                     throw new NotImplementedException();
                 }
@@ -864,16 +864,16 @@ namespace Jalvara.Threading.Tasks
             // wake on their shutdown handle.
             isShuttingDown = true;
             shutdown.Cancel();
-            Worker[] threads;
+            Worker[] workers;
             using (stateLock())
             {
-                threads = allWorkers.ToArray();
+                workers = allWorkers.ToArray();
             }
 
             // Workers are joined outside the state lock, so exiting workers can still take it in
             // onWorkerDone.
-            foreach (var thread in threads)
-                thread.Dispose();
+            foreach (var worker in workers)
+                worker.Dispose();
 
             allWorkers.Clear();
             isDisposed = true;
@@ -1511,28 +1511,28 @@ namespace Jalvara.Threading.Tasks
 
         private sealed class ThreadSynchronizationContext : SynchronizationContext
         {
-            private readonly Worker scheduler;
-            internal int ThreadId => scheduler.ThreadId;
+            private readonly Worker worker;
+            internal int ThreadId => worker.ThreadId;
 
-            private ObjectPool<AutoResetEvent> s_eventPool =
+            private ObjectPool<AutoResetEvent> eventPool =
                 Pools.Create(() => new AutoResetEvent(false));
 
-            public ThreadSynchronizationContext(Worker scheduler)
+            public ThreadSynchronizationContext(Worker worker)
             {
-                this.scheduler = scheduler;
+                this.worker = worker;
             }
 
             public override void Send(SendOrPostCallback d, object state)
             {
                 // On the worker's own thread the callback runs inline, as queuing it behind the
                 // blocked worker would never let it run.
-                if (scheduler.IsOnLocalThread)
+                if (worker.IsOnLocalThread)
                 {
                     d(state);
                     return;
                 }
 
-                var evt = s_eventPool.Get();
+                var evt = eventPool.Get();
                 Action<object> action = s =>
                 {
                     try
@@ -1548,12 +1548,12 @@ namespace Jalvara.Threading.Tasks
 
                 try
                 {
-                    scheduler.ScheduleFast(ctx, null);
+                    worker.ScheduleFast(ctx, null);
                     evt.WaitOne();
                 }
                 finally
                 {
-                    s_eventPool.Return(evt);
+                    eventPool.Return(evt);
                 }       
             }
             public override void OperationCompleted()
@@ -1568,7 +1568,7 @@ namespace Jalvara.Threading.Tasks
             {
                 Action<object> action = new Action<object>(d);
                 var ctx = WorkerContext.Get(action, state);
-                scheduler.ScheduleFast(ctx, null);
+                worker.ScheduleFast(ctx, null);
             }
         }
 
@@ -1936,8 +1936,8 @@ namespace Jalvara.Threading.Tasks
                 scheduledTasks.Enqueue(createParameter(task));
             }
 
-            internal void ScheduleFast(ITaskContext context1, object threadContext = null)
-                => scheduledTasks.Enqueue(createParameter(context1, threadContext));
+            internal void ScheduleFast(ITaskContext taskContext, object threadContext = null)
+                => scheduledTasks.Enqueue(createParameter(taskContext, threadContext));
 
             private void removeFlag(WorkerState state)
             {
