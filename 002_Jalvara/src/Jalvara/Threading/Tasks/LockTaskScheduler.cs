@@ -228,8 +228,7 @@ namespace Jalvara.Threading.Tasks
                 {
                     // The first SafeWorkerCount workers are created at once, with no waiting, and
                     // are flagged SafeThread.
-                    bool result = shouldCreateWorker(nb_threads, nb_busy, nbqueued, task.Flags);
-                    if (!result) return;
+                    if (!shouldCreateWorker(nb_threads, nb_busy, nbqueued, task.Flags)) return;
 
                     if (nb_threads < SafeWorkerCount)
                     {
@@ -1058,7 +1057,7 @@ namespace Jalvara.Threading.Tasks
             public override void Execute(int token)
             {
                 if (action != null) action();
-                else if (stateAction != null) stateAction((object)state);
+                else if (stateAction != null) stateAction(state);
                 else throw new UnreachableException();
             }
             public override void Release()
@@ -1372,7 +1371,6 @@ namespace Jalvara.Threading.Tasks
                 lock (sync)
                 {
                     var cont = continuation;
-                    var contSt = continuationState;
                     completed = true;
                     if (cont != null)
                         runCompletions();
