@@ -2156,9 +2156,9 @@ namespace Jalvara.Threading.Tasks
                     do
                     {
                         var tmr = Pools.Timers.Get();
-                        // Slot 3 is TimeoutIndex. A pooled timer is rearmed on every pass, and its
-                        // handle replaces the previous one.
-                        handles[3] = tmr.WaitHandle;
+                        // A pooled timer is rearmed on every pass, and its handle replaces the
+                        // previous one.
+                        handles[TimeoutIndex] = tmr.WaitHandle;
                         tmr.Interval = waitTimeout.TotalMilliseconds;
                         tmr.Start();
 
