@@ -16,7 +16,7 @@ public interface ILogWrapper : IDisposable
     void Debug(string msg);
     void Error(string msg, Exception ex);
     void Info(Func<string> action);
-    void Info(string v);
+    void Info(string msg);
     void Trace(Func<string> action);
     void Trace(Func<string> action, Exception ex);
     void Trace(string msg);

@@ -52,12 +52,12 @@ namespace Jalvara.Logging
 			log.Logger.Repository.ConfigurationChanged += Repository_ConfigurationChanged;
 			log.Logger.Repository.ConfigurationReset += Repository_ConfigurationChanged;
 			// Fills the cache before the first log call can read it.
-			attach(log);
+			refreshEnabledFlags(log);
 		}
 
 		private void Repository_ConfigurationChanged(object sender, System.EventArgs e)
 		{
-			attach(Logger);
+			refreshEnabledFlags(Logger);
 		}
 
 		private void detach() => detach(Logger);
@@ -67,7 +67,7 @@ namespace Jalvara.Logging
 			log.Logger.Repository.ConfigurationReset -= Repository_ConfigurationChanged;
 		}
 
-		private void attach(ILog log)
+		private void refreshEnabledFlags(ILog log)
 		{
 			IsDebugEnabled = log.IsDebugEnabled;
 			IsTraceEnabled = log.IsTraceEnabled();
@@ -160,9 +160,9 @@ namespace Jalvara.Logging
 			Dispose(true);
 			System.GC.SuppressFinalize(this);
 		}
-		private void Dispose(bool v)
+		private void Dispose(bool disposing)
 		{
-			if (v)
+			if (disposing)
 			{
 				detach();
 			}
@@ -173,11 +173,11 @@ namespace Jalvara.Logging
 		/// The factory runs whatever the level; if it throws, that exception is logged at error in
 		/// place of the message.
 		/// </summary>
-		public void Error(System.Func<string> v)
+		public void Error(System.Func<string> action)
 		{
 			try
 			{
-				Logger.Error(v.Invoke());
+				Logger.Error(action.Invoke());
 			}
 			catch (System.Exception e)
 			{
@@ -185,7 +185,7 @@ namespace Jalvara.Logging
 			}
 		}
 
-		public void Error(string v) => Logger.Error(v);
+		public void Error(string msg) => Logger.Error(msg);
 
 		public void Error(string msg, System.Exception ex) => Logger.Error(msg, ex);
 
@@ -196,9 +196,9 @@ namespace Jalvara.Logging
 			if (IsInfoEnabled) run(() => Info(action.Invoke()));
 		}
 
-		public void Info(string v)
+		public void Info(string msg)
 		{
-			if (IsInfoEnabled) Logger.Info(v);
+			if (IsInfoEnabled) Logger.Info(msg);
 		}
 
 		/// <summary>
