@@ -167,9 +167,9 @@ namespace Jalvara.Logging
 			return name;
 		}
 
-		private bool tryFindFullPathInDllDirectory(Assembly assembly, string file1, out FileInfo file2)
+		private bool tryFindFullPathInDllDirectory(Assembly assembly, string fileName, out FileInfo foundFile)
 		{
-			file2 = null;
+			foundFile = null;
 			// CodeBase is a URI; a non-file URI gives no directory to search.
 			var uri = new Uri(assembly.CodeBase);
 			if (!uri.IsFile)
@@ -178,18 +178,18 @@ namespace Jalvara.Logging
 				return false;
 			}
 			var path = Path.GetDirectoryName(uri.LocalPath);
-			var filepath = Path.Combine(path, file1);
+			var filepath = Path.Combine(path, fileName);
 			var fileInfo = new FileInfo(filepath);
-			file2 = fileInfo.Exists ? fileInfo : null;
-			return file2 != null;
+			foundFile = fileInfo.Exists ? fileInfo : null;
+			return foundFile != null;
 		}
 
-		private bool tryFindFullPathInCurrentDirectory(string file1, out FileInfo file2)
+		private bool tryFindFullPathInCurrentDirectory(string fileName, out FileInfo foundFile)
 		{
-			var filepath = Path.Combine(Environment.CurrentDirectory, file1);
+			var filepath = Path.Combine(Environment.CurrentDirectory, fileName);
 			var fileInfo = new FileInfo(filepath);
-			file2 = fileInfo.Exists ? fileInfo : null;
-			return file2 != null;
+			foundFile = fileInfo.Exists ? fileInfo : null;
+			return foundFile != null;
 		}
 
 		private string ensureDotPrefix(string configFileExtension)
