@@ -213,8 +213,7 @@ namespace Jalvara.Logging
 			}
 			catch (System.Exception e)
 			{
-				var m = "LogWrapper Error generating log: " + e.Message;
-				Logger.Error(m, e);
+				Logger.Error("LogWrapper Error generating log: " + e.Message, e);
 				if (ex != null)
 				{
 					Logger.Error("traced exception: " + ex.Message, ex);

@@ -112,8 +112,7 @@ namespace Jalvara.Logging
 				// failure the name stays as given.
 				try
 				{
-					var fullpath = Path.GetFullPath(file);
-					file = fullpath;
+					file = Path.GetFullPath(file);
 				}
 				catch (Exception)
 				{

@@ -152,10 +152,9 @@ namespace Jalvara.Diagnostics.Tracing
             System.Diagnostics.Debug.Assert(selectorField != null);
             selectorField.SetValue(obj, backend);
 
-            object[] args = Array.Empty<object>();
             // Runs the constructor chain, including the EventListener base constructor, on the
             // object that already has its fields set.
-            constructor.Invoke(obj, args);
+            constructor.Invoke(obj, Array.Empty<object>());
 
             // Filter is assigned only after construction. Events delivered during construction see
             // a null Filter.

@@ -18,8 +18,7 @@ namespace Jalvara.Diagnostics.Tracing
         public static void Enable(ILogger log, System.Diagnostics.Tracing.EventLevel level)
         {
             // Only the event source with this Guid is enabled, at the given level.
-            TplEventListener listener = EventSourceListener.Create<TplEventListener>(x => x.Guid == new Guid("DF552D0D-470F-4976-843F-53807D9C52E9"), log, level);
-            s_listener = listener;
+            s_listener = EventSourceListener.Create<TplEventListener>(x => x.Guid == new Guid("DF552D0D-470F-4976-843F-53807D9C52E9"), log, level);
         }
 
         /// <summary>
