@@ -130,37 +130,37 @@ namespace Jalvara.Diagnostics.Tracing
         {
             // The object is allocated without running any constructor, so selector, level and
             // backend can be set before the EventListener constructor enables sources.
-            EventSourceListener obj = (EventSourceListener)FormatterServices.GetUninitializedObject(listenerType);
-            System.Diagnostics.Debug.Assert(obj != null);
+            EventSourceListener listener = (EventSourceListener)FormatterServices.GetUninitializedObject(listenerType);
+            System.Diagnostics.Debug.Assert(listener != null);
 
             // Finds a parameterless constructor, public or not. If the listener type has none,
             // this throws NotImplementedException.
             ConstructorInfo constructor = listenerType.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null)
                 ?? throw new NotImplementedException();
-            FieldInfo selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.selector), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Diagnostics.Debug.Assert(selectorField != null);
-            selectorField.SetValue(obj, selector);
+            FieldInfo field = typeof(EventSourceListener).GetField(nameof(EventSourceListener.selector), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            System.Diagnostics.Debug.Assert(field != null);
+            field.SetValue(listener, selector);
 
-            selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.level), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Diagnostics.Debug.Assert(selectorField != null);
-            selectorField.SetValue(obj, level);
+            field = typeof(EventSourceListener).GetField(nameof(EventSourceListener.level), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            System.Diagnostics.Debug.Assert(field != null);
+            field.SetValue(listener, level);
 
             // Throws NotSupportedException for a null logger or for any unsupported logger type.
             LoggerBackend backend = getBackend(logger);
 
-            selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.backend), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Diagnostics.Debug.Assert(selectorField != null);
-            selectorField.SetValue(obj, backend);
+            field = typeof(EventSourceListener).GetField(nameof(EventSourceListener.backend), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            System.Diagnostics.Debug.Assert(field != null);
+            field.SetValue(listener, backend);
 
             // Runs the constructor chain, including the EventListener base constructor, on the
             // object that already has its fields set.
-            constructor.Invoke(obj, Array.Empty<object>());
+            constructor.Invoke(listener, Array.Empty<object>());
 
             // Filter is assigned only after construction. Events delivered during construction see
             // a null Filter.
-            obj.Filter = filter;
+            listener.Filter = filter;
 
-            return obj;
+            return listener;
         }
 
         /// <summary>

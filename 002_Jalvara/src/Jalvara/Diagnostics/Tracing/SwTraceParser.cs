@@ -61,7 +61,7 @@ namespace Jalvara.Diagnostics.Tracing
         /// LogAlways and Verbose both map to Trace. Undefined values throw.
         /// </summary>
         [EditorBrowsable(EditorBrowsableState.Never)]
-        public static Microsoft.Extensions.Logging.LogLevel GetLevel(System.Diagnostics.Tracing.EventLevel str) => str switch
+        public static Microsoft.Extensions.Logging.LogLevel GetLevel(System.Diagnostics.Tracing.EventLevel level) => level switch
         {
             System.Diagnostics.Tracing.EventLevel.LogAlways or
             System.Diagnostics.Tracing.EventLevel.Verbose => Microsoft.Extensions.Logging.LogLevel.Trace,
