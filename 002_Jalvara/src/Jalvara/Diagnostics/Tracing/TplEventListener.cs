@@ -47,16 +47,15 @@ namespace Jalvara.Diagnostics.Tracing
                 { EventIds.WaitWorkEnd, (arg) =>
                 {
                     int Id = (int)arg.Payload[0];
-                    int result = (int)arg.Payload[1];
 
                     // A wait that ends because the scheduler is shutting down is not logged.
-                    LockTaskScheduler.WorkerWaitResult _result = (LockTaskScheduler.WorkerWaitResult)result;
-                    if (_result == LockTaskScheduler.WorkerWaitResult.SchedulerShutdown)
+                    LockTaskScheduler.WorkerWaitResult waitResult = (LockTaskScheduler.WorkerWaitResult)(int)arg.Payload[1];
+                    if (waitResult == LockTaskScheduler.WorkerWaitResult.SchedulerShutdown)
                     {
                         return;
                     }
 
-                    Log($"[Thread {Id}] Wait done: {_result}", arg);
+                    Log($"[Thread {Id}] Wait done: {waitResult}", arg);
                 }},
 
                 { EventIds.SchedulerThreadEnd, (arg) =>
@@ -119,15 +118,15 @@ namespace Jalvara.Diagnostics.Tracing
             int taskId = (int)arg.Payload[1];
             // Convert.ChangeType accepts any convertible numeric payload type before the enum
             // cast, unlike the direct (int) unboxing used for the other items.
-            SchedulerWorkOrigin scheduleOptions = (SchedulerWorkOrigin)Convert.ChangeType(arg.Payload[2], typeof(int));
+            SchedulerWorkOrigin origin = (SchedulerWorkOrigin)Convert.ChangeType(arg.Payload[2], typeof(int));
 
-            Log($"[Thread {Id}] exec task {taskId} ({scheduleOptions})", arg);
+            Log($"[Thread {Id}] exec task {taskId} ({origin})", arg);
         }
 
-        private void onSchedulerThreadCreated(EventWrittenEventArgs obj)
+        private void onSchedulerThreadCreated(EventWrittenEventArgs arg)
         {
-            int ManagedThreadId = (int)obj.Payload[0];
-            ThreadCreationReason reason = (ThreadCreationReason)Convert.ChangeType(obj.Payload[1], typeof(int));
+            int ManagedThreadId = (int)arg.Payload[0];
+            ThreadCreationReason reason = (ThreadCreationReason)Convert.ChangeType(arg.Payload[1], typeof(int));
 
             string msg = null;
 
@@ -135,12 +134,12 @@ namespace Jalvara.Diagnostics.Tracing
             // items.
             if (reason == ThreadCreationReason.UnboundSchedule)
             {
-                int TaskId = (int)obj.Payload[2];
+                int TaskId = (int)arg.Payload[2];
                 msg = $" for task {TaskId}";
             }
 
             // A null msg interpolates as empty, giving e.g. "[Thread 7] created (X)".
-            Log($"[Thread {ManagedThreadId}] created ({reason}){msg}", obj);
+            Log($"[Thread {ManagedThreadId}] created ({reason}){msg}", arg);
         }
 
         protected override void ProcessEvent(EventWrittenEventArgs eventData)
