@@ -28,22 +28,22 @@ public abstract class BaseAwaiter<T> : INotifyCompletion {
 		}
 
 		if(previousContinuations != null)
-			foreach(var k in previousContinuations)
-				k();
+			foreach(var continuation in previousContinuations)
+				continuation();
 	}
 
 	void INotifyCompletion.OnCompleted(Action continuation) {
-		bool continuationIsNull = false;
+		bool runNow = false;
 
 		lock(sync) {
 			// A continuation registered after completion runs at once, on the caller's thread.
 			if(IsCompleted)
-				continuationIsNull = true;
+				runNow = true;
 			else {
 				continuations.Add(continuation);
 			}
 		}
 
-		if(continuationIsNull) continuation();
+		if(runNow) continuation();
 	}
 }
