@@ -407,7 +407,7 @@ public static class Keywords
             }
 
 
-            internal static void WorkerShudown(LockTaskScheduler.Worker worker)
+            internal static void WorkerShutdown(LockTaskScheduler.Worker worker)
             {
                 if (VerboseEnabled) Instance.SchedulerThreadShutdown(worker.Thread.ManagedThreadId);
             }

@@ -46,7 +46,7 @@ namespace Jalvara.Diagnostics.Tracing
         }
 
         /// <summary>
-        /// instanciate requires a parameterless constructor of any visibility. It calls this one
+        /// instantiate requires a parameterless constructor of any visibility. It calls this one
         /// after the readonly fields are already set by reflection, so it must not overwrite them.
         /// </summary>
         protected EventSourceListener()
@@ -120,13 +120,13 @@ namespace Jalvara.Diagnostics.Tracing
         /// </summary>
         public static EventSourceListener Create(Guid sourceId, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level = System.Diagnostics.Tracing.EventLevel.Informational, Predicate<EventWrittenEventArgs> filter = null) => Create<EventSourceListener>(x => x.Guid == sourceId, logger, level, filter);
 
-        public static T Create<T>(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) where T : EventSourceListener => (T)instanciate(typeof(T), selector, logger, level, filter);
+        public static T Create<T>(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) where T : EventSourceListener => (T)instantiate(typeof(T), selector, logger, level, filter);
 
-        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) => instanciate(typeof(EventSourceListener), selector, logger, level, filter);
+        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) => instantiate(typeof(EventSourceListener), selector, logger, level, filter);
 
-        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, log4net.ILog logger, System.Diagnostics.Tracing.EventLevel level) => instanciate(typeof(EventSourceListener), selector, logger, level, null);
+        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, log4net.ILog logger, System.Diagnostics.Tracing.EventLevel level) => instantiate(typeof(EventSourceListener), selector, logger, level, null);
 
-        private static EventSourceListener instanciate(System.Type listenerType, System.Predicate<System.Diagnostics.Tracing.EventSource> selector, object logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null)
+        private static EventSourceListener instantiate(System.Type listenerType, System.Predicate<System.Diagnostics.Tracing.EventSource> selector, object logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null)
         {
             // The object is allocated without running any constructor, so selector, level and
             // backend can be set before the EventListener constructor enables sources.

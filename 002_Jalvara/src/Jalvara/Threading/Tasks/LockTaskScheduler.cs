@@ -132,7 +132,7 @@ namespace Jalvara.Threading.Tasks
             get => LockTaskScheduler.Worker.CurrentContext;
             set => LockTaskScheduler.Worker.CurrentContext = value;
         }
-        private bool candCreateThread => Utils.Interlocked.Get(ref nbTotalWorker) < MaximumConcurrencyLevel;
+        private bool canCreateThread => Utils.Interlocked.Get(ref nbTotalWorker) < MaximumConcurrencyLevel;
         public int BoundedThreadCount
         {
             get
@@ -241,7 +241,7 @@ namespace Jalvara.Threading.Tasks
                 // c_threadCreationTimeout (25 ms) avoids the new thread. Otherwise the need is
                 // rechecked under the lock, which Monitor lets shouldCreateWorker take again on
                 // the same thread.
-                if (candCreateThread)
+                if (canCreateThread)
                 {
                     // We should wait a bit to check that scheduled work 
                     // do not get scheduled on these thread, and
@@ -287,7 +287,7 @@ namespace Jalvara.Threading.Tasks
             bool createThreadNow = false;
             using (stateLock())
             {
-                createThreadNow = candCreateThread;
+                createThreadNow = canCreateThread;
             }
 
             if (createThreadNow)
@@ -320,7 +320,7 @@ namespace Jalvara.Threading.Tasks
                 // At the thread cap, -1 makes WaitOne block until a worker signals.
                 if (thread_timeout <= 0)
                 {
-                    if (!candCreateThread)
+                    if (!canCreateThread)
                     {
                         thread_timeout = -1;
                         continue;
@@ -393,7 +393,7 @@ namespace Jalvara.Threading.Tasks
             using (stateLock())
             {
                 // The worker is counted under the lock before its thread exists, so
-                // candCreateThread already includes it and concurrent creators respect
+                // canCreateThread already includes it and concurrent creators respect
                 // MaximumConcurrencyLevel. Its id is only the list size at creation and goes into
                 // the thread name.
                 worker = new Worker(this, allWorkers.Count, state);
@@ -576,7 +576,7 @@ namespace Jalvara.Threading.Tasks
 
                     if (thread_timeout <= 0)
                     {
-                        if (!candCreateThread)
+                        if (!canCreateThread)
                         {
                             thread_timeout = -1;
 
@@ -589,7 +589,7 @@ namespace Jalvara.Threading.Tasks
                 }
                 else
                 {
-                    if (candCreateThread)
+                    if (canCreateThread)
                     {
                         createThread(ThreadCreationReason.UnboundSchedule, ctx, tnx, token);
                         break;
@@ -754,7 +754,7 @@ namespace Jalvara.Threading.Tasks
                     throw new NotImplementedException();
                 }
 
-                EventTrace.Tpl.WorkerShudown(worker);
+                EventTrace.Tpl.WorkerShutdown(worker);
 
                 ++nbRemoved;
             }
@@ -1187,13 +1187,13 @@ namespace Jalvara.Threading.Tasks
 
             public override short InternalToken => checked((short)token);
 
-            public bool IsFinished => HasResult || IsCancelled || HasExcetion;
+            public bool IsFinished => HasResult || IsCancelled || HasException;
             public bool IsCancelled
             {
                 get => state.HasFlag(State.Cancelled);
                 set => setFlags(State.Cancelled, value);
             }
-            public bool HasExcetion => exception != null;
+            public bool HasException => exception != null;
 
             public bool ReleaseRequested
             {
