@@ -702,7 +702,7 @@ namespace Jalvara.Threading.Tasks
 
         private int doCleanup(List<Worker> allocatedList)
         {
-            int r = 0;
+            int safeCount = 0;
             int safeHeadCount = SafeWorkerCount;
             int total = allWorkers.Count;
 
@@ -714,7 +714,7 @@ namespace Jalvara.Threading.Tasks
                 // still to be promoted.
                 if (worker.IsSafeThread)
                 {
-                    ++r;
+                    ++safeCount;
                     --safeHeadCount;
                     continue;
                 }
@@ -1215,13 +1215,13 @@ namespace Jalvara.Threading.Tasks
             public T GetResult(short token)
             {
                 validateToken(token);
-                T r;
+                T result;
                 lock (sync)
                 {
                     // Set before the result is read so that a later Release call knows the awaiter
                     // is done and can return the core to the pool at once.
                     HasReturnedResult = true;
-                    r = Result;
+                    result = Result;
 
                     if (exception != null) throwException();
                     // The worker calls Release right after Execute. If the awaiter had not read
@@ -1230,7 +1230,7 @@ namespace Jalvara.Threading.Tasks
                     if (ReleaseRequested)
                         doRelease();
                 }
-                return r;
+                return result;
             }
 
             public ValueTaskSourceStatus GetStatus(short token)
