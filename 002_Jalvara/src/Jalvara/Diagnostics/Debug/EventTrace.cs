@@ -130,20 +130,20 @@ namespace Jalvara.Diagnostics.Debug
             internal unsafe void WriteLockAcquired(string name)
             {
                 // Checked first so no string is pinned and no payload is built unless a Verbose
-                // listener has keyword 0x1 (Stream) enabled.
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                // listener has the Stream keyword enabled.
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     // A null name is logged as an empty string, so the pinned pointer always
                     // refers to a real string.
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
                         // The descriptor points into the pinned string, so it is valid only inside
                         // the fixed block and WriteEventCore must run there.
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.WriteLockAcquired, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.WriteLockAcquired, 1, data);
                     }
                 }
             }
@@ -157,15 +157,15 @@ namespace Jalvara.Diagnostics.Debug
 
             public unsafe void WriteLockReleased(string name)
             {
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.WriteLockReleased, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.WriteLockReleased, 1, data);
                     }
                 }
             }
@@ -175,15 +175,15 @@ namespace Jalvara.Diagnostics.Debug
 
             internal unsafe void ReadLockAcquired(string name)
             {
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.ReadLockAcquired, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.ReadLockAcquired, 1, data);
                     }
                 }
             }
@@ -193,15 +193,15 @@ namespace Jalvara.Diagnostics.Debug
 
             internal unsafe void ReadLockReleased(string name)
             {
-                if (IsEnabled(EventLevel.Verbose, (EventKeywords)0x1))
+                if (IsEnabled(EventLevel.Verbose, Keywords.Stream))
                 {
                     if (name is null) name = string.Empty;
-                    fixed (char* iptr = name)
+                    fixed (char* namePtr = name)
                     {
-                        EventData* a = stackalloc EventData[1];
-                        a->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
-                        a->DataPointer = (nint)iptr;
-                        WriteEventCore(EventIds.ReadLockReleased, 1, a);
+                        EventData* data = stackalloc EventData[1];
+                        data->Size = Diagnostics.Tracing.SwTraceParser.GetStringSize(name);
+                        data->DataPointer = (nint)namePtr;
+                        WriteEventCore(EventIds.ReadLockReleased, 1, data);
                     }
                 }
             }
@@ -266,97 +266,96 @@ public static class Keywords
                 /// <summary>
                 /// The attribute ID must match the first WriteEvent argument, here 100.
                 /// </summary>
-                [Event(100, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadStart(int managedThreadId)
                 {
-                    WriteEvent(100, managedThreadId);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadStart, managedThreadId);
                 }
 
-                [Event(101, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadEnd(int schedulerId, int managedThreadId)
                 {
-                    WriteEvent(101, schedulerId, managedThreadId);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadEnd, schedulerId, managedThreadId);
                 }
 
-                [Event(102, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerQueueTaskRequest, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerQueueTaskRequest(int taskId, int nbBusyWorkers, int nbTotalWorkers, int nbQueuedTasks)
                 {
-                    WriteEvent(102, taskId, nbBusyWorkers, nbTotalWorkers, nbQueuedTasks);
+                    WriteEvent(TplTracing.EventIds.SchedulerQueueTaskRequest, taskId, nbBusyWorkers, nbTotalWorkers, nbQueuedTasks);
                 }
 
-                [Event(103, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadCreated, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadCreated(int managedThreadId, ThreadCreationReason reason, int taskId)
                 {
-                    WriteEvent(103, managedThreadId, (int)reason, taskId);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadCreated, managedThreadId, (int)reason, taskId);
                 }
 
-                [Event(104, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerTaskExecuteStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerTaskExecuteStart(int managedThreadId, int taskId, SchedulerWorkOrigin reason)
                 {
-                    WriteEvent(104, managedThreadId, taskId, (int)reason);
+                    WriteEvent(TplTracing.EventIds.SchedulerTaskExecuteStart, managedThreadId, taskId, (int)reason);
                 }
 
-                [Event(105, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerTaskExecuteEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerTaskExecuteEnd(int managedThreadId, int taskId, TaskStatus status)
                 {
-                    WriteEvent(105, managedThreadId, taskId, (int)status);
+                    WriteEvent(TplTracing.EventIds.SchedulerTaskExecuteEnd, managedThreadId, taskId, (int)status);
                 }
 
                 /// <summary>
                 /// Fired when wait for work has begun.
                 /// </summary>
-                [Event(106, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.WaitWorkStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerWaitWorkStart(int tid)
                 {
-                    WriteEvent(106, tid);
+                    WriteEvent(TplTracing.EventIds.WaitWorkStart, tid);
                 }
 
                 /// <summary>
                 /// Fired when wait for work has ended.
                 /// </summary>
-                [Event(107, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.WaitWorkEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerWaitWorkEnd(int tid, int index)
                 {
-                    WriteEvent(107, tid, index);
+                    WriteEvent(TplTracing.EventIds.WaitWorkEnd, tid, index);
                 }
 
-                [Event(108, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadShutdown, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadShutdown(int tid)
                 {
-                    WriteEvent(108, tid);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadShutdown, tid);
                 }
 
                 /// <summary>
                 /// Shutdown end is 110 and shutdown start is 109; the IDs, not declaration order,
                 /// identify them.
                 /// </summary>
-                [Event(110, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
-                internal void SchedulerShutdownEnd(int id) => WriteEvent(110, id);
+                [Event(TplTracing.EventIds.SchedulerShutdownEnd, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerShutdownEnd(int id) => WriteEvent(TplTracing.EventIds.SchedulerShutdownEnd, id);
 
-                [Event(109, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
-                internal void SchedulerShutdownStart(int id) => WriteEvent(109, id);
+                [Event(TplTracing.EventIds.SchedulerShutdownStart, Level = EventLevel.Verbose, Keywords = Keywords.Scheduler)]
+                internal void SchedulerShutdownStart(int id) => WriteEvent(TplTracing.EventIds.SchedulerShutdownStart, id);
 
-                [Event(111, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadBinding, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadBinding(int tid, string str)
                 {
-                    WriteEvent(111, tid, str);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadBinding, tid, str);
                 }
 
-                [Event(112, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
+                [Event(TplTracing.EventIds.SchedulerThreadUnbind, Level = EventLevel.Informational, Keywords = Keywords.Scheduler)]
                 internal void SchedulerThreadUnbind(int tid, string str)
                 {
-                    WriteEvent(112, tid, str);
+                    WriteEvent(TplTracing.EventIds.SchedulerThreadUnbind, tid, str);
                 }
             }
 
             private static readonly TplEventSource Instance = new TplEventSource();
 
             /// <summary>
-            /// Keyword 0x1 is Keywords.Scheduler; a session enabled at Verbose also passes this
-            /// Informational check.
+            /// A session enabled at Verbose also passes this Informational check.
             /// </summary>
-            internal static bool InfoEnabled => Instance.IsEnabled(EventLevel.Informational, (EventKeywords)0x1);
-            internal static bool VerboseEnabled => Instance.IsEnabled(EventLevel.Verbose, (EventKeywords)0x1);
+            internal static bool InfoEnabled => Instance.IsEnabled(EventLevel.Informational, TplEventSource.Keywords.Scheduler);
+            internal static bool VerboseEnabled => Instance.IsEnabled(EventLevel.Verbose, TplEventSource.Keywords.Scheduler);
 
             internal static void CreateNewThread(int managedThreadId, ThreadCreationReason reason, Task? forTask)
             {
@@ -383,12 +382,12 @@ public static class Keywords
                 if (InfoEnabled) Instance.SchedulerShutdownEnd(lockTaskScheduler.Id);
             }
 
-            internal static void TaskExecuteStart(LockTaskScheduler.Worker worker, int id, SchedulerWorkOrigin reason)
+            internal static void TaskExecuteStart(LockTaskScheduler.Worker worker, int taskId, SchedulerWorkOrigin reason)
             {
                 // Must be called on the worker's own thread; the assertion only runs in debug
                 // builds.
                 Debug.Assert(worker.ThreadId == Environment.CurrentManagedThreadId);
-                if (VerboseEnabled) Instance.SchedulerTaskExecuteStart(Environment.CurrentManagedThreadId, id, reason);
+                if (VerboseEnabled) Instance.SchedulerTaskExecuteStart(Environment.CurrentManagedThreadId, taskId, reason);
             }
 
             internal static void TaskExecuteEnd(LockTaskScheduler.Worker worker, int taskId, TaskStatus status)
@@ -408,7 +407,7 @@ public static class Keywords
             }
 
 
-            internal static void WorkerShudown(LockTaskScheduler.Worker worker)
+            internal static void WorkerShutdown(LockTaskScheduler.Worker worker)
             {
                 if (VerboseEnabled) Instance.SchedulerThreadShutdown(worker.Thread.ManagedThreadId);
             }

@@ -46,7 +46,7 @@ namespace Jalvara.Diagnostics.Tracing
         }
 
         /// <summary>
-        /// instanciate requires a parameterless constructor of any visibility. It calls this one
+        /// instantiate requires a parameterless constructor of any visibility. It calls this one
         /// after the readonly fields are already set by reflection, so it must not overwrite them.
         /// </summary>
         protected EventSourceListener()
@@ -120,48 +120,47 @@ namespace Jalvara.Diagnostics.Tracing
         /// </summary>
         public static EventSourceListener Create(Guid sourceId, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level = System.Diagnostics.Tracing.EventLevel.Informational, Predicate<EventWrittenEventArgs> filter = null) => Create<EventSourceListener>(x => x.Guid == sourceId, logger, level, filter);
 
-        public static T Create<T>(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) where T : EventSourceListener => (T)instanciate(typeof(T), selector, logger, level, filter);
+        public static T Create<T>(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) where T : EventSourceListener => (T)instantiate(typeof(T), selector, logger, level, filter);
 
-        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) => instanciate(typeof(EventSourceListener), selector, logger, level, filter);
+        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, Microsoft.Extensions.Logging.ILogger logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null) => instantiate(typeof(EventSourceListener), selector, logger, level, filter);
 
-        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, log4net.ILog logger, System.Diagnostics.Tracing.EventLevel level) => instanciate(typeof(EventSourceListener), selector, logger, level, null);
+        public static EventSourceListener Create(System.Predicate<System.Diagnostics.Tracing.EventSource> selector, log4net.ILog logger, System.Diagnostics.Tracing.EventLevel level) => instantiate(typeof(EventSourceListener), selector, logger, level, null);
 
-        private static EventSourceListener instanciate(System.Type listenerType, System.Predicate<System.Diagnostics.Tracing.EventSource> selector, object logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null)
+        private static EventSourceListener instantiate(System.Type listenerType, System.Predicate<System.Diagnostics.Tracing.EventSource> selector, object logger, System.Diagnostics.Tracing.EventLevel level, Predicate<EventWrittenEventArgs> filter = null)
         {
             // The object is allocated without running any constructor, so selector, level and
             // backend can be set before the EventListener constructor enables sources.
-            EventSourceListener obj = (EventSourceListener)FormatterServices.GetUninitializedObject(listenerType);
-            System.Diagnostics.Debug.Assert(obj != null);
+            EventSourceListener listener = (EventSourceListener)FormatterServices.GetUninitializedObject(listenerType);
+            System.Diagnostics.Debug.Assert(listener != null);
 
             // Finds a parameterless constructor, public or not. If the listener type has none,
             // this throws NotImplementedException.
             ConstructorInfo constructor = listenerType.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, Type.EmptyTypes, null)
                 ?? throw new NotImplementedException();
-            FieldInfo selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.selector), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Diagnostics.Debug.Assert(selectorField != null);
-            selectorField.SetValue(obj, selector);
+            FieldInfo field = typeof(EventSourceListener).GetField(nameof(EventSourceListener.selector), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            System.Diagnostics.Debug.Assert(field != null);
+            field.SetValue(listener, selector);
 
-            selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.level), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Diagnostics.Debug.Assert(selectorField != null);
-            selectorField.SetValue(obj, level);
+            field = typeof(EventSourceListener).GetField(nameof(EventSourceListener.level), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            System.Diagnostics.Debug.Assert(field != null);
+            field.SetValue(listener, level);
 
             // Throws NotSupportedException for a null logger or for any unsupported logger type.
             LoggerBackend backend = getBackend(logger);
 
-            selectorField = typeof(EventSourceListener).GetField(nameof(EventSourceListener.backend), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            System.Diagnostics.Debug.Assert(selectorField != null);
-            selectorField.SetValue(obj, backend);
+            field = typeof(EventSourceListener).GetField(nameof(EventSourceListener.backend), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            System.Diagnostics.Debug.Assert(field != null);
+            field.SetValue(listener, backend);
 
-            object[] args = Array.Empty<object>();
             // Runs the constructor chain, including the EventListener base constructor, on the
             // object that already has its fields set.
-            constructor.Invoke(obj, args);
+            constructor.Invoke(listener, Array.Empty<object>());
 
             // Filter is assigned only after construction. Events delivered during construction see
             // a null Filter.
-            obj.Filter = filter;
+            listener.Filter = filter;
 
-            return obj;
+            return listener;
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace Jalvara.Threading.Tasks
             get => LockTaskScheduler.Worker.CurrentContext;
             set => LockTaskScheduler.Worker.CurrentContext = value;
         }
-        private bool candCreateThread => Utils.Interlocked.Get(ref nbTotalWorker) < MaximumConcurrencyLevel;
+        private bool canCreateThread => Utils.Interlocked.Get(ref nbTotalWorker) < MaximumConcurrencyLevel;
         public int BoundedThreadCount
         {
             get
@@ -228,8 +228,7 @@ namespace Jalvara.Threading.Tasks
                 {
                     // The first SafeWorkerCount workers are created at once, with no waiting, and
                     // are flagged SafeThread.
-                    bool result = shouldCreateWorker(nb_threads, nb_busy, nbqueued, task.Flags);
-                    if (!result) return;
+                    if (!shouldCreateWorker(nb_threads, nb_busy, nbqueued, task.Flags)) return;
 
                     if (nb_threads < SafeWorkerCount)
                     {
@@ -242,7 +241,7 @@ namespace Jalvara.Threading.Tasks
                 // c_threadCreationTimeout (25 ms) avoids the new thread. Otherwise the need is
                 // rechecked under the lock, which Monitor lets shouldCreateWorker take again on
                 // the same thread.
-                if (candCreateThread)
+                if (canCreateThread)
                 {
                     // We should wait a bit to check that scheduled work 
                     // do not get scheduled on these thread, and
@@ -288,7 +287,7 @@ namespace Jalvara.Threading.Tasks
             bool createThreadNow = false;
             using (stateLock())
             {
-                createThreadNow = candCreateThread;
+                createThreadNow = canCreateThread;
             }
 
             if (createThreadNow)
@@ -321,7 +320,7 @@ namespace Jalvara.Threading.Tasks
                 // At the thread cap, -1 makes WaitOne block until a worker signals.
                 if (thread_timeout <= 0)
                 {
-                    if (!candCreateThread)
+                    if (!canCreateThread)
                     {
                         thread_timeout = -1;
                         continue;
@@ -394,7 +393,7 @@ namespace Jalvara.Threading.Tasks
             using (stateLock())
             {
                 // The worker is counted under the lock before its thread exists, so
-                // candCreateThread already includes it and concurrent creators respect
+                // canCreateThread already includes it and concurrent creators respect
                 // MaximumConcurrencyLevel. Its id is only the list size at creation and goes into
                 // the thread name.
                 worker = new Worker(this, allWorkers.Count, state);
@@ -577,7 +576,7 @@ namespace Jalvara.Threading.Tasks
 
                     if (thread_timeout <= 0)
                     {
-                        if (!candCreateThread)
+                        if (!canCreateThread)
                         {
                             thread_timeout = -1;
 
@@ -590,7 +589,7 @@ namespace Jalvara.Threading.Tasks
                 }
                 else
                 {
-                    if (candCreateThread)
+                    if (canCreateThread)
                     {
                         createThread(ThreadCreationReason.UnboundSchedule, ctx, tnx, token);
                         break;
@@ -623,13 +622,13 @@ namespace Jalvara.Threading.Tasks
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
         private static WorkerParameter createParameter(
-                ITaskContext context1,
+                ITaskContext taskContext,
                 object threadContext,
                 int token = 0)
         {
             var p = s_parameterPool.Get();
             p.ThreadContext = threadContext;
-            p.TaskContext = context1;
+            p.TaskContext = taskContext;
             p.Token = token;
             return p;
         }
@@ -703,7 +702,7 @@ namespace Jalvara.Threading.Tasks
 
         private int doCleanup(List<Worker> allocatedList)
         {
-            int r = 0;
+            int safeCount = 0;
             int safeHeadCount = SafeWorkerCount;
             int total = allWorkers.Count;
 
@@ -715,7 +714,7 @@ namespace Jalvara.Threading.Tasks
                 // still to be promoted.
                 if (worker.IsSafeThread)
                 {
-                    ++r;
+                    ++safeCount;
                     --safeHeadCount;
                     continue;
                 }
@@ -755,7 +754,7 @@ namespace Jalvara.Threading.Tasks
                     throw new NotImplementedException();
                 }
 
-                EventTrace.Tpl.WorkerShudown(worker);
+                EventTrace.Tpl.WorkerShutdown(worker);
 
                 ++nbRemoved;
             }
@@ -799,10 +798,10 @@ namespace Jalvara.Threading.Tasks
             {
                 // Binding the same context again from its owning worker returns false. Binding it
                 // from a different worker throws.
-                if (tnxDict.TryGetValue(transaction, out var thread))
+                if (tnxDict.TryGetValue(transaction, out var boundWorker))
                 {
-                    if (thread != worker)
-                        throw new Exception($"Context '{transaction}' already bound to context {thread.ThreadId} (Request by {worker.ThreadId})");
+                    if (boundWorker != worker)
+                        throw new Exception($"Context '{transaction}' already bound to context {boundWorker.ThreadId} (Request by {worker.ThreadId})");
                     return false;
                 }
                 tnxDict[transaction] = worker;
@@ -839,12 +838,12 @@ namespace Jalvara.Threading.Tasks
                 // This could fail to unbind a worker if ...
                 // We've added binding blocker to prever Task.Run to happen before complete binding (not sure this will happend)
                 // OR a concurrent unbinfd was requested
-                if (!tnxDict.TryRemove(transaction, out var result))
+                if (!tnxDict.TryRemove(transaction, out var boundWorker))
                 {
                     throw new NotImplementedException();
                 }
 
-                if(result != worker)
+                if(boundWorker != worker)
                 {
                     throw new NotImplementedException();
                 }
@@ -864,16 +863,16 @@ namespace Jalvara.Threading.Tasks
             // wake on their shutdown handle.
             isShuttingDown = true;
             shutdown.Cancel();
-            Worker[] threads;
+            Worker[] workers;
             using (stateLock())
             {
-                threads = allWorkers.ToArray();
+                workers = allWorkers.ToArray();
             }
 
             // Workers are joined outside the state lock, so exiting workers can still take it in
             // onWorkerDone.
-            foreach (var thread in threads)
-                thread.Dispose();
+            foreach (var worker in workers)
+                worker.Dispose();
 
             allWorkers.Clear();
             isDisposed = true;
@@ -1058,7 +1057,7 @@ namespace Jalvara.Threading.Tasks
             public override void Execute(int token)
             {
                 if (action != null) action();
-                else if (stateAction != null) stateAction((object)state);
+                else if (stateAction != null) stateAction(state);
                 else throw new UnreachableException();
             }
             public override void Release()
@@ -1188,13 +1187,13 @@ namespace Jalvara.Threading.Tasks
 
             public override short InternalToken => checked((short)token);
 
-            public bool IsFinished => HasResult || IsCancelled || HasExcetion;
+            public bool IsFinished => HasResult || IsCancelled || HasException;
             public bool IsCancelled
             {
                 get => state.HasFlag(State.Cancelled);
                 set => setFlags(State.Cancelled, value);
             }
-            public bool HasExcetion => exception != null;
+            public bool HasException => exception != null;
 
             public bool ReleaseRequested
             {
@@ -1216,13 +1215,13 @@ namespace Jalvara.Threading.Tasks
             public T GetResult(short token)
             {
                 validateToken(token);
-                T r;
+                T result;
                 lock (sync)
                 {
                     // Set before the result is read so that a later Release call knows the awaiter
                     // is done and can return the core to the pool at once.
                     HasReturnedResult = true;
-                    r = Result;
+                    result = Result;
 
                     if (exception != null) throwException();
                     // The worker calls Release right after Execute. If the awaiter had not read
@@ -1231,7 +1230,7 @@ namespace Jalvara.Threading.Tasks
                     if (ReleaseRequested)
                         doRelease();
                 }
-                return r;
+                return result;
             }
 
             public ValueTaskSourceStatus GetStatus(short token)
@@ -1372,7 +1371,6 @@ namespace Jalvara.Threading.Tasks
                 lock (sync)
                 {
                     var cont = continuation;
-                    var contSt = continuationState;
                     completed = true;
                     if (cont != null)
                         runCompletions();
@@ -1511,28 +1509,28 @@ namespace Jalvara.Threading.Tasks
 
         private sealed class ThreadSynchronizationContext : SynchronizationContext
         {
-            private readonly Worker scheduler;
-            internal int ThreadId => scheduler.ThreadId;
+            private readonly Worker worker;
+            internal int ThreadId => worker.ThreadId;
 
-            private ObjectPool<AutoResetEvent> s_eventPool =
+            private ObjectPool<AutoResetEvent> eventPool =
                 Pools.Create(() => new AutoResetEvent(false));
 
-            public ThreadSynchronizationContext(Worker scheduler)
+            public ThreadSynchronizationContext(Worker worker)
             {
-                this.scheduler = scheduler;
+                this.worker = worker;
             }
 
             public override void Send(SendOrPostCallback d, object state)
             {
                 // On the worker's own thread the callback runs inline, as queuing it behind the
                 // blocked worker would never let it run.
-                if (scheduler.IsOnLocalThread)
+                if (worker.IsOnLocalThread)
                 {
                     d(state);
                     return;
                 }
 
-                var evt = s_eventPool.Get();
+                var evt = eventPool.Get();
                 Action<object> action = s =>
                 {
                     try
@@ -1548,12 +1546,12 @@ namespace Jalvara.Threading.Tasks
 
                 try
                 {
-                    scheduler.ScheduleFast(ctx, null);
+                    worker.ScheduleFast(ctx, null);
                     evt.WaitOne();
                 }
                 finally
                 {
-                    s_eventPool.Return(evt);
+                    eventPool.Return(evt);
                 }       
             }
             public override void OperationCompleted()
@@ -1568,7 +1566,7 @@ namespace Jalvara.Threading.Tasks
             {
                 Action<object> action = new Action<object>(d);
                 var ctx = WorkerContext.Get(action, state);
-                scheduler.ScheduleFast(ctx, null);
+                worker.ScheduleFast(ctx, null);
             }
         }
 
@@ -1936,8 +1934,8 @@ namespace Jalvara.Threading.Tasks
                 scheduledTasks.Enqueue(createParameter(task));
             }
 
-            internal void ScheduleFast(ITaskContext context1, object threadContext = null)
-                => scheduledTasks.Enqueue(createParameter(context1, threadContext));
+            internal void ScheduleFast(ITaskContext taskContext, object threadContext = null)
+                => scheduledTasks.Enqueue(createParameter(taskContext, threadContext));
 
             private void removeFlag(WorkerState state)
             {
@@ -2158,9 +2156,9 @@ namespace Jalvara.Threading.Tasks
                     do
                     {
                         var tmr = Pools.Timers.Get();
-                        // Slot 3 is TimeoutIndex. A pooled timer is rearmed on every pass, and its
-                        // handle replaces the previous one.
-                        handles[3] = tmr.WaitHandle;
+                        // A pooled timer is rearmed on every pass, and its handle replaces the
+                        // previous one.
+                        handles[TimeoutIndex] = tmr.WaitHandle;
                         tmr.Interval = waitTimeout.TotalMilliseconds;
                         tmr.Start();
 
