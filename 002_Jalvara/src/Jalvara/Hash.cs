@@ -28,13 +28,13 @@ namespace Jalvara
             // Static type hashes are mixed in, so the same values passed as different types hash
             // differently. Type hash codes need not match between processes, so results should not
             // be persisted.
-            int rol5 = typeof(T1).GetHashCode();
-            int ror13 = typeof(T2).GetHashCode();
+            int typeHash1 = typeof(T1).GetHashCode();
+            int typeHash2 = typeof(T2).GetHashCode();
             
             // + binds tighter than ^, giving (type sum) ^ (value sum). Sums ignore order, so
             // Combine(1, 2) equals Combine(2, 1). The int/uint mix is evaluated as long, and the
             // cast keeps the low 32 bits.
-            return (int)(rol5 + ror13 ^ (hash1 + hash2));
+            return (int)(typeHash1 + typeHash2 ^ (hash1 + hash2));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -45,11 +45,11 @@ namespace Jalvara
             uint hash2 = (uint)(value2?.GetHashCode() ?? 0);
             uint hash3 = (uint)(value3?.GetHashCode() ?? 0);
 
-            int rol5 = typeof(T1).GetHashCode();
-            int ror13 = typeof(T2).GetHashCode();
-            int rol29 = typeof(T3).GetHashCode();
+            int typeHash1 = typeof(T1).GetHashCode();
+            int typeHash2 = typeof(T2).GetHashCode();
+            int typeHash3 = typeof(T3).GetHashCode();
 
-            return (int)(rol5 + ror13 + rol29 ^ (hash1 + hash2 + hash3));
+            return (int)(typeHash1 + typeHash2 + typeHash3 ^ (hash1 + hash2 + hash3));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -61,12 +61,12 @@ namespace Jalvara
             uint hash3 = (uint)(value3?.GetHashCode() ?? 0);
             uint hash4 = (uint)(value4?.GetHashCode() ?? 0);
 
-            int rol5 = typeof(T1).GetHashCode();
-            int ror13 = typeof(T2).GetHashCode();
-            int rol29 = typeof(T3).GetHashCode();
-            int ror45 = typeof(T4).GetHashCode();
+            int typeHash1 = typeof(T1).GetHashCode();
+            int typeHash2 = typeof(T2).GetHashCode();
+            int typeHash3 = typeof(T3).GetHashCode();
+            int typeHash4 = typeof(T4).GetHashCode();
 
-            return (int)(rol5 + ror13 + rol29 + ror45 ^ (hash1 + hash2 + hash3 + hash4));
+            return (int)(typeHash1 + typeHash2 + typeHash3 + typeHash4 ^ (hash1 + hash2 + hash3 + hash4));
         }
     }
 }
