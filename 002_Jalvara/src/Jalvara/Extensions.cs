@@ -32,7 +32,7 @@ namespace Jalvara
         /// <summary>
         /// Null until the first IsCygwin call; afterwards it holds the cached answer.
         /// </summary>
-        private static bool? s_cywinEnvironment = (bool?)null;
+        private static bool? s_cygwinEnvironment = (bool?)null;
         /// <summary>
         /// Public instance members only; static and non-public members are found only when a caller
         /// adds their flags.
@@ -993,12 +993,12 @@ namespace Jalvara
 
         public static bool IsCygwin(this OperatingSystem system)
         {
-            // The probe runs once and its outcome is cached in s_cywinEnvironment, including false
+            // The probe runs once and its outcome is cached in s_cygwinEnvironment, including false
             // after a failed start or a non-zero exit. Only a Unix platform launches uname -s;
             // every other platform resolves to false without starting a process.
-            if (!s_cywinEnvironment.HasValue)
+            if (!s_cygwinEnvironment.HasValue)
             {
-                bool isUnix = false;
+                bool isCygwin = false;
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                 {
                     var psi = new ProcessStartInfo("uname", "-s")
@@ -1029,14 +1029,14 @@ namespace Jalvara
                                 var output = process.StandardOutput.ReadToEnd();
                                 // The output is compared by prefix and ignoring case, so output
                                 // that begins with CYGWIN_NT matches.
-                                isUnix = output.StartsWith("cygwin_nt", StringComparison.OrdinalIgnoreCase);
+                                isCygwin = output.StartsWith("cygwin_nt", StringComparison.OrdinalIgnoreCase);
                             }
                         }
                     }
                 }
-                s_cywinEnvironment = isUnix;
+                s_cygwinEnvironment = isCygwin;
             }
-            return s_cywinEnvironment.Value;
+            return s_cygwinEnvironment.Value;
         }
 
         #endregion PlatformFacts
