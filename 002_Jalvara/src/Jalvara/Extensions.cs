@@ -32,7 +32,7 @@ namespace Jalvara
         /// <summary>
         /// Null until the first IsCygwin call; afterwards it holds the cached answer.
         /// </summary>
-        private static bool? s_cygwinEnvironment = (bool?)null;
+        private static bool? s_cygwinEnvironment = null;
         /// <summary>
         /// Public instance members only; static and non-public members are found only when a caller
         /// adds their flags.
@@ -1336,8 +1336,7 @@ namespace Jalvara
 
             // Names are matched ordinally, case included. A missing property gives null here,
             // whereas GetProperty throws ArgumentException.
-            var prop = type.GetInstanceProperties(bindingFlags, order).FirstOrDefault(x => x.Name == name);
-            return prop;
+            return type.GetInstanceProperties(bindingFlags, order).FirstOrDefault(x => x.Name == name);
         }
 
         public static IEnumerable<PropertyInfo> GetInstanceProperties(this Type type,
@@ -1577,8 +1576,7 @@ namespace Jalvara
         public static bool IsClassOrStruct(this Type type)
         {
             // string is excluded even though it is a class.
-            bool result = (type.IsClass && type != typeof(string)) || type.IsStruct();
-            return result;
+            return (type.IsClass && type != typeof(string)) || type.IsStruct();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -2350,8 +2348,7 @@ namespace Jalvara
 
             // ToArray enumerates the sequence once, so a lazy query that starts tasks starts each
             // of them only once.
-            var all = new TaskWhenFinishesAwaiter(tasks?.ToArray() ?? new Task[0]);
-            return all;
+            return new TaskWhenFinishesAwaiter(tasks?.ToArray() ?? new Task[0]);
         }
 
         /// <summary>
