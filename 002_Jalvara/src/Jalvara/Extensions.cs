@@ -172,12 +172,12 @@ namespace Jalvara
             // Example: collection 1,2,3,2,3, toSearch 2,3, start 2. maxLen is 3 and maxStart is 1.
             // Offset 0 compares 3,2 and fails; offset 1 compares 2,3 and returns 3.
             var maxStart = maxLen - toSearch.Count;
-            for (var bsStart = 0; bsStart <= maxStart; bsStart++)
+            for (var offset = 0; offset <= maxStart; offset++)
             {
                 bool exit = false;
                 for (var j = 0; j < toSearch.Count; j++)
                 {
-                    var elem = collection[start + bsStart + j];
+                    var elem = collection[start + offset + j];
                     var elem2 = toSearch[j];
                     // element mismatch, continue to next variable sequence
                     if (comparer.Compare(elem, elem2) != 0)
@@ -187,7 +187,7 @@ namespace Jalvara
                     }
                 }
                 if (!exit)
-                    return bsStart + start;
+                    return offset + start;
             }
             return -1;
         }
@@ -470,12 +470,12 @@ namespace Jalvara
             // elapsed it throws, because zero is not a usable remainder.
             if (milliseconds < 0)
                 return milliseconds;
-            var expected = milliseconds - sw.ElapsedMilliseconds;
-            if (!(expected > 0))
+            var remaining = milliseconds - sw.ElapsedMilliseconds;
+            if (!(remaining > 0))
             {
                 throw new TimeoutException();
             }
-            return expected;
+            return remaining;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -2058,16 +2058,16 @@ namespace Jalvara
             if (!str.IsMissing() && dict != null && dict.Count != 0)
             {
                 var final = str;
-                foreach (var key in dict)
+                foreach (var pair in dict)
                 {
                     // Keys are trimmed and wrapped in braces, so the key " name " replaces
                     // "{name}". A null value leaves its placeholder untouched: "{a}-{b}" with a =
                     // 1 and b = null gives "1-{b}". Replacements run in dictionary order on the
                     // growing result, so a value that itself contains a placeholder can be
                     // replaced by a later key.
-                    var newKey = "{" + key.Key.Trim() + "}";
-                    if (key.Value != null)
-                        final = final.Replace(newKey, key.Value?.ToString() ?? string.Empty);
+                    var newKey = "{" + pair.Key.Trim() + "}";
+                    if (pair.Value != null)
+                        final = final.Replace(newKey, pair.Value?.ToString() ?? string.Empty);
                 }
                 return final;
             }
