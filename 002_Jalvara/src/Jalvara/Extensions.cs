@@ -2414,11 +2414,11 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static void Enter(this SemaphoreSlim handle, TimeSpan msTimeout, CancellationToken cancellation = default)
+        public static void Enter(this SemaphoreSlim handle, TimeSpan timeout, CancellationToken cancellation = default)
         {
             // Wait returns false on timeout, which becomes TimeoutException; a cancelled token
             // throws OperationCanceledException instead.
-            if (!handle.Wait(msTimeout, cancellation))
+            if (!handle.Wait(timeout, cancellation))
                 throw new TimeoutException();
         }
 

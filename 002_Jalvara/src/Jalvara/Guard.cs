@@ -406,7 +406,7 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static IDisposable Lock(object sync, TimeSpan millisecondsTimeout) => LockUtils.DoLock(sync, checked((int)millisecondsTimeout.TotalMilliseconds));
+        public static IDisposable Lock(object sync, TimeSpan timeout) => LockUtils.DoLock(sync, checked((int)timeout.TotalMilliseconds));
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
