@@ -50,21 +50,21 @@ public static class Utils
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     [DebuggerStepThrough]
     public static T GetReference<T>(
-        ref WeakReference<T> s_instance, Func<T> factory) where T : class
+        ref WeakReference<T> reference, Func<T> factory) where T : class
     {
         // Not atomic. Two racing threads can each create a holder and each run the factory, so the
         // factory must tolerate running more than once.
-        if (s_instance is null)
+        if (reference is null)
         {
-            s_instance = new WeakReference<T>(null);
+            reference = new WeakReference<T>(null);
         }
 
         // The target is only weakly held. After a garbage collection the factory runs again, so
         // every value it returns must be interchangeable.
-        if (!s_instance.TryGetTarget(out var instance) || instance is null)
+        if (!reference.TryGetTarget(out var instance) || instance is null)
         {
             instance = factory();
-            s_instance.SetTarget(instance);
+            reference.SetTarget(instance);
         }
         return instance;
     }
@@ -206,20 +206,20 @@ public static class Utils
     {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull("nbBusyThreads")]
-        public static T? Get<T>(ref T? nbBusyThreads) where T : class
+        [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull("location")]
+        public static T? Get<T>(ref T? location) where T : class
         {
             // Compares null with null, so nothing is ever written. The call only gives a fenced
             // read of the field.
-            return System.Threading.Interlocked.CompareExchange(ref nbBusyThreads!, default(T), default(T));
+            return System.Threading.Interlocked.CompareExchange(ref location!, default(T), default(T));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static int Get(ref int nbBusyThreads)
+        public static int Get(ref int location)
         {
             // Exchanging 0 for 0 never changes the value. It only gives a fenced read.
-            return System.Threading.Interlocked.CompareExchange(ref nbBusyThreads, 0, 0);
+            return System.Threading.Interlocked.CompareExchange(ref location, 0, 0);
         }
     }
 
