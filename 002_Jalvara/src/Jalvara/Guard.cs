@@ -117,21 +117,21 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static T NotNull<T>([NotNull] T guid, string message, [CallerArgumentExpression("guid")] string? argName = null) where T : class
+        public static T NotNull<T>([NotNull] T arg, string message, [CallerArgumentExpression("arg")] string? argName = null) where T : class
         {
-            NotNull(guid, argName);
-            return guid; 
+            NotNull(arg, argName);
+            return arg; 
         }
 
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static nint NotNull(nint guid, [CallerArgumentExpression("guid")] string? argName = null, string? message = null)
+        public static nint NotNull(nint arg, [CallerArgumentExpression("arg")] string? argName = null, string? message = null)
         {
             // A zero pointer counts as null.
-            if (guid == IntPtr.Zero)
+            if (arg == IntPtr.Zero)
                 throw new ArgumentNullException(argName);
-            return guid;
+            return arg;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -155,9 +155,9 @@ namespace Jalvara
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static void ValidVersion(Version? version, string v)
+        public static void ValidVersion(Version? version, string argName)
         {
-            Guard.NotNull(version, v);
+            Guard.NotNull(version, argName);
 
             if (version == new Version(0, 0, 0, 0))
             {
@@ -232,19 +232,19 @@ namespace Jalvara
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static void ValidUri(Uri? str, UriKind kind, string strName)
+        public static void ValidUri(Uri? uri, UriKind kind, string argName)
         {
-            Guard.NotNull(str, strName);
+            Guard.NotNull(uri, argName);
 
             switch (kind)
             {
                 case UriKind.Absolute:
-                    if (!str.IsAbsoluteUri)
-                        throw new ArgumentException(strName);
+                    if (!uri.IsAbsoluteUri)
+                        throw new ArgumentException(argName);
                     break;
                 case UriKind.Relative:
-                    if (str.IsAbsoluteUri)
-                        throw new ArgumentException(strName);
+                    if (uri.IsAbsoluteUri)
+                        throw new ArgumentException(argName);
                     break;
             }
         }
@@ -276,9 +276,9 @@ namespace Jalvara
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static void ValidEmail(string? providerEmail, string v)
+        public static void ValidEmail(string? providerEmail, string argName)
         {
-            Guard.NotNullOrWhitespace(providerEmail, v, nameof(providerEmail));
+            Guard.NotNullOrWhitespace(providerEmail, argName, nameof(providerEmail));
             try
             {
                 // The constructor is used only to parse. Anything MailAddress accepts passes,
@@ -288,7 +288,7 @@ namespace Jalvara
             catch (FormatException ex)
             {
                 // The parser's FormatException is kept as the inner exception.
-                throw new ArgumentException("Invalid mail address argument : " + providerEmail, v, ex);
+                throw new ArgumentException("Invalid mail address argument : " + providerEmail, argName, ex);
             }
         }
 
@@ -376,12 +376,12 @@ namespace Jalvara
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static void ValidDbIndex(long certId, string v)
+        public static void ValidDbIndex(long id, string argName)
         {
             // Ids must be 1 or more. Failure throws IndexOutOfRangeException, not an
             // ArgumentException.
-            if (certId <= 0)
-                throw new IndexOutOfRangeException("Argument '" + v+ "' must be a valid db index");
+            if (id <= 0)
+                throw new IndexOutOfRangeException("Argument '" + argName+ "' must be a valid db index");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -451,7 +451,7 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static void ValidIpPort(int port, [CallerArgumentExpression("port")] string? v = null)
+        public static void ValidIpPort(int port, [CallerArgumentExpression("port")] string? argName = null)
         {
             // Accepted range is 1 to 65535, as for ValidPort.
             if (port <= 0 || port > 65535)
@@ -486,19 +486,19 @@ namespace Jalvara
         /// <summary>
         /// Determines whether the specified instance has been disposed.
         /// </summary>
-        /// <param name="disposedValue">The disposedValue.</param>
+        /// <param name="instance">The instance.</param>
         /// <param name="message">An optional message</param>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static void NotDisposed(IDisposableObservable disposedValue, string? message = null) => NotDisposed(disposedValue.IsDisposed, disposedValue, message);
+        public static void NotDisposed(IDisposableObservable instance, string? message = null) => NotDisposed(instance.IsDisposed, instance, message);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static void NotDisposed(bool condition, object disposedValue, string? message = null)
+        public static void NotDisposed(bool condition, object instance, string? message = null)
         {
             // A true condition means disposed. The instance's ToString becomes the object name.
             if (condition)
-                throw new ObjectDisposedException(disposedValue.ToString(), message);
+                throw new ObjectDisposedException(instance.ToString(), message);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -550,10 +550,10 @@ namespace Jalvara
             public static void NotNull([NotNull] object? arg, [CallerArgumentExpression("arg")] string? argName = null) => Guard.NotNull(arg, argName);
 
             [System.Diagnostics.Conditional("DEBUG")]
-            public static void NotNullOrWhitespace(string? name, [CallerArgumentExpression("name")] string? v = null) => Guard.NotNullOrWhitespace(name, v, nameof(name));
+            public static void NotNullOrWhitespace(string? name, [CallerArgumentExpression("name")] string? argName = null) => Guard.NotNullOrWhitespace(name, argName, nameof(name));
 
             [System.Diagnostics.Conditional("DEBUG")]
-            public static void NotNullOrWhitespace(Microsoft.Extensions.Primitives.StringSegment name, string v) => Guard.NotNullOrWhitespace(name, v);
+            public static void NotNullOrWhitespace(Microsoft.Extensions.Primitives.StringSegment name, string argName) => Guard.NotNullOrWhitespace(name, argName);
 
             /// <summary>
             /// This one has no Conditional attribute, so it runs and throws in every build, not
