@@ -99,9 +99,7 @@ namespace Jalvara
             // unescaped forms of the same ordinary character compare equal.
             UriFormat uriFormat = UriFormat.SafeUnescaped;
             StringComparison ignoreCase = StringComparison.OrdinalIgnoreCase;
-            int num = Uri.Compare(x, y, uriComponents, uriFormat, ignoreCase);
-
-            return num;
+            return Uri.Compare(x, y, uriComponents, uriFormat, ignoreCase);
         }
 
         private static Uri RemoveDoubleSlashes(Uri y)

@@ -63,8 +63,7 @@ namespace Jalvara
                 }
             }
 
-            var path = MakeAbsoluteLocalPath(uri, baseDir);
-            return path;
+            return MakeAbsoluteLocalPath(uri, baseDir);
         }
 
         /// <summary>
@@ -182,8 +181,7 @@ namespace Jalvara
                     continue;
                 }
 
-                var result = path.Substring(index + 1);
-                return result;
+                return path.Substring(index + 1);
             }
 
         }
@@ -199,8 +197,7 @@ namespace Jalvara
                 return path;
 
             var uriString = uri.GetLeftPart(UriPartial.Path).EnsureTrailingSlash();
-            var result = new Uri(uriString + path.ToString().RemoveLeadingSlash() + uri.Query + uri.Fragment);
-            return result;
+            return new Uri(uriString + path.ToString().RemoveLeadingSlash() + uri.Query + uri.Fragment);
         }
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
@@ -215,8 +212,7 @@ namespace Jalvara
                 return uri;
 
             var uriString = uri.GetLeftPart(UriPartial.Path).EnsureTrailingSlash();
-            var result = new Uri(uriString + path.RemoveLeadingSlash() + uri.Query + uri.Fragment);
-            return result;
+            return new Uri(uriString + path.RemoveLeadingSlash() + uri.Query + uri.Fragment);
         }
     }
 
