@@ -102,21 +102,21 @@ namespace Jalvara
             return Uri.Compare(x, y, uriComponents, uriFormat, ignoreCase);
         }
 
-        private static Uri RemoveDoubleSlashes(Uri y)
+        private static Uri RemoveDoubleSlashes(Uri uri)
         {
-            y = new Uri(Uri.EscapeUriString(y.ToString()), UriKind.RelativeOrAbsolute);
+            uri = new Uri(Uri.EscapeUriString(uri.ToString()), UriKind.RelativeOrAbsolute);
 
-            int startIndex = y.ToString().IndexOf("//");
+            int startIndex = uri.ToString().IndexOf("//");
 
-            if (y.IsAbsoluteUri)
+            if (uri.IsAbsoluteUri)
             {
-                var s = y.AbsolutePath;
+                var s = uri.AbsolutePath;
 
                 // Only absolute URIs are changed here. Every "//" in the path becomes "/", so
                 // "/a//b" becomes "/a/b", while the "//" after the scheme is untouched.
                 if (s.IndexOf("//") >= 0)
                 {
-                    var b = new UriBuilder(y)
+                    var b = new UriBuilder(uri)
                     {
                         Path = s.Replace("//", "/")
                     };
@@ -131,7 +131,7 @@ namespace Jalvara
 
                 if (startIndex >= 0)
                 {
-                    string s = y.ToString();
+                    string s = uri.ToString();
                     int index = s.IndexOf("?");
                     string p = String.Empty;
 
@@ -146,7 +146,7 @@ namespace Jalvara
                 }
             }
 
-            return y;
+            return uri;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -78,8 +78,8 @@ namespace Jalvara
                 if (path.EndsWith("/"))
                 {
                     path = path.Substring(0, path.Length - 1);
-                    var buider = new UriBuilder(uri) { Path = path };
-                    return buider.Uri;
+                    var builder = new UriBuilder(uri) { Path = path };
+                    return builder.Uri;
                 }
             }
             else
