@@ -43,8 +43,7 @@ namespace Jalvara
 
         public override TKey Create()
         {
-            var rented = this.factory();
-            return rented;
+            return this.factory();
         }
 
         /// <summary>

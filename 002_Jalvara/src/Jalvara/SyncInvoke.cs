@@ -41,9 +41,7 @@ namespace Jalvara
 
         private IAsyncResult BeginInvoke(Delegate method, object[] args)
         {
-            var task = InvokeAsync(method, args, CancellationToken.None).AsTask();
-
-            return task;
+            return InvokeAsync(method, args, CancellationToken.None).AsTask();
         }
 
         IAsyncResult ISynchronizeInvoke.BeginInvoke(Delegate method, object[] args)
@@ -83,8 +81,7 @@ namespace Jalvara
                     TaskContinuationOptions.LazyCancellation, TaskScheduler.Current);
             }
             
-            var vt = new ValueTask(awaitable);
-            return vt;
+            return new ValueTask(awaitable);
         }
 
         private TaskCompletionSource completeCts = null;
