@@ -18,7 +18,7 @@ namespace Jalvara
             Timer = new System.Timers.Timer();
             this.pool = pool;
 
-            // Subscribed directly on Timer and not recorded in @delegate, so it survives
+            // Subscribed directly on Timer and not recorded in handlers, so it survives
             // ReleaseCore and keeps signalling WaitHandle on every elapse.
             Timer.Elapsed += onTimerElapsed;
         }
@@ -30,19 +30,19 @@ namespace Jalvara
                 if (value == null)
                     return;
                 // Recorded so that ReleaseCore can detach it later. A null handler is ignored.
-                @delegate.Add(value);
+                handlers.Add(value);
                 Timer.Elapsed += value;
             }
             remove
             {
                 if (value == null)
                     return;
-                @delegate.Remove(value);
+                handlers.Remove(value);
                 Timer.Elapsed -= value;
             }
         }
 
-        private readonly List<System.Timers.ElapsedEventHandler> @delegate = new List<System.Timers.ElapsedEventHandler>();
+        private readonly List<System.Timers.ElapsedEventHandler> handlers = new List<System.Timers.ElapsedEventHandler>();
 
         internal System.Timers.Timer Timer { get; }
 
@@ -83,12 +83,12 @@ namespace Jalvara
         {
             waitHandle.Reset();
 
-            foreach (var d in @delegate)
+            foreach (var d in handlers)
             {
                 Timer.Elapsed -= d;
             }
 
-            @delegate.Clear();
+            handlers.Clear();
         }
 
         internal void Release()

@@ -84,7 +84,7 @@ namespace Jalvara
             return new ValueTask(awaitable);
         }
 
-        private TaskCompletionSource completeCts = null;
+        private TaskCompletionSource completion = null;
 
         public void Complete()
         {
@@ -94,18 +94,18 @@ namespace Jalvara
 
                 // The first call queues a completion after all work submitted so far. Later calls
                 // wait on that same completion.
-                if (completeCts == null)
+                if (completion == null)
                 {
-                    completeCts = new TaskCompletionSource();
-                    awaitable = task.ContinueWith(t => completeCts.SetCompleted());
+                    completion = new TaskCompletionSource();
+                    awaitable = task.ContinueWith(t => completion.SetCompleted());
                 }
                 else
                 {
-                    awaitable = completeCts.Task;
+                    awaitable = completion.Task;
                 }
             }
 
-            completeCts.Task.GetAwaiter().GetResult();
+            completion.Task.GetAwaiter().GetResult();
         }
     }
 }
