@@ -21,27 +21,27 @@ namespace Jalvara
         }
     }
 
-    public sealed class FactoryObjectPoolPolicy<TKey> : PooledObjectPolicy<TKey>
+    public sealed class FactoryObjectPoolPolicy<T> : PooledObjectPolicy<T>
     {
-        private readonly Func<TKey> factory;
-        private readonly Func<TKey, bool>? onReturn;
+        private readonly Func<T> factory;
+        private readonly Func<T, bool>? onReturn;
 
         public FactoryObjectPoolPolicy(
             // How do you create instances of T?
-            Func<TKey> factory,
+            Func<T> factory,
             // How many T instances can we store in the pool?
             int cacheSize = 10,
             // What do we need to do when we return a T?
-            Action<TKey>? onReturn = null)
+            Action<T>? onReturn = null)
         {
             this.factory = factory;
             if (onReturn is not null)
             {
-                this.onReturn = k => { onReturn(k); return true; };
+                this.onReturn = obj => { onReturn(obj); return true; };
             }
         }
 
-        public override TKey Create()
+        public override T Create()
         {
             return this.factory();
         }
@@ -50,7 +50,7 @@ namespace Jalvara
         /// Every returned object is accepted. The onReturn action can reset an object but cannot
         /// reject it.
         /// </summary>
-        public override bool Return(TKey obj)
+        public override bool Return(T obj)
         {
             if (this.onReturn is not null && !this.onReturn(obj)) return false;
             return true;
