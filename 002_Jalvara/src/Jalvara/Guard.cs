@@ -476,11 +476,9 @@ namespace Jalvara
             // InvalidCastException.
             Guard.NotNull(sender, nameof(sender));
 
-            T t = default;
             if (!(sender is T))
                 throw new InvalidCastException();
-            t = (T)sender;
-            return t;
+            return (T)sender;
         }
 
         /// <summary>

@@ -141,7 +141,6 @@ namespace Jalvara
             int i;
             var locksTook = new object[allObjs.Length];
             var scope = s_lockListsPool.Rent(1);
-            var locksTookList = scope[0];
             stopwatch.Start();
             try
             {
@@ -174,7 +173,7 @@ namespace Jalvara
                 stopwatch.Stop();
             }
 
-            var disposable = Disposable.From(() =>
+            return Disposable.From(() =>
             {
                 foreach (var obj in allObjs)
                 {
@@ -183,7 +182,6 @@ namespace Jalvara
                 }
                 s_lockListsPool.Return(scope);
             });
-            return disposable;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -267,14 +265,14 @@ namespace Jalvara
             {
                 throw new TimeoutException();
             }
-            var disposable = Disposable.From(() =>
+            return Disposable.From(() =>
             {
                 if (!s_locksemaphore.Wait(100))
                 {
                     throw new UnreachableException();
                 }
                 sem.Release();
-                var newValue = --sem.WaitCount;
+                --sem.WaitCount;
                 try
                 {
                     // Removing from the dictionary while holding the lock before putting it in the pool means we can
@@ -290,7 +288,6 @@ namespace Jalvara
                     s_locksemaphore.Release();
                 }
             });
-            return disposable;
         }
     }
 }
