@@ -190,11 +190,11 @@ namespace Jalvara
 
             // The expression is compiled on every call, which is costly on hot paths. A selector
             // returning Guid.Empty throws InvalidOperationException, not an argument exception.
-            var _arg = argument.Compile().Invoke(arg);
+            var value = argument.Compile().Invoke(arg);
 
-            if (_arg == Guid.Empty)
+            if (value == Guid.Empty)
                 throw new InvalidOperationException();
-            return _arg;
+            return value;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -202,9 +202,9 @@ namespace Jalvara
         {
             NotNull(arg, nameof(arg));
 
-            var _arg = argument.Compile().Invoke(arg);
+            var value = argument.Compile().Invoke(arg);
 
-            if (_arg == null || _arg == Guid.Empty)
+            if (value == null || value == Guid.Empty)
                 throw new InvalidOperationException();
             return;
         }
@@ -214,11 +214,11 @@ namespace Jalvara
         {
             NotNull(arg, nameof(arg));
 
-            var _arg = argument.Compile().Invoke(arg);
+            var value = argument.Compile().Invoke(arg);
 
             // When TProperty is a non-nullable value type, this comparison is always false, so
             // only the arg null check applies.
-            if (_arg == null)
+            if (value == null)
                 throw new InvalidOperationException();
             return;
         }
