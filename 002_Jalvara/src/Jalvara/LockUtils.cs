@@ -151,11 +151,11 @@ namespace Jalvara
                     // Each TryEnter gets only what remains of the budget. With msTimeout 1000 and
                     // 300 ms already spent, the next wait is 700; an infinite budget stays infinite,
                     // and a spent one tries once.
-                    var total = msTimeout == Timeout.Infinite ? Timeout.Infinite : Math.Max(0, (int)(msTimeout - stopwatch.ElapsedMilliseconds));
+                    var remaining = msTimeout == Timeout.Infinite ? Timeout.Infinite : Math.Max(0, (int)(msTimeout - stopwatch.ElapsedMilliseconds));
                     // Under a debugger the wait is unbounded, so pausing at a breakpoint does not
                     // cause timeouts.
-                    if (Debugger.IsAttached) total = Timeout.Infinite;
-                    if (!Monitor.TryEnter(obj, total))
+                    if (Debugger.IsAttached) remaining = Timeout.Infinite;
+                    if (!Monitor.TryEnter(obj, remaining))
                     {
                         throw new TimeoutException();
                     }

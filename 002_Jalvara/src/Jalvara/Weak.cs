@@ -208,9 +208,9 @@ namespace Jalvara
         {
             foreach (var weakAccessor in handlers.ToArray())
             {
-                if (weakAccessor.TryGetTarget(out var acc))
+                if (weakAccessor.TryGetTarget(out var listener))
                 {
-                    if (weakAccessor.Match(acc!, handler))
+                    if (weakAccessor.Match(listener!, handler))
                         handlers.Remove(weakAccessor);
                 }
                 else
