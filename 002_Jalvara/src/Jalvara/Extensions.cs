@@ -1929,19 +1929,19 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsMissing(this Guid str) => str == Guid.Empty;
+        public static bool IsMissing(this Guid guid) => guid == Guid.Empty;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsMissing(this Guid? str) => !str.HasValue || str.Value.IsMissing();
+        public static bool IsMissing(this Guid? guid) => !guid.HasValue || guid.Value.IsMissing();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsPresent(this Guid str) => !str.IsMissing();
+        public static bool IsPresent(this Guid guid) => !guid.IsMissing();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsPresent(this Guid? str) => str != null && !str.Value.IsMissing();
+        public static bool IsPresent(this Guid? guid) => guid != null && !guid.Value.IsMissing();
 
         #endregion Guid
 
@@ -2076,9 +2076,9 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string Repeat(this char str, int number)
+        public static string Repeat(this char ch, int number)
         {
-            return new string(str, number);
+            return new string(ch, number);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
