@@ -9,18 +9,18 @@ namespace Jalvara
     {
         /// <summary>
         /// With allowOverride false, a key already present makes Add throw, and the pairs copied
-        /// before it stay in destinartion.
+        /// before it stay in destination.
         /// </summary>
         public static void Merge<TKey, TValue>(
-            this IDictionary<TKey, TValue> destinartion,
+            this IDictionary<TKey, TValue> destination,
            IReadOnlyDictionary<TKey, TValue> source, bool allowOverride = true)
         {
             foreach (var kv in source)
             {
                 if (allowOverride)
-                    destinartion[kv.Key] = kv.Value;
+                    destination[kv.Key] = kv.Value;
                 else
-                    destinartion.Add(kv.Key, kv.Value);
+                    destination.Add(kv.Key, kv.Value);
             }
         }
 
