@@ -122,7 +122,7 @@ public static class Utils
     /// </summary>
     public static T[] UnsafeGetArray<T>(ReadOnlyMemory<T> data)
     {
-        // magically fetch private _array field from read only memory or arrays
+        // magically fetch private _object field from read only memory or arrays
         var fi = GetReference(ref s_fi, () =>
         {
             // Reads the private "_object" field of ReadOnlyMemory<T>. This depends on that
