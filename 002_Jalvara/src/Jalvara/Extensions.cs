@@ -426,32 +426,32 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this uint ptr, uint len = 8)
+        public static string ToHex(this uint value, uint len = 8)
         {
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this long ptr, uint len = 8)
+        public static string ToHex(this long value, uint len = 8)
         {
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this ulong ptr, uint len = 8)
+        public static string ToHex(this ulong value, uint len = 8)
         {
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this int ptr, uint len = 8)
+        public static string ToHex(this int value, uint len = 8)
         {
             // Negative values print as two's complement: -1 gives "0xFFFFFFFF", while the long
             // overload gives sixteen F digits.
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         /// <summary>
