@@ -32,7 +32,7 @@ namespace Jalvara
         /// <summary>
         /// Null until the first IsCygwin call; afterwards it holds the cached answer.
         /// </summary>
-        private static bool? s_cywinEnvironment = (bool?)null;
+        private static bool? s_cygwinEnvironment = null;
         /// <summary>
         /// Public instance members only; static and non-public members are found only when a caller
         /// adds their flags.
@@ -172,12 +172,12 @@ namespace Jalvara
             // Example: collection 1,2,3,2,3, toSearch 2,3, start 2. maxLen is 3 and maxStart is 1.
             // Offset 0 compares 3,2 and fails; offset 1 compares 2,3 and returns 3.
             var maxStart = maxLen - toSearch.Count;
-            for (var bsStart = 0; bsStart <= maxStart; bsStart++)
+            for (var offset = 0; offset <= maxStart; offset++)
             {
                 bool exit = false;
                 for (var j = 0; j < toSearch.Count; j++)
                 {
-                    var elem = collection[start + bsStart + j];
+                    var elem = collection[start + offset + j];
                     var elem2 = toSearch[j];
                     // element mismatch, continue to next variable sequence
                     if (comparer.Compare(elem, elem2) != 0)
@@ -187,7 +187,7 @@ namespace Jalvara
                     }
                 }
                 if (!exit)
-                    return bsStart + start;
+                    return offset + start;
             }
             return -1;
         }
@@ -426,32 +426,32 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this uint ptr, uint len = 8)
+        public static string ToHex(this uint value, uint len = 8)
         {
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this long ptr, uint len = 8)
+        public static string ToHex(this long value, uint len = 8)
         {
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this ulong ptr, uint len = 8)
+        public static string ToHex(this ulong value, uint len = 8)
         {
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string ToHex(this int ptr, uint len = 8)
+        public static string ToHex(this int value, uint len = 8)
         {
             // Negative values print as two's complement: -1 gives "0xFFFFFFFF", while the long
             // overload gives sixteen F digits.
-            return "0x" + ptr.ToString($"X{len}");
+            return "0x" + value.ToString($"X{len}");
         }
 
         /// <summary>
@@ -470,12 +470,12 @@ namespace Jalvara
             // elapsed it throws, because zero is not a usable remainder.
             if (milliseconds < 0)
                 return milliseconds;
-            var expected = milliseconds - sw.ElapsedMilliseconds;
-            if (!(expected > 0))
+            var remaining = milliseconds - sw.ElapsedMilliseconds;
+            if (!(remaining > 0))
             {
                 throw new TimeoutException();
             }
-            return expected;
+            return remaining;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -993,12 +993,12 @@ namespace Jalvara
 
         public static bool IsCygwin(this OperatingSystem system)
         {
-            // The probe runs once and its outcome is cached in s_cywinEnvironment, including false
+            // The probe runs once and its outcome is cached in s_cygwinEnvironment, including false
             // after a failed start or a non-zero exit. Only a Unix platform launches uname -s;
             // every other platform resolves to false without starting a process.
-            if (!s_cywinEnvironment.HasValue)
+            if (!s_cygwinEnvironment.HasValue)
             {
-                bool isUnix = false;
+                bool isCygwin = false;
                 if (Environment.OSVersion.Platform == PlatformID.Unix)
                 {
                     var psi = new ProcessStartInfo("uname", "-s")
@@ -1029,14 +1029,14 @@ namespace Jalvara
                                 var output = process.StandardOutput.ReadToEnd();
                                 // The output is compared by prefix and ignoring case, so output
                                 // that begins with CYGWIN_NT matches.
-                                isUnix = output.StartsWith("cygwin_nt", StringComparison.OrdinalIgnoreCase);
+                                isCygwin = output.StartsWith("cygwin_nt", StringComparison.OrdinalIgnoreCase);
                             }
                         }
                     }
                 }
-                s_cywinEnvironment = isUnix;
+                s_cygwinEnvironment = isCygwin;
             }
-            return s_cywinEnvironment.Value;
+            return s_cygwinEnvironment.Value;
         }
 
         #endregion PlatformFacts
@@ -1336,8 +1336,7 @@ namespace Jalvara
 
             // Names are matched ordinally, case included. A missing property gives null here,
             // whereas GetProperty throws ArgumentException.
-            var prop = type.GetInstanceProperties(bindingFlags, order).FirstOrDefault(x => x.Name == name);
-            return prop;
+            return type.GetInstanceProperties(bindingFlags, order).FirstOrDefault(x => x.Name == name);
         }
 
         public static IEnumerable<PropertyInfo> GetInstanceProperties(this Type type,
@@ -1577,8 +1576,7 @@ namespace Jalvara
         public static bool IsClassOrStruct(this Type type)
         {
             // string is excluded even though it is a class.
-            bool result = (type.IsClass && type != typeof(string)) || type.IsStruct();
-            return result;
+            return (type.IsClass && type != typeof(string)) || type.IsStruct();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -1931,19 +1929,19 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsMissing(this Guid str) => str == Guid.Empty;
+        public static bool IsMissing(this Guid guid) => guid == Guid.Empty;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsMissing(this Guid? str) => !str.HasValue || str.Value.IsMissing();
+        public static bool IsMissing(this Guid? guid) => !guid.HasValue || guid.Value.IsMissing();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsPresent(this Guid str) => !str.IsMissing();
+        public static bool IsPresent(this Guid guid) => !guid.IsMissing();
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static bool IsPresent(this Guid? str) => str != null && !str.Value.IsMissing();
+        public static bool IsPresent(this Guid? guid) => guid != null && !guid.Value.IsMissing();
 
         #endregion Guid
 
@@ -2060,16 +2058,16 @@ namespace Jalvara
             if (!str.IsMissing() && dict != null && dict.Count != 0)
             {
                 var final = str;
-                foreach (var key in dict)
+                foreach (var pair in dict)
                 {
                     // Keys are trimmed and wrapped in braces, so the key " name " replaces
                     // "{name}". A null value leaves its placeholder untouched: "{a}-{b}" with a =
                     // 1 and b = null gives "1-{b}". Replacements run in dictionary order on the
                     // growing result, so a value that itself contains a placeholder can be
                     // replaced by a later key.
-                    var newKey = "{" + key.Key.Trim() + "}";
-                    if (key.Value != null)
-                        final = final.Replace(newKey, key.Value?.ToString() ?? string.Empty);
+                    var newKey = "{" + pair.Key.Trim() + "}";
+                    if (pair.Value != null)
+                        final = final.Replace(newKey, pair.Value?.ToString() ?? string.Empty);
                 }
                 return final;
             }
@@ -2078,9 +2076,9 @@ namespace Jalvara
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static string Repeat(this char str, int number)
+        public static string Repeat(this char ch, int number)
         {
-            return new string(str, number);
+            return new string(ch, number);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -2350,8 +2348,7 @@ namespace Jalvara
 
             // ToArray enumerates the sequence once, so a lazy query that starts tasks starts each
             // of them only once.
-            var all = new TaskWhenFinishesAwaiter(tasks?.ToArray() ?? new Task[0]);
-            return all;
+            return new TaskWhenFinishesAwaiter(tasks?.ToArray() ?? new Task[0]);
         }
 
         /// <summary>
@@ -2417,11 +2414,11 @@ namespace Jalvara
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         [DebuggerStepThrough]
-        public static void Enter(this SemaphoreSlim handle, TimeSpan msTimeout, CancellationToken cancellation = default)
+        public static void Enter(this SemaphoreSlim handle, TimeSpan timeout, CancellationToken cancellation = default)
         {
             // Wait returns false on timeout, which becomes TimeoutException; a cancelled token
             // throws OperationCanceledException instead.
-            if (!handle.Wait(msTimeout, cancellation))
+            if (!handle.Wait(timeout, cancellation))
                 throw new TimeoutException();
         }
 

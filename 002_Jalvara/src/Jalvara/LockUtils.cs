@@ -141,7 +141,6 @@ namespace Jalvara
             int i;
             var locksTook = new object[allObjs.Length];
             var scope = s_lockListsPool.Rent(1);
-            var locksTookList = scope[0];
             stopwatch.Start();
             try
             {
@@ -152,11 +151,11 @@ namespace Jalvara
                     // Each TryEnter gets only what remains of the budget. With msTimeout 1000 and
                     // 300 ms already spent, the next wait is 700; an infinite budget stays infinite,
                     // and a spent one tries once.
-                    var total = msTimeout == Timeout.Infinite ? Timeout.Infinite : Math.Max(0, (int)(msTimeout - stopwatch.ElapsedMilliseconds));
+                    var remaining = msTimeout == Timeout.Infinite ? Timeout.Infinite : Math.Max(0, (int)(msTimeout - stopwatch.ElapsedMilliseconds));
                     // Under a debugger the wait is unbounded, so pausing at a breakpoint does not
                     // cause timeouts.
-                    if (Debugger.IsAttached) total = Timeout.Infinite;
-                    if (!Monitor.TryEnter(obj, total))
+                    if (Debugger.IsAttached) remaining = Timeout.Infinite;
+                    if (!Monitor.TryEnter(obj, remaining))
                     {
                         throw new TimeoutException();
                     }
@@ -174,7 +173,7 @@ namespace Jalvara
                 stopwatch.Stop();
             }
 
-            var disposable = Disposable.From(() =>
+            return Disposable.From(() =>
             {
                 foreach (var obj in allObjs)
                 {
@@ -183,7 +182,6 @@ namespace Jalvara
                 }
                 s_lockListsPool.Return(scope);
             });
-            return disposable;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -267,14 +265,14 @@ namespace Jalvara
             {
                 throw new TimeoutException();
             }
-            var disposable = Disposable.From(() =>
+            return Disposable.From(() =>
             {
                 if (!s_locksemaphore.Wait(100))
                 {
                     throw new UnreachableException();
                 }
                 sem.Release();
-                var newValue = --sem.WaitCount;
+                --sem.WaitCount;
                 try
                 {
                     // Removing from the dictionary while holding the lock before putting it in the pool means we can
@@ -290,7 +288,6 @@ namespace Jalvara
                     s_locksemaphore.Release();
                 }
             });
-            return disposable;
         }
     }
 }

@@ -41,9 +41,7 @@ namespace Jalvara
 
         private IAsyncResult BeginInvoke(Delegate method, object[] args)
         {
-            var task = InvokeAsync(method, args, CancellationToken.None).AsTask();
-
-            return task;
+            return InvokeAsync(method, args, CancellationToken.None).AsTask();
         }
 
         IAsyncResult ISynchronizeInvoke.BeginInvoke(Delegate method, object[] args)
@@ -83,11 +81,10 @@ namespace Jalvara
                     TaskContinuationOptions.LazyCancellation, TaskScheduler.Current);
             }
             
-            var vt = new ValueTask(awaitable);
-            return vt;
+            return new ValueTask(awaitable);
         }
 
-        private TaskCompletionSource completeCts = null;
+        private TaskCompletionSource completion = null;
 
         public void Complete()
         {
@@ -97,18 +94,18 @@ namespace Jalvara
 
                 // The first call queues a completion after all work submitted so far. Later calls
                 // wait on that same completion.
-                if (completeCts == null)
+                if (completion == null)
                 {
-                    completeCts = new TaskCompletionSource();
-                    awaitable = task.ContinueWith(t => completeCts.SetCompleted());
+                    completion = new TaskCompletionSource();
+                    awaitable = task.ContinueWith(t => completion.SetCompleted());
                 }
                 else
                 {
-                    awaitable = completeCts.Task;
+                    awaitable = completion.Task;
                 }
             }
 
-            completeCts.Task.GetAwaiter().GetResult();
+            completion.Task.GetAwaiter().GetResult();
         }
     }
 }
